@@ -1,0 +1,93 @@
+using System;
+
+namespace PrivoTra.Core.Models
+{
+    /// <summary>
+    /// Event args for volume changed events
+    /// </summary>
+    public class VolumeChangedEventArgs : EventArgs
+    {
+        public float PeakVolume { get; }
+
+        public VolumeChangedEventArgs(float peakVolume)
+        {
+            PeakVolume = peakVolume;
+        }
+    }
+
+    /// <summary>
+    /// Event args for status messages
+    /// </summary>
+    public class StatusMessageEventArgs : EventArgs
+    {
+        public string Message { get; }
+        public StatusMessageType Type { get; }
+
+        public StatusMessageEventArgs(string message, StatusMessageType type = StatusMessageType.Normal)
+        {
+            Message = message;
+            Type = type;
+        }
+    }
+
+    /// <summary>
+    /// Status message type for UI rendering
+    /// </summary>
+    public enum StatusMessageType
+    {
+        Normal,
+        Persistent,
+        Error
+    }
+
+    /// <summary>
+    /// Event args for song saved events
+    /// </summary>
+    public class SongSavedEventArgs : EventArgs
+    {
+        public int TotalSongs { get; }
+        public bool IsRecognized { get; }
+        public string RecognitionSource { get; }
+        public int? DurationSeconds { get; }
+        public string SourceAppId { get; }
+
+        public SongSavedEventArgs(int totalSongs, bool isRecognized = false, string recognitionSource = null, int? durationSeconds = null, string sourceAppId = null)
+        {
+            TotalSongs = totalSongs;
+            IsRecognized = isRecognized;
+            RecognitionSource = recognitionSource;
+            DurationSeconds = durationSeconds;
+            SourceAppId = sourceAppId;
+        }
+    }
+
+    /// <summary>
+    /// Event args for track cover URL update events
+    /// </summary>
+    public class TrackCoverUpdatedEventArgs : EventArgs
+    {
+        public int TrackId { get; }
+        public string NewCoverUrl { get; }
+
+        public TrackCoverUpdatedEventArgs(int trackId, string newCoverUrl)
+        {
+            TrackId = trackId;
+            NewCoverUrl = newCoverUrl;
+        }
+    }
+
+    /// <summary>
+    /// Event args for save failure events
+    /// </summary>
+    public class SaveFailedEventArgs : EventArgs
+    {
+        public string Reason { get; }
+        public Exception Exception { get; }
+
+        public SaveFailedEventArgs(string reason, Exception exception = null)
+        {
+            Reason = reason;
+            Exception = exception;
+        }
+    }
+}

@@ -1,0 +1,13 @@
+using System;
+using PrivoTra.Core.Logging;
+
+namespace PrivoTra.Core.Interfaces;
+
+public interface ILogService
+{
+    void Debug(string message, Exception? ex = null);
+    void Info(string message);
+    void Warning(string message, Exception? ex = null);
+    void Error(string message, Exception? ex = null);
+    string GetLogFilePath();
+}

@@ -1,0 +1,10 @@
+namespace PrivoTra;
+
+/// <summary>
+/// 表格列宽单位。
+/// </summary>
+public enum DataGridColumnWidthUnit
+{
+    Pixel,
+    Star,
+}

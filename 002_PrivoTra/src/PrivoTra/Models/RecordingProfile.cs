@@ -1,0 +1,63 @@
+using System;
+
+namespace PrivoTra;
+
+/// <summary>
+/// Recording configuration profile.
+/// </summary>
+public class RecordingProfile
+{
+    public int MinSongDurationSeconds { get; set; }
+    public int DiscardShortSeconds { get; set; }
+    public double SilenceThreshold { get; set; }
+    public int SilenceDurationMs { get; set; }
+    public int LeadingPaddingMs { get; set; }
+    public int TrailingPaddingMs { get; set; }
+    public double RecordingGainDb { get; set; }
+
+    // Lead-in / tail-out padding boundary constants
+    public const int PaddingMinMs = 0;
+    public const int PaddingMaxMs = 5000;
+
+    public void ValidateAndCorrect()
+    {
+        MinSongDurationSeconds = Math.Max(0, Math.Min(3600, MinSongDurationSeconds));
+        DiscardShortSeconds = Math.Max(0, Math.Min(300, DiscardShortSeconds));
+        SilenceThreshold = Math.Max(0.0001, Math.Min(1.0, SilenceThreshold));
+        SilenceDurationMs = Math.Max(1, Math.Min(60000, SilenceDurationMs));
+        RecordingGainDb = Math.Max(-24.0, Math.Min(6.0, RecordingGainDb));
+    }
+
+    /// <summary>
+    /// Separately validates and corrects lead-in/tail-out padding values, enforcing boundaries without affecting other parameters.
+    /// </summary>
+    public void ValidatePaddingAndCorrect()
+    {
+        LeadingPaddingMs = Math.Max(PaddingMinMs, Math.Min(PaddingMaxMs, LeadingPaddingMs));
+        TrailingPaddingMs = Math.Max(PaddingMinMs, Math.Min(PaddingMaxMs, TrailingPaddingMs));
+    }
+
+    public bool IsValid()
+    {
+        return MinSongDurationSeconds >= 0 && MinSongDurationSeconds <= 3600
+            && DiscardShortSeconds >= 0 && DiscardShortSeconds <= 300
+            && SilenceThreshold >= 0.0001 && SilenceThreshold <= 1.0
+            && SilenceDurationMs >= 1 && SilenceDurationMs <= 60000
+            && LeadingPaddingMs >= 0 && LeadingPaddingMs <= PaddingMaxMs
+            && TrailingPaddingMs >= 0 && TrailingPaddingMs <= PaddingMaxMs
+            && RecordingGainDb >= -24.0 && RecordingGainDb <= 6.0;
+    }
+}
+
+public class LibraryColumnLayoutSetting
+{
+    public string ColumnKey { get; set; } = "";
+
+    public double Width { get; set; }
+
+    public bool IsVisible { get; set; } = true;
+
+    public int DisplayIndex { get; set; }
+
+    public DataGridColumnWidthUnit? WidthUnit { get; set; }
+}

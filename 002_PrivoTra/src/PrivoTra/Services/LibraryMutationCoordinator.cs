@@ -1,0 +1,6 @@
+namespace PrivoTra.Services;
+
+internal static class LibraryMutationCoordinator
+{
+    internal static SemaphoreSlim Gate { get; } = new(1, 1);
+}

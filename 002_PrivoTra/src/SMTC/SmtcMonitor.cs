@@ -1,0 +1,210 @@
+#nullable enable
+using System;
+using System.Runtime.CompilerServices;
+using System.Threading.Tasks;
+using System.Runtime.InteropServices.WindowsRuntime;
+using System.Linq;
+using Windows.Media.Control;
+
+namespace PrivoTra
+{
+    public partial class SmtcMonitor
+    {
+        #region Background Monitoring — Async Polling Fallback
+
+        /// <summary>
+        /// Polling fallback for metadata completeness.
+        /// 
+        /// Waits retryDelayMs between attempts, up to maxRetries times, and checks
+        /// whether the session reports complete metadata. Once it does, the
+        /// metadata is processed and the method returns.
+        /// 
+        /// The method stops early when the monitor is disposed or the session is
+        /// no longer the effective one. If no complete metadata is obtained, the
+        /// method returns, falling back to the recognition service.
+        /// </summary>
+        public async Task HandleMetadataPollingAsync(
+            GlobalSystemMediaTransportControlsSession session,
+            int retryDelayMs = 1000, int maxRetries = 5)
+        {
+            try
+            {
+                for (int attempt = 0; attempt < maxRetries; attempt++)
+                {
+                    await Task.Delay(retryDelayMs);
+
+                    if (_disposed || session != _effectiveSession)
+                        return;
+
+                    dynamic? freshProps;
+                    try
+                    {
+                        freshProps = await session.TryGetMediaPropertiesAsync();
+                    }
+                    catch (Exception ex)
+                    {
+                        LogService.Warning($"[SMTC] Polling aborted (TryGetMediaPropertiesAsync failed): {ex.Message}");
+                        return;
+                    }
+
+                    if (_disposed || session != _effectiveSession)
+                        return;
+
+                    if (IsMetadataComplete(freshProps))
+                    {
+                        LogService.Info($"[SMTC] Polling succeeded (attempt {attempt + 1}): {freshProps.Artist} - {freshProps.Title}");
+                        await ProcessCompleteMetadataAsync(session, freshProps);
+                        return;
+                    }
+                }
+
+                // No complete metadata after max retries.
+                LogService.Info("[SMTC] Polling failed (no complete metadata after 5s), falling back to recognition service");
+            }
+            catch (Exception ex)
+            {
+                LogService.Warning($"[SMTC] Polling task swallowed exception: {ex.Message}");
+            }
+        }
+
+        #endregion
+
+        #region Background Monitoring — Re-Evaluation
+
+        /// <summary>
+        /// Re-evaluates sessions while the recording lock's session is missing.
+        /// Scans the playing sessions that pass the source filters and have complete
+        /// metadata. If exactly one such session stays the same for the stable
+        /// window after the missing threshold, the recording lock is rebound to it.
+        /// </summary>
+        private async Task EvaluateNonRecordingSessionsAsync(string? filter = null)
+        {
+            try
+            {
+                if (_sessionManager == null || _disposed)
+                    return;
+
+                GlobalSystemMediaTransportControlsSession? candidateSession = null;
+                string? metadataKey = null;
+                int validSessionCount = 0;
+
+                GlobalSystemMediaTransportControlsSession[] sessions;
+                try
+                {
+                    sessions = (_sessionManager.GetSessions() ?? Array.Empty<GlobalSystemMediaTransportControlsSession>()).ToArray();
+                }
+                catch
+                {
+                    return;
+                }
+
+                foreach (var session in sessions)
+                {
+                    if (_disposed)
+                        return;
+
+                    var text = session.SourceAppUserModelId ?? "";
+                    if (string.IsNullOrWhiteSpace(text)
+                        || (SourcePredicate != null && !SourcePredicate(text))
+                        || (!string.IsNullOrEmpty(filter) && !text.Contains(filter, StringComparison.OrdinalIgnoreCase)))
+                        continue;
+                    var playbackInfo = session.GetPlaybackInfo();
+                    if (playbackInfo == null || playbackInfo.PlaybackStatus != GlobalSystemMediaTransportControlsSessionPlaybackStatus.Playing)
+                        continue;
+
+                    dynamic mediaProperties;
+                    try { mediaProperties = await session.TryGetMediaPropertiesAsync(); }
+                    catch { continue; }
+
+                    if (IsMetadataComplete(mediaProperties))
+                    {
+                        string title = mediaProperties?.Title ?? "";
+                        string artist = mediaProperties?.Artist ?? "";
+                        var ckey = $"{text}\x1F{artist}\x1F{title}";
+
+                        validSessionCount++;
+                        if (validSessionCount > 1)
+                        {
+                            candidateSession = null;
+                            metadataKey = null;
+                            break;
+                        }
+
+                        candidateSession = session;
+                        metadataKey = ckey;
+                    }
+                }
+
+                bool shouldPublishMetadata = false;
+                bool shouldRebindRecordingLock = false;
+                lock (_sessionSelectionLock)
+                {
+                    if (!_disposed
+                        && _isRecordingSessionLocked
+                        && !_recordingLockRebindUsed
+                        && _recordingLockedSessionMissingSinceUtc.HasValue
+                        && (DateTime.UtcNow - _recordingLockedSessionMissingSinceUtc.Value) >= RecordingLockRebindMissingThreshold)
+                    {
+                        if (candidateSession != null && !string.IsNullOrEmpty(metadataKey))
+                        {
+                            if (!string.Equals(_recordingLockRebindCandidateKey, metadataKey, StringComparison.Ordinal))
+                            {
+                                _recordingLockRebindCandidateKey = metadataKey;
+                                _recordingLockRebindCandidateFirstSeenUtc = DateTime.UtcNow;
+                                shouldPublishMetadata = true;
+                            }
+                            else if (_recordingLockRebindCandidateFirstSeenUtc.HasValue)
+                            {
+                                if ((DateTime.UtcNow - _recordingLockRebindCandidateFirstSeenUtc.Value) >= RecordingLockRebindCandidateStableWindow)
+                                {
+                                    var rebindSource = candidateSession.SourceAppUserModelId;
+                                    if (!string.IsNullOrWhiteSpace(rebindSource))
+                                    {
+                                        _recordingLockedSourceAppId = rebindSource;
+                                        _recordingLockedSessionMissingSinceUtc = null;
+                                        _recordingLockedSessionMissingGraceLogged = false;
+                                        _recordingLockRebindUsed = true;
+                                        _recordingLockRebindCandidateKey = null;
+                                        _recordingLockRebindCandidateFirstSeenUtc = null;
+                                        LogService.Info($"[SMTC] Recording lock rebind applied: '{rebindSource}'");
+                                        shouldRebindRecordingLock = true;
+                                    }
+                                }
+                                else
+                                {
+                                    shouldPublishMetadata = true;
+                                }
+                            }
+                        }
+                        else
+                        {
+                            _recordingLockRebindCandidateKey = null;
+                            _recordingLockRebindCandidateFirstSeenUtc = null;
+                        }
+                    }
+                }
+
+                if (shouldRebindRecordingLock)
+                {
+                    try { RefreshEffectiveSession(); } catch { }
+                    return;
+                }
+
+                if (shouldPublishMetadata)
+                {
+                    _ = Task.Run(RunRecordingLockRebindProbeAsync);
+                }
+            }
+            catch { }
+            finally
+            {
+                lock (_sessionSelectionLock)
+                {
+                    _recordingLockRebindProbeRunning = false;
+                }
+            }
+        }
+
+        #endregion
+    }
+}
