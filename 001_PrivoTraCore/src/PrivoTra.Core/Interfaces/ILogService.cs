@@ -1,5 +1,4 @@
 using System;
-using PrivoTra.Core.Logging;
 
 namespace PrivoTra.Core.Interfaces;
 
