@@ -509,7 +509,7 @@ namespace PrivoTra
                     && _isRecordingSessionLocked
                     && !string.IsNullOrEmpty(_recordingLockedSourceAppId)
                     && !AppIdMatcher.IsMatch(best.AppId, _recordingLockedSourceAppId!)
-                    && IsSessionRunningForLockRebind(best))
+                    && IsSessionActiveForRecordingLock(best))
                 {
                     LogService.Info($"[SMTC] Recording lock rebind OK: action=NEXT '{_recordingLockedSourceAppId}' -> '{best.AppId}'");
                     _recordingLockRebindUsed = true;
@@ -537,7 +537,7 @@ namespace PrivoTra
                     && _isRecordingSessionLocked
                     && !string.IsNullOrEmpty(_recordingLockedSourceAppId)
                     && !AppIdMatcher.IsMatch(best.AppId, _recordingLockedSourceAppId!)
-                    && IsSessionRunningForLockRebind(best))
+                    && IsSessionActiveForRecordingLock(best))
                 {
                     LogService.Info($"[SMTC] Recording lock rebind OK: action=PREVIOUS '{_recordingLockedSourceAppId}' -> '{best.AppId}'");
                     _recordingLockRebindUsed = true;
@@ -569,7 +569,7 @@ namespace PrivoTra
                     && _isRecordingSessionLocked
                     && !string.IsNullOrEmpty(_recordingLockedSourceAppId)
                     && !AppIdMatcher.IsMatch(best.AppId, _recordingLockedSourceAppId!)
-                    && IsSessionRunningForLockRebind(best))
+                    && IsSessionActiveForRecordingLock(best))
                 {
                     LogService.Info($"[SMTC] Recording lock rebind OK: action=TOGGLEPAUSE '{_recordingLockedSourceAppId}' -> '{best.AppId}'");
                     _recordingLockRebindUsed = true;
@@ -586,6 +586,114 @@ namespace PrivoTra
             LogService.Info("[SMTC] Recording lock rebind probe: remote actions END (no rebind)");
         }
 
+        /// <summary>
+        /// 重绑探测：刷新有效会话，并轮询一次非录音会话（稳定且唯一的候选会被重绑为录音锁）。
+        /// </summary>
+        private async Task RefreshAndPollEffectiveSessionAsync(string filter)
+        {
+            RefreshEffectiveSession();
+            await EvaluateNonRecordingSessionsAsync(filter);
+        }
+
+        /// <summary>
+        /// 重绑探测：找出与稳定的音频提示一致、通过过滤且仍在运行的最佳候选会话。
+        /// </summary>
+        private SessionCandidate? TryFindRunningConsistentHintCandidate(out string reason)
+        {
+            var now = DateTime.UtcNow;
+            if (!TryGetAudibleHintSnapshot(out var hint, out var hintUtc) || string.IsNullOrWhiteSpace(hint))
+            {
+                reason = "no_audible_hint";
+                return null;
+            }
+
+            if ((now - hintUtc).TotalMilliseconds < _switchPolicy.CandidateStableMs)
+            {
+                reason = "hint_not_stable";
+                return null;
+            }
+
+            lock (_sessionSelectionLock)
+            {
+                var sessions = _sessionManager?.GetSessions();
+                if (sessions is null)
+                {
+                    reason = "no_sessions";
+                    return null;
+                }
+
+                var filter = NormalizeFilter();
+                var best = PickBestActiveCandidate(BuildCandidates(sessions, filter, now)
+                    .Where(c => AppIdMatcher.IsMatch(c.AppId, hint))
+                    .Where(c => string.IsNullOrEmpty(filter) || AppIdMatcher.IsMatch(c.AppId, filter))
+                    .Where(IsSessionActiveForRecordingLock));
+                reason = best is null ? "no_running_hint_candidate" : "ok";
+                return best;
+            }
+        }
+
+        /// <summary>
+        /// 向录音锁定的会话（否则有效会话）发送 下一首/上一首。
+        /// </summary>
+        private async Task<bool> TryInvokeNextPreviousAsync(bool isNext)
+        {
+            var session = _recordingLockedSession ?? _effectiveSession;
+            if (session is null) return false;
+
+            try
+            {
+                var ok = isNext ? await session.TrySkipNextAsync() : await session.TrySkipPreviousAsync();
+                LogService.Info($"[SMTC] Remote action {(isNext ? "NEXT" : "PREVIOUS")} -> '{session.SourceAppUserModelId}': {ok}");
+                return ok;
+            }
+            catch (Exception ex)
+            {
+                LogService.Warning($"[SMTC] Remote action {(isNext ? "NEXT" : "PREVIOUS")} failed", ex);
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// 向录音锁定的会话（否则有效会话）发送 播放/暂停 切换。
+        /// </summary>
+        private async Task<bool> TryInvokePlayPauseAsync()
+        {
+            var session = _recordingLockedSession ?? _effectiveSession;
+            if (session is null) return false;
+
+            try
+            {
+                var ok = await session.TryTogglePlayPauseAsync();
+                LogService.Info($"[SMTC] Remote action TOGGLEPAUSE -> '{session.SourceAppUserModelId}': {ok}");
+                return ok;
+            }
+            catch (Exception ex)
+            {
+                LogService.Warning("[SMTC] Remote action TOGGLEPAUSE failed", ex);
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// 时间轴变化：记录快照，供活跃判断（Spotify Connect 等 Playing 状态滞后的来源）。
+        /// </summary>
+        private void OnTimelinePropertiesChanged(
+            GlobalSystemMediaTransportControlsSession sender,
+            TimelinePropertiesChangedEventArgs args)
+        {
+            if (_disposed) return;
+
+            try
+            {
+                var tl = sender.GetTimelineProperties();
+                ReportTimelineSnapshot(sender, tl.Position, tl.LastUpdatedTime, DateTime.UtcNow);
+            }
+            catch (Exception ex)
+            {
+                LogService.Debug($"[SMTC] Timeline update failed: {ex.Message}");
+            }
+        }
+
         private void DetachFromSession(GlobalSystemMediaTransportControlsSession? session)
         {
             if (session is null) return;
@@ -594,6 +702,7 @@ namespace PrivoTra
             {
                 session.MediaPropertiesChanged -= OnMediaPropertiesChanged;
                 session.PlaybackInfoChanged -= OnPlaybackInfoChanged;
+                session.TimelinePropertiesChanged -= OnTimelinePropertiesChanged;
 
                 var appName = session.SourceAppUserModelId;
                 LogService.Info($"[SMTC] Detached from session: {appName}");
@@ -610,6 +719,7 @@ namespace PrivoTra
             {
                 session.MediaPropertiesChanged += OnMediaPropertiesChanged;
                 session.PlaybackInfoChanged += OnPlaybackInfoChanged;
+                session.TimelinePropertiesChanged += OnTimelinePropertiesChanged;
 
                 var playbackInfo = session.GetPlaybackInfo();
                 if (playbackInfo is not null)

@@ -122,6 +122,7 @@ public partial class SmtcMonitor
                 };
 
                 MediaInfo mediaInfo = result_info;
+                _lastSentInfo = mediaInfo;
 
                 MediaChanged?.Invoke(this, new MediaChangedEventArgs(mediaInfo, null, MediaChangeKind.TrackChanged)
                 {

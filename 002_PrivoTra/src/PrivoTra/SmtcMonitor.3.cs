@@ -8,66 +8,6 @@ public partial class SmtcMonitor
 {
     // --- 事件处理 ---
 
-    /// <summary>
-    /// 媒体属性改变事件处理。
-    /// </summary>
-    private async void OnMediaPropertiesChanged(
-        GlobalSystemMediaTransportControlsSession sender,
-        MediaPropertiesChangedEventArgs args)
-    {
-        bool shouldReportMajorBoundary = false;
-        try
-        {
-            var props = await sender.TryGetMediaPropertiesAsync();
-
-            if (props != null)
-            {
-
-                var source = sender?.SourceAppUserModelId ?? "";
-
-
-
-                if (props.Title == null || props.Title == "")
-                {
-                    // QQ/浏览器在切歌间隙会先清空标题/艺术家/专辑，稍后再补完整元数据。
-                    // 这种“清空标题”本身就是切歌边界信号；此时绝不能再把日志记成 "(none)"。
-                    bool hasDisplayIdentity =
-                        !string.IsNullOrEmpty(props.Title) ||
-                        !string.IsNullOrEmpty(props.Artist) ||
-                        !string.IsNullOrEmpty(props.Album) ||
-                        !string.IsNullOrEmpty(props.AlbumArtist);
-
-                    shouldReportMajorBoundary =
-                        !sender.GetPlaybackInfo().PlaybackStatus.Equals(GlobalSystemMediaTransportControlsSessionPlaybackStatus.Closed);
-
-                    LogService.Debug(
-                        $"[SMTC] Metadata update (boundary={shouldReportMajorBoundary}, identityEmpty={!hasDisplayIdentity}, storedTitle='{props.Title ?? "(null)"}', artist='{props.Artist ?? "(null)"}', album='{props.Album ?? "(null)"}', albumArtist='{props.AlbumArtist ?? "(null)"}', trackNumber={props.TrackNumber}, source='{source}')");
-                }
-                else
-                {
-                    LogService.Debug(
-                        $"[SMTC] Metadata update: Title='{props.Title ?? "(null)"}', Artist='{props.Artist ?? "(null)"}', Album='{props.Album ?? "(null)"}', AlbumArtist='{props.AlbumArtist ?? "(null)"}', TrackNumber={props.TrackNumber}, Source='{source}'");
-                }
-
-
-
-                if (shouldReportMajorBoundary)
-                {
-                    EmitMetadataDelayedBoundaryPulse("empty-metadata");
-                }
-            }
-            else
-            {
-                LogService.Debug("[SMTC] Metadata update: (none)");
-
-            }
-        }
-        catch (Exception ex)
-        {
-            LogService.Error("[SMTC] Error handling metadata change", ex);
-        }
-    }
-
     private void EmitMetadataDelayedBoundaryPulse(string reason)
     {
         var now = DateTime.Now;
@@ -128,6 +68,8 @@ public partial class SmtcMonitor
 
                     PlaybackStatusChanged?.Invoke(this, status);
                 }
+
+                OnPlaybackStatusChanged(sender, info);
 
                 // 如果从暂停/停止/关闭恢复到播放，进行快速强制刷新
                 if (status == GlobalSystemMediaTransportControlsSessionPlaybackStatus.Playing)
@@ -222,6 +164,75 @@ public partial class SmtcMonitor
         {
             LogService.Error("[SMTC] Error in playback info change handler", ex);
         }
+    }
+
+    /// <summary>
+    /// 静默补全：当前有效会话仍是同一首歌时，把缺失的专辑等字段补进 _lastSentInfo（不触发 MediaChanged）。
+    /// </summary>
+    private void EnrichMediaInfoForCurrentSession()
+    {
+        var session = _effectiveSession;
+        var last = _lastSentInfo;
+        if (_disposed || session == null || last == null) return;
+
+        try
+        {
+            var props = GetMediaPropertiesWithTimeoutAsync(session, 200).GetAwaiter().GetResult();
+            if (props == null) return;
+
+            var merged = SmtcMetadataRefresh.MergeMissing(last, new MediaInfo
+            {
+                Title = props.Title ?? "",
+                Artist = props.Artist ?? "",
+                Album = props.AlbumTitle ?? "",
+                AlbumArtist = props.AlbumArtist ?? "",
+                TrackNumber = props.TrackNumber,
+                SourceAppId = session.SourceAppUserModelId
+            });
+            if (merged != null && ReferenceEquals(_lastSentInfo, last))
+            {
+                _lastSentInfo = merged;
+                LogService.Info($"[SMTC] Silent metadata enrich: {merged.Summary}");
+            }
+        }
+        catch (Exception ex)
+        {
+            LogService.Debug($"[SMTC] Silent metadata enrich failed: {ex.Message}");
+        }
+    }
+
+    private static string BuildIdentityKey(GlobalSystemMediaTransportControlsSessionMediaProperties? props)
+        => BuildIdentityKey(props?.Title, props?.Artist);
+
+    /// <summary>
+    /// 歌曲身份键 "artist|title"（与 _lastTrackIdentifier 同格式）；标题和艺术家都为空时返回空串。
+    /// </summary>
+    internal static string BuildIdentityKey(string? title, string? artist)
+    {
+        if (string.IsNullOrWhiteSpace(title) && string.IsNullOrWhiteSpace(artist))
+        {
+            return "";
+        }
+
+        return $"{artist ?? ""}|{title ?? ""}";
+    }
+
+    /// <summary>
+    /// 浏览器会话诊断快照：记录播放状态、时间轴和元数据（只写日志）。
+    /// </summary>
+    private async Task AsyncBrowserDiagnosticSnapshot(
+        GlobalSystemMediaTransportControlsSession? session,
+        string sourceAppId,
+        string reason)
+    {
+        if (_disposed || session == null) return;
+
+        var status = session.GetPlaybackInfo()?.PlaybackStatus;
+        var timeline = session.GetTimelineProperties();
+        var props = await session.TryGetMediaPropertiesAsync();
+        LogService.Info(
+            $"[BrowserDiag] {reason}: Source='{sourceAppId}', Status={status}, Position={timeline?.Position}, " +
+            $"Title='{props?.Title}', Artist='{props?.Artist}', Effective={ReferenceEquals(session, _effectiveSession)}, LastId='{_lastTrackIdentifier}'");
     }
 
     private static bool IsActivityRecentEffective(SessionCandidate c)
@@ -719,37 +730,6 @@ public partial class SmtcMonitor
     }
 
     /// <summary>
-    /// 当前应用会话改变事件处理 - 根据Windows SMTC API命名而修改为CurrentSessionChanged
-    /// </summary>
-    private void OnCurrentSessionChanged(
-        GlobalSystemMediaTransportControlsSessionManager sender,
-        CurrentSessionChangedEventArgs args)
-    {
-        if (_disposed) return;
-
-        try
-        {
-            var newSession = sender.GetCurrentSession();
-
-            // 判断是否是真的会话改变（而不是重复通知）
-            if (newSession != _currentSession)
-            {
-                _currentSession = newSession;
-                LogService.Info("[SMTC] CurrentSession changed to: " + (newSession?.SourceAppUserModelId ?? "null"));
-                _lastCurrentSessionChangedUtc = DateTime.UtcNow;
-                _lastCurrentSessionChangedAppId = newSession?.SourceAppUserModelId;
-
-                // 重新选择有效会话（SMTC 受 SourcePredicate 过滤）
-                SelectEffectiveSession();
-            }
-        }
-        catch (Exception ex)
-        {
-            LogService.Error("[SMTC] Error in session change handler", ex);
-        }
-    }
-
-    /// <summary>
     /// SMTC 会话列表改变 - 重新选择最佳会话
     /// </summary>
     private void OnSessionsChanged(
@@ -761,6 +741,7 @@ public partial class SmtcMonitor
         try
         {
             LogService.Info("[SMTC] Sessions list changed, re-selecting EffectiveSession...");
+            // Re-evaluate targets just in case new PID match appeared
             SelectEffectiveSession();
         }
         catch (Exception ex)

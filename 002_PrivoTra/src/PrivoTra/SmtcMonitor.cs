@@ -54,6 +54,8 @@ namespace PrivoTra
         private string _lastTrackTitle = "";
         private string _lastTrackIdentifier = "";
         private DateTime _lastEmptyTitlePulseTime = DateTime.MinValue;
+        // 最近一次推送的新歌信息（切歌时更新）
+        private MediaInfo? _lastSentInfo;
         private GlobalSystemMediaTransportControlsSessionPlaybackStatus _lastPlaybackStatus = GlobalSystemMediaTransportControlsSessionPlaybackStatus.Closed;
         // 浏览器诊断快照节流（避免每次变更都触发 TaskManager）
         private DateTime _lastBrowserDiagSnapshotTime = DateTime.MinValue;
@@ -474,6 +476,33 @@ namespace PrivoTra
         internal bool IsEffectiveSession(object session) =>
             ReferenceEquals(_effectiveSession, session);
 
+        /// <summary>
+        /// 有效会话是否活跃：Playing，或时间轴在宽限期内仍在推进（与候选评估的 IsSessionActive 同一规则）。
+        /// </summary>
+        public bool IsEffectiveSessionActive(DateTime utcNow)
+        {
+            if (_disposed)
+            {
+                return false;
+            }
+
+            lock (_sessionSelectionLock)
+            {
+                var session = _effectiveSession;
+                if (session is null)
+                {
+                    return false;
+                }
+
+                if (_lastPlaybackStatus == GlobalSystemMediaTransportControlsSessionPlaybackStatus.Playing)
+                {
+                    return true;
+                }
+
+                return IsTimelineMovingNoLock(session, utcNow, out _);
+            }
+        }
+
         public int VisibleSessionCount => _visibleSessionCount;
 
         public SmtcSwitchPolicy SwitchPolicy => _switchPolicy;
@@ -636,55 +665,6 @@ namespace PrivoTra
         }
 
         /// <summary>
-        /// 初始化 SMTC 监听（异步版本）
-        /// </summary>
-        public async Task<bool> InitializeAsync()
-        {
-            try
-            {
-                LogService.Info("[SMTC] Initializing...");
-                
-                _sessionManager = await GlobalSystemMediaTransportControlsSessionManager.RequestAsync();
-                
-                if (_sessionManager is null)
-                {
-                    LogService.Warning("[SMTC] SessionManager is null");
-                    return false;
-                }
-
-                // 监听当前会话变化
-                _sessionManager.CurrentSessionChanged += OnCurrentSessionChanged;
-                _sessionManager.SessionsChanged += OnSessionsChanged;
-
-                var initialSession = await GetCurrentSessionAsync();
-                if (initialSession is not null)
-                {
-                    LogService.Info($"[SMTC] Found initial session: {initialSession.SourceAppUserModelId}");
-                    ReportTimelineSnapshot(
-                        initialSession,
-                        initialSession.GetTimelineProperties().Position,
-                        initialSession.GetTimelineProperties().LastUpdatedTime,
-                        DateTime.UtcNow);
-                    await ProcessSessionAsync(initialSession, forceRefresh: true);
-                }
-                else
-                {
-                    LogService.Info("[SMTC] No active session found on init");
-                }
-
-                await RefreshEffectiveSessionAsync();
-
-                LogService.Info("[SMTC] Initialization completed, monitoring started");
-                return true;
-            }
-            catch (Exception ex)
-            {
-                LogService.Error("[SMTC] Init Error", ex);
-                return false;
-            }
-        }
-
-        /// <summary>
         /// 释放资源
         /// </summary>
         public void Dispose()
@@ -698,6 +678,14 @@ namespace PrivoTra
                 try
                 {
                     DetachFromSession(_effectiveSession);
+                    // 其他会话上也可能挂着处理器（OnPlaybackStatusChanged 会改挂会话），一并解除
+                    foreach (var s in _sessionManager?.GetSessions() ?? Array.Empty<GlobalSystemMediaTransportControlsSession>())
+                    {
+                        if (!ReferenceEquals(s, _effectiveSession))
+                        {
+                            DetachFromSession(s);
+                        }
+                    }
                     _effectiveSession = null;
                     _currentSession = null;
                 }
@@ -732,82 +720,6 @@ namespace PrivoTra
         }
 
         const int HResultStgMediumFull = unchecked((int)0x80030070);
-
-        /// <summary>
-        /// 发起后台封面下载任务（不阻塞时间轴主线）。
-        /// 使用 trackId 复合键 gate：同一 session 同一歌曲只会在进行中下载一次。
-        /// </summary>
-        void StartCoverDownloadTask(GlobalSystemMediaTransportControlsSession session, string title, string artist)
-        {
-            var trackId = $"{artist}|{title}";
-            if (!_coverRequests.TryEnter(session, trackId))
-            {
-                LogService.Info($"[SMTC] Cover download for '{trackId}' already in progress for this session, skipping.");
-                return;
-            }
-            var sessionForThisTask = session;
-            _ = System.Threading.Tasks.Task.Run(async () =>
-            {
-                try
-                {
-                    byte[]? bytes = await GetThumbnailBytesAsync(sessionForThisTask, title, artist);
-                    if (_disposed)
-                    {
-                        return;
-                    }
-
-                    var mediaProperties = await sessionForThisTask.GetMediaPropertiesAsync();
-                    var album = mediaProperties.AlbumTitle ?? "";
-                    string? aa = string.IsNullOrWhiteSpace(album) ? null : mediaProperties.AlbumArtist;
-                    // 仅作 hostCover 缓存，不再通过 MediaChanged 推送给 WebView2。
-                    LogService.Debug($"[SMTC] Cover ready (no JS push): Title='{title}' Bytes={bytes?.Length ?? 0}");
-                    if (bytes is { Length: > 0 })
-                    {
-                        _lastCoverBytes = bytes;
-                        _lastCoverAlbum = album;
-                        _lastCoverAlbumArtist = aa ?? "";
-                        WebInterface.Current?.SetCoverFromBytes(
-                            bytes,
-                            ArtistMetadata.HasValue(album) ? album : title);
-                    }
-                }
-                catch
-                {
-                    // ignore
-                }
-                finally
-                {
-                    _coverRequests.TryExit(sessionForThisTask, trackId);
-                }
-            });
-        }
-
-        async System.Threading.Tasks.Task<byte[]?> GetThumbnailBytesAsync(
-            GlobalSystemMediaTransportControlsSession session,
-            string expectedTitle,
-            string expectedArtist)
-        {
-            var mediaProperties = await session.GetMediaPropertiesAsync();
-            var thumbnail = mediaProperties.Thumbnail;
-            if (thumbnail is null)
-            {
-                return null;
-            }
-
-            var actualTitle = mediaProperties.Title ?? "";
-            var actualArtist = mediaProperties.Artist ?? "";
-            // 跨切歌防护：thumbnail 若属于另一首歌，必须丢弃，避免把旧封面回绑到新歌。
-            // 这里以「实际 thumbnail 所属歌曲」与「调用方期望」比较，避免对比当前全局状态。
-            if (!string.IsNullOrWhiteSpace(expectedTitle)
-                && (!actualTitle.Equals(expectedTitle, StringComparison.OrdinalIgnoreCase)
-                    || !actualArtist.Equals(expectedArtist, StringComparison.OrdinalIgnoreCase)))
-            {
-                LogService.Info($"[SMTC] Cover fetch aborted: thumbnail belongs to '{actualTitle}/{actualArtist}', expected '{expectedTitle}/{expectedArtist}'. Dropping cover to prevent cross-track bleed.");
-                return null;
-            }
-
-            return await ReadThumbnailBytesWithDispatcherAsync(thumbnail);
-        }
 
         async System.Threading.Tasks.Task<byte[]?> ReadThumbnailBytesWithDispatcherAsync(
             IRandomAccessStreamReference thumbnail)

@@ -205,6 +205,17 @@ namespace PrivoTra
             }
         }
 
+        /// <summary>
+        /// A rebind candidate was just seen (or is not yet stable): waits for the stable
+        /// window and re-evaluates, which applies the recording lock rebind once it held.
+        /// </summary>
+        private async Task RunRecordingLockRebindProbeAsync()
+        {
+            await Task.Delay(RecordingLockRebindCandidateStableWindow);
+            if (_disposed) return;
+            await EvaluateNonRecordingSessionsAsync(NormalizeFilter());
+        }
+
         #endregion
     }
 }

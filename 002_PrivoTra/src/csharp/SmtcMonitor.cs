@@ -20,16 +20,16 @@ public partial class SmtcMonitor
         {
             var sessions = _sessionManager.GetSessions();
             var sessionAppId = sender?.SourceAppUserModelId ?? "";
-            if (!string.IsNullOrEmpty(_targetSessionAppId) && !string.IsNullOrEmpty(sessionAppId))
+            if (!string.IsNullOrEmpty(EffectiveSourceAppId) && !string.IsNullOrEmpty(sessionAppId))
             {
-                if (string.Equals(_targetSessionAppId, sessionAppId, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(EffectiveSourceAppId, sessionAppId, StringComparison.OrdinalIgnoreCase))
                 {
                     // AppId 匹配，但 title 可能已变（如 NetEase 切歌后 AppId 不变）
-                    // 需要检查 _targetTitle 是否与 _lastSentInfo 一致
-                    if (_lastSentInfo != null && !string.IsNullOrEmpty(_lastSentInfo.Title) && _lastSentInfo.Title != _targetTitle)
+                    // 需要检查 _lastTrackTitle 是否与 _lastSentInfo 一致
+                    if (_lastSentInfo != null && !string.IsNullOrEmpty(_lastSentInfo.Title) && _lastSentInfo.Title != _lastTrackTitle)
                     {
                         // title 变化但 AppId 没变 → 新歌但同一应用（如 NetEase 切歌）
-                        LogService.Info($"[SMTC] Playing: Same AppId but title changed: '{_lastSentInfo.Title}' → '{_targetTitle}'. Updating session.");
+                        LogService.Info($"[SMTC] Playing: Same AppId but title changed: '{_lastSentInfo.Title}' → '{_lastTrackTitle}'. Updating session.");
                         if (_currentSession != null && _currentSession != sessions.FirstOrDefault(s => s.SourceAppUserModelId == sessionAppId))
                         {
                             try
@@ -67,7 +67,7 @@ public partial class SmtcMonitor
                 }
                 else
                 {
-                    LogService.Info($"[SMTC] Playing: Target AppId '{_targetSessionAppId}' != session AppId '{sessionAppId}', updating session");
+                    LogService.Info($"[SMTC] Playing: Target AppId '{EffectiveSourceAppId}' != session AppId '{sessionAppId}', updating session");
 
                     // 更新 _currentSession 为正确的会话
                     if (_currentSession != null && _currentSession != sessions.FirstOrDefault())
@@ -98,7 +98,7 @@ public partial class SmtcMonitor
                         else
                         {
                             // AppId不匹配，继续寻找title匹配的正确会话
-                            LogService.Info($"[SMTC] Playing: AppId mismatch, searching for title match '{_targetTitle}'");
+                            LogService.Info($"[SMTC] Playing: AppId mismatch, searching for title match '{_lastTrackTitle}'");
 
                             GlobalSystemMediaTransportControlsSession? titleMatchedSession = null;
                             int sessionIdx = 0;
@@ -114,10 +114,10 @@ public partial class SmtcMonitor
 
                                     if (string.IsNullOrEmpty(title)) { sessionIdx++; continue; }
 
-                                    bool exactMatch = string.Equals(title, _targetTitle, StringComparison.OrdinalIgnoreCase);
+                                    bool exactMatch = string.Equals(title, _lastTrackTitle, StringComparison.OrdinalIgnoreCase);
                                     bool containsMatch = !exactMatch &&
-                                        (title.Contains(_targetTitle, StringComparison.OrdinalIgnoreCase) ||
-                                         _targetTitle.Contains(title, StringComparison.OrdinalIgnoreCase));
+                                        (title.Contains(_lastTrackTitle, StringComparison.OrdinalIgnoreCase) ||
+                                         _lastTrackTitle.Contains(title, StringComparison.OrdinalIgnoreCase));
 
                                     if (exactMatch || containsMatch)
                                     {
@@ -280,7 +280,11 @@ public partial class SmtcMonitor
                 return null;
 
             if (mediaProps != null && !IsSameTrackIdentity(mediaProps.Title, mediaProps.Artist, expectedTitle, expectedArtist))
+            {
+                // 跨切歌防护：thumbnail 若属于另一首歌，必须丢弃，避免把旧封面回绑到新歌。
+                LogService.Info($"[SMTC] Cover fetch aborted: thumbnail belongs to '{mediaProps.Title}/{mediaProps.Artist}', expected '{expectedTitle}/{expectedArtist}'. Dropping cover to prevent cross-track bleed.");
                 return null;
+            }
 
             if (mediaProps == null)
             {
@@ -359,7 +363,7 @@ public partial class SmtcMonitor
     {
         var sessionForThisTask = session;
         var trackId = $"{artist}|{title}";
-        if (!_coverRequests.Enter(sessionForThisTask, trackId))
+        if (!_coverRequests.TryEnter(sessionForThisTask, trackId))
         {
             LogService.Info($"[SMTC] Duplicate cover task suppressed for '{title}'");
             return Task.CompletedTask;

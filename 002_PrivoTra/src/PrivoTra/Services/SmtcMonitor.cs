@@ -22,9 +22,9 @@ public partial class SmtcMonitor
     {
         try
         {
-            if (!PrivoTra.Services.SmtcCapability.IsSupportedByCurrentOs())
+            if (!SmtcCapability.IsSupportedByCurrentOs())
             {
-                LogService.Warning($"[SMTC] Not supported on this Windows version. {PrivoTra.Services.SmtcCapability.GetUnsupportedReason()}");
+                LogService.Warning($"[SMTC] Not supported on this Windows version. {SmtcCapability.GetUnsupportedReason()}");
                 return false;
             }
 
@@ -100,6 +100,7 @@ public partial class SmtcMonitor
 
                                 _lastTrackTitle = title;
                                 _lastTrackIdentifier = $"{artist}|{title}";
+                                _lastSentInfo = initialInfo;
 
                                 MediaChanged?.Invoke(this,
                                     new MediaChangedEventArgs(initialInfo, null, MediaChangeKind.TrackChanged)
@@ -129,6 +130,7 @@ public partial class SmtcMonitor
                 LogService.Info("[SMTC] No active media session found");
             }
 
+            LogService.Info("[SMTC] Initialization completed, monitoring started");
             return true;
         }
         catch (Exception ex)
@@ -152,11 +154,17 @@ public partial class SmtcMonitor
             var newSourceApp = newSession?.SourceAppUserModelId ?? "(null)";
             var oldEffectiveApp = _effectiveSession?.SourceAppUserModelId ?? "(null)";
 
+            // 判断是否是真的会话改变（而不是重复通知）
+            if (newSession == _currentSession) return;
+
             LogService.Info($"[SMTC] Session changed. Current: {newSourceApp} | Effective: {oldEffectiveApp}");
 
             // Update our tracking handle
             _currentSession = newSession;
+            _lastCurrentSessionChangedUtc = DateTime.UtcNow;
+            _lastCurrentSessionChangedAppId = newSession?.SourceAppUserModelId;
 
+            // 重新选择有效会话（SMTC 受 SourcePredicate 过滤）
             SelectEffectiveSession();
             
             // Pull metadata when the effective session is the new current session
@@ -172,21 +180,39 @@ public partial class SmtcMonitor
     }
     
     /// <summary>
-    /// Called when sessions list changes (might add/remove sessions)
+    /// Fetches the effective session's media properties and sends them (TrackChanged when the identity is new).
+    /// Incomplete metadata is handed to the polling fallback.
+    /// clearCover: forget the cached cover of the previous session so it is not taken as stale artwork.
     /// </summary>
-    [System.Diagnostics.CodeAnalysis.SuppressMessage("Interoperability", "CA1416:Validate platform compatibility", Justification = "Guarded by SmtcCapability.IsSupportedByCurrentOs()")]
-    private void OnSessionsChanged(GlobalSystemMediaTransportControlsSessionManager sender, SessionsChangedEventArgs args)
+    private async Task FetchAndSendMediaInfo(bool clearCover)
     {
+        var session = _effectiveSession;
+        if (_disposed || session == null) return;
+
+        if (clearCover)
+        {
+            _lastCoverBytes = null;
+            _lastCoverAlbum = "";
+            _lastCoverAlbumArtist = "";
+        }
+
         try
         {
-            if (_disposed) return;
+            var mediaProps = await session.TryGetMediaPropertiesAsync();
+            if (_disposed || session != _effectiveSession) return;
 
-            // Re-evaluate targets just in case new PID match appeared
-            SelectEffectiveSession();
+            if (mediaProps != null && IsMetadataComplete(mediaProps))
+            {
+                await ProcessCompleteMetadataAsync(session, mediaProps);
+            }
+            else
+            {
+                await HandleMetadataPollingAsync(session);
+            }
         }
         catch (Exception ex)
         {
-            LogService.Error("[SMTC] Error handling sessions changed", ex);
+            LogService.Warning($"[SMTC] FetchAndSendMediaInfo failed: {ex.Message}");
         }
     }
 
@@ -216,6 +242,7 @@ public partial class SmtcMonitor
 
             if (mediaProps == null)
             {
+                LogService.Debug("[SMTC] Metadata update: (none)");
                 var sessionSourceApp = sender?.SourceAppUserModelId ?? "";
                 if (sessionSourceApp.Contains("msedge", StringComparison.OrdinalIgnoreCase))
                 {
@@ -232,22 +259,46 @@ public partial class SmtcMonitor
                 // to avoid wiping metadata for a brief transient read failure.
                 if (sender != null)
                 {
-                    _ = Task.Run(() => TryGetMediaPropertiesWithRetryAsync(sender, retryDelayMs: 200, maxRetries: 3));
+                    _ = Task.Run(() => HandleMetadataPollingAsync(sender, retryDelayMs: 200, maxRetries: 3));
                 }
                 return;
             }
 
             var title = mediaProps.Title ?? "";
             var artist = mediaProps.Artist ?? "";
+            var source = sender?.SourceAppUserModelId ?? "";
+            bool shouldReportMajorBoundary = false;
+            if (string.IsNullOrEmpty(title))
+            {
+                // QQ/浏览器在切歌间隙会先清空标题/艺术家/专辑，稍后再补完整元数据。
+                // 这种“清空标题”本身就是切歌边界信号；此时绝不能再把日志记成 "(none)"。
+                bool hasDisplayIdentity =
+                    !string.IsNullOrEmpty(artist) ||
+                    !string.IsNullOrEmpty(mediaProps.AlbumTitle) ||
+                    !string.IsNullOrEmpty(mediaProps.AlbumArtist);
+
+                shouldReportMajorBoundary =
+                    !sender!.GetPlaybackInfo().PlaybackStatus.Equals(GlobalSystemMediaTransportControlsSessionPlaybackStatus.Closed);
+
+                LogService.Debug(
+                    $"[SMTC] Metadata update (boundary={shouldReportMajorBoundary}, identityEmpty={!hasDisplayIdentity}, storedTitle='{mediaProps.Title ?? "(null)"}', artist='{mediaProps.Artist ?? "(null)"}', album='{mediaProps.AlbumTitle ?? "(null)"}', albumArtist='{mediaProps.AlbumArtist ?? "(null)"}', trackNumber={mediaProps.TrackNumber}, source='{source}')");
+            }
+            else
+            {
+                LogService.Debug(
+                    $"[SMTC] Metadata update: Title='{mediaProps.Title ?? "(null)"}', Artist='{mediaProps.Artist ?? "(null)"}', Album='{mediaProps.AlbumTitle ?? "(null)"}', AlbumArtist='{mediaProps.AlbumArtist ?? "(null)"}', TrackNumber={mediaProps.TrackNumber}, Source='{source}'");
+            }
+
             if (!IsMetadataComplete(mediaProps))
             {
                 // Some sources temporarily report partial metadata.
                 // Keep the last known identity; emit a boundary marker so real pauses are not missed.
                 LogService.Info($"[SMTC] MediaPropertiesChanged with incomplete song identity (Title='{title}', Artist='{artist}'); emitting MediaChange boundary signal only");
-                _ = Task.Run(() => TryGetBoundaryPulseAsync(sender, retryDelayMs: 200, maxRetries: 3));
+                _ = Task.Run(() => TryPollMetadataAsync(sender!, retryDelayMs: 200, maxRetries: 3));
 
-                // An empty title may mean a delay, loading or a pause: emit an extra boundary pulse.
-                if (string.IsNullOrEmpty(title))
+                // An empty title may mean a delay, loading or a pause: emit an extra boundary pulse
+                // (not for a closed session).
+                if (shouldReportMajorBoundary)
                 {
                     EmitMetadataDelayedBoundaryPulse("metadata delayed");
                 }
@@ -311,6 +362,7 @@ public partial class SmtcMonitor
                     SourceAppId = GetSessionSourceAppName()
                 };
 
+                _lastSentInfo = mediaInfo;
                 MediaChanged?.Invoke(this,
                     new MediaChangedEventArgs(mediaInfo, null, MediaChangeKind.TrackChanged)
                     {
@@ -345,7 +397,7 @@ public partial class SmtcMonitor
 
             LogService.Warning($"[SMTC] Media properties temporarily unavailable; boundary pulse emitted and polling scheduled. HResult=0x{ex.HResult:X8}, Message='{ex.Message}'");
             EmitMetadataDelayedBoundaryPulse("metadata temporarily unavailable");
-            _ = Task.Run(() => TryGetBoundaryPulseAsync(sender!, retryDelayMs: 200, maxRetries: 3));
+            _ = Task.Run(() => TryPollMetadataAsync(sender!, retryDelayMs: 200, maxRetries: 3));
         }
         catch (Exception ex)
         {
