@@ -1,0 +1,84 @@
+using System;
+using System.Collections.Generic;
+using PrivoTra.Core.Models;
+
+namespace PrivoTra;
+
+/// <summary>
+/// Application settings (settings.json): the core settings plus what the Windows app adds.
+/// </summary>
+public class AppSettings : AppSettingsBase
+{
+    public const string DefaultFilenamePattern = "%Artist% - %Title%";
+    public const string DefaultUnidentifiedFilenamePattern = "Recording%RecordingNumber%";
+
+    public AppSettings()
+    {
+        // New settings start at the current config version; files written as v0 are migrated on load.
+        ConfigVersion = LatestConfigVersion;
+    }
+
+    public CaptureFormatMode CaptureFormatMode { get; set; } = CaptureFormatMode.NativePreferred;
+    public int FlacCompressionLevel { get; set; } = 5;
+    public bool EnableLoudnessNormalization { get; set; }
+    public string UnidentifiedFilenamePattern { get; set; } = DefaultUnidentifiedFilenamePattern;
+    public bool OrganizeByDate { get; set; }
+
+    public bool DisableAutomaticSongRecognition { get; set; }
+    public bool EnableAutomaticSongSplitting { get; set; } = true;
+
+    public bool RecordSelectedApplication { get; set; }
+    public string RecordingApplicationPath { get; set; } = "";
+    public int RecordingApplicationPid { get; set; }
+    public long RecordingApplicationStartTicks { get; set; }
+
+    public bool LastEditedSmtcProfileInUi { get; set; }
+    public string? LastSelectedStartProfileId { get; set; }
+    public bool PendingProfileCorrectionNotice { get; set; }
+
+    public List<LibraryColumnLayoutSetting> LibraryColumnLayout { get; set; } = new();
+    public bool CompactRecordingColumnWidthApplied { get; set; }
+    public bool HasShownQuickTips { get; set; }
+
+    public long TrialResetEpoch { get; set; }
+
+    /// <summary>App version whose defaults were last applied.</summary>
+    public string DefaultsAppliedForVersion { get; set; } = "";
+
+    public static Core.Models.RecordingProfile CreateDefaultTraditionalProfile() => Core.Models.RecordingProfile.CreateTraditionalDefault();
+
+    public static Core.Models.RecordingProfile CreateDefaultSmtcProfile() => Core.Models.RecordingProfile.CreateSmtcDefault();
+
+    /// <summary>
+    /// On the first start of a new app version: fills in the defaults of settings left empty.
+    /// Returns true when the settings changed and should be saved.
+    /// </summary>
+    public bool ApplyLatestDefaultsOnUpgrade(string appVersion)
+    {
+        if (string.Equals(DefaultsAppliedForVersion, appVersion, StringComparison.Ordinal))
+            return false;
+
+        if (string.IsNullOrWhiteSpace(FilenamePattern))
+            FilenamePattern = DefaultFilenamePattern;
+        if (string.IsNullOrWhiteSpace(UnidentifiedFilenamePattern))
+            UnidentifiedFilenamePattern = DefaultUnidentifiedFilenamePattern;
+
+        DefaultsAppliedForVersion = appVersion;
+        return true;
+    }
+
+    /// <summary>
+    /// Settings from an older config version get the recommended Expert profiles of this version.
+    /// Returns true when the settings changed and should be saved.
+    /// </summary>
+    public bool ApplyLatestExpertDefaultsOnUpgrade(string appVersion)
+    {
+        if (ConfigVersion >= LatestConfigVersion)
+            return false;
+
+        TraditionalProfile = CreateDefaultTraditionalProfile();
+        SmtcProfile = CreateDefaultSmtcProfile();
+        ConfigVersion = LatestConfigVersion;
+        return true;
+    }
+}
