@@ -481,25 +481,25 @@ namespace PrivoTra
         /// </summary>
         public bool IsEffectiveSessionActive(DateTime utcNow)
         {
-            if (_disposed)
+            var session = _effectiveSession;
+            if (_disposed || session is null)
             {
                 return false;
             }
 
-            lock (_sessionSelectionLock)
+            if (_lastPlaybackStatus == GlobalSystemMediaTransportControlsSessionPlaybackStatus.Playing)
             {
-                var session = _effectiveSession;
-                if (session is null)
-                {
-                    return false;
-                }
+                return true;
+            }
 
-                if (_lastPlaybackStatus == GlobalSystemMediaTransportControlsSessionPlaybackStatus.Playing)
-                {
-                    return true;
-                }
-
+            // 不取 _sessionSelectionLock：调用方常持有自己的锁，而选会话时会在该锁内触发 MediaChanged（避免死锁）。
+            try
+            {
                 return IsTimelineMovingNoLock(session, utcNow, out _);
+            }
+            catch
+            {
+                return false;
             }
         }
 
