@@ -14,8 +14,9 @@ public class AppSettings : AppSettingsBase
 
     public AppSettings()
     {
-        // New settings start at the current config version; files written as v0 are migrated on load.
+        // New settings start current; older files are migrated on load (SettingsMigrator, v0 Expert defaults).
         ConfigVersion = LatestConfigVersion;
+        ProfileMigrated = true;
     }
 
     public CaptureFormatMode CaptureFormatMode { get; set; } = CaptureFormatMode.NativePreferred;

@@ -161,9 +161,9 @@ namespace PrivoTra
 
                 // Cover strategy is now single-mode: always network-first.
                 var coverStrategyNormalized = false;
-                if (settings.CoverOverride != CoverGlobalOverride.None)
+                if (settings.CoverOverride != Core.Models.CoverGlobalOverride.None)
                 {
-                    settings.CoverOverride = CoverGlobalOverride.None;
+                    settings.CoverOverride = Core.Models.CoverGlobalOverride.None;
                     coverStrategyNormalized = true;
                     LogService.Info("[Settings] Normalized cover strategy to default (network-first fallback).");
                 }
@@ -315,10 +315,10 @@ namespace PrivoTra
             return corrected;
         }
 
-        private static RecordingProfile SnapshotProfile(RecordingProfile? profile)
+        private static Core.Models.RecordingProfile SnapshotProfile(Core.Models.RecordingProfile? profile)
         {
-            profile ??= new RecordingProfile();
-            return new RecordingProfile
+            profile ??= new Core.Models.RecordingProfile();
+            return new Core.Models.RecordingProfile
             {
                 MinSongDurationSeconds = profile.MinSongDurationSeconds,
                 DiscardShortSeconds = profile.DiscardShortSeconds,
@@ -330,9 +330,9 @@ namespace PrivoTra
             };
         }
 
-        private static bool ProfileSnapshotEquals(RecordingProfile expected, RecordingProfile? actual)
+        private static bool ProfileSnapshotEquals(Core.Models.RecordingProfile expected, Core.Models.RecordingProfile? actual)
         {
-            actual ??= new RecordingProfile();
+            actual ??= new Core.Models.RecordingProfile();
             return expected.MinSongDurationSeconds == actual.MinSongDurationSeconds
                 && expected.DiscardShortSeconds == actual.DiscardShortSeconds
                 && Math.Abs(expected.SilenceThreshold - actual.SilenceThreshold) < 1e-12
@@ -395,7 +395,7 @@ namespace PrivoTra
                 LogService.Info("[Settings] Migrating config from v0 to v1...");
                 
                 // 应用 Traditional 推荐静音
-                settings.TraditionalProfile = new RecordingProfile
+                settings.TraditionalProfile = new Core.Models.RecordingProfile
                 {
                     MinSongDurationSeconds = 5,
                     DiscardShortSeconds = 5,
@@ -404,7 +404,7 @@ namespace PrivoTra
                 };
                 
                 // 应用 SMTC 推荐静音
-                settings.SmtcProfile = new RecordingProfile
+                settings.SmtcProfile = new Core.Models.RecordingProfile
                 {
                     MinSongDurationSeconds = 5,
                     DiscardShortSeconds = 5,

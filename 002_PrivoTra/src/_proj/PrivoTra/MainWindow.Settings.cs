@@ -12,7 +12,6 @@ using PrivoTra.Controls;
 using PrivoTra.Recognition.Models;
 using PrivoTra.Services;
 using PrivoTra.Services.Audio;
-using static PrivoTra.Services.LocalizationService;
 
 namespace PrivoTra;
 
