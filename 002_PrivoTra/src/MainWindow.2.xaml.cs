@@ -9,11 +9,9 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading; // Added for DispatcherTimer
 using Newtonsoft.Json;
 using PrivoTra.ViewModels;
-using PrivoTra.ViewModels.Settings;
 using PrivoTra.Core.Data;
 using PrivoTra.Core.Services;
 using PrivoTra.Services;
-using PrivoTra.Native;
 
 namespace PrivoTra
 {
@@ -339,7 +337,7 @@ namespace PrivoTra
             LogService.Info("[UI] OnLibraryShouldRefresh called, loading library...");
             if (TryGetPendingManualReIdentify(out _))
             {
-                await RequestLibraryRefreshAsync(LibraryRefreshReason.RecordingServiceRefresh, forceReload: true);
+                await RequestLibraryRefreshAsync(LibraryRefreshReason.RecordingServiceRefresh);
             }
             else
             {
@@ -348,11 +346,11 @@ namespace PrivoTra
                 // freshly-recognised row appears in the list.
                 if (_recordingPlaceholder == null && _convertingPlaceholder == null)
                 {
-                    await RequestLibraryRefreshAsync(LibraryRefreshReason.Silence, forceReload: true);
+                    await RequestLibraryRefreshAsync(LibraryRefreshReason.Silence);
                 }
                 else
                 {
-                    await RequestLibraryRefreshAsync(LibraryRefreshReason.RecordingServiceRefresh, forceReload: true);
+                    await RequestLibraryRefreshAsync(LibraryRefreshReason.RecordingServiceRefresh);
                 }
             }
             

@@ -15,20 +15,8 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
-using Cinch.Core.Localization;
-using Cinch.Core.Config;
-using PrivoTra.Core.Localization;
-using PrivoTra.Core.Wave;
-using PrivoTra.Core.Integrations;
-using PrivoTra.Core.Diagnostics;
 using PrivoTra.Services;
-using PrivoTra.Dialogs;
-using PrivoTra.Presentation.Navigation;
-using PrivoTra.Diagnostics;
 using PrivoTra.Core.Data;
-using PrivoTra.Core.Media;
-using PrivoTra.Main.ViewModels;
-using PrivoTra.Core.Http;
 using PrivoTra.Data;
 using ComboBox = System.Windows.Controls.ComboBox;
 using DataGrid = System.Windows.Controls.DataGrid;
@@ -79,7 +67,7 @@ namespace PrivoTra
                 if (_currentTrack != null && _currentTrack.Id == track.Id)
                 {
                     LogService.Info("[Edit] Stopping playback to release file handle");
-                    SafeStopPlayer(releaseOutput: true, stopPlaybackMode: false);
+                    SafeStopPlayer(true, false);
                 }
                 var directory = Path.GetDirectoryName(currentPath) ?? "";
                 var ext = Path.GetExtension(currentPath);
@@ -384,7 +372,7 @@ namespace PrivoTra
             {
                 if (isManual)
                 {
-                    ShowToastByKey("CheckingUpdate");
+                    ShowToastByKey("CheckingUpdate", StatusMessageType.Normal);
                 }
                 
                 var updateResult = await UpdateChecker.CheckForUpdatesAsync();

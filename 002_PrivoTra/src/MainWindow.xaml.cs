@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
-using PrivoTra.Models;
 
 namespace PrivoTra;
 
@@ -15,6 +14,25 @@ namespace PrivoTra;
 /// </summary>
 public partial class MainWindow : Window
 {
+    // Library column keys in canonical (display) order; every column is saved and can be hidden.
+    private static readonly string[] PersistedLibraryColumnKeys =
+    {
+        "TrackNumber", "Cover", "Title", "Artist", "Album", "DiscNumber", "Genre",
+        "Year", "Bitrate", "Format", "Duration", "DateAdded", "Status"
+    };
+
+    private static string[] ToggleableLibraryColumnKeys => PersistedLibraryColumnKeys;
+
+    private static readonly string[] DefaultVisibleLibraryColumnKeys =
+    {
+        "TrackNumber", "Cover", "Title", "Artist", "Album", "Duration", "DateAdded", "Status"
+    };
+
+    private static readonly string[] DefaultHiddenLibraryColumnKeys =
+    {
+        "DiscNumber", "Genre", "Year", "Bitrate", "Format"
+    };
+
     /// <summary>
     /// Updates in-memory settings from the library DataGrid column layout and, when
     /// <paramref name="persistToDisk"/> is true, saves the settings to disk.
@@ -215,6 +233,19 @@ public partial class MainWindow : Window
     private string? GetLibraryColumnKey(DataGridColumn column)
     {
         return PersistedLibraryColumnKeys.FirstOrDefault(key => ReferenceEquals(GetLibraryColumnByKey(key), column));
+    }
+
+    private static T? FindVisualChild<T>(DependencyObject root) where T : DependencyObject
+    {
+        return FindVisualChildren<T>(root).FirstOrDefault();
+    }
+
+    private static T? FindVisualParent<T>(DependencyObject child) where T : DependencyObject
+    {
+        var parent = VisualTreeHelper.GetParent(child);
+        while (parent != null && parent is not T)
+            parent = VisualTreeHelper.GetParent(parent);
+        return parent as T;
     }
 
     private static IEnumerable<T> FindVisualChildren<T>(DependencyObject root) where T : DependencyObject

@@ -14,10 +14,6 @@ using System.Windows.Interop;
 using System.Windows.Media.Effects;
 using Microsoft.Win32;
 using PrivoTra.Services;
-using PrivoTra.DspDsd;
-using PrivoTra.DspDsd.Models;
-using PrivoTra.Audio;
-using PrivoTra.Audio.Dsd;
 using PrivoTra.ViewModels;
 using PrivoTra.Controls;
 using PrivoTra;
@@ -29,6 +25,176 @@ namespace PrivoTra
      
             private sealed partial class ConvertingMetadataPreviewRouter
             {
+                private readonly MainWindow _mw;
+                // 关联 WAV 路径 / 关联 ID -> 已入库轨道 ID
+                private readonly Dictionary<string, int> _correlationTrackLinks = new(StringComparer.OrdinalIgnoreCase);
+                private readonly Dictionary<string, int> _correlationIdTrackLinks = new(StringComparer.OrdinalIgnoreCase);
+
+                public ConvertingMetadataPreviewRouter(MainWindow mw)
+                {
+                    _mw = mw;
+                }
+
+                public string RecordingWavPath { get; set; } = "";
+                public string ConvertingWavPath { get; set; } = "";
+                public string PendingRecordingWavPath { get; set; } = "";
+                public string PendingConvertingWavPath { get; set; } = "";
+                public string RecordingCorrelationId { get; set; } = "";
+                public string ConvertingCorrelationId { get; set; } = "";
+                public string PendingRecordingCorrelationId { get; set; } = "";
+                public string PendingConvertingCorrelationId { get; set; } = "";
+                public ConvertingMetadataEventArgs? PendingRecordingMetadata { get; set; }
+                public ConvertingMetadataEventArgs? PendingConvertingMetadata { get; set; }
+
+                // 新录音卡片开始时丢弃上一段的录音关联（待定预览保留给新卡片）
+                public void ResetRecordingContext(bool reset)
+                {
+                    if (!reset) return;
+                    RecordingWavPath = "";
+                    RecordingCorrelationId = "";
+                }
+
+                public void RegisterCorrelationTrackLink(string correlationWavPath, int trackId)
+                {
+                    var key = NormalizeCorrelationPath(correlationWavPath);
+                    if (key.Length > 0 && trackId > 0) _correlationTrackLinks[key] = trackId;
+                }
+
+                public void RegisterCorrelationIdTrackLink(string correlationId, int trackId)
+                {
+                    var key = (correlationId ?? string.Empty).Trim();
+                    if (key.Length > 0 && trackId > 0) _correlationIdTrackLinks[key] = trackId;
+                }
+
+                public bool TryGetTrackIdByCorrelation(string correlationWavPath, out int trackId)
+                {
+                    trackId = 0;
+                    var key = NormalizeCorrelationPath(correlationWavPath);
+                    return key.Length > 0 && _correlationTrackLinks.TryGetValue(key, out trackId);
+                }
+
+                public bool TryGetTrackIdByCorrelationId(string correlationId, out int trackId)
+                {
+                    trackId = 0;
+                    var key = (correlationId ?? string.Empty).Trim();
+                    return key.Length > 0 && _correlationIdTrackLinks.TryGetValue(key, out trackId);
+                }
+
+                public void ClearCorrelationTrackLink(int trackId) => RemoveLinks(_correlationTrackLinks, trackId);
+
+                public void ClearCorrelationIdTrackLink(int trackId) => RemoveLinks(_correlationIdTrackLinks, trackId);
+
+                private static void RemoveLinks(Dictionary<string, int> links, int trackId)
+                {
+                    foreach (var key in links.Where(link => link.Value == trackId).Select(link => link.Key).ToList())
+                        links.Remove(key);
+                }
+
+                // 轨道入库：记下关联 ID（及同一卡片的 WAV 路径）到轨道 ID 的映射
+                public void HandleTrackPersisted(TrackPersistedEventArgs e)
+                {
+                    var correlationId = (e.CorrelationId ?? string.Empty).Trim();
+                    if (e.TrackId <= 0 || correlationId.Length == 0) return;
+
+                    RegisterCorrelationIdTrackLink(correlationId, e.TrackId);
+                    if (string.Equals(ConvertingCorrelationId, correlationId, StringComparison.OrdinalIgnoreCase))
+                        RegisterCorrelationTrackLink(ConvertingWavPath, e.TrackId);
+                    else if (string.Equals(RecordingCorrelationId, correlationId, StringComparison.OrdinalIgnoreCase))
+                        RegisterCorrelationTrackLink(RecordingWavPath, e.TrackId);
+                }
+
+                public static ConvertingMetadataEventArgs MergePendingRecordingMetadata(
+                    ConvertingMetadataEventArgs? existing, ConvertingMetadataEventArgs incoming, string? corr)
+                    => MergePendingMetadata(existing, incoming, corr);
+
+                public static ConvertingMetadataEventArgs MergePendingConvertingMetadata(
+                    ConvertingMetadataEventArgs? existing, ConvertingMetadataEventArgs incoming, string? corr)
+                    => MergePendingMetadata(existing, incoming, corr);
+
+                // 同一关联路径的待定预览合并：来源更强者的字段优先，空字段由另一方补齐
+                private static ConvertingMetadataEventArgs MergePendingMetadata(
+                    ConvertingMetadataEventArgs? existing, ConvertingMetadataEventArgs incoming, string? corr)
+                {
+                    if (existing is null || !MainWindow.CorrelationEquals(existing.CorrelationWavPath, corr))
+                        existing = new ConvertingMetadataEventArgs();
+
+                    var first = GetPreviewSourceRank(existing.Source) > GetPreviewSourceRank(incoming.Source) ? existing : incoming;
+                    var second = ReferenceEquals(first, incoming) ? existing : incoming;
+                    static string Pick(string? a, string? b) => !string.IsNullOrWhiteSpace(a) ? a : b ?? "";
+
+                    return new ConvertingMetadataEventArgs
+                    {
+                        Target = incoming.Target,
+                        Title = Pick(first.Title, second.Title),
+                        Artist = Pick(first.Artist, second.Artist),
+                        Album = Pick(first.Album, second.Album),
+                        CoverArtUrl = Pick(first.CoverArtUrl, second.CoverArtUrl),
+                        Source = first.Source ?? second.Source,
+                        RecognitionStatus = incoming.RecognitionStatus ?? existing.RecognitionStatus,
+                        CorrelationId = Pick(incoming.CorrelationId, existing.CorrelationId),
+                        CorrelationWavPath = corr ?? incoming.CorrelationWavPath
+                    };
+                }
+
+                public bool TryApplyPendingRecordingPreview()
+                {
+                    var pending = PendingRecordingMetadata;
+                    var placeholder = _mw._recordingPlaceholder;
+                    if (pending is null || placeholder is null ||
+                        !PendingBelongsTo(pending, RecordingWavPath, RecordingCorrelationId))
+                        return false;
+
+                    if (string.IsNullOrWhiteSpace(RecordingWavPath)) RecordingWavPath = NormalizeCorrelationPath(pending.CorrelationWavPath);
+                    if (string.IsNullOrWhiteSpace(RecordingCorrelationId)) RecordingCorrelationId = pending.CorrelationId ?? "";
+                    PendingRecordingMetadata = null;
+                    PendingRecordingWavPath = "";
+                    PendingRecordingCorrelationId = "";
+                    TryApplyPreviewToPlaceholder("Recording", placeholder, pending, RecordingWavPath, applyToConvertingCard: false);
+                    return true;
+                }
+
+                public bool TryApplyPendingConvertingPreview()
+                {
+                    var pending = PendingConvertingMetadata;
+                    var placeholder = _mw._convertingPlaceholder;
+                    if (pending is null || placeholder is null ||
+                        !PendingBelongsTo(pending, ConvertingWavPath, ConvertingCorrelationId))
+                        return false;
+
+                    if (string.IsNullOrWhiteSpace(ConvertingWavPath)) ConvertingWavPath = NormalizeCorrelationPath(pending.CorrelationWavPath);
+                    if (string.IsNullOrWhiteSpace(ConvertingCorrelationId)) ConvertingCorrelationId = pending.CorrelationId ?? "";
+                    PendingConvertingMetadata = null;
+                    PendingConvertingWavPath = "";
+                    PendingConvertingCorrelationId = "";
+                    TryApplyPreviewToPlaceholder("Converting", placeholder, pending, ConvertingWavPath, applyToConvertingCard: true);
+                    return true;
+                }
+
+                // 待定预览属于该卡片：关联 ID 或 WAV 路径一致，或卡片尚未绑定任何关联
+                private static bool PendingBelongsTo(ConvertingMetadataEventArgs pending, string wavPath, string correlationId)
+                {
+                    if (string.IsNullOrWhiteSpace(wavPath) && string.IsNullOrWhiteSpace(correlationId))
+                        return true;
+
+                    return (!string.IsNullOrWhiteSpace(correlationId) &&
+                            string.Equals(correlationId, pending.CorrelationId?.Trim(), StringComparison.OrdinalIgnoreCase)) ||
+                           MainWindow.CorrelationEquals(wavPath, pending.CorrelationWavPath);
+                }
+
+                private void TryApplyPreviewToPlaceholder(
+                    string label,
+                    PrivoTra.ViewModels.RecordedTrackViewModel placeholder,
+                    ConvertingMetadataEventArgs e,
+                    string eventPath,
+                    bool applyToConvertingCard)
+                {
+                    var changed = _mw.UpdatePlaceholder(placeholder, e);
+                    if (applyToConvertingCard)
+                        RefreshConvertingPlaceholderBaseStatus(placeholder);
+                    if (changed)
+                        LogService.Info($"[Preview] {label} card updated from {e.Source ?? "unknown"}: '{placeholder.Artist} - {placeholder.Title}', Path={eventPath}");
+                }
+
                 private void RefreshConvertingPlaceholderBaseStatus(PrivoTra.ViewModels.RecordedTrackViewModel placeholder)
                 {
                     var statusConverting = _mw.R("StatusConverting") ?? "Converting";
@@ -45,7 +211,7 @@ namespace PrivoTra
                     var eventPath = NormalizeCorrelationPath(e.CorrelationWavPath);
                     var eventCorrelationId = (e.CorrelationId ?? string.Empty).Trim();
 
-                    if (e.Target == ConvertingMetadataTarget.Recording
+                    if (e.Target == PlaceholderTarget.Recording
                         && string.Equals(e.Source, "Bind", StringComparison.OrdinalIgnoreCase)
                         && !string.IsNullOrWhiteSpace(eventPath)
                         && _mw._recordingPlaceholder is not null)
@@ -113,7 +279,7 @@ namespace PrivoTra
 
                     if (!previewApplied)
                     {
-                        if (e.Target == ConvertingMetadataTarget.Recording)
+                        if (e.Target == PlaceholderTarget.Recording)
                         {
                             if (_mw._recordingPlaceholder is not null)
                             {

@@ -12,7 +12,6 @@ using System.IO.Compression;
 using PrivoTra.ViewModels;
 using NAudio.CoreAudioApi;
 using System.Windows.Controls.Primitives;
-using PrivoTra.Managers;
 
 namespace PrivoTra
 {
@@ -33,6 +32,7 @@ namespace PrivoTra
         private DateTime _trialCacheTime = DateTime.MinValue;
         private string _entitlementStatusEndpoint = string.Empty;
         private DateTime _lastTrialUpsellShownAt = DateTime.MinValue;
+        private DateTime _lastConfigFetchTime = DateTime.MinValue;
 
         private void ApplyServerTrialUsage(int serverLimit, int serverRemaining, string source, long resetEpoch = 0)
         {
@@ -375,7 +375,7 @@ namespace PrivoTra
 
             // 1. Load Settings
             _settingsService = new SettingsService();
-            _appSettings = _settingsService.LoadSettings(resetUpsellSessionState: false);
+            _appSettings = _settingsService.LoadSettings();
             if (!string.IsNullOrWhiteSpace(_appSettings.SmtcSourceFilter))
             {
                 _appSettings.SmtcSourceFilter = string.Empty;

@@ -1,4 +1,3 @@
-using PrivoTra.Core.Constants;
 using PrivoTra.Core.Data;
 using PrivoTra.Services;
 using Microsoft.Win32;

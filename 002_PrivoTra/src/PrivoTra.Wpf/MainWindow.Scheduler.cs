@@ -62,7 +62,7 @@ public partial class MainWindow
             ResetRecordingLevelMeter();
             SetRecordingLevelMeterVisible(true);
 
-            RequestLibraryRefresh(LibraryRefreshReason.RecordingServiceRefresh, persistantScroll: true, token: null);
+            RequestLibraryRefresh(LibraryRefreshReason.RecordingServiceRefresh);
         });
     }
 
@@ -89,7 +89,7 @@ public partial class MainWindow
             PreviewRouter.ResetRecordingContext(skipGracePeriod);
 
             ApplyRecordingActiveUI();
-            RequestLibraryRefresh(LibraryRefreshReason.RecordingServiceRefresh, persistantScroll: true, token: null);
+            RequestLibraryRefresh(LibraryRefreshReason.RecordingServiceRefresh);
         });
     }
 

@@ -1,5 +1,3 @@
-using PrivoTra.Platforms.MK8;
-using PrivoTra.Tools;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
@@ -649,24 +647,6 @@ namespace PrivoTra
         {
             WindowScreenAdapter.EnsureFitsWorkArea(this, true, false, 0.95, 0.95);
             LogService.Info($"[DPI] Final window: Left={Left:F0}, Top={Top:F0}, Width={Width:F0}, Height={Height:F0}, Min={MinWidth:F0}x{MinHeight:F0}");
-        }
-
-        [StructLayout(LayoutKind.Sequential)]
-        private struct MONITORINFO
-        {
-            public int cbSize;
-            public RECT rcMonitor;
-            public RECT rcWork;
-            public uint dwFlags;
-        }
-
-        [StructLayout(LayoutKind.Sequential)]
-        private struct RECT
-        {
-            public int Left;
-            public int Top;
-            public int Right;
-            public int Bottom;
         }
     }
 }

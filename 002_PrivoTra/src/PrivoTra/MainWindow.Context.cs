@@ -492,7 +492,7 @@ namespace PrivoTra
             if (!isCurrentTrack) return;
 
             LogService.Info($"[Edit] Releasing playback handle before {operation} for Track {track.Id}");
-            SafeStopPlayer(releaseFileHandle: true, showStopMessage: false);
+            SafeStopPlayer(true, false);
         }
     }
 }

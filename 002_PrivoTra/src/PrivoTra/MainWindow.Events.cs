@@ -55,7 +55,7 @@ public partial class MainWindow
             StopButton.IsEnabled = false;
             StartButton.Tag = "Idle";
             StopButton.Tag = "Idle";
-            UpdateActiveProfileTextForRecording(); // Reset to app default
+            UpdateActiveProfileTextForRecording(false, null); // Reset to app default
 
             if (Bar1 != null)
             {
@@ -90,7 +90,7 @@ public partial class MainWindow
                 
                 if (hasMutationContext)
                 {
-                    PromoteConvertingPlaceholder();
+                    PromoteConvertingPlaceholder(insertBelowRecording: false, logPrefix: "OnRecordingStopped");
                     _recordingPlaceholder = null;
                 }
                 else
@@ -568,7 +568,7 @@ public partial class MainWindow
 
                 if (ShouldSkipDuplicatePausedPlaceholderPromotion())
                 {
-                    RemoveRecordingPlaceholderWithoutPromotion();
+                    RemoveRecordingPlaceholderWithoutPromotion("OnActualRecordingPaused");
                     shouldRefreshLibrary = false;
                 }
                 else
@@ -578,7 +578,7 @@ public partial class MainWindow
                     // This ensures that even if the file is still < 10s (immature) and not scheduled for full recognition,
                     // it still remains in the UI immediately without waiting for the file to "mature".
                     // The background AddTrackAsync will fire-and-forget for identification once it matures.
-                    PromoteConvertingPlaceholder();
+                    PromoteConvertingPlaceholder(insertBelowRecording: false, logPrefix: "OnActualRecordingPaused");
                     
                     // Clear the reference so the next recording item creates a brand new placeholder card
                     _recordingPlaceholder = null;

@@ -1,5 +1,4 @@
 using PrivoTra.Core.Data;
-using PrivoTra.Models;
 using PrivoTra.ViewModels;
 using Microsoft.EntityFrameworkCore;
 using NAudio.Wave;
@@ -132,7 +131,7 @@ namespace PrivoTra
 
             _metadataClipboard = MetadataClipboard.FromTrack(track);
             LogService.Info($"[Clipboard] Copied metadata from: {track.Title} (ID: {track.Id})");
-            ShowToastByKey("MetadataCopied");
+            ShowToastByKey("MetadataCopied", StatusMessageType.Normal);
         }
 
         private async void PasteMetadata_Click(object sender, RoutedEventArgs e)

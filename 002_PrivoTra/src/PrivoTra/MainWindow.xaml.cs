@@ -129,32 +129,9 @@ public partial class MainWindow : Window
     private float _currentSongClipPeakVolume;
     private bool _isRecordingLevelMuted;
     private DispatcherTimer _volumeNotificationTimer;
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct POINT
-    {
-        public int X;
-        public int Y;
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct MINMAXINFO
-    {
-        public POINT ptReserved;
-        public POINT ptMaxSize;
-        public POINT ptMaxPosition;
-        public POINT ptMinTrackSize;
-        public POINT ptMaxTrackSize;
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct MONITORINFO
-    {
-        public int cbSize;
-        public RECT rcMonitor;
-        public RECT rcWork;
-        public int dwFlags;
-    }
+    // 播放/暂停按钮图标（PlayPauseIcon 的初始图形与 PlayIconGeometry 相同）
+    private static readonly System.Windows.Media.Geometry PlayIconGeometry = System.Windows.Media.Geometry.Parse("M8,5 L19,12 L8,19 Z");
+    private static readonly System.Windows.Media.Geometry PauseIconGeometry = System.Windows.Media.Geometry.Parse("M6,5 L10,5 L10,19 L6,19 Z M14,5 L18,5 L18,19 L14,19 Z");
 
     [DllImport("user32.dll")]
     private static extern nint MonitorFromWindow(nint hwnd, uint dwFlags);

@@ -15,14 +15,8 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using PrivoTra.Core.Audio;
-using PrivoTra.Core.Common;
 using PrivoTra.Core.Data;
-using PrivoTra.Core.Metadata;
 using PrivoTra.Core.Services;
-using PrivoTra.UI.WPF.Services;
-using PrivoTra.UI.WPF.ViewModels;
-using PrivoTra.UI.WPF.Views;
 using Microsoft.Win32;
 using Microsoft.EntityFrameworkCore;
 using NAudio.CoreAudioApi;
@@ -672,7 +666,7 @@ namespace PrivoTra
                 {
                     AutoSourceStatusLabel.Text = RF("RecSourceStatusConfirmingFmt", source);
                 }
-                else if (_lastAutoFollowUiState == AutoFollowUiState.Auto)
+                else if (_lastAutoFollowUiState == AutoFollowUiState.Locked)
                 {
                     AutoSourceStatusLabel.Text = RF("RecSourceStatusAutoFmt", source);
                 }
@@ -714,7 +708,7 @@ namespace PrivoTra
                     return;
                 }
 
-                if (e.State == AutoFollowUiState.Auto)
+                if (e.State == AutoFollowUiState.Locked)
                 {
                     AutoSourceStatusLabel.Text = RF("RecSourceStatusAutoFmt", source);
                     return;

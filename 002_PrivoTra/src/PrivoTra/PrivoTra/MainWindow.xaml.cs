@@ -18,12 +18,10 @@ using NAudio.Wave;
 using Newtonsoft.Json;
 using Windows.Media.Control;
 using PrivoTra.Core.Data;
-using PrivoTra.Core.Enums;
 using PrivoTra.Core.Models;
 using PrivoTra.Core.Services;
 using PrivoTra.Services;
 using PrivoTra.ViewModels;
-using PrivoTra.Infrastructure;
 
 namespace PrivoTra
 {
@@ -602,6 +600,8 @@ namespace PrivoTra
             return RF("FormatTrackPlaceholder", trackNumber);
         }
 
+        private static readonly HashSet<string> MissingResourceKeysLogged = new(StringComparer.Ordinal);
+
         private void LogMissingResourceKeyOnce(string key)
         {
             if (string.IsNullOrWhiteSpace(key))
@@ -825,8 +825,7 @@ namespace PrivoTra
                     {
                         RequestLibraryRefresh(
                             LibraryRefreshReason.SearchFallback,
-                            force: true,
-                            searchTextOverride: searchTextSnapshot);
+                            searchTextSnapshot: searchTextSnapshot);
                     }
                 });
             };
@@ -913,8 +912,7 @@ namespace PrivoTra
                         ? R(singleKey)
                         : RF(pluralKey, cleanedCount);
                     await RequestLibraryRefreshAsync(
-                        LibraryRefreshReason.UserAction,
-                        force: true);
+                        LibraryRefreshReason.UserAction);
                     ShowStyledMessage(
                         message,
                         R("DlgSuccess"),

@@ -7,8 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using PrivoTra.Audio.Playback;
-using PrivoTra.Audio.Recording;
 using PrivoTra.ViewModels;
 using NAudio.Wave;
 

@@ -12,10 +12,8 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using System.Threading.Tasks;
-using PrivoTra.Models;
 using PrivoTra.Services;
 using PrivoTra.ViewModels;
-using PrivoTra.Windows;
 
 namespace PrivoTra
 {

@@ -9,9 +9,7 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using NAudio.Wave;
 using PrivoTra.Controls;
-using PrivoTra.Recognition.Models;
 using PrivoTra.Services;
-using PrivoTra.Services.Audio;
 
 namespace PrivoTra;
 

@@ -505,7 +505,7 @@ namespace PrivoTra
                 RepeatBehavior = new RepeatBehavior(4)
             };
 
-            SaveSettingsButton.Content = CreateSaveButtonContent(R("AutoSaveSaving"), checkMarkVisible: false);
+            SaveSettingsButton.Content = CreateSaveButtonContent(R("AutoSaveSaving"), showCheckmark: false);
             SaveSettingsButton.BeginAnimation(OpacityProperty, pulseAnimation);
         }
 
@@ -565,7 +565,7 @@ namespace PrivoTra
             });
 
             SaveSettingsButton.Content = stack;
-            SaveSettingsButton.Content = CreateSaveButtonContent(R("AutoSaveSaved"), checkMarkVisible: true, new SolidColorBrush(Colors.White));
+            SaveSettingsButton.Content = CreateSaveButtonContent(R("AutoSaveSaved"), showCheckmark: true, new SolidColorBrush(Colors.White));
             SaveSettingsButton.BeginAnimation(OpacityProperty, null);
             SaveSettingsButton.Opacity = 1;
         }
@@ -575,12 +575,12 @@ namespace PrivoTra
             SaveSettingsButton.IsEnabled = true;
             SaveSettingsButton.Background = new SolidColorBrush(Colors.OrangeRed);
             _saveButtonVisualState = SaveButtonVisualState.Error;
-            SaveSettingsButton.Content = CreateSaveButtonContent(R("AutoSaveFailed"), checkMarkVisible: false);
-            SaveSettingsButton.Content = CreateSaveButtonContent("⚠ " + R("AutoSaveFailed"), checkMarkVisible: false);
-            SaveSettingsButton.Content = CreateSaveButtonContent("⚠ " + R("AutoSaveFailed"), checkMarkVisible: false);
+            SaveSettingsButton.Content = CreateSaveButtonContent(R("AutoSaveFailed"), showCheckmark: false);
+            SaveSettingsButton.Content = CreateSaveButtonContent("⚠ " + R("AutoSaveFailed"), showCheckmark: false);
+            SaveSettingsButton.Content = CreateSaveButtonContent("⚠ " + R("AutoSaveFailed"), showCheckmark: false);
 
             string message = string.Format(R("ErrSettingsSaveFailed") ?? "Failed to save settings: {0}", details ?? "Unknown error");
-            ShowToast(message, PrivoTra.Controls.StatusMessageType.Error);
+            ShowToast(message, StatusMessageType.Error);
 
             var dismissTimer = new DispatcherTimer();
             dismissTimer.Interval = TimeSpan.FromSeconds(3);
