@@ -5,14 +5,7 @@ using Xunit;
 
 namespace PrivoTra.Tests.Core;
 
-/// <summary>Tests that change environment variables or other process-wide statics run here, alone.</summary>
-[CollectionDefinition(Name, DisableParallelization = true)]
-public sealed class ProcessStateCollection
-{
-    public const string Name = "Process-wide state";
-}
-
-[Collection(ProcessStateCollection.Name)]
+[Collection(AppDataCollection.Name)]
 public sealed class MusicDbContextTests : IDisposable
 {
     // MusicDbContext finds its folder through ApplicationData, which on Linux is $XDG_CONFIG_HOME;

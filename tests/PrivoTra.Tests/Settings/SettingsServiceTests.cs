@@ -5,13 +5,6 @@ using Xunit;
 
 namespace PrivoTra.Tests.Settings;
 
-[CollectionDefinition(Name, DisableParallelization = true)]
-public class AppDataCollection
-{
-    // Tests that point %AppData% (XDG_CONFIG_HOME) and CorePlatform at a temporary folder run alone.
-    public const string Name = "AppData";
-}
-
 [Collection(AppDataCollection.Name)]
 public sealed class SettingsServiceTests : IDisposable
 {

@@ -1,15 +1,15 @@
 using Xunit;
 
-namespace PrivoTra.Tests.App;
+namespace PrivoTra.Tests;
 
 /// <summary>
-/// Tests that write below the application-data folder (LogService, ScheduleStorage, logged path probes) run here,
-/// alone, with ApplicationData ($XDG_CONFIG_HOME on Linux) pointed at a temporary folder.
+/// Tests that write below the application-data folder or change other process-wide state (CorePlatform,
+/// the library database) run here, alone, with ApplicationData ($XDG_CONFIG_HOME on Linux) pointed at a temporary folder.
 /// </summary>
 [CollectionDefinition(Name, DisableParallelization = true)]
 public sealed class AppDataCollection : ICollectionFixture<TemporaryAppData>
 {
-    public const string Name = "App data folder";
+    public const string Name = "App data";
 }
 
 public sealed class TemporaryAppData : IDisposable
