@@ -187,7 +187,7 @@ public partial class MainWindow
             StatusLabel.Text = R("StatusListening");
         }
     }
-    private AudioProfile? ResolvePreferredStartProfile(bool allowDefaultFallback)
+    private RecordingProfile? ResolvePreferredStartProfile(bool allowDefaultFallback)
     {
         var preferredProfileId = _appSettings.LastSelectedStartProfileId;
         if (!string.IsNullOrWhiteSpace(preferredProfileId))
@@ -292,7 +292,7 @@ public partial class MainWindow
         {
             var systemOption = new Controls.RecordingSourceOption(null, R("RecordCaptureSourceSystem"), R("CaptureSourceSystem"));
             var options = new List<Controls.RecordingSourceOption> { systemOption };
-            options.AddRange(_applicationSources.Select(source => new Controls.RecordingSourceOption(source)));
+            options.AddRange(_applicationSources.Select(source => new Controls.RecordingSourceOption(source, string.Empty)));
 
             var selectedOption = _recordSelectedApplication
                 ? options.FirstOrDefault(option => ReferenceEquals(option.Source, _selectedApplicationSource) && option.Source != null)

@@ -42,11 +42,11 @@ public sealed class CapturePcmConverter
             if (Equivalent(source, target))
                 return;
 
-            _input = new BufferedWaveProvider(source)
+            _input = new BufferedWaveProvider(source,
+                TimeSpan.FromSeconds(Math.Max(2.0, 64 * 1024.0 / source.AverageBytesPerSecond)))
             {
                 ReadFully = false,
-                DiscardOnBufferOverflow = true,
-                BufferLength = Math.Max(source.AverageBytesPerSecond * 2, 64 * 1024)
+                DiscardOnBufferOverflow = true
             };
             ISampleProvider sample = _input.ToSampleProvider();
             if (source.Channels != target.Channels)
@@ -92,7 +92,7 @@ public sealed class CapturePcmConverter
             {
                 _input.AddSamples(buffer, offset, count);
                 int read;
-                while ((read = _output!.Read(_readBuffer, 0, _readBuffer.Length)) > 0)
+                while ((read = _output!.Read(_readBuffer)) > 0)
                 {
                     EnsureCapacity(produced + read);
                     Buffer.BlockCopy(_readBuffer, 0, _scratch, produced, read);

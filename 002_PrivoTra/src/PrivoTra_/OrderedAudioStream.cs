@@ -3,8 +3,6 @@ using System.Diagnostics;
 
 namespace PrivoTra;
 
-public enum AudioStreamEventKind { Audio, Boundary }
-
 /// <summary>Audio/boundary event; exactly one kind is meaningful.</summary>
 public sealed record AudioStreamEvent(
     long Order,

@@ -354,7 +354,7 @@ internal static class BoundaryAnalyzer
         }
 
         return waveFormat is WaveFormatExtensible extensible
-            && extensible.SubFormat == NAudio.Dmo.AudioMediaSubtypes.MEDIASUBTYPE_IEEE_FLOAT;
+            && extensible.SubFormat == NAudio.Wave.AudioMediaSubtypes.MEDIASUBTYPE_IEEE_FLOAT;
     }
 
     private readonly record struct WindowMetrics(double Peak, double Rms);

@@ -66,8 +66,8 @@ internal sealed class BoundaryTailAudioFileWriter : IAudioFileWriter, IDisposabl
         WaveFormat format = sink.WaveFormat;
         bool pcm = format.Encoding is WaveFormatEncoding.Pcm or WaveFormatEncoding.IeeeFloat ||
             (format is WaveFormatExtensible { SubFormat: var subtype } &&
-             (subtype == NAudio.Dmo.AudioMediaSubtypes.MEDIASUBTYPE_PCM ||
-              subtype == NAudio.Dmo.AudioMediaSubtypes.MEDIASUBTYPE_IEEE_FLOAT));
+             (subtype == NAudio.Wave.AudioMediaSubtypes.MEDIASUBTYPE_PCM ||
+              subtype == NAudio.Wave.AudioMediaSubtypes.MEDIASUBTYPE_IEEE_FLOAT));
         if (!pcm || format.BlockAlign <= 0 || format.SampleRate <= 0 ||
             format.AverageBytesPerSecond != (long)format.SampleRate * format.BlockAlign)
         {

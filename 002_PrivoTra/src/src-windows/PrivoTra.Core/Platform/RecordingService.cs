@@ -539,7 +539,7 @@ namespace PrivoTra
             }
 
             return waveFormat is WaveFormatExtensible extensible &&
-                   extensible.SubFormat == NAudio.Dmo.AudioMediaSubtypes.MEDIASUBTYPE_IEEE_FLOAT;
+                   extensible.SubFormat == NAudio.Wave.AudioMediaSubtypes.MEDIASUBTYPE_IEEE_FLOAT;
         }
 
         private CaptureFormatMode GetCaptureFormatMode()
