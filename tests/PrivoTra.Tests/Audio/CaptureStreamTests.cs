@@ -30,7 +30,7 @@ public sealed class CaptureStreamTests : IDisposable
 
         using var reader = new WaveFileReader(path);
         var data = new byte[reader.Length];
-        reader.Read(data);
+        Assert.Equal(data.Length, reader.Read(data));
         Assert.Equal(Enumerable.Range(1, 20).SelectMany(i => Enumerable.Repeat((byte)i, 480 * 8)), data);
     }
 

@@ -3,6 +3,8 @@ using PrivoTra;
 using PrivoTra.Services;
 using Xunit;
 
+#pragma warning disable CS0618 // SilenceDetector takes NAudio's WaveBuffer
+
 namespace PrivoTra.Tests.Audio;
 
 public class SilenceAndBoundaryTests

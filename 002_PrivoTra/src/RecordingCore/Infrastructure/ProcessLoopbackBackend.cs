@@ -47,7 +47,14 @@ public sealed class ProcessLoopbackBackend : IAudioCaptureBackend
     public Guid SessionId => _sequence.SessionId;
     public event EventHandler<AudioCaptureBlock>? DataAvailable;
     public event EventHandler<StoppedEventArgs>? RecordingStopped;
-    public void StartRecording() => _recorder.StartRecording();
+    public void StartRecording()
+    {
+        if (_target.HasExited)
+        {
+            throw new InvalidOperationException("The recorded application has exited.");
+        }
+        _recorder.StartRecording();
+    }
     public void StopRecording() => _recorder.StopRecording();
     public void Dispose()
     {
