@@ -12,6 +12,7 @@ using PrivoTra.ViewModels;
 using PrivoTra.Core.Data;
 using PrivoTra.Core.Services;
 using PrivoTra.Services;
+using PrivoTra.Core.Models;
 
 namespace PrivoTra
 {

@@ -18,6 +18,7 @@ using System.Windows.Shapes;
 using PrivoTra.Services;
 using PrivoTra.Core.Data;
 using PrivoTra.Data;
+using PrivoTra.Core.Models;
 using ComboBox = System.Windows.Controls.ComboBox;
 using DataGrid = System.Windows.Controls.DataGrid;
 using Image = System.Windows.Controls.Image;

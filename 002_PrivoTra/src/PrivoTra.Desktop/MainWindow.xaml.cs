@@ -33,6 +33,7 @@ namespace PrivoTra
         private string _entitlementStatusEndpoint = string.Empty;
         private DateTime _lastTrialUpsellShownAt = DateTime.MinValue;
         private DateTime _lastConfigFetchTime = DateTime.MinValue;
+        private readonly StartProfileService _startProfileService;
 
         private void ApplyServerTrialUsage(int serverLimit, int serverRemaining, string source, long resetEpoch = 0)
         {
@@ -151,7 +152,7 @@ namespace PrivoTra
         private void ApplyLegacyActivatedFallback(string source, bool updateUi = true)
         {
             _appSettings.IsActivated = true;
-            _recordingService.ApplyRecordingEntitlement(true);
+            _recordingService.ApplyRecordingEntitlement(true, null);
             _appSettings.LastValidatedAt = DateTime.UtcNow;
             _appSettings.PendingTrialConsumptions = 0;
             _appSettings.PendingTrialRequestIds.Clear();
@@ -390,6 +391,8 @@ namespace PrivoTra
                 _settingsService.SaveSettings(_appSettings);
                 LogService.Warning("[Settings][Startup] SMTC disabled automatically. " + SmtcCapability.GetUnsupportedReason());
             }
+
+            _startProfileService = new StartProfileService(_appSettings);
 
             LogService.Info($"[Settings][Startup] Loaded recording settings. OutputFormat='{_appSettings.OutputFormat}', Bitrate={_appSettings.Bitrate}k, Normalize={_appSettings.EnableLoudnessNormalization}, SaveLosslessWav={_appSettings.SaveLosslessWav}, OutputPath='{_appSettings.OutputPath}'");
 

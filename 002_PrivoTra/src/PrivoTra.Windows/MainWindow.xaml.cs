@@ -25,6 +25,7 @@ using Winu = Windows.UI;
 using Parallel = System.Threading.Tasks.Parallel;
 using System.Security.Cryptography;
 using PrivoTra.ViewModels;
+using PrivoTra.Core.Models;
 using Microsoft.EntityFrameworkCore;
 using System.ComponentModel;
 using System.Windows.Documents;

@@ -9,6 +9,7 @@ using System.Windows.Input;
 using PrivoTra.Core.Data;
 using PrivoTra.Data;
 using PrivoTra.Services;
+using PrivoTra.Core.Models;
 using Microsoft.EntityFrameworkCore;
 
 namespace PrivoTra;

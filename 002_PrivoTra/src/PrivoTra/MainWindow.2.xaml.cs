@@ -18,6 +18,7 @@ using System.Windows.Threading;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.Win32;
+using PrivoTra.Core.Models;
 using Button = System.Windows.Controls.Button;
 using Clipboard = System.Windows.Clipboard;
 using ContextMenu = System.Windows.Controls.ContextMenu;

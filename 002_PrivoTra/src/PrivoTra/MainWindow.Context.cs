@@ -1,5 +1,6 @@
 using Microsoft.Win32;
 using PrivoTra.Core.Data;
+using PrivoTra.Core.Models;
 using PrivoTra.ViewModels;
 using Microsoft.EntityFrameworkCore;
 using System;
@@ -422,8 +423,8 @@ namespace PrivoTra
                     titleChanged,
                     artistChanged,
                     albumChanged,
-                    preserveExplicitMetadata: true,
-                    ignoreHeaderCoverReferenceRules: true);
+                    suppressCompletionStatus: true,
+                    strictIdentityMatch: true);
 
                 string newCoverArtUrl = string.Empty;
                 if (success)

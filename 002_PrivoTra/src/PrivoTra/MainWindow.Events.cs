@@ -187,7 +187,7 @@ public partial class MainWindow
             StatusLabel.Text = R("StatusListening");
         }
     }
-    private RecordingProfile? ResolvePreferredStartProfile(bool allowDefaultFallback)
+    private Core.Models.RecordingProfile? ResolvePreferredStartProfile(bool allowDefaultFallback)
     {
         var preferredProfileId = _appSettings.LastSelectedStartProfileId;
         if (!string.IsNullOrWhiteSpace(preferredProfileId))

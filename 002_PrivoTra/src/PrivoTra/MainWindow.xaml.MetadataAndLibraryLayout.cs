@@ -1,5 +1,6 @@
 using PrivoTra.Core.Data;
 using PrivoTra.ViewModels;
+using PrivoTra.Core.Models;
 using Microsoft.EntityFrameworkCore;
 using NAudio.Wave;
 using System;

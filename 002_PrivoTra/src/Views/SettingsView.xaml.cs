@@ -133,6 +133,11 @@ public partial class SettingsView : UserControl
         Forward(host => host.RestoreAdvancedDefaultsButton_Click(sender, e));
     }
 
+    private void ResetExpertSettingsButton_Click(object sender, RoutedEventArgs e)
+    {
+        Forward(host => host.ResetExpertSettingsButton_Click(sender, e));
+    }
+
     private void RegisterButton_Click(object sender, RoutedEventArgs e)
     {
         Forward(host => host.RegisterButton_Click(sender, e));

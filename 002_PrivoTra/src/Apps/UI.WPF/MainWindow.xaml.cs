@@ -17,6 +17,7 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using PrivoTra.Core.Data;
 using PrivoTra.Core.Services;
+using PrivoTra.Core.Models;
 using Microsoft.Win32;
 using Microsoft.EntityFrameworkCore;
 using NAudio.CoreAudioApi;
@@ -27,7 +28,7 @@ namespace PrivoTra
 {
     public partial class MainWindow
     {
-        private async void ResetExpertSettingsButton_Click(object sender, RoutedEventArgs e)
+        internal async void ResetExpertSettingsButton_Click(object sender, RoutedEventArgs e)
         {
             if (_appSettings == null)
                 return;

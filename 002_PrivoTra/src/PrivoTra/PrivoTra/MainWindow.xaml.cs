@@ -169,7 +169,7 @@ namespace PrivoTra
             }
 
             string errorMessage;
-            if (!TryApplySettingsEditorToAppSettings(normalizedOutputPath, requireValidDates: false, out errorMessage))
+            if (!TryApplySettingsEditorToAppSettings(normalizedOutputPath, logDetailedChanges: false, out errorMessage))
             {
                 throw new InvalidOperationException(errorMessage);
             }

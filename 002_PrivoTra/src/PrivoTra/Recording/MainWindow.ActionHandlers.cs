@@ -834,7 +834,7 @@ namespace PrivoTra
                     _cachedTrialRemaining = staleTrialRemain;
                 }
 
-                _recordingService.ApplyRecordingEntitlement(isActivated: false, staleTrialRemain);
+                _recordingService.ApplyRecordingEntitlement(false, staleTrialRemain);
 
                 if (staleTrialRemain <= 0)
                 {

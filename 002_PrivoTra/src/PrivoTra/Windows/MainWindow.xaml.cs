@@ -14,6 +14,7 @@ using System.Windows.Threading;
 using System.Threading.Tasks;
 using PrivoTra.Services;
 using PrivoTra.ViewModels;
+using PrivoTra.Core.Models;
 
 namespace PrivoTra
 {
@@ -102,7 +103,7 @@ namespace PrivoTra
                 if (result.Success)
                 {
                     _appSettings.IsActivated = false;
-                    _recordingService.ApplyRecordingEntitlement(isActivated: false);
+                    _recordingService.ApplyRecordingEntitlement(false, null);
                     _appSettings.LastValidatedAt = null;
                     _appSettings.ActivationFingerprint = string.Empty;
                     _settingsService.SaveSettings(_appSettings);
@@ -468,7 +469,7 @@ namespace PrivoTra
         private void UpdateActivationStatus(bool isActivated, bool updateUI = true)
         {
             _appSettings.IsActivated = isActivated;
-            _recordingService.ApplyRecordingEntitlement(isActivated);
+            _recordingService.ApplyRecordingEntitlement(isActivated, null);
             if (isActivated)
             {
                 _appSettings.LastValidatedAt = DateTime.UtcNow;

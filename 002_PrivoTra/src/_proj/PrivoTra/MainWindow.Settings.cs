@@ -161,8 +161,8 @@ public partial class MainWindow
                 }
 
                 // Ensure both profiles exist before editing
-                _appSettings.TraditionalProfile ??= new RecordingProfile();
-                _appSettings.SmtcProfile ??= new RecordingProfile();
+                _appSettings.TraditionalProfile ??= new Core.Models.RecordingProfile();
+                _appSettings.SmtcProfile ??= new Core.Models.RecordingProfile();
 
                 if (!TryReadProfileFromInputs(out var editedProfile, out var profileValidationError))
                 {
@@ -193,7 +193,7 @@ public partial class MainWindow
 
                 // Clear the SMTC source filter and cover override so old settings.json values do not linger after Save.
                 _appSettings.SmtcSourceFilter = string.Empty;
-                _appSettings.CoverOverride = CoverGlobalOverride.None;
+                _appSettings.CoverOverride = Core.Models.CoverGlobalOverride.None;
 
                 // Save filename patterns — ComboBox Text returns the editable text
                 string filenamePattern = (FilenamePatternComboBox.Text ?? string.Empty).Trim();
@@ -350,7 +350,7 @@ public partial class MainWindow
         _appSettings.SelectedAudioDeviceId = string.Empty;
         _appSettings.RecordSelectedApplication = false;
         InitializeApplicationSources();
-        _appSettings.CoverOverride = CoverGlobalOverride.None;
+        _appSettings.CoverOverride = Core.Models.CoverGlobalOverride.None;
         _appSettings.EnableLoudnessNormalization = false;
 
         _appSettings.TraditionalProfile = CreateRecommendedTraditionalProfile();
@@ -423,19 +423,19 @@ public partial class MainWindow
         LogService.Info("[Settings] Restored recommended defaults for Expert Mode + both SMTC and Traditional profiles");
     }
 
-    private static RecordingProfile CreateRecommendedTraditionalProfile()
+    private static Core.Models.RecordingProfile CreateRecommendedTraditionalProfile()
     {
         return AppSettings.CreateDefaultTraditionalProfile();
     }
 
-    private static RecordingProfile CreateRecommendedSmtcProfile()
+    private static Core.Models.RecordingProfile CreateRecommendedSmtcProfile()
     {
         return AppSettings.CreateDefaultSmtcProfile();
     }
 
-    private bool TryReadProfileFromInputs(out RecordingProfile profile, out string errorMessage)
+    private bool TryReadProfileFromInputs(out Core.Models.RecordingProfile profile, out string errorMessage)
     {
-        profile = new RecordingProfile();
+        profile = new Core.Models.RecordingProfile();
         errorMessage = string.Empty;
 
         const int minShortFragmentSecondsLower = 0;
@@ -543,20 +543,20 @@ public partial class MainWindow
         return double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out result);
     }
 
-    private RecordingProfile GetProfileForUi(bool enableSmtc)
+    private Core.Models.RecordingProfile GetProfileForUi(bool enableSmtc)
     {
         if (_appSettings == null)
         {
-            return new RecordingProfile();
+            return new Core.Models.RecordingProfile();
         }
 
         if (enableSmtc)
         {
-            _appSettings.SmtcProfile ??= new RecordingProfile();
+            _appSettings.SmtcProfile ??= new Core.Models.RecordingProfile();
             return _appSettings.SmtcProfile;
         }
 
-        _appSettings.TraditionalProfile ??= new RecordingProfile();
+        _appSettings.TraditionalProfile ??= new Core.Models.RecordingProfile();
         return _appSettings.TraditionalProfile;
     }
 
@@ -653,8 +653,8 @@ public partial class MainWindow
 
     private void LogProfileSaveSnapshot(string source)
     {
-        var trad = _appSettings.TraditionalProfile ?? new RecordingProfile();
-        var smtc = _appSettings.SmtcProfile ?? new RecordingProfile();
+        var trad = _appSettings.TraditionalProfile ?? new Core.Models.RecordingProfile();
+        var smtc = _appSettings.SmtcProfile ?? new Core.Models.RecordingProfile();
         var selectedFormatBitrate = BitrateComboBox.SelectedItem is ComboBoxItem bitrateItem
             ? bitrateItem.Tag?.ToString() ?? "(null)"
             : "(none)";
@@ -668,7 +668,7 @@ public partial class MainWindow
             $"Smtc.Silence={smtc.SilenceDurationMs}ms, Smtc.Padding={smtc.LeadingPaddingMs}/{smtc.TrailingPaddingMs}ms");
     }
 
-    private void CommitSegmentationUiToProfile(RecordingProfile? profile)
+    private void CommitSegmentationUiToProfile(Core.Models.RecordingProfile? profile)
     {
         if (profile == null)
         {
@@ -708,7 +708,7 @@ public partial class MainWindow
         profile.RecordingGainDb = RecordingGainSlider.Value;
     }
 
-    private void LoadSegmentationUiFromProfile(RecordingProfile profile)
+    private void LoadSegmentationUiFromProfile(Core.Models.RecordingProfile profile)
     {
         MinDurationTextBox.Text = profile.DiscardShortSeconds.ToString();
         MinSongLengthTextBox.Text = profile.MinSongDurationSeconds.ToString();

@@ -2,6 +2,7 @@ using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
 using PrivoTra.Controls;
+using PrivoTra.Core.Models;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
