@@ -242,9 +242,7 @@ public partial class RecordingService : IDisposable
                 {
                     FinalizeActiveSegment(
                         FinalizeReason.StopRecording,
-                        finalizeDeferred: false,
-                        allowLongRecordingRotation: true,
-                        scheduleLongRecordingExport: false);
+                        false);
                     if (!_segmentStorage.Completion.Wait(TimeSpan.FromSeconds(3)))
                         LogService.Warning("[Dispose] Pending WAV closure exceeded the shutdown wait.");
                 }

@@ -8,6 +8,7 @@ using Newtonsoft.Json;
 using NAudio.Wave;
 using Windows.Media.Control;
 using System.IO.Pipes;
+using PrivoTra.Core.Models;
 
 namespace PrivoTra
 {
@@ -20,7 +21,7 @@ namespace PrivoTra
         private static readonly TimeSpan AUDIBLE_REBIND_MIN_INTERVAL = TimeSpan.FromMilliseconds(2000);
 
         private static readonly ConcurrentDictionary<string, string> _coverCache = new();
-        private static readonly AsyncSingleFlight<(string local, MbEnrichmentResult mb, AcrRecognitionResult acr)> _singleFlightTasks = new();
+        private static readonly AsyncSingleFlight<(string LocalCoverPath, MbEnrichmentResult? Enrichment, AcrRecognitionResult Metadata)> _singleFlightTasks = new();
         private static readonly ConcurrentDictionary<string, DateTime> _negativeCache = new();
 
         private static DateTime _lastApiRequestTime = DateTime.MinValue;
@@ -38,13 +39,13 @@ namespace PrivoTra
             return "\"" + value.Replace("\"", "\\\"") + "\"";
         }
 
-        private MediaInfo? MergeMissingArtwork(MediaInfo? identity, ref ha state)
+        private MediaInfo? MergeMissingArtwork(MediaInfo? identity, MediaInfo artwork)
         {
-            if (identity == null || identity.HasCover || !IsSameTrack(identity, state.artwork) || !string.Equals(identity.SourceAppId, state.artwork.SourceAppId, StringComparison.OrdinalIgnoreCase))
+            if (identity == null || identity.HasCover || !IsSameTrack(identity, artwork) || !string.Equals(identity.SourceAppId, artwork.SourceAppId, StringComparison.OrdinalIgnoreCase))
             {
                 return null;
             }
-            return SmtcMetadataRefresh.MergeMissing(identity, state.artwork);
+            return SmtcMetadataRefresh.MergeMissing(identity, artwork);
         }
 
         private class AcrKeyResult

@@ -2,10 +2,8 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using PrivoTra.Core.Data;
-using PrivoTra.Core.Data.Models;
 using Microsoft.EntityFrameworkCore;
 using NAudio.CoreAudioApi;
-using NAudio.Wasapi.CoreAudioApi;
 using Windows.Media.Control;
 using Windows.Storage.Streams;
 
@@ -187,7 +185,7 @@ namespace PrivoTra
             WatchdogRestart
         }
 
-        private async Task ObserveSmtcSegmentationEvidenceAsync(
+        private async Task ReadSmtcSegmentationEvidenceAsync(
             GlobalSystemMediaTransportControlsSession? session,
             IAudioFileWriter? expectedWriter)
         {
@@ -307,7 +305,7 @@ namespace PrivoTra
                         candidate,
                         track.DurationSeconds,
                         cancellationToken,
-                        recordProbeAttempts: false);
+                        manualRequest: false);
                 }
                 finally
                 {

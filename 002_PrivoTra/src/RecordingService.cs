@@ -4,7 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
-using PrivoTra.Helpers;
+using PrivoTra.Core.Models;
 
 namespace PrivoTra
 {
@@ -97,7 +97,7 @@ namespace PrivoTra
                         {
                             await WaitForRecognitionSlotAsync(token);
                             _lastRecognitionUtc = DateTime.UtcNow;
-                            res = await IdentifyWithShazamAndAcrFromClipAsync(recognitionWav, segSeconds, coverAcrossSegmentSeconds: false, token);
+                            res = await IdentifyWithShazamAndAcrFromClipAsync(recognitionWav, segSeconds, emitStatusMessages: false, token);
                         }
                         finally
                         {
@@ -129,19 +129,19 @@ namespace PrivoTra
                         });
 
                         // 2️⃣ Then continue enriching metadata and querying album covers (album covers may be null)
-                        var ncResult = await EnrichAndDownloadCoverAsync(res, disableLyrics: false, disableAlbumDir: false, useNoCoverFallback: false, fastCoverLookup: true);
+                        var ncResult = await EnrichAndDownloadCoverAsync(res);
 
                         // 3️⃣ Update cache with cover img URL
-                        if (!string.IsNullOrWhiteSpace(ncResult.newCoverImg))
+                        if (!string.IsNullOrWhiteSpace(ncResult.LocalCoverPath))
                         {
                             lock (_earlyRecognitionResultLock)
                             {
                                 if (_earlyRecognitionByWavPath.TryGetValue(targetWavPath!, out var existCache))
                                 {
-                                    _earlyRecognitionByWavPath[targetWavPath!] = (existCache.Result, ncResult.newCoverImg);
+                                    _earlyRecognitionByWavPath[targetWavPath!] = (existCache.Result, ncResult.LocalCoverPath);
                                 }
                             }
-                            TryRememberFinalIdentityFromRecognition(targetWavPath!, res, ncResult.newCoverImg, "OnlineProbe15sCover");
+                            TryRememberFinalIdentityFromRecognition(targetWavPath!, res, ncResult.LocalCoverPath, "OnlineProbe15sCover");
 
                             // 4️⃣ Notify UI to update cover again (reuse early target)
                             ConvertingMetadataPreview?.Invoke(this, new ConvertingMetadataEventArgs
@@ -149,7 +149,7 @@ namespace PrivoTra
                                 Title = res.Title ?? "",
                                 Artist = res.Artist ?? "",
                                 Album = res.Album ?? "",
-                                CoverArtUrl = ncResult.newCoverImg,
+                                CoverArtUrl = ncResult.LocalCoverPath,
                                 Target = PlaceholderTarget.Recording,
                                 CorrelationId = corrId,
                                 CorrelationWavPath = targetWavPath!,
@@ -304,7 +304,7 @@ namespace PrivoTra
                         {
                             await WaitForRecognitionSlotAsync(token);
                             _lastRecognitionUtc = DateTime.UtcNow;
-                            res = await IdentifyWithShazamAndAcrFromClipAsync(recognitionWav, segSeconds, coverAcrossSegmentSeconds: false, token);
+                            res = await IdentifyWithShazamAndAcrFromClipAsync(recognitionWav, segSeconds, emitStatusMessages: false, token);
                         }
                         finally
                         {
@@ -333,25 +333,25 @@ namespace PrivoTra
                             RecognitionStatus = "Pending"
                         });
 
-                        var ncResult = await EnrichAndDownloadCoverAsync(res, disableLyrics: false, disableAlbumDir: false, useNoCoverFallback: false, fastCoverLookup: true);
+                        var ncResult = await EnrichAndDownloadCoverAsync(res);
 
-                        if (!string.IsNullOrWhiteSpace(ncResult.newCoverImg))
+                        if (!string.IsNullOrWhiteSpace(ncResult.LocalCoverPath))
                         {
                             lock (_earlyRecognitionResultLock)
                             {
                                 if (_earlyRecognitionByWavPath.TryGetValue(targetWavPath!, out var existCache))
                                 {
-                                    _earlyRecognitionByWavPath[targetWavPath!] = (existCache.Result, ncResult.newCoverImg);
+                                    _earlyRecognitionByWavPath[targetWavPath!] = (existCache.Result, ncResult.LocalCoverPath);
                                 }
                             }
-                            TryRememberFinalIdentityFromRecognition(targetWavPath!, res, ncResult.newCoverImg, "OnlineProbe60sCover");
+                            TryRememberFinalIdentityFromRecognition(targetWavPath!, res, ncResult.LocalCoverPath, "OnlineProbe60sCover");
 
                             ConvertingMetadataPreview?.Invoke(this, new ConvertingMetadataEventArgs
                             {
                                 Title = res.Title ?? "",
                                 Artist = res.Artist ?? "",
                                 Album = res.Album ?? "",
-                                CoverArtUrl = ncResult.newCoverImg,
+                                CoverArtUrl = ncResult.LocalCoverPath,
                                 Target = PlaceholderTarget.Recording,
                                 CorrelationId = corrId,
                                 CorrelationWavPath = targetWavPath!,
@@ -794,7 +794,7 @@ namespace PrivoTra
                     try
                     {
                         LogService.Info("[Recording] No cached SMTC metadata on stop, trying to get current info");
-                        var fetchTask = GetCurrentSmtcMetadataAsync();
+                        var fetchTask = GetCurrentSmtcInfoAsync(null);
                         if (await Task.WhenAny(fetchTask, Task.Delay(2000)) != fetchTask)
                         {
                             LogService.Info("[Recording] SMTC metadata fetch timeout");
@@ -829,12 +829,12 @@ namespace PrivoTra
                 {
                     StartSharedBoundaryCarryIfNeeded();
                 }
-                FinalizeActiveSegment(FinalizeReason.StopRecording, cleanupIncomplete: cleanupIncomplete, cleanupSegmentContext: false);
+                FinalizeActiveSegment(FinalizeReason.StopRecording, false, preserveForRecovery: cleanupIncomplete);
                 ScheduleLongRecordingFinalizeAfterStop();
                 _skipCurrentCallbackAfterStart = false;
 
                 // Do not carry stale pre-ready audio into the next session.
-                ClearPreReadyBuffer(clearReference: true);
+                ClearPreReadyBuffer();
                 ResetWriterUnavailableWatch();
 
                 if (capture != null)

@@ -7,6 +7,7 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading.Tasks;
 using PrivoTra.Core;
+using PrivoTra.Core.Models;
 
 namespace PrivoTra
 {
@@ -243,7 +244,7 @@ namespace PrivoTra
 
                                         if (!HasFreshSmtcIdentityForBoundary(pulledInfoForOwnership, boundaryUtcNow))
                                         {
-                                            LogService.Info(FormattableString.Invariant($"[Recording] StartNewFilePull rejected (no fresh SMTC identity after boundary). " +
+                                            LogService.Info(string.Create(System.Globalization.CultureInfo.InvariantCulture, $"[Recording] StartNewFilePull rejected (no fresh SMTC identity after boundary). " +
                                                             $"boundary='{boundarySource}', boundaryUtc={boundaryUtcNow:O}, segmentStartUtc={segmentStartUtcNow:O}, lastIdentityUtc={_lastSmtcIdentityUtc:O}, info='{pulledInfoForOwnership.Summary}'"));
                                             return;
                                         }
@@ -537,7 +538,11 @@ namespace PrivoTra
                     shouldDetachLongRecordingPart,
                     preserveForRecovery,
                     retainTentativePrefix,
-                    _cancellationTokenSource.Token);
+                    _cancellationTokenSource.Token)
+                {
+                    MetadataSource = finalMetadataSource,
+                    NeedsLibraryRecognition = finalize && !smtcFinalMetadataConfirmed
+                };
 
                 AbortRecognitionProbesForFinalizedWav(wavPath);
 
@@ -551,7 +556,7 @@ namespace PrivoTra
                 _cutPendingFinalize = false;
                 _segmentStateMachine.CompleteFinalize(IsRecording);
 
-                Task storageOwnership = _segmentStorage.Enqueue(
+                Task<bool> storageOwnership = _segmentStorage.Enqueue(
                     () => FinishClosingSegmentAsync(closingSegment));
                 RegisterBackgroundTask(storageOwnership);
 
@@ -599,12 +604,12 @@ namespace PrivoTra
                 if (job.PreserveForRecovery)
                 {
                     LogService.Info(FormattableString.Invariant(
-                        $"[Finalize] Segment preserved for recovery. reason={job.Reason}, file={job.WavPath}"));
+                        $"[Finalize] Segment preserved for recovery. reason={job.Reason}, file={job.Path}"));
                     return true;
                 }
                 if (job.Token.IsCancellationRequested)
                 {
-                    TryDeleteWavFileWithRetry(job.WavPath, 70, 40);
+                    TryDeleteWavFileWithRetry(job.Path, 70, 40);
                     return false;
                 }
 
@@ -616,7 +621,7 @@ namespace PrivoTra
                 try
                 {
                     closeError = await CloseDetachedWriterAsync(
-                            job.Writer, job.TailPcm, job.Profile.GainDb)
+                            job.Writer, job.FinalPcm, job.Profile.RecordingGainDb)
                         .ConfigureAwait(false);
                 }
                 finally
@@ -631,43 +636,50 @@ namespace PrivoTra
                     return false;
                 }
 
+                LogCaptureHealthSegmentSummary(job.Health, job.Duration, job.Reason);
                 PublishFinalizeMetadataSnapshot(job);
+
+                // 启动时无法判定归属的短前缀：保留给恢复，不删除
+                if (job.Discard && job.RecoverAmbiguousPrefix && File.Exists(job.Path))
+                    RetainAmbiguousStartupAudio(job.Path);
 
                 // Short discards complete the already-unlocked normal-recognition branch.
                 // Preserved recovery candidates keep their sentinel so Recovery can examine them.
-                if (job.IsShortDiscard && File.Exists(job.WavPath))
-                    CompleteNormalRecognitionServiceSession(job.WavPath);
+                if (job.Discard && File.Exists(job.Path))
+                    CompleteNormalRecognitionServiceSession(job.Path);
 
-                if (!job.IsShortDiscard && job.NeedsLibraryRecognition)
-                    LogRecognitionGateDecision(job.WavPath, RecognitionGateDecisions.NoFinalIdentity,
+                if (!job.Discard && job.NeedsLibraryRecognition)
+                    LogRecognitionGateDecision(job.Path, RecognitionGateDecisions.NoFinalIdentity,
                         metadata: null,
                         metadataSource: job.MetadataSource,
                         correlationId: job.CorrelationId);
 
-                if (!job.IsShortDiscard && job.SongEvent != null)
+                if (!job.Discard && job.SavedEvent != null)
                 {
                     // A queued startup discard may have removed the file only after the
                     // submission read existed but before completion tasks touched it.
                     // Finish ownership cleanup without publishing a misleading latest-song.
-                    if (!File.Exists(job.WavPath))
+                    if (!File.Exists(job.Path))
                     {
-                        CompleteNormalRecognitionServiceSession(job.WavPath);
+                        CompleteNormalRecognitionServiceSession(job.Path);
                         return true;
                     }
 
-                    SongSaved?.Invoke(this, job.SongEvent);
-                    RememberRecentSong(job.SongEvent);
-                    await TryWriteLatestSongMetadataAsync(job.SongEvent);
-                    await TryWriteRecordingInfoSidecarAsync(job.SongEvent);
+                    SongSaved?.Invoke(this, job.SavedEvent);
+                    RememberRecentSong(job.SavedEvent);
+                    await TryWriteLatestSongMetadataAsync(job.SavedEvent);
+                    await TryWriteRecordingInfoSidecarAsync(job.SavedEvent);
                     LogService.Info(FormattableString.Invariant(
-                        $"[Finalize] Song event emitted. correlationId='{job.CorrelationId}', wav='{job.WavPath}', duration={job.FinalDuration.TotalSeconds:F1}s, title='{job.SongEvent.Title}', artist='{job.SongEvent.Artist}'"));
+                        $"[Finalize] Song event emitted. correlationId='{job.CorrelationId}', wav='{job.Path}', duration={job.Duration.TotalSeconds:F1}s, title='{job.Metadata?.Title}', artist='{job.Metadata?.Artist}'"));
+
+                    StartConvertAndRecognizeForFinalizedSegment(job);
                 }
 
                 return true;
             }
             catch (OperationCanceledException)
             {
-                TryDeleteWavFileWithRetry(job.WavPath, 70, 40);
+                TryDeleteWavFileWithRetry(job.Path, 70, 40);
                 return false;
             }
             catch (Exception ex)
@@ -1001,6 +1013,175 @@ namespace PrivoTra
                     effectiveDuration);
 
             return null;
+        }
+
+        // Serializes the close/verify of a detached segment writer with StopRecording.
+        private readonly SemaphoreSlim _writerPipelineGate = new(1, 1);
+
+        private const int RecentSongsCapacity = 20;
+        private readonly Queue<SongSavedEventArgs> _recentSongs = new();
+
+        private static class RecognitionGateDecisions
+        {
+            public const string NoFinalIdentity = "no_final_identity";
+        }
+
+        /// <summary>
+        /// Metadata a new file may inherit from the SMTC cache. InsufficientEvidence asks the
+        /// caller to pull the session once the file runs.
+        /// </summary>
+        private (MediaInfo? Metadata, bool InsufficientEvidence) ResolveCachedSmtcMetadataForNewFileStart(
+            DateTime nowUtc,
+            DateTime? pendingCutUtc,
+            string pendingCutSource,
+            string boundarySource,
+            DateTime? metadataBoundaryUtc)
+        {
+            GuardCachedSmtcMetadataBeforeNewFileStart(pendingCutUtc, pendingCutSource ?? "");
+            if (!_currentSegmentationIsSmtc)
+                return (null, false);
+
+            MediaInfo? cached = _latestSmtcMetadata;
+            if (cached == null
+                || !HasUsableSmtcTrackIdentity(cached)
+                || !IsSessionMetadataSourceAllowed(cached.SourceAppId ?? "")
+                || IsSmtcIdentityReservedOutsideCurrentSegment(cached))
+                return (null, true);
+
+            // After an SMTC boundary the cache may still hold the song that just ended.
+            DateTime? boundaryUtc = metadataBoundaryUtc ?? pendingCutUtc;
+            MediaInfo? lastFinalized = _lastFinalizedSegmentContext?.Identity;
+            if (boundaryUtc.HasValue
+                && IsTimelineOrMediaChange(boundarySource ?? "")
+                && lastFinalized != null
+                && IsSameSmtcTrackKey(lastFinalized, cached)
+                && !HasFreshSmtcIdentityForBoundary(cached, boundaryUtc.Value))
+            {
+                LogService.Info($"[Recording] Cached SMTC metadata belongs to the finalized segment; not inherited. boundary='{boundarySource}', meta='{cached.Summary}'");
+                return (null, true);
+            }
+
+            _lastConsumedSmtcTime = _lastSmtcUpdateTime;
+            return (cached, false);
+        }
+
+        private static bool TryDeleteWavFileWithRetry(string? path, int attempts, int delayMs)
+        {
+            if (string.IsNullOrWhiteSpace(path))
+                return true;
+
+            for (int attempt = 0; attempt < attempts; attempt++)
+            {
+                try
+                {
+                    if (!File.Exists(path))
+                        return true;
+                    File.Delete(path);
+                    return true;
+                }
+                catch (IOException)
+                {
+                }
+                catch (UnauthorizedAccessException)
+                {
+                }
+                Thread.Sleep(delayMs);
+            }
+
+            LogService.Warning($"[Finalize] WAV could not be deleted after {attempts} attempts: '{path}'");
+            return false;
+        }
+
+        /// <summary>The converting placeholder shows the identity chosen at finalize while the file converts.</summary>
+        private void PublishFinalizeMetadataSnapshot(ClosingSegment job)
+        {
+            MediaInfo? metadata = job.Metadata;
+            if (job.Discard || job.SavedEvent == null || metadata == null || string.IsNullOrWhiteSpace(metadata.Title))
+                return;
+
+            PublishConvertingPreview(
+                metadata.Title,
+                metadata.Artist,
+                metadata.Album,
+                job.CoverPath ?? "",
+                job.CorrelationId,
+                job.Path,
+                string.IsNullOrWhiteSpace(job.MetadataSource) ? "SMTC" : job.MetadataSource);
+        }
+
+        /// <summary>Ends the per-WAV recognition state of a segment and removes its temporary WAV.</summary>
+        private void CompleteNormalRecognitionServiceSession(string wavPath)
+        {
+            if (string.IsNullOrWhiteSpace(wavPath))
+                return;
+
+            lock (_correlationLock)
+                _wavPathToCorrelationId.Remove(wavPath);
+            lock (_finalIdentityLock)
+                _finalIdentityByWavPath.Remove(wavPath);
+            lock (_earlyRecognitionResultLock)
+                _earlyRecognitionByWavPath.Remove(wavPath);
+            lock (_earlySmtcEnrichmentLock)
+                _earlySmtcEnrichmentByWavPath.Remove(wavPath);
+            _smtcEnrichmentTriggeredByWavPath.TryRemove(wavPath, out _);
+            _smtcEnrichmentKeyByWavPath.TryRemove(wavPath, out _);
+            TryDeleteWavFileWithRetry(wavPath, 70, 40);
+        }
+
+        private static void LogRecognitionGateDecision(string wavPath, string decision,
+            MediaInfo? metadata, string? metadataSource, string? correlationId)
+        {
+            LogService.Info($"[RecognitionGate] decision={decision}, corr='{correlationId}', wav='{wavPath}', metadataSource='{metadataSource}', metadata='{metadata?.Summary ?? "(none)"}'");
+        }
+
+        private void RememberRecentSong(SongSavedEventArgs song)
+        {
+            lock (_recentSongs)
+            {
+                _recentSongs.Enqueue(song);
+                while (_recentSongs.Count > RecentSongsCapacity)
+                    _recentSongs.Dequeue();
+            }
+        }
+
+        private static string FormatSongSavedJson(SongSavedEventArgs song)
+        {
+            return "{\"totalSongs\":" + song.TotalSongs
+                + ",\"isRecognized\":" + (song.IsRecognized ? "true" : "false")
+                + ",\"recognitionSource\":" + QuoteJson(song.RecognitionSource ?? "")
+                + ",\"durationSeconds\":" + (song.DurationSeconds ?? 0)
+                + ",\"sourceAppId\":" + QuoteJson(song.SourceAppId ?? "") + "}";
+        }
+
+        private async Task TryWriteLatestSongMetadataAsync(SongSavedEventArgs song)
+        {
+            try
+            {
+                Directory.CreateDirectory(GetAcrKeyAppDataDir());
+                await File.WriteAllTextAsync(Path.Combine(GetAcrKeyAppDataDir(), "latest_song.json"), FormatSongSavedJson(song));
+            }
+            catch (Exception ex)
+            {
+                LogService.Warning("[Finalize] Latest song metadata not written: " + ex.Message);
+            }
+        }
+
+        private async Task TryWriteRecordingInfoSidecarAsync(SongSavedEventArgs song)
+        {
+            string[] recent;
+            lock (_recentSongs)
+                recent = _recentSongs.Select(FormatSongSavedJson).ToArray();
+
+            try
+            {
+                Directory.CreateDirectory(GetAcrKeyAppDataDir());
+                await File.WriteAllTextAsync(Path.Combine(GetAcrKeyAppDataDir(), "recording_info.json"),
+                    "{\"songs\":[" + string.Join(",", recent) + "]}");
+            }
+            catch (Exception ex)
+            {
+                LogService.Warning("[Finalize] Recording info sidecar not written: " + ex.Message);
+            }
         }
     }
 }

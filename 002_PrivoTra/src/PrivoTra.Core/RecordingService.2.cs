@@ -13,6 +13,7 @@ using NAudio.Wave;
 using NAudio.CoreAudioApi;
 using Assembly = System.Reflection.Assembly;
 using FileVersionInfo = System.Diagnostics.FileVersionInfo;
+using PrivoTra.Core.Models;
 
 namespace PrivoTra {
     public partial class RecordingService

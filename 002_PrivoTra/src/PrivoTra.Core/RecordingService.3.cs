@@ -1,12 +1,13 @@
 using System;
 using System.Threading.Tasks;
-using PrivoTra.Services.IO;
 
 namespace PrivoTra;
 public partial class RecordingService : IDisposable
 {
     private sealed partial record ClosingSegment
     {
+        public string MetadataSource { get; init; } = "";
+        public bool NeedsLibraryRecognition { get; init; }
     }
 
     private readonly record struct CaptureHealthSegmentSnapshot(

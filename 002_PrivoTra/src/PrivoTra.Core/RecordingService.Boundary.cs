@@ -217,7 +217,7 @@ namespace PrivoTra {
                                 timeline.EndTime,
                                 updatedAt,
                                 modelNowUtc,
-                                allowRunawaySearch: !filenameOpeningReset && (rangeChanged || pos < lastPosSnapshot));
+                                discontinuity: !filenameOpeningReset && (rangeChanged || pos < lastPosSnapshot));
                         }
 
                         if (likelyJump) {
@@ -304,6 +304,13 @@ namespace PrivoTra {
                     }
                 }
             });
+        }
+        private bool IsTimelineRecentlyAdvancing() {
+            int graceMs = _smtcMonitor?.SwitchPolicy.TimelineActiveGraceMs ?? 3000;
+            lock (_timelinePollLock) {
+                return _lastTimelineAdvancingUtc != DateTime.MinValue
+                    && (DateTime.UtcNow - _lastTimelineAdvancingUtc).TotalMilliseconds <= graceMs;
+            }
         }
     }
 }

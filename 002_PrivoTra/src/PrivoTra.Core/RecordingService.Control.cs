@@ -1,6 +1,5 @@
 using System;
 using PrivoTra.Core;
-using PrivoTra.Services.IO;
 
 namespace PrivoTra;
 

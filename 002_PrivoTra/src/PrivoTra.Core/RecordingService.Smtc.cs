@@ -61,7 +61,7 @@ namespace PrivoTra {
                 return;
             }
             _currentSegmentationIsSmtc = false;
-            _currentSegmentationProfile = SnapshotProfile(_appSettings.TraditionalProfile);
+            _currentSegmentationProfile = CloneRecordingProfile(_appSettings.TraditionalProfile);
             ResetSilenceDeadlineTimer();
             NotifyActiveSegmentationProfileIfChanged();
             if (!_recordingSmtcSourceLockActive) {
@@ -101,7 +101,7 @@ namespace PrivoTra {
                 return;
             }
             _currentSegmentationIsSmtc = false;
-            _currentSegmentationProfile = SnapshotProfile(_appSettings.TraditionalProfile);
+            _currentSegmentationProfile = CloneRecordingProfile(_appSettings.TraditionalProfile);
             ResetSilenceDeadlineTimer();
             NotifyActiveSegmentationProfileIfChanged();
             // At this point keepalive has already confirmed session is not active, so no grace check needed

@@ -16,6 +16,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using Windows.Media.Control;
+using PrivoTra.Core.Models;
 
 namespace PrivoTra
 {
@@ -245,6 +246,21 @@ namespace PrivoTra
             LogService.Info($"[Recording] Segmentation profile locked for new file: {(_currentSegmentationIsSmtc ? "SMTC" : "Traditional")} (Silence={_currentSegmentationProfile.SilenceDurationMs}ms, Thresh={_currentSegmentationProfile.SilenceThreshold}, MinSong={_currentSegmentationProfile.MinSongDurationSeconds}s, DiscardShort={_currentSegmentationProfile.DiscardShortSeconds}s)");
         }
 
+        private (RecordingProfile Profile, bool UsedSmtc, bool KeepSessionLock) SelectProfileForNewFile(string boundarySource = "")
+        {
+            // SMTC segmentation only while a playing session confirms it; an SMTC boundary itself counts as confirmation.
+            bool smtcBoundary = (_appSettings?.EnableSmtc ?? false)
+                && _smtcMonitor?.HasActiveSession == true
+                && IsTimelineOrMediaChange(boundarySource ?? "");
+            if (_smtcMonitor != null && (smtcBoundary || IsPlayingAndSessionOk()))
+            {
+                return (CloneRecordingProfile(_appSettings!.SmtcProfile), true, true);
+            }
+
+            bool keepLock = _smtcMonitor?.IsRecordingSessionLocked == true && _smtcMonitor.HasActiveSession;
+            return (CloneRecordingProfile(_appSettings?.TraditionalProfile ?? new RecordingProfile()), false, keepLock);
+        }
+
         private void GuardCachedSmtcMetadataBeforeNewFileStart(
             DateTime? pendingCutUtc,
             string pendingCutSource)
@@ -451,7 +467,7 @@ namespace PrivoTra
             double unwrittenSeconds = Math.Max(0, processedSeconds - writtenSeconds);
             bool hasWarning = unwrittenSeconds >= 0.5 || quietFilteredSeconds >= 0.5 || writerUnavailableSeconds > 0;
 
-            string message = FormattableString.Invariant(
+            string message = string.Create(CultureInfo.InvariantCulture,
                 $"[CaptureHealth][Segment] status={(hasWarning ? "warning" : "ok")}, reason={reason}, segId={snapshot.SegmentId}, corr='{snapshot.CorrelationId}', " +
                 $"callbackSpan={callbackSpanSeconds:F3}s, callbackAudio={processedSeconds:F3}s, writtenAudio={writtenSeconds:F3}s, " +
                 $"finalized={finalizedDuration.TotalSeconds:F3}s, deliveryDeficitEstimate={callbackSpanMinusProcessed:F3}s, " +
@@ -479,7 +495,7 @@ namespace PrivoTra
             double maxGapMs = CaptureHealthTicksToMilliseconds(System.Threading.Interlocked.Read(ref _captureHealthSessionMaxGapTicks));
             bool hasWarning = System.Threading.Interlocked.Read(ref _captureHealthSessionCallbackCount) == 0 || maxGapMs >= 15000;
 
-            string message = FormattableString.Invariant(
+            string message = string.Create(CultureInfo.InvariantCulture,
                 $"[CaptureHealth][Session] status={(hasWarning ? "warning" : "ok")}, reason='{reason}', device='{_captureHealthDeviceName}', " +
                 $"elapsed={elapsedSeconds:F3}s, rawAudio={rawSeconds:F3}s, processedAudio={processedSeconds:F3}s, " +
                 $"deliveryDeficitEstimate={deliveryDeficitSeconds:F3}s, callbacks={System.Threading.Interlocked.Read(ref _captureHealthSessionCallbackCount)}, " +

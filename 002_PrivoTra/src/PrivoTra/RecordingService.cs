@@ -3,6 +3,7 @@ using System.Diagnostics;
 using PrivoTra.Services;
 using Windows.Media.Control;
 using Application = System.Windows.Application;
+using PrivoTra.Core.Models;
 
 namespace PrivoTra;
 
@@ -189,7 +190,7 @@ public partial class RecordingService : IDisposable
     private readonly object _libraryRefreshDebounceLock = new();
 
     private readonly object _earlyRecognitionResultLock = new();
-    private readonly Dictionary<string, (AcrRecognitionResult, string)> _earlyRecognitionByWavPath = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, (AcrRecognitionResult Result, string CoverPath)> _earlyRecognitionByWavPath = new(StringComparer.OrdinalIgnoreCase);
 
     private DateTime _lastAudibleTime = DateTime.Now;
     private readonly object _timerLock = new();
@@ -361,7 +362,7 @@ public partial class RecordingService : IDisposable
                 if (isRecordingActive)
                 {
                     _currentSegmentationIsSmtc = false;
-                    _currentSegmentationProfile = SnapshotProfile(_appSettings.TraditionalProfile);
+                    _currentSegmentationProfile = CloneRecordingProfile(_appSettings.TraditionalProfile);
                     ResetSilenceDeadlineTimer();
                     NotifyActiveSegmentationProfileIfChanged();
                     _smtcMonitor.UnlockEffectiveSession();
@@ -480,7 +481,7 @@ public partial class RecordingService : IDisposable
         }
 
         InitializeRecordingSequence();
-        ClearPreReadyBuffer(discardBufferedAudio: true);
+        ClearPreReadyBuffer();
         ResetWriterUnavailableWatch();
         ResetCaptureHealthSession(capture.WaveFormat.AverageBytesPerSecond, sourceTag);
         capture.DataAvailable += OnDataAvailable;

@@ -9,6 +9,7 @@ using System.Windows;
 using PrivoTra.Core.Data;
 using Microsoft.EntityFrameworkCore;
 using NAudio.Wave;
+using PrivoTra.Core.Models;
 
 namespace PrivoTra
 {

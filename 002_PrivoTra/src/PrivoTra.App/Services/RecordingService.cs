@@ -17,6 +17,7 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using Windows.Media.Control;
 using Windows.Storage.Streams;
+using PrivoTra.Core.Models;
 
 namespace PrivoTra
 {
@@ -79,6 +80,34 @@ namespace PrivoTra
                 _sharedBoundaryFrame = selectedFrame;
                 return noticeUtc.AddMilliseconds(-rewindMs);
             }
+        }
+
+        /// <summary>
+        /// Resolves the deferred boundary on the PCM retained around its notice and marks the
+        /// frame where the old file ends. Returns the cut time the next file starts from.
+        /// Caller holds _writerIoLock.
+        /// </summary>
+        private DateTime PlanPendingTransportBoundary(PendingTransportBoundary pending)
+        {
+            var deferred = _deferredPcmTail;
+            var active = writer;
+            var plan = pending.SongEvidence?.Search ?? pending.Search;
+            if (deferred == null || active == null || plan == null
+                || !ReferenceEquals(active, pending.Writer) || !ReferenceEquals(active, _deferredTailWriter))
+                return pending.Utc;
+
+            var format = active.WaveFormat;
+            var result = pending.ResolvedCut ?? SpytifyBoundaryFinder.Resolve(
+                deferred.Snapshot(), format.SampleRate, format.Channels, deferred.StartFrame, plan.Value);
+            pending.ResolvedCut = result;
+            long selectedFrame = deferred.StartFrame + result.Frame;
+            double rewindMs = (pending.Frame - selectedFrame) * 1000.0 / format.SampleRate;
+            LogService.Info(FormattableString.Invariant(
+                $"[TransportBoundary] source={pending.Source}, strategy={result.Reason}, rewindMs={rewindMs:F3}, quietDb={result.QuietDb:F2}, contrastDb={result.ContrastDb:F2}, bufferedBytes={deferred.BufferedBytes}"));
+            if (selectedFrame >= deferred.EndFrame)
+                return pending.Utc;
+            _sharedBoundaryFrame = selectedFrame;
+            return pending.Utc.AddMilliseconds(-rewindMs);
         }
 
         private ArraySegment<byte> DetachDeferredTail(
@@ -299,9 +328,7 @@ namespace PrivoTra
                     isSilent = true;  // 防止 OnDataAvailable 继续写入
                     if (!FinalizeActiveSegment(
                         FinalizeReason.SilenceTimer,
-                        discardRecording: true,
-                        discardIdentitySnapshot: false,
-                        releaseCaptureAfterSuccess: false))
+                        forceDiscard: true))
                     {
                         isSilent = false;
                         return;
@@ -369,7 +396,7 @@ namespace PrivoTra
         }
         private bool ShouldSkipCoverDownload(bool hasSmtcCover, CoverGlobalOverride globalOverride)
         {
-            if (globalOverride != CoverGlobalOverride.Auto)
+            if (globalOverride != CoverGlobalOverride.None)
             {
                 // Old override settings remain loadable but are ignored.
                 LogService.Info(
@@ -463,10 +490,15 @@ namespace PrivoTra
             }
         }
 
+        private bool IsSameTrackForSegmentation(MediaInfo? a, MediaInfo? b)
+        {
+            return IsSameSmtcTrackKey(a, b);
+        }
+
         private static bool CanUseSmtcInfoAsMediaChangeBoundary(
             MediaInfo info, MetadataStrength strength)
         {
-            return strength == MetadataStrength.Stable
+            return strength == MetadataStrength.Strong
                 && HasUsableSmtcTrackIdentity(info);
         }
 

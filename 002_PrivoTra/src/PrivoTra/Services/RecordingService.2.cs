@@ -1,4 +1,3 @@
-using PrivoTra.Encoding;
 using NAudio.Wave;
 using System;
 using System.Collections.Concurrent;
@@ -7,6 +6,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Windows.Media.Control;
+using PrivoTra.Core.Models;
 
 namespace PrivoTra
 {
@@ -109,7 +109,7 @@ namespace PrivoTra
         private bool TryAwaitSmtcFirstIdentityObservation(MediaChangedEventArgs change)
         {
             if (change.SourceSession == null
-                || change.Kind != SegmentBoundaryKind.StartupOrNewEpoch
+                || change.Kind != MediaChangeKind.TrackChanged
                 || change.Strength != MetadataStrength.Strong
                 || !_currentSegmentationIsSmtc
                 || writer == null
@@ -593,7 +593,7 @@ namespace PrivoTra
             return false;
         }
 
-        private void CacheSmtcMetadataSample(MediaInfo info, bool updateSourceAppId)
+        private void CacheSmtcMetadataSample(MediaInfo info, bool updateSourceAppId = true)
         {
             // Reject a cover that is not the current track at its capture time.
             // Anchor to the accepted identity only—over-stripping unrelated
@@ -770,7 +770,7 @@ namespace PrivoTra
                 _silenceFallbackWriter = expectedWriter;
                 _currentSegmentationIsSmtc = false;
                 _currentSegmentationProfile =
-                    SnapshotProfile(_appSettings.TraditionalProfile);
+                    CloneRecordingProfile(_appSettings.TraditionalProfile);
             }
             else if (!fallback
                 && ReferenceEquals(
@@ -923,7 +923,7 @@ namespace PrivoTra
 
                 var startupSession = await GetCurrentSessionAsync();
                 if (startupSession == null) return null;
-                var fetch = GetCurrentSmtcMetadataAsync(startupSession);
+                var fetch = GetCurrentSmtcInfoAsync(startupSession);
                 if (await Task.WhenAny(fetch, Task.Delay(800)) != fetch)
                     return null;
                 MediaInfo observed = await fetch;
@@ -988,7 +988,7 @@ namespace PrivoTra
             }
 
             _currentSegmentationIsSmtc = true;
-            _currentSegmentationProfile = SnapshotProfile(_appSettings.SmtcProfile);
+            _currentSegmentationProfile = CloneRecordingProfile(_appSettings.SmtcProfile);
             ResetSilenceDeadlineTimer();
 
             // Upgrade re-enables SMTC strictness: lock the effective session so

@@ -15,6 +15,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Win32;
 using NAudio.Wave;
 using Point = System.Windows.Point;
+using PrivoTra.Core.Models;
 
 namespace PrivoTra
 {
@@ -95,6 +96,30 @@ namespace PrivoTra
             }
         }
 
+        private string GetCoversPath()
+        {
+            string path = Path.Combine(_appSettings.OutputPath, "Covers");
+            Directory.CreateDirectory(path);
+            return path;
+        }
+
+        private static bool IsValidDownloadedCover(string url, byte[] imageBytes, out int width, out int height)
+        {
+            if (!ImageHelper.TryGetImageDimensions(imageBytes, out width, out height))
+            {
+                LogService.Warning($"[Cover] Downloaded data is not a readable image ({imageBytes?.Length ?? 0} bytes): {url}");
+                return false;
+            }
+
+            if (width < MinValidCoverDimensionPixels || height < MinValidCoverDimensionPixels)
+            {
+                LogService.Warning($"[Cover] Downloaded image too small ({width}x{height}): {url}");
+                return false;
+            }
+
+            return true;
+        }
+
         private void AsyncDownloadCoverForTrack(int trackId, AcrRecognitionResult result,
             bool skipCoverDownload = false, bool allowCoverOverride = false)
         {
@@ -130,8 +155,8 @@ namespace PrivoTra
                     var(enrichedCoverPath, enrichment) = await EnrichAndDownloadCoverAsync(result,
                         skipCoverDownload || isUserManualCover, // Skip online download if a cover file exists
                         false, false,
-                        enrichOnly: true,
-                        needsOwnCover: playerCover && !skipCoverDownload);
+                        allowSmartArtistFallback: true,
+                        verifyCoverIdentity: playerCover && !skipCoverDownload);
                     var coverPath = enrichedCoverPath;
 
                     // Player covers are only a fallback: look for a verified upgrade.
@@ -254,7 +279,7 @@ namespace PrivoTra
                     ? expectedTrack == null || existingCoverWasRead
                     : !(hasUsableOldCover || track.CoverSource == "Manual") ||
                       (existingCoverWasRead &&
-                       CoverUpgradePolicy.CanReplace(track.CoverSource, track.CoverArtUrl, expectedTrack?.CoverArtUrl, customCoverOverride: false) &&
+                       CoverUpgradePolicy.CanReplace(track.CoverSource, track.CoverArtUrl, expectedTrack?.CoverArtUrl, manual: false) &&
                        CoverUpgradePolicy.IsAcceptedReplacement(track.CoverArtUrl, coverPath, coverEvidence, track.Title, track.Artist, track.Album));
                 if (!acceptCover)
                 {
@@ -644,8 +669,8 @@ namespace PrivoTra
             }
         }
 
-        private bool RequestCutWithBoundarySignal(CutTriggerSource triggerSource, MediaInfo? meta,
-            MediaInfo? boundaryGuardMeta, BoundarySignalTiming? boundarySignal)
+        private bool RequestCutWithBoundarySignal(CutTriggerSource triggerSource, MediaInfo? meta = null,
+            MediaInfo? boundaryGuardMeta = null, BoundarySignalTiming? boundarySignal = null)
         {
             lock (_audioEventGate)
             {
@@ -787,10 +812,10 @@ namespace PrivoTra
 
             FinalizeReason finalizeReason = triggerSource switch
             {
-                CutTriggerSource.PauseStop => FinalizeReason.PauseStop,
-                CutTriggerSource.Timeline => FinalizeReason.Timeline,
+                CutTriggerSource.PauseStop => FinalizeReason.SmtcPauseStop,
+                CutTriggerSource.Timeline => FinalizeReason.TimelineJump,
                 CutTriggerSource.Silence => FinalizeReason.SilenceTimer,
-                _ => FinalizeReason.MediaChange
+                _ => FinalizeReason.SmtcMediaChanged
             };
 
             bool finalized;

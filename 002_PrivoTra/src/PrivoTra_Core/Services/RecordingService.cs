@@ -149,7 +149,7 @@ namespace PrivoTra
 
         private long _lastFinalizedSegmentId = 0;
 
-        private FinalizeReason _lastFinalizeReason = FinalizeReason.None;
+        private FinalizeReason _lastFinalizeReason = FinalizeReason.Unknown;
         private AcrCloudService? _acrService;
         private AppSettings? _appSettings;
         private readonly IAudioDeviceManager _deviceManager;

@@ -8,10 +8,27 @@ namespace PrivoTra.Core.Models
     public class VolumeChangedEventArgs : EventArgs
     {
         public float PeakVolume { get; }
+        public float LeftPeak { get; }
+        public float RightPeak { get; }
+        public bool IsSilent { get; }
+        public float RawPeak { get; }
+        public float RawLeftPeak { get; }
+        public float RawRightPeak { get; }
 
         public VolumeChangedEventArgs(float peakVolume)
         {
             PeakVolume = peakVolume;
+        }
+
+        public VolumeChangedEventArgs(float peakVolume, float leftPeak, float rightPeak, bool isSilent, float rawPeak, float rawLeftPeak, float rawRightPeak)
+        {
+            PeakVolume = peakVolume;
+            LeftPeak = leftPeak;
+            RightPeak = rightPeak;
+            IsSilent = isSilent;
+            RawPeak = rawPeak;
+            RawLeftPeak = rawLeftPeak;
+            RawRightPeak = rawRightPeak;
         }
     }
 
@@ -37,7 +54,8 @@ namespace PrivoTra.Core.Models
     {
         Normal,
         Persistent,
-        Error
+        Error,
+        ApplicationSourceUnavailable
     }
 
     /// <summary>

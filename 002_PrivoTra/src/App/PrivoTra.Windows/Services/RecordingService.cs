@@ -12,7 +12,6 @@ using Newtonsoft.Json.Linq;
 using System.Xml.Linq;
 using System.Text.RegularExpressions;
 using PrivoTra.Services;
-using PrivoTra.Models;
 
 namespace PrivoTra
 {
@@ -69,7 +68,7 @@ namespace PrivoTra
                     if (_pendingTransportBoundary != null)
                     {
                         if (e.Info != null
-                            && (e.Kind == MediaChangeKind.IdentityChanged || e.Kind == MediaChangeKind.BoundaryPulse)
+                            && (e.Kind == MediaChangeKind.TrackChanged || e.Kind == MediaChangeKind.BoundaryPulse)
                             && !TryRejectSmtcEventBySourceGuard(nowUtc, e.Info))
                         {
                             TryMergePendingSongBoundary(
@@ -305,7 +304,7 @@ namespace PrivoTra
                         }
 
                         LogService.Info($"[Recording] SMTC {status} signal received. Immediate split (Pause-to-Cut).");
-                        var cut = RequestCut(CutTriggerSource.PauseStop, incomingIdentity, sourceSession: null);
+                        var cut = RequestCut(CutTriggerSource.PauseStop, incomingIdentity);
                         _pendingTransportBoundary = null;
                         if (cut)
                         {
@@ -369,7 +368,7 @@ namespace PrivoTra
 
             _earlySmtcDowngradeAppliedForCurrentFile = true;
             _currentSegmentationIsSmtc = false;
-            _currentSegmentationProfile = SnapshotProfile(_appSettings.TraditionalProfile);
+            _currentSegmentationProfile = CloneRecordingProfile(_appSettings.TraditionalProfile);
             ResetSilenceDeadlineTimer();
             NotifyActiveSegmentationProfileIfChanged();
             if (!_recordingSmtcSourceLockActive)
@@ -389,6 +388,11 @@ namespace PrivoTra
             _lastSmtcUpdateSourceAppId = null;
             return true;
         }
+
+        // 提前增强的状态：已触发 / 已补专辑信息 / 已补封面
+        private const int EarlySmtcEnrichStateTriggered = 1;
+        private const int EarlySmtcEnrichStateAlbum = 2;
+        private const int EarlySmtcEnrichStateCover = 3;
 
         private bool IsSmtcEnrichmentKeyCurrent(string wavPath, string expectedKey)
         {
@@ -482,7 +486,7 @@ namespace PrivoTra
                         AlbumArtist = infoSnapshot.AlbumArtist ?? "",
                         Year = "",
                         Genre = "",
-                        Artists = ArtistMetadata.GetTagPerformers(infoSnapshot.Artist),
+                        Artists = ArtistMetadata.GetTagPerformers(infoSnapshot.Artist, null),
                         TrackNumber = infoSnapshot.TrackNumber > 0 ? infoSnapshot.TrackNumber : null,
                         Source = "SMTC",
                         AcrCoverUrl = ""
@@ -631,9 +635,9 @@ namespace PrivoTra
             TrySetCurrentSegmentMetadata(
                 info,
                 reason,
-                metadataLayoutReady: true,
-                overwriteExisting: true,
-                allowLockedIdentityReplacement: true);
+                forceNew: true,
+                allowCoverOnlyMerge: true,
+                allowStrongMerge: true);
             _currentSegmentContext?.Playback.ClearTentativeStartup();
             info = _currentRecordingMetadata;
             var sourceCover = SaveSmtcCoverForCurrentWavIfAvailable(info);
@@ -683,7 +687,7 @@ namespace PrivoTra
             }
 
             LogService.Info($"[Recording] SMTC recovery detected during Traditional mode. Triggering recovery split. '{baselineIdentity.Title}' -> '{info.Title}'");
-            if (RequestCutWithBoundarySignal(CutTriggerSource.MediaChange, info, sourceSession: null, boundarySignal))
+            if (RequestCutWithBoundarySignal(CutTriggerSource.MediaChange, info, boundaryGuardMeta: null, boundarySignal))
             {
                 MarkSmtcKeepAlive(DateTime.UtcNow, "Cut:MediaChangeRecovery");
                 TryUpgradeToSmtcProfileAfterConfirmation("after SMTC recovery split");
@@ -716,9 +720,9 @@ namespace PrivoTra
                     TrySetCurrentSegmentMetadata(
                         info,
                         "EarlyUpgradeBind",
-                        metadataLayoutReady: true,
-                        overwriteExisting: true,
-                        allowLockedIdentityReplacement: true);
+                        forceNew: true,
+                        allowCoverOnlyMerge: true,
+                        allowStrongMerge: true);
                     if (previousIdentity != null)
                     {
                         TryApplyEarlyRecordingPreviewCorrection(this.currentWavPath, info, ageSec, "EarlyUpgradeBind", previousIdentity);

@@ -90,6 +90,55 @@ namespace PrivoTra
             return GeneratedTrackTitle.TryParseNumber(title);
         }
 
+        // Windows 文件名不允许的字符
+        private static readonly char[] InvalidFilenameChars = "\\/:*?\"<>|".ToCharArray();
+
+        private static string SanitizeFilename(string? name)
+        {
+            if (string.IsNullOrWhiteSpace(name))
+            {
+                return string.Empty;
+            }
+
+            var chars = name
+                .Select(c => char.IsControl(c) || InvalidFilenameChars.Contains(c) ? '_' : c)
+                .ToArray();
+            return new string(chars).Trim().TrimEnd('.', ' ');
+        }
+
+        private static string TruncateWithHash(string value, int maxLength)
+        {
+            if (string.IsNullOrEmpty(value) || value.Length <= maxLength)
+            {
+                return value;
+            }
+
+            var hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(value)))
+                .Substring(0, 8)
+                .ToLowerInvariant();
+            return value.Substring(0, maxLength - hash.Length - 1).TrimEnd(' ', '.', '-') + "_" + hash;
+        }
+
+        private bool ShouldUseUnidentifiedFilenamePattern(string? artist, string? title)
+        {
+            return FilenamePatternRules.ShouldUseUnidentifiedPattern(artist, title, _appSettings.PlaceholderUnknownTitle);
+        }
+
+        private string GenerateFilenameFromMetadata(RecordedTrack track)
+        {
+            bool hasIdentity = !ShouldUseUnidentifiedFilenamePattern(track.Artist, track.Title);
+            return GenerateFilename(
+                track.Artist,
+                track.Title,
+                track.Album,
+                track.Year,
+                track.Genre,
+                ResolveFilenameTrackNumber(track.Title, track.TrackNumber, hasIdentity),
+                track.DiscNumber,
+                track.DateAdded,
+                track.RecordingSequence);
+        }
+
         private string RenameTrackFile(RecordedTrack track)
         {
             try
@@ -787,6 +836,94 @@ namespace PrivoTra
                 };
                 LogService.Info($"[TransportBoundary] source={source} accepted as candidate; awaiting surrounding PCM.");
                 return true;
+            }
+        }
+
+        /// <summary>
+        /// A Closed status can arrive while the player hands over to the next song: keep the
+        /// recording running and let the surrounding PCM decide the cut, as for a song boundary.
+        /// </summary>
+        private bool TryDeferClosedBoundary(MediaInfo? identity)
+        {
+            if (_pendingTransportBoundary != null)
+            {
+                return true;
+            }
+
+            return TryDeferSongBoundary(CutTriggerSource.PauseStop, identity, GetBoundarySignal(CutTriggerSource.PauseStop));
+        }
+
+        /// <summary>Joins a second SMTC notice for the same song change into the pending boundary.</summary>
+        private void TryMergePendingSongBoundary(CutTriggerSource source, MediaInfo? guard, object? mediaSession)
+        {
+            lock (_writerIoLock)
+            {
+                var pending = _pendingTransportBoundary;
+                if (pending == null)
+                {
+                    return;
+                }
+
+                if (guard != null && HasUsableSmtcTrackIdentity(guard))
+                {
+                    pending.GuardIdentity = guard;
+                }
+
+                if (pending.SongEvidence == null || writer == null || _deferredPcmTail == null || !ReferenceEquals(writer, _deferredTailWriter))
+                {
+                    return;
+                }
+
+                var plan = CreateSpytifyBoundaryPlan(_deferredPcmTail, writer, DateTime.UtcNow);
+                string merge = pending.SongEvidence.Merge(source, plan);
+                LogService.Info($"[TransportBoundary] source={source} merged into pending {pending.Source} boundary: {merge}, session={(mediaSession != null ? "Y" : "N")}");
+            }
+        }
+
+        /// <summary>
+        /// Completes a deferred song boundary once the PCM after the notice has arrived:
+        /// the cut then lands on the quiet point the search plan finds.
+        /// </summary>
+        private void CompletePendingTransportBoundary()
+        {
+            var pending = _pendingTransportBoundary;
+            if (pending == null || _completingTransportBoundary)
+            {
+                return;
+            }
+
+            long bufferedEndFrame;
+            lock (_writerIoLock)
+            {
+                if (writer == null || !ReferenceEquals(writer, pending.Writer)
+                    || _deferredPcmTail == null || !ReferenceEquals(_deferredTailWriter, pending.Writer))
+                {
+                    // The writer was closed by another path; the boundary is obsolete.
+                    _pendingTransportBoundary = null;
+                    return;
+                }
+                bufferedEndFrame = _deferredPcmTail.EndFrame;
+            }
+
+            long requiredFrame = pending.SongEvidence?.Search.Hi ?? pending.Search?.Hi ?? pending.Frame;
+            if (bufferedEndFrame < requiredFrame)
+            {
+                return;
+            }
+
+            _completingTransportBoundary = true;
+            try
+            {
+                bool cut = RequestCutCore(pending.Source, pending.GuardIdentity, pending.GuardIdentity, pending.Signal);
+                LogService.Info($"[TransportBoundary] source={pending.Source} completed. cut={cut}, {GetCurrentSegmentDebugTag()}");
+            }
+            finally
+            {
+                _completingTransportBoundary = false;
+                if (ReferenceEquals(_pendingTransportBoundary, pending))
+                {
+                    _pendingTransportBoundary = null;
+                }
             }
         }
     }

@@ -13,14 +13,6 @@ public enum PlaceholderTarget
     Converting
 }
 
-public enum StatusMessageType
-{
-    Normal,
-    Persistent,
-    Error,
-    ApplicationSourceUnavailable
-}
-
 public enum UpsellAction
 {
     None,

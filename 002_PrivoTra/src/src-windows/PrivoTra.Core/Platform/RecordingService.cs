@@ -39,7 +39,7 @@ namespace PrivoTra
         private bool CanTrustSmtcFallback(CutTriggerSource trigger, MediaInfo? meta, DateTime nowUtc, out string reason)
         {
             reason = string.Empty;
-            if (trigger == CutTriggerSource.Audible)
+            if (trigger == CutTriggerSource.Silence)
             {
                 return true;
             }
@@ -108,7 +108,7 @@ namespace PrivoTra
         {
             reason = string.Empty;
             var nowUtc = DateTime.UtcNow;
-            if (triggerSource == CutTriggerSource.Audible)
+            if (triggerSource == CutTriggerSource.Silence)
             {
                 return true;
             }
@@ -278,6 +278,38 @@ namespace PrivoTra
             RecordCaptureHealthWrite(count);
             TryCaptureEarlyRecognitionProbe(buffer, offset, count);
             TryCaptureLateRecognitionProbe(buffer, offset, count);
+        }
+
+        /// <summary>
+        /// SMTC segmentation keeps the newest PCM in a deferred tail before it reaches the file,
+        /// so a late song-change notice can still move the cut back to the real boundary.
+        /// Caller holds _writerIoLock.
+        /// </summary>
+        private void BufferOrPersistAudio(IAudioFileWriter w, byte[] buffer, int offset, int count)
+        {
+            var format = w.WaveFormat;
+            if (_currentSegmentationIsSmtc && IsFloat32WaveFormat(format) && count % format.BlockAlign == 0)
+            {
+                if (_deferredPcmTail == null || !ReferenceEquals(_deferredTailWriter, w))
+                {
+                    _deferredPcmTail = new DeferredPcmTail(format.SampleRate, format.Channels);
+                    _deferredTailWriter = w;
+                }
+
+                _deferredPcmTail.Append(buffer, offset, count, (data, start, length) => PersistAudioBytes(w, data, start, length));
+                return;
+            }
+
+            // Leaving SMTC segmentation: the retained tail goes to the file first, in capture order.
+            var deferred = _deferredPcmTail;
+            if (deferred != null && ReferenceEquals(_deferredTailWriter, w))
+            {
+                deferred.DrainTo(deferred.EndFrame, (data, start, length) => PersistAudioBytes(w, data, start, length));
+                _deferredPcmTail = null;
+                _deferredTailWriter = null;
+            }
+
+            PersistAudioBytes(w, buffer, offset, count);
         }
 
         private static void ApplyRecordingGain(WaveFormat wf, byte[] buffer, int offset, int count, double gainDb)
@@ -494,14 +526,13 @@ namespace PrivoTra
                 sampleRate,
                 tail.EndFrame,
                 tail.StartFrame,
-                shiftOriginFrame: playbackOriginFrame,
-                boundaryOriginFrame: playbackOriginFrame,
-                transportLengthFrames: playbackLengthFrames,
-                seedColdBoundary: false);
+                origin: playbackOriginFrame,
+                sound: playbackOriginFrame,
+                length: playbackLengthFrames,
+                paused: false);
             if (!plan.Natural)
             {
-                var capped = plan;
-                capped.Hi = tail.EndFrame + (long)sampleRate * 650 / 1000;
+                var capped = plan with { Hi = tail.EndFrame + (long)sampleRate * 650 / 1000 };
                 return capped;
             }
 
@@ -539,7 +570,7 @@ namespace PrivoTra
             }
 
             return waveFormat is WaveFormatExtensible extensible &&
-                   extensible.SubFormat == NAudio.Dmo.AudioMediaSubtypes.MEDIASUBTYPE_IEEE_FLOAT;
+                   extensible.SubFormat == NAudio.Wave.AudioMediaSubtypes.MEDIASUBTYPE_IEEE_FLOAT;
         }
 
         private CaptureFormatMode GetCaptureFormatMode()

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
+using PrivoTra.Core.Models;
 
 namespace PrivoTra
 {
@@ -128,7 +129,7 @@ namespace PrivoTra
                 return false;
             }
 
-            bool success = await UpdateCoverOnlyAsync(trackId, localCoverPath, enrichment, promoteHdLinks: true, sourceTrackForHdMetadata: track);
+            bool success = await UpdateCoverOnlyAsync(trackId, localCoverPath, enrichment, allowCoverOverride: true, expectedTrack: track);
             await UpdateTrackStatusAsync(trackId, success ? "Cover ✓" : "Cover ✗");
             LogService.Info($"[Cover][ManualRefresh] Result={(success ? "Applied" : "UpdateFailed")}. Track={trackId}, coverPath='{localCoverPath}', source='{enrichment?.Source}', foundAlbum='{enrichment?.Album}'");
             if (success)
@@ -613,6 +614,25 @@ namespace PrivoTra
                 _coverCache[cacheKey] = fallbackUrl;
             }
             return fallbackCoverPath;
+        }
+
+        /// <summary>Spaces metadata/cover API requests by ApiRateLimitSeconds across all callers.</summary>
+        private async Task RateLimitAsync()
+        {
+            TimeSpan gap = TimeSpan.FromSeconds(Math.Max(0, _appSettings.ApiRateLimitSeconds));
+            TimeSpan wait;
+            lock (_rateLimitLock)
+            {
+                DateTime now = DateTime.UtcNow;
+                DateTime next = _lastApiRequestTime + gap;
+                wait = next > now ? next - now : TimeSpan.Zero;
+                _lastApiRequestTime = wait > TimeSpan.Zero ? next : now;
+            }
+
+            if (wait > TimeSpan.Zero)
+            {
+                await Task.Delay(wait);
+            }
         }
     }
 }
