@@ -881,5 +881,60 @@ public partial class RecordingService : IDisposable
         }, token);
         RegisterBackgroundTask(longRecordingTask);
     }
+    /// <summary>A long recording saved as one track per WAV part ("Track NN Part k").</summary>
+    private async Task PersistMultipartLongRecordingAsync(List<LongRecordingChunk> chunks, int baseRecordingSequence, CancellationToken cancellationToken)
+    {
+        ReserveRecordingSequenceAtLeast(baseRecordingSequence);
+        var exportProfile = ResolveExportProfileSnapshot(null);
+        for (int index = 0; index < chunks.Count; index++)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            var chunk = chunks[index];
+            string part = $" Part {index + 1}";
+            string? converted = await ConvertWavToOutputFormatAsync(chunk.WavPath, chunk.Duration.TotalSeconds, exportProfile, cancellationToken);
+            if (converted == null)
+                throw new IOException($"Long recording part {index + 1} could not be converted.");
+
+            await SaveLongRecordingTrackAsync(converted, chunk.WavPath, part, baseRecordingSequence,
+                chunk.Duration.TotalSeconds, chunk.SegmentStartUtc, chunk.SegmentEndUtc);
+        }
+    }
+
+    /// <summary>A long recording joined from its WAV parts into one track.</summary>
+    private async Task PersistCombinedLongRecordingAsync(List<LongRecordingChunk> chunks, int baseRecordingSequence, CancellationToken cancellationToken)
+    {
+        ReserveRecordingSequenceAtLeast(baseRecordingSequence);
+        // ffmpeg joins the parts through a concat list beside them (relative names keep the list "safe").
+        string listPath = Path.Combine(Path.GetDirectoryName(chunks[0].WavPath)!, $"long_{Guid.NewGuid():N}.ffconcat");
+        await File.WriteAllTextAsync(listPath, "ffconcat version 1.0\n"
+            + string.Concat(chunks.Select(chunk => $"file '{Path.GetFileName(chunk.WavPath)}'\n")), cancellationToken);
+        try
+        {
+            double durationSeconds = chunks.Sum(chunk => chunk.Duration.TotalSeconds);
+            string? converted = await ConvertWavToOutputFormatAsync(listPath, durationSeconds, ResolveExportProfileSnapshot(null),
+                cancellationToken, formatSourceWavPath: chunks[0].WavPath);
+            if (converted == null)
+                throw new IOException("Long recording could not be converted.");
+
+            await SaveLongRecordingTrackAsync(converted, null, "", baseRecordingSequence,
+                durationSeconds, chunks[0].SegmentStartUtc, chunks[^1].SegmentEndUtc);
+        }
+        finally
+        {
+            try { File.Delete(listPath); } catch (Exception) { }
+        }
+    }
+
+    private async Task SaveLongRecordingTrackAsync(string convertedPath, string? wavPath, string part, int recordingSequence,
+        double durationSeconds, DateTime? segmentStartUtc, DateTime? segmentEndUtc)
+    {
+        var identity = new AcrRecognitionResult { Success = false, Title = $"Track {recordingSequence:D2}{part}", Artist = "", Album = "" };
+        string baseName = GenerateFilename("", identity.Title, "", "", "", recordingSequence, null,
+            segmentStartUtc?.ToLocalTime() ?? DateTime.Now, recordingSequence) + part;
+        var track = await SaveTrackToLibraryAsync(convertedPath, wavPath, baseName, identity, false, "Unidentified", "",
+            recordingSequence, durationSeconds, segmentStartUtc, segmentEndUtc, NewCorrelationId());
+        if (track == null)
+            throw new IOException("Long recording could not be saved.");
+    }
     #endregion
 }

@@ -285,7 +285,7 @@ namespace PrivoTra
             string? fallbackPath = null;
             AcrRecognitionResult fallbackResult = new AcrRecognitionResult { Success = false };
 
-            await MarkTrackPendingAsync(trackId);
+            await UpdateTrackStatusAsync(trackId, "Pending");
             RaiseLibraryShouldRefresh();
 
             string[] candidates = EnumeratePostSaveRecognitionCandidates(opusPath, associatedWavPath);
@@ -322,7 +322,7 @@ namespace PrivoTra
             if (!fallbackResult.Success)
             {
                 LogService.Info($"[Recognition] Post-save fallback no match. TrackId={trackId}");
-                await MarkTrackFailedAsync(trackId);
+                await UpdateTrackStatusAsync(trackId, "Failed");
                 RaiseLibraryShouldRefresh();
                 return;
             }
@@ -333,6 +333,45 @@ namespace PrivoTra
 
             await HandleRecognizedTrackAsync(track, fallbackResult, "", fallbackEvidencePath);
             LogService.Info($"[Recognition] Post-save fallback identified Track {trackId}: {fallbackResult.Artist} - {fallbackResult.Title}");
+        }
+
+        /// <summary>The lossless WAV saved beside a converted track (in its WAV subfolder or next to it).</summary>
+        private static string? TryFindAssociatedPostSaveWav(string audioPath)
+        {
+            string? directory = Path.GetDirectoryName(audioPath);
+            if (string.IsNullOrEmpty(directory) || string.Equals(Path.GetExtension(audioPath), ".wav", StringComparison.OrdinalIgnoreCase))
+                return null;
+
+            string wavName = Path.GetFileNameWithoutExtension(audioPath) + ".wav";
+            foreach (var candidate in new[] { Path.Combine(directory, "WAV", wavName), Path.Combine(directory, wavName) })
+            {
+                if (File.Exists(candidate))
+                    return candidate;
+            }
+            return null;
+        }
+
+        /// <summary>Files to recognize after save: the lossless WAV first, then the converted track.</summary>
+        private static string[] EnumeratePostSaveRecognitionCandidates(string audioPath, string? associatedWavPath)
+        {
+            return new[] { associatedWavPath, audioPath }
+                .Where(path => !string.IsNullOrWhiteSpace(path) && File.Exists(path))
+                .Select(path => path!)
+                .Distinct(StringComparer.OrdinalIgnoreCase)
+                .ToArray();
+        }
+
+        /// <summary>Applies a recognition of an already saved track: enrich, tag and rename, then lyrics and cover.</summary>
+        private async Task HandleRecognizedTrackAsync(RecordedTrack track, AcrRecognitionResult result, string coverPath, string? evidencePath)
+        {
+            await EnrichAndDownloadCoverAsync(result, true, false, false, true, false);
+            result.Artist = MergeFeaturedArtistsFromTitle(result.Artist, result.Title);
+            if (!await UpdateTagsAndRenameAsync(track.Id, result, coverPath, evidencePath))
+                return;
+
+            RaiseLibraryShouldRefresh();
+            _ = DownloadLyricsAsync(track.Id, result.Artist, result.Title, result.Album);
+            AsyncDownloadCoverForTrack(track.Id, result, false, false);
         }
     }
 }

@@ -212,6 +212,27 @@ namespace PrivoTra
             }
         }
 
+        /// <summary>Converts a raw probe WAV into the mono 16 kHz WAV the recognizers take.</summary>
+        private async Task<string?> ConvertToRecognitionWavAsync(string rawWavPath)
+        {
+            string directory = Path.Combine(Path.GetTempPath(), "PrivoTra");
+            Directory.CreateDirectory(directory);
+            string recognitionWav = Path.Combine(directory, $"probe_recognition_{Guid.NewGuid():N}.wav");
+            var (exitCode, stderr) = await RunFfmpegAsync(
+                ResolveFfmpegPath(),
+                $"-y -nostdin -i \"{rawWavPath}\" -ac 1 -ar 16000 -c:a pcm_s16le \"{recognitionWav}\"",
+                30_000,
+                _cancellationTokenSource.Token);
+            if (exitCode == 0 && File.Exists(recognitionWav))
+            {
+                return recognitionWav;
+            }
+
+            LogService.Warning($"[Probe] Recognition WAV could not be made (rc={exitCode}): {stderr}");
+            try { if (File.Exists(recognitionWav)) File.Delete(recognitionWav); } catch { }
+            return null;
+        }
+
         private void TryCaptureLateRecognitionProbe(byte[] buffer, int offset, int count)
         {
             // ✅ Late probe: segment has >= ~48s → collect audio until ~60s, then recognize the 12s window

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
@@ -392,6 +393,180 @@ namespace PrivoTra
             return localCoverPath;
         }
 
+        /// <summary>
+        /// Save path of a closed segment: settle its identity (final identity, SMTC, or a recognition that
+        /// runs while ffmpeg converts), convert it, and put the tagged file and its row into the library.
+        /// </summary>
+        private async Task ConvertAndRecognizeAsync(
+            string wavFilePath,
+            string correlationId,
+            TimeSpan duration,
+            MediaInfo? smtcInfo,
+            DateTime? segmentStartUtc,
+            DateTime segmentEndUtc,
+            RecordingProfile exportProfile,
+            CancellationToken cancellationToken)
+        {
+            double durationSeconds = duration.TotalSeconds;
+            bool recognitionEnabled = !_appSettings.DisableAutomaticSongRecognition;
+            string? clipPath = null;
+            string? convertedPath = null;
+            try
+            {
+                TryApplyFinalIdentityForConverting(wavFilePath, correlationId, ref smtcInfo, out string localCoverPath,
+                    out _, out Task<AcrRecognitionResult> recognitionTask);
+                bool hasSmtcIdentity = recognitionTask == null && smtcInfo != null
+                    && !string.IsNullOrWhiteSpace(smtcInfo.Title) && !string.IsNullOrWhiteSpace(smtcInfo.Artist);
+
+                AcrRecognitionResult result = new AcrRecognitionResult { Success = false };
+                if (hasSmtcIdentity)
+                {
+                    (result, localCoverPath) = await ResolveSmtcIdentityForSaveAsync(wavFilePath, durationSeconds, smtcInfo!, localCoverPath, cancellationToken);
+                }
+                else if (recognitionTask == null && TryTakeEarlyRecognitionForWav(wavFilePath, out var earlyResult, out var earlyCover))
+                {
+                    localCoverPath = earlyCover;
+                    PublishConvertingPreview(earlyResult.Title, earlyResult.Artist, earlyResult.Album, earlyCover, correlationId, wavFilePath, earlyResult.Source);
+                    recognitionTask = Task.FromResult(earlyResult);
+                }
+                else if (recognitionTask == null && recognitionEnabled)
+                {
+                    // The clip is cut before conversion so recognition runs beside ffmpeg.
+                    clipPath = await CreateShazamWavClipAsync(wavFilePath, durationSeconds, null, "primary");
+                    if (clipPath != null)
+                    {
+                        recognitionTask = RecognizeClipUnderLockAsync(clipPath, duration, wavFilePath, correlationId, cancellationToken);
+                    }
+                }
+
+                convertedPath = await ConvertWavToOutputFormatAsync(wavFilePath, durationSeconds, exportProfile, cancellationToken);
+                bool recognitionAttempted = recognitionTask != null;
+                if (recognitionTask != null)
+                {
+                    result = await recognitionTask;
+                }
+
+                if (convertedPath == null)
+                {
+                    LogService.Error($"[Save] Conversion failed; WAV kept for recovery: '{wavFilePath}'");
+                    SaveFailed?.Invoke(this, new SaveFailedEventArgs { TempFilePath = wavFilePath, TargetPath = "", ErrorType = "ConversionFailed" });
+                    return;
+                }
+
+                int recordingSequence = ConsumeReservedRecordingSequenceForSave(correlationId);
+                bool identified = result.Success && !string.IsNullOrWhiteSpace(result.Title) && !string.IsNullOrWhiteSpace(result.Artist);
+                if (identified)
+                {
+                    result.Artist = MergeFeaturedArtistsFromTitle(result.Artist, result.Title);
+                    if (string.IsNullOrWhiteSpace(localCoverPath) && recognitionEnabled)
+                    {
+                        (localCoverPath, _) = await EnrichAndDownloadCoverAsync(result);
+                    }
+                }
+                else
+                {
+                    result = new AcrRecognitionResult
+                    {
+                        Success = false,
+                        Title = $"Track {recordingSequence:D2}",
+                        Artist = "",
+                        Album = ""
+                    };
+                }
+
+                // Recognition that could not run before saving is tried on the saved files.
+                bool postSaveRecognition = !identified && recognitionEnabled && !recognitionAttempted;
+                string status = identified ? "Identified"
+                    : postSaveRecognition ? "Pending"
+                    : recognitionAttempted ? "Failed" : "Unidentified";
+                string baseName = GenerateFilename(result.Artist, result.Title, result.Album, result.Year, result.Genre,
+                    ResolveFilenameTrackNumber(result.Title, result.TrackNumber, identified), result.DiscNumber,
+                    segmentStartUtc?.ToLocalTime() ?? DateTime.Now, recordingSequence);
+
+                var track = await SaveTrackToLibraryAsync(convertedPath, wavFilePath, baseName, result, identified, status,
+                    localCoverPath, recordingSequence, durationSeconds, segmentStartUtc, segmentEndUtc, correlationId);
+                if (track == null)
+                {
+                    return;
+                }
+                convertedPath = null;
+
+                if (identified && recognitionEnabled)
+                {
+                    _ = DownloadLyricsAsync(track.Id, result.Artist, result.Title, result.Album);
+                    AsyncDownloadCoverForTrack(track.Id, result, false, false);
+                }
+                else if (postSaveRecognition)
+                {
+                    await TryIdentifyAfterSaveFallbackAsync(track.Id, cancellationToken);
+                }
+            }
+            finally
+            {
+                if (!string.IsNullOrEmpty(clipPath) && File.Exists(clipPath))
+                {
+                    try { File.Delete(clipPath); } catch (Exception ex) { LogService.Error("Failed to delete temp recognition clip", ex); }
+                }
+                if (!string.IsNullOrEmpty(convertedPath) && File.Exists(convertedPath))
+                {
+                    try { File.Delete(convertedPath); } catch (Exception ex) { LogService.Error("Failed to delete temp converted file", ex); }
+                }
+            }
+
+            CompleteNormalRecognitionServiceSession(wavFilePath);
+        }
+
+        /// <summary>
+        /// SMTC identity of a segment before saving: cleaned artist, player cover and early enrichment;
+        /// an identity no catalogue confirms gives way to audio recognition when that finds the song.
+        /// </summary>
+        private async Task<(AcrRecognitionResult Result, string CoverPath)> ResolveSmtcIdentityForSaveAsync(
+            string wavFilePath,
+            double durationSeconds,
+            MediaInfo smtcInfo,
+            string localCoverPath,
+            CancellationToken cancellationToken)
+        {
+            var (isDirty, cleanArtist) = InspectSmtcArtistForDirtyCandidate(smtcInfo);
+            if (isDirty)
+            {
+                LogService.Info($"[Recognition] SMTC artist carries extra text; using '{cleanArtist}'");
+            }
+
+            TryTakeEarlySmtcEnrichmentForWav(wavFilePath, out var earlySnapshot, out var earlyCover);
+            ShouldSkipCoverDownload(smtcInfo.HasCover, _appSettings.CoverOverride);
+            if (smtcInfo.HasCover || !string.IsNullOrWhiteSpace(earlyCover))
+            {
+                localCoverPath = ResolveInitialSmtcCoverPath(localCoverPath, smtcInfo.HasCover, smtcInfo, earlyCover ?? "", wavFilePath);
+            }
+
+            var result = BuildSmtcRecognitionCandidate(smtcInfo, cleanArtist);
+            if (smtcInfo.HasCover && !string.IsNullOrWhiteSpace(localCoverPath))
+            {
+                result.CoverSource = "Player";
+            }
+            ApplyEarlySmtcEnrichmentSnapshot(result, earlySnapshot, earlyCover ?? "", ref localCoverPath, wavFilePath);
+            if (_appSettings.DisableAutomaticSongRecognition)
+            {
+                return (result, localCoverPath);
+            }
+
+            var (verified, verifiedCoverPath) = await VerifySmtcMetadataByEnrichmentAsync(result, localCoverPath);
+            if (verified)
+            {
+                return (result, verifiedCoverPath);
+            }
+
+            var (audioResult, onlineCoverPath) = await RecognizeAudioForSmtcOverrideAsync(wavFilePath, durationSeconds, cancellationToken);
+            if (!audioResult.Success)
+            {
+                return (result, verifiedCoverPath);
+            }
+
+            LogService.Info($"[Recognition] Unverified SMTC identity replaced by audio recognition: '{audioResult.Artist} - {audioResult.Title}'");
+            return (audioResult, await EnrichAudioOverrideIdentityAsync(audioResult, onlineCoverPath));
+        }
+
         public async Task ReIdentifyTrackAsync(int trackId, CancellationToken cancellationToken = default)
         {
             string finalFilePath = null;
@@ -513,6 +688,51 @@ namespace PrivoTra
                     StatusMessageType.Normal));
             }
             RaiseLibraryShouldRefresh();
+        }
+
+        /// <summary>
+        /// Writes a recognized identity into a saved track: database row, file tags (and cover),
+        /// then renames the file after the filename pattern.
+        /// </summary>
+        private async Task<bool> UpdateTagsAndRenameAsync(int trackId, AcrRecognitionResult result, string? localCoverPath, string? evidencePath)
+        {
+            using var trackLock = await TrackMutationCoordinator.EnterAsync(trackId);
+            await using var db = new MusicDbContext();
+            var track = await db.Tracks.FindAsync(trackId);
+            if (track == null || !File.Exists(track.FilePath))
+            {
+                LogService.Info($"[Recognition] Track {trackId} or its file is gone; identity not applied");
+                return false;
+            }
+
+            track.Title = result.Title ?? track.Title;
+            track.Artist = result.Artist ?? track.Artist;
+            track.Artists = ArtistMetadata.GetTagPerformers(result.Artist, result.Artists);
+            if (!string.IsNullOrWhiteSpace(result.Album)) track.Album = result.Album;
+            if (!string.IsNullOrWhiteSpace(result.AlbumArtist)) track.AlbumArtist = result.AlbumArtist;
+            if (!string.IsNullOrWhiteSpace(result.Year)) track.Year = result.Year;
+            if (!string.IsNullOrWhiteSpace(result.Genre)) track.Genre = result.Genre;
+            if (result.TrackNumber.HasValue) track.TrackNumber = result.TrackNumber;
+            if (result.DiscNumber.HasValue) track.DiscNumber = result.DiscNumber;
+
+            bool hasCover = !string.IsNullOrWhiteSpace(localCoverPath) && File.Exists(localCoverPath);
+            if (hasCover)
+            {
+                track.CoverArtUrl = localCoverPath!;
+                track.CoverSource = string.IsNullOrWhiteSpace(result.CoverSource) ? "Online" : result.CoverSource;
+            }
+            track.RecognitionStatus = "Identified";
+
+            WriteTag(track.FilePath, result, hasCover ? localCoverPath! : "");
+            var renamedPath = RenameTrackFile(track);
+            if (!string.IsNullOrEmpty(renamedPath))
+            {
+                track.FilePath = renamedPath;
+            }
+
+            await db.SaveChangesAsync();
+            LogService.Info($"[Recognition] Track {trackId} identified: '{track.Artist} - {track.Title}', source='{result.Source}', evidence='{evidencePath}'");
+            return true;
         }
 
         /// <summary>
@@ -683,6 +903,92 @@ namespace PrivoTra
             return result;
         }
         // ReSharper restore IdentifierTypo
+
+        /// <summary>
+        /// Cuts a mono 16 kHz recognition clip of ONLINE_RECOGNITION_CLIP_SECONDS from the recording with ffmpeg.
+        /// Without a start the clip sits a quarter into the song, past most intros.
+        /// </summary>
+        private async Task<string?> CreateShazamWavClipAsync(string rawWavPath, double durationSeconds, double? startSeconds, string label)
+        {
+            if (string.IsNullOrWhiteSpace(rawWavPath) || !File.Exists(rawWavPath))
+            {
+                return null;
+            }
+
+            double clipSeconds = Math.Min(ONLINE_RECOGNITION_CLIP_SECONDS, Math.Max(1, durationSeconds));
+            double start = startSeconds ?? (durationSeconds <= clipSeconds ? 0 : Math.Min(durationSeconds - clipSeconds, durationSeconds * 0.25));
+            string directory = Path.Combine(Path.GetTempPath(), "PrivoTra");
+            Directory.CreateDirectory(directory);
+            string clipPath = Path.Combine(directory, $"clip_{label}_{Guid.NewGuid():N}.wav");
+            string args = FormattableString.Invariant(
+                $"-y -nostdin -ss {start:0.###} -t {clipSeconds:0.###} -i \"{rawWavPath}\" -ac 1 -ar 16000 -c:a pcm_s16le \"{clipPath}\"");
+            var (exitCode, stderr) = await RunFfmpegAsync(ResolveFfmpegPath(), args, 30_000, _cancellationTokenSource.Token);
+            if (exitCode != 0 || !File.Exists(clipPath))
+            {
+                LogService.Warning($"[Recognition] Clip '{label}' could not be cut (rc={exitCode}): {stderr}");
+                try { if (File.Exists(clipPath)) File.Delete(clipPath); } catch (Exception) { }
+                return null;
+            }
+
+            return clipPath;
+        }
+
+        /// <summary>Start of a second clip that does not overlap the primary one, or null when the song is too short.</summary>
+        private static double? CalculateAlternateSliceStartTime(double durationSeconds, double clipSeconds)
+        {
+            if (durationSeconds <= clipSeconds * 2)
+            {
+                return null;
+            }
+
+            double primaryStart = Math.Min(durationSeconds - clipSeconds, durationSeconds * 0.25);
+            double alternateStart = Math.Min(durationSeconds - clipSeconds, durationSeconds * 0.6);
+            return Math.Abs(alternateStart - primaryStart) >= clipSeconds ? alternateStart : null;
+        }
+
+        private static string MergeFeaturedArtistsFromTitle(string? artist, string? title)
+        {
+            var match = Regex.Match(title ?? "", @"[\(\[]\s*(?:feat\.?|ft\.?|featuring)\s+([^\)\]]+)[\)\]]", RegexOptions.IgnoreCase);
+            if (!match.Success || string.IsNullOrWhiteSpace(artist))
+            {
+                return artist ?? "";
+            }
+
+            var artists = Regex.Split(artist, @"\s*(?:,|&|;)\s*").ToList();
+            foreach (var featured in Regex.Split(match.Groups[1].Value, @"\s*(?:,|&|\band\b)\s*"))
+            {
+                if (!string.IsNullOrWhiteSpace(featured) && !artists.Any(existing => ArtistMetadata.AreSameIdentity(existing, featured)))
+                {
+                    artists.Add(featured.Trim());
+                }
+            }
+
+            return ArtistMetadata.ToDisplayText(artists);
+        }
+
+        private async Task DownloadLyricsAsync(int trackId, string? artist, string? title, string? album)
+        {
+            try
+            {
+                var (lyricsResult, status) = await LyricsService.GetLyricsWithStatusAsync(artist ?? "", title ?? "", album ?? "");
+                string? lyrics = lyricsResult?.GetEmbeddedLyrics();
+                if (string.IsNullOrWhiteSpace(lyrics))
+                {
+                    LogService.Info($"[Lyrics] No lyrics for Track {trackId} ({status})");
+                    return;
+                }
+
+                if (await TrackLyricsPersistence.ApplyAsync(trackId, artist ?? "", title ?? "", album ?? "", lyrics, overwrite: false))
+                {
+                    LogService.Info($"[Lyrics] Lyrics saved for Track {trackId}");
+                    RaiseLibraryShouldRefresh();
+                }
+            }
+            catch (Exception ex)
+            {
+                LogService.Warning($"[Lyrics] Download failed for Track {trackId}: {ex.Message}");
+            }
+        }
 
         /// <summary>S attempt with one retry after a short random pause when the first attempt fails on the network.</summary>
         private async Task<(AcrRecognitionResult ShazamResult, bool NetworkFailure, string ShazamError)> RecognizeWithShazamWithNetworkRetryAsync(

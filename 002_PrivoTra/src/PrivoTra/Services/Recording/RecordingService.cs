@@ -80,6 +80,167 @@ namespace PrivoTra
             return TruncateWithHash(final, 180);
         }
 
+        /// <summary>Library folder of a track: the output path, then the date and Artist\Album levels the settings ask for.</summary>
+        private string ResolveTrackDirectory(string? artist, string? album, DateTime recordedAt)
+        {
+            string directory = _appSettings.OutputPath;
+            if (_appSettings.OrganizeByDate)
+            {
+                directory = Path.Combine(directory, recordedAt.ToString("yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture));
+            }
+
+            if (_appSettings.OrganizeByArtistAlbum)
+            {
+                directory = Path.Combine(directory,
+                    SanitizeFilename(string.IsNullOrWhiteSpace(artist) ? _appSettings.PlaceholderUnknownArtist : artist),
+                    SanitizeFilename(string.IsNullOrWhiteSpace(album) ? _appSettings.PlaceholderUnknownAlbum : album));
+            }
+
+            return directory;
+        }
+
+        private static string GetAvailablePath(string directory, string baseName, string extension)
+        {
+            string path = Path.Combine(directory, baseName + extension);
+            for (int dupIndex = 1; File.Exists(path); dupIndex++)
+            {
+                path = Path.Combine(directory, $"{baseName} ({dupIndex}){extension}");
+            }
+            return path;
+        }
+
+        /// <summary>
+        /// Moves a finished file to a free name in its library folder. When that folder cannot be written the
+        /// file goes to the fallback output folder and SaveFailed tells the UI. Returns the path, or null.
+        /// </summary>
+        private string? MoveIntoLibrary(string sourcePath, string directory, string baseName, string extension)
+        {
+            string intendedPath = Path.Combine(directory, baseName + extension);
+            try
+            {
+                Directory.CreateDirectory(directory);
+                string target = GetAvailablePath(directory, baseName, extension);
+                File.Move(sourcePath, target);
+                return target;
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                LogService.Error($"[Save] Could not write '{intendedPath}'", ex);
+            }
+
+            try
+            {
+                if (OutputPathResolver.TryResolve(null, out string fallbackDirectory, out _))
+                {
+                    string fallbackPath = GetAvailablePath(fallbackDirectory, baseName, extension);
+                    File.Move(sourcePath, fallbackPath);
+                    LogService.Warning($"[Save] Saved to fallback folder instead: '{fallbackPath}'");
+                    SaveFailed?.Invoke(this, new SaveFailedEventArgs { TempFilePath = fallbackPath, TargetPath = intendedPath, ErrorType = "FallbackSuccess" });
+                    return fallbackPath;
+                }
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                LogService.Error("[Save] Fallback folder not writable either", ex);
+            }
+
+            SaveFailed?.Invoke(this, new SaveFailedEventArgs { TempFilePath = sourcePath, TargetPath = intendedPath, ErrorType = "SaveFailed" });
+            return null;
+        }
+
+        /// <summary>
+        /// Puts a converted file into the library under baseName with its identity: tags, the lossless
+        /// WAV beside it when asked for, and the library row. Returns the row, or null when the file found no folder.
+        /// </summary>
+        private async Task<RecordedTrack?> SaveTrackToLibraryAsync(
+            string convertedPath,
+            string? wavFilePath,
+            string baseName,
+            AcrRecognitionResult identity,
+            bool identified,
+            string recognitionStatus,
+            string localCoverPath,
+            int recordingSequence,
+            double durationSeconds,
+            DateTime? segmentStartUtc,
+            DateTime? segmentEndUtc,
+            string correlationId)
+        {
+            DateTime recordedAt = segmentStartUtc?.ToLocalTime() ?? DateTime.Now;
+            string extension = Path.GetExtension(convertedPath);
+            string directory = ResolveTrackDirectory(identified ? identity.Artist : null, identified ? identity.Album : null, recordedAt);
+            string? finalPath = MoveIntoLibrary(convertedPath, directory, baseName, extension);
+            if (finalPath == null)
+            {
+                return null;
+            }
+
+            bool hasCover = !string.IsNullOrWhiteSpace(localCoverPath) && File.Exists(localCoverPath);
+            WriteTag(finalPath, identity, hasCover ? localCoverPath : "");
+
+            if (_appSettings.SaveLosslessWav
+                && !string.Equals(extension, ".wav", StringComparison.OrdinalIgnoreCase)
+                && !string.IsNullOrWhiteSpace(wavFilePath) && File.Exists(wavFilePath))
+            {
+                string trackDirectory = Path.GetDirectoryName(finalPath)!;
+                string wavDirectory = _appSettings.OrganizeWavInSubfolder ? Path.Combine(trackDirectory, "WAV") : trackDirectory;
+                try
+                {
+                    Directory.CreateDirectory(wavDirectory);
+                    File.Move(wavFilePath, GetAvailablePath(wavDirectory, Path.GetFileNameWithoutExtension(finalPath), ".wav"));
+                }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+                {
+                    LogService.Warning($"[Save] Lossless WAV not kept: {ex.Message}");
+                }
+            }
+
+            var track = new RecordedTrack
+            {
+                Title = identity.Title,
+                Artist = identified ? identity.Artist : _appSettings.PlaceholderUnknownArtist,
+                Artists = identified ? ArtistMetadata.GetTagPerformers(identity.Artist, identity.Artists) : Array.Empty<string>(),
+                AlbumArtist = identified ? identity.AlbumArtist ?? "" : "",
+                Album = identified && !string.IsNullOrWhiteSpace(identity.Album) ? identity.Album : _appSettings.PlaceholderUnknownAlbum,
+                Year = identified ? identity.Year ?? "" : "",
+                Genre = identified ? identity.Genre ?? "" : "",
+                TrackNumber = identified ? identity.TrackNumber : null,
+                DiscNumber = identified ? identity.DiscNumber : null,
+                RecordingSequence = recordingSequence > 0 ? recordingSequence : null,
+                DurationSeconds = durationSeconds,
+                DateAdded = DateTime.Now,
+                SegmentStartUtc = segmentStartUtc,
+                SegmentEndUtc = segmentEndUtc,
+                SizeBytes = new FileInfo(finalPath).Length,
+                FilePath = finalPath,
+                Format = extension.TrimStart('.').ToUpperInvariant(),
+                Bitrate = _appSettings.Bitrate,
+                RecognitionStatus = recognitionStatus,
+                CoverArtUrl = hasCover ? localCoverPath : "",
+                CoverSource = hasCover ? (string.IsNullOrWhiteSpace(identity.CoverSource) ? "Online" : identity.CoverSource) : "",
+                CorrelationId = correlationId ?? ""
+            };
+
+            await using (var db = new MusicDbContext())
+            {
+                db.Tracks.Add(track);
+                await db.SaveChangesAsync();
+            }
+
+            MarkRecordingSequenceCommitted(recordingSequence);
+            LogService.Info($"[Save] Track {track.Id} saved: '{finalPath}', status='{recognitionStatus}', seq={recordingSequence}, corr='{correlationId}'");
+            TrackPersisted?.Invoke(this, new TrackPersistedEventArgs
+            {
+                TrackId = track.Id,
+                CorrelationId = track.CorrelationId,
+                DurationSeconds = durationSeconds,
+                SizeBytes = track.SizeBytes,
+                DateAdded = track.DateAdded
+            });
+            RaiseLibraryShouldRefresh();
+            return track;
+        }
+
         private static int? ResolveFilenameTrackNumber(string? title, int? recognizedTrackNumber, bool hasRecognizedIdentity)
         {
             if (recognizedTrackNumber.HasValue || hasRecognizedIdentity)
