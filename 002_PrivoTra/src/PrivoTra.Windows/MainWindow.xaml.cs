@@ -109,7 +109,7 @@ namespace PrivoTra
             {
                 await Task.Run(() =>
                 {
-                    needsRefresh = CheckAndCleanLibrary();
+                    needsRefresh = AudioLibraryStore.CheckAndCleanLibrary();
                 });
             }
             finally

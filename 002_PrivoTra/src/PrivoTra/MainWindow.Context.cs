@@ -328,7 +328,7 @@ namespace PrivoTra
                 var lyricsText = result.GetEmbeddedLyrics();
 
                 // 2. Save to database
-                if (!await TrackLyricsPersistence.ApplyAsync(track.Id, lyricsArtist, lyricsTitle, lyricsAlbum, lyricsText))
+                if (!await TrackLyricsPersistence.ApplyAsync(track.Id, lyricsArtist, lyricsTitle, lyricsAlbum, lyricsText, overwrite: true))
                 {
                     return;
                 }

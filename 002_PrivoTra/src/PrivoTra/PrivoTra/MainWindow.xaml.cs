@@ -380,7 +380,7 @@ namespace PrivoTra
         /// </summary>
         private bool ShowSafeModeDialog(string originalPath, string backupPath)
         {
-            var dialog = new Views.SafeModeDialog(originalPath, backupPath);
+            var dialog = new SafeModeDialog(originalPath, backupPath);
             DialogCoordinator.ShowModal(dialog, this);
             return dialog.UserAccepted;
         }
