@@ -8,7 +8,7 @@ namespace PrivoTra.Tests.Library;
 
 // Changes XDG_CONFIG_HOME (where MusicDbContext keeps the library on Linux), so it runs with the other process-state tests.
 [Collection("Process-wide state")]
-public sealed class LibraryCleanupTests : IDisposable
+public sealed class LibraryStoreTests : IDisposable
 {
     private static readonly FieldInfo MigrationDone =
         typeof(MusicDbContext).GetField("_migrationDone", BindingFlags.NonPublic | BindingFlags.Static)!;
@@ -16,7 +16,7 @@ public sealed class LibraryCleanupTests : IDisposable
     private readonly string _root = Path.Combine(Path.GetTempPath(), "privotra-clean-" + Guid.NewGuid().ToString("N"));
     private readonly string? _previousXdg = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
 
-    public LibraryCleanupTests()
+    public LibraryStoreTests()
     {
         Directory.CreateDirectory(Path.Combine(_root, "music"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _root);
@@ -52,5 +52,24 @@ public sealed class LibraryCleanupTests : IDisposable
 
         using var reread = new MusicDbContext();
         Assert.Equal(new[] { "converting", "offline drive", "present" }, reread.Tracks.Select(t => t.Title).OrderBy(t => t).ToArray());
+    }
+
+    [Fact]
+    public async Task Lyrics_are_saved_with_their_track_unless_it_was_reidentified_meanwhile()
+    {
+        var track = new RecordedTrack { Title = "Song", Artist = "Band", Album = "LP", FilePath = Path.Combine(_root, "music", "song.mp3"), RecognitionStatus = "Identified", Lyrics = "old" };
+        using (var db = new MusicDbContext())
+        {
+            db.Tracks.Add(track);
+            db.SaveChanges();
+        }
+
+        Assert.False(await TrackLyricsPersistence.ApplyAsync(track.Id, "Band", "Song", "LP", "new", overwrite: false));
+        Assert.False(await TrackLyricsPersistence.ApplyAsync(track.Id, "Other Band", "Song", "LP", "wrong", overwrite: true));
+        Assert.True(await TrackLyricsPersistence.ApplyAsync(track.Id, "band", "Song", "LP", "la la", overwrite: true));
+
+        using var reread = new MusicDbContext();
+        var stored = Assert.Single(reread.Tracks);
+        Assert.Equal(("la la", "Lyrics ✓"), (stored.Lyrics, stored.RecognitionStatus));
     }
 }
