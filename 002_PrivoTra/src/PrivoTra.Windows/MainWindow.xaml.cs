@@ -104,7 +104,7 @@ namespace PrivoTra
         private async Task CheckAndCleanLibraryAsync()
         {
             bool needsRefresh = false;
-            await _libraryMutationGate.WaitAsync();
+            await LibraryMutationCoordinator.Gate.WaitAsync();
             try
             {
                 await Task.Run(() =>
@@ -114,7 +114,7 @@ namespace PrivoTra
             }
             finally
             {
-                _libraryMutationGate.Release();
+                LibraryMutationCoordinator.Gate.Release();
             }
 
             if (needsRefresh)

@@ -13,6 +13,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Collections.Concurrent;
 using PrivoTra.Core;
+using PrivoTra.Services;
 
 namespace PrivoTra
 {
@@ -70,7 +71,7 @@ namespace PrivoTra
                 {
                     var removedRecordingSequences = selectedItems.Select(track => track.RecordingSequence).ToList();
 
-                    await _libraryMutationGate.WaitAsync();
+                    await LibraryMutationCoordinator.Gate.WaitAsync();
                     try
                     {
                         await Task.Run(() =>
@@ -92,7 +93,7 @@ namespace PrivoTra
                     }
                     finally
                     {
-                        _libraryMutationGate.Release();
+                        LibraryMutationCoordinator.Gate.Release();
                     }
 
                     _recordingService.ReconcileRecordingSequencesAfterLibraryRemoval(removedRecordingSequences);
@@ -129,7 +130,7 @@ namespace PrivoTra
                     var removedRecordingSequences = selectedItems.Select(track => track.RecordingSequence).ToList();
 
                     ShowLibraryOperationProgress(R("MsgPreparingDelete"));
-                    await _libraryMutationGate.WaitAsync();
+                    await LibraryMutationCoordinator.Gate.WaitAsync();
                     try
                     {
                         foreach (var track in selectedItems)
@@ -158,7 +159,7 @@ namespace PrivoTra
                     }
                     finally
                     {
-                        _libraryMutationGate.Release();
+                        LibraryMutationCoordinator.Gate.Release();
                     }
 
                     _recordingService.ReconcileRecordingSequencesAfterLibraryRemoval(removedRecordingSequences);

@@ -854,7 +854,7 @@ namespace PrivoTra
 
                 ShowLibraryOperationProgress(R("MsgPreparingDelete"));
 
-                await _libraryMutationGate.WaitAsync();
+                await LibraryMutationCoordinator.Gate.WaitAsync();
                 try
                 {
                     await Task.Run(() =>
@@ -896,7 +896,7 @@ namespace PrivoTra
                 }
                 finally
                 {
-                    _libraryMutationGate.Release();
+                    LibraryMutationCoordinator.Gate.Release();
                 }
 
                 if (cleanedCount > 0)
