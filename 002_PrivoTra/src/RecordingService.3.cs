@@ -90,7 +90,7 @@ namespace PrivoTra
             TimeSpan Duration,
             FinalizeReason Reason,
             CaptureHealthSegmentSnapshot Health,
-            RecordingProfile Profile,
+            Core.Models.RecordingProfile Profile,
             MediaInfo? Metadata,
             string? CoverPath,
             SongSavedEventArgs? SavedEvent,

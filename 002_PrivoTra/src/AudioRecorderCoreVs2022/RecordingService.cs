@@ -463,7 +463,7 @@ namespace PrivoTra
 
                 CaptureHealthSegmentSnapshot captureHealthSnapshot =
                     CompleteCaptureHealthSegment(segmentId);
-                RecordingProfile profileSnapshot = CloneRecordingProfile(_currentSegmentationProfile);
+                Core.Models.RecordingProfile profileSnapshot = CloneRecordingProfile(_currentSegmentationProfile);
 
                 TimeSpan effectiveDuration = TimeSpan.FromSeconds(
                     (double)(activeWriter.Length + finalPcm.Count) /

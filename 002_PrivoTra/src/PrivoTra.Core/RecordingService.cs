@@ -246,7 +246,7 @@ namespace PrivoTra
             LogService.Info($"[Recording] Segmentation profile locked for new file: {(_currentSegmentationIsSmtc ? "SMTC" : "Traditional")} (Silence={_currentSegmentationProfile.SilenceDurationMs}ms, Thresh={_currentSegmentationProfile.SilenceThreshold}, MinSong={_currentSegmentationProfile.MinSongDurationSeconds}s, DiscardShort={_currentSegmentationProfile.DiscardShortSeconds}s)");
         }
 
-        private (RecordingProfile Profile, bool UsedSmtc, bool KeepSessionLock) SelectProfileForNewFile(string boundarySource = "")
+        private (Core.Models.RecordingProfile Profile, bool UsedSmtc, bool KeepSessionLock) SelectProfileForNewFile(string boundarySource = "")
         {
             // SMTC segmentation only while a playing session confirms it; an SMTC boundary itself counts as confirmation.
             bool smtcBoundary = (_appSettings?.EnableSmtc ?? false)
@@ -258,7 +258,7 @@ namespace PrivoTra
             }
 
             bool keepLock = _smtcMonitor?.IsRecordingSessionLocked == true && _smtcMonitor.HasActiveSession;
-            return (CloneRecordingProfile(_appSettings?.TraditionalProfile ?? new RecordingProfile()), false, keepLock);
+            return (CloneRecordingProfile(_appSettings?.TraditionalProfile ?? new Core.Models.RecordingProfile()), false, keepLock);
         }
 
         private void GuardCachedSmtcMetadataBeforeNewFileStart(
@@ -559,12 +559,12 @@ namespace PrivoTra
             }
         }
 
-        private RecordingProfile CloneRecordingProfile(RecordingProfile profile)
+        private Core.Models.RecordingProfile CloneRecordingProfile(Core.Models.RecordingProfile profile)
         {
             if (profile == null)
-                profile = new RecordingProfile();
+                profile = new Core.Models.RecordingProfile();
 
-            return new RecordingProfile
+            return new Core.Models.RecordingProfile
             {
                 MinSongDurationSeconds = profile.MinSongDurationSeconds,
                 DiscardShortSeconds = profile.DiscardShortSeconds,
@@ -576,7 +576,7 @@ namespace PrivoTra
             };
         }
 
-        private RecordingProfile ResolveExportProfileSnapshot(RecordingProfile? exportProfile)
+        private Core.Models.RecordingProfile ResolveExportProfileSnapshot(Core.Models.RecordingProfile? exportProfile)
         {
             if (exportProfile != null)
             {
@@ -590,7 +590,7 @@ namespace PrivoTra
                 : _appSettings.TraditionalProfile;
 
             if (selectedProfile == null)
-                selectedProfile = new RecordingProfile();
+                selectedProfile = new Core.Models.RecordingProfile();
 
             selectedProfile.ValidateAndCorrect();
             selectedProfile.ValidatePaddingAndCorrect();
@@ -604,7 +604,7 @@ namespace PrivoTra
                 .Select(f => f.Trim()));
         }
 
-        private static string BuildExportPaddingFilterChain(RecordingProfile exportProfile)
+        private static string BuildExportPaddingFilterChain(Core.Models.RecordingProfile exportProfile)
         {
             int leading = Math.Clamp(exportProfile.LeadingPaddingMs, 0, 5000);
             int trailing = Math.Clamp(exportProfile.TrailingPaddingMs, 0, 5000);

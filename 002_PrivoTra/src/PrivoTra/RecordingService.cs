@@ -216,7 +216,7 @@ public partial class RecordingService : IDisposable
     private DateTime _lastFinalizeUtc = DateTime.MinValue;
 
     private string _currentSegmentBoundarySource = "";
-    private RecordingProfile _currentSegmentationProfile = new();
+    private Core.Models.RecordingProfile _currentSegmentationProfile = new();
 
     private DateTime _lastSmtcUpdateTime = DateTime.MinValue;
     private DateTime _lastConsumedSmtcTime = DateTime.MinValue;
@@ -395,7 +395,7 @@ public partial class RecordingService : IDisposable
 
         if (isRecordingActive && writer == null && isSilent)
         {
-            _currentSegmentationProfile = new RecordingProfile();
+            _currentSegmentationProfile = new Core.Models.RecordingProfile();
             _currentSegmentationIsSmtc = false;
             NotifyActiveSegmentationProfileIfChanged();
         }

@@ -404,7 +404,7 @@ namespace PrivoTra
             MediaInfo? smtcInfo,
             DateTime? segmentStartUtc,
             DateTime segmentEndUtc,
-            RecordingProfile exportProfile,
+            Core.Models.RecordingProfile exportProfile,
             CancellationToken cancellationToken)
         {
             double durationSeconds = duration.TotalSeconds;

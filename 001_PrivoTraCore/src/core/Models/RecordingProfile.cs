@@ -33,6 +33,15 @@ public class RecordingProfile
             Math.Min(6.0, RecordingGainDb));
     }
 
+    /// <summary>Corrects only the lead-in/tail-out padding values.</summary>
+    public void ValidatePaddingAndCorrect()
+    {
+        LeadingPaddingMs = Math.Max(PaddingMinMs,
+            Math.Min(PaddingMaxMs, LeadingPaddingMs));
+        TrailingPaddingMs = Math.Max(PaddingMinMs,
+            Math.Min(PaddingMaxMs, TrailingPaddingMs));
+    }
+
     public bool IsValid()
     {
         return MinSongDurationSeconds >= 0

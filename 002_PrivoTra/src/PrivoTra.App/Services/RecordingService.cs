@@ -394,9 +394,9 @@ namespace PrivoTra
             reader.ReadBytes(bytes);
             return bytes;
         }
-        private bool ShouldSkipCoverDownload(bool hasSmtcCover, CoverGlobalOverride globalOverride)
+        private bool ShouldSkipCoverDownload(bool hasSmtcCover, Core.Models.CoverGlobalOverride globalOverride)
         {
-            if (globalOverride != CoverGlobalOverride.None)
+            if (globalOverride != Core.Models.CoverGlobalOverride.None)
             {
                 // Old override settings remain loadable but are ignored.
                 LogService.Info(
