@@ -22,6 +22,10 @@ namespace PrivoTra
         /// </summary>
         private void RaiseLibraryShouldRefresh()
         {
+            // Nobody shows the library: nothing to refresh.
+            if (LibraryShouldRefresh == null)
+                return;
+
             lock (_libraryRefreshDebounceLock)
             {
                 _libraryRefreshDebounceTimer ??= new Timer(_ =>
@@ -397,7 +401,7 @@ namespace PrivoTra
         /// Save path of a closed segment: settle its identity (final identity, SMTC, or a recognition that
         /// runs while ffmpeg converts), convert it, and put the tagged file and its row into the library.
         /// </summary>
-        private async Task ConvertAndRecognizeAsync(
+        internal async Task ConvertAndRecognizeAsync(
             string wavFilePath,
             string correlationId,
             TimeSpan duration,

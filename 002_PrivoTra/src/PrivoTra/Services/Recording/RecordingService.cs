@@ -285,7 +285,7 @@ namespace PrivoTra
             return FilenamePatternRules.ShouldUseUnidentifiedPattern(artist, title, _appSettings.PlaceholderUnknownTitle);
         }
 
-        private string GenerateFilenameFromMetadata(RecordedTrack track)
+        internal string GenerateFilenameFromMetadata(RecordedTrack track)
         {
             bool hasIdentity = !ShouldUseUnidentifiedFilenamePattern(track.Artist, track.Title);
             return GenerateFilename(
