@@ -6,8 +6,8 @@ using Xunit;
 
 namespace PrivoTra.Tests.Library;
 
-// Changes XDG_CONFIG_HOME (where MusicDbContext keeps the library on Linux), so it runs with the other process-state tests.
-[Collection("Process-wide state")]
+// Each test points XDG_CONFIG_HOME (where MusicDbContext keeps the library on Linux) at its own folder.
+[Collection(AppDataCollection.Name)]
 public sealed class LibraryStoreTests : IDisposable
 {
     private static readonly FieldInfo MigrationDone =
