@@ -104,17 +104,17 @@ namespace PrivoTra
         private async Task CheckAndCleanLibraryAsync()
         {
             bool needsRefresh = false;
-            await _libraryMutationGate.WaitAsync();
+            await LibraryMutationCoordinator.Gate.WaitAsync();
             try
             {
                 await Task.Run(() =>
                 {
-                    needsRefresh = CheckAndCleanLibrary();
+                    needsRefresh = AudioLibraryStore.CheckAndCleanLibrary();
                 });
             }
             finally
             {
-                _libraryMutationGate.Release();
+                LibraryMutationCoordinator.Gate.Release();
             }
 
             if (needsRefresh)
