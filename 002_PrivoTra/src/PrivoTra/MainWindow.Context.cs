@@ -14,6 +14,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Collections.Concurrent;
 using PrivoTra.Core;
+using PrivoTra.Services;
 
 namespace PrivoTra
 {
@@ -71,7 +72,7 @@ namespace PrivoTra
                 {
                     var removedRecordingSequences = selectedItems.Select(track => track.RecordingSequence).ToList();
 
-                    await _libraryMutationGate.WaitAsync();
+                    await LibraryMutationCoordinator.Gate.WaitAsync();
                     try
                     {
                         await Task.Run(() =>
@@ -93,7 +94,7 @@ namespace PrivoTra
                     }
                     finally
                     {
-                        _libraryMutationGate.Release();
+                        LibraryMutationCoordinator.Gate.Release();
                     }
 
                     _recordingService.ReconcileRecordingSequencesAfterLibraryRemoval(removedRecordingSequences);
@@ -130,7 +131,7 @@ namespace PrivoTra
                     var removedRecordingSequences = selectedItems.Select(track => track.RecordingSequence).ToList();
 
                     ShowLibraryOperationProgress(R("MsgPreparingDelete"));
-                    await _libraryMutationGate.WaitAsync();
+                    await LibraryMutationCoordinator.Gate.WaitAsync();
                     try
                     {
                         foreach (var track in selectedItems)
@@ -159,7 +160,7 @@ namespace PrivoTra
                     }
                     finally
                     {
-                        _libraryMutationGate.Release();
+                        LibraryMutationCoordinator.Gate.Release();
                     }
 
                     _recordingService.ReconcileRecordingSequencesAfterLibraryRemoval(removedRecordingSequences);
@@ -329,7 +330,7 @@ namespace PrivoTra
                 var lyricsText = result.GetEmbeddedLyrics();
 
                 // 2. Save to database
-                if (!await TrackLyricsPersistence.ApplyAsync(track.Id, lyricsArtist, lyricsTitle, lyricsAlbum, lyricsText))
+                if (!await TrackLyricsPersistence.ApplyAsync(track.Id, lyricsArtist, lyricsTitle, lyricsAlbum, lyricsText, overwrite: true))
                 {
                     return;
                 }
