@@ -517,7 +517,7 @@ namespace PrivoTra
                     : (null, false, "", null);
 
                 SongSavedEventArgs? song = finalize
-                    ? CreateFinalizedSongEvent(metadata, smtcFinalMetadataConfirmed, finalMetadataSource, effectiveDuration)
+                    ? CreateFinalizedSongEvent(metadata, smtcFinalMetadataConfirmed, finalMetadataSource, effectiveDuration, GetCorrelationIdForWavPath(wavPath))
                     : null;
 
                 closingSegment = new ClosingSegment(

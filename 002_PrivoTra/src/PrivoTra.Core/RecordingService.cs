@@ -96,7 +96,7 @@ namespace PrivoTra
             RegisterBackgroundTask(convertTask);
         }
 
-        private SongSavedEventArgs CreateFinalizedSongEvent(MediaInfo? metadataToUse, bool hasFinalIdentity, string? finalIdentitySource, TimeSpan duration)
+        private SongSavedEventArgs CreateFinalizedSongEvent(MediaInfo? metadataToUse, bool hasFinalIdentity, string? finalIdentitySource, TimeSpan duration, string? consumptionId)
         {
             songCount++;
             bool hasMetadata = metadataToUse != null && !string.IsNullOrEmpty(metadataToUse.Title) && !string.IsNullOrEmpty(metadataToUse.Artist);
@@ -112,7 +112,10 @@ namespace PrivoTra
                 metaSource = hasMetadata ? "smtc" : null;
             }
 
-            return new SongSavedEventArgs(songCount, hasMetadata, metaSource, (int)duration.TotalSeconds, metadataToUse?.SourceAppId);
+            return new SongSavedEventArgs(songCount, hasMetadata, metaSource, (int)duration.TotalSeconds, metadataToUse?.SourceAppId)
+            {
+                ConsumptionId = consumptionId
+            };
         }
 
         private (DateTime? PendingCutUtc, string PendingCutSource, string CurrentSource, DateTime? MetadataBoundaryForFile, MediaInfo? ImmediateMetadataSnapshot) ConsumePendingCutBoundaryForNewFile(DateTime nowUtc)

@@ -55,7 +55,8 @@ namespace PrivoTra.Core.Models
         Normal,
         Persistent,
         Error,
-        ApplicationSourceUnavailable
+        ApplicationSourceUnavailable,
+        Warning
     }
 
     /// <summary>
@@ -68,6 +69,8 @@ namespace PrivoTra.Core.Models
         public string RecognitionSource { get; }
         public int? DurationSeconds { get; }
         public string SourceAppId { get; }
+        /// <summary>The trial reservation (segment correlation id) this song used, if any</summary>
+        public string? ConsumptionId { get; init; }
 
         public SongSavedEventArgs(int totalSongs, bool isRecognized = false, string recognitionSource = null, int? durationSeconds = null, string sourceAppId = null)
         {
