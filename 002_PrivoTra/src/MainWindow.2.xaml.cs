@@ -338,7 +338,7 @@ namespace PrivoTra
             LogService.Info("[UI] OnLibraryShouldRefresh called, loading library...");
             if (TryGetPendingManualReIdentify(out _))
             {
-                await RequestLibraryRefreshAsync(LibraryRefreshReason.RecordingServiceRefresh);
+                await RequestLibraryRefreshAsync(LibraryRefreshReason.RecordingServiceRefresh, forceReload: true);
             }
             else
             {
@@ -347,11 +347,11 @@ namespace PrivoTra
                 // freshly-recognised row appears in the list.
                 if (_recordingPlaceholder == null && _convertingPlaceholder == null)
                 {
-                    await RequestLibraryRefreshAsync(LibraryRefreshReason.Silence);
+                    await RequestLibraryRefreshAsync(LibraryRefreshReason.Silence, forceReload: true);
                 }
                 else
                 {
-                    await RequestLibraryRefreshAsync(LibraryRefreshReason.RecordingServiceRefresh);
+                    await RequestLibraryRefreshAsync(LibraryRefreshReason.RecordingServiceRefresh, forceReload: true);
                 }
             }
             

@@ -193,10 +193,11 @@ public partial class MainWindow : Window
     private Task RequestLibraryRefreshAsync(
         LibraryRefreshReason reason,
         bool skipCleanup = false,
-        string? searchTextSnapshot = null)
+        string? searchTextSnapshot = null,
+        bool forceReload = false)
     {
         // Silence 이벤트는 최소 갱신 경로를 탑니다.
-        if (reason == LibraryRefreshReason.Silence)
+        if (reason == LibraryRefreshReason.Silence && !forceReload)
         {
             return Task.Run(async () =>
             {

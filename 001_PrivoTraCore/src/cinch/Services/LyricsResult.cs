@@ -11,11 +11,9 @@ namespace PrivoTra
         private static readonly Regex WordTimeTags = new(@"<\d{1,3}:\d{2}(?:[.:]\d{1,3})?>", RegexOptions.CultureInvariant);
         private static readonly Regex MetadataTagLine = new(@"^\s*\[(?:ar|ti|al|au|by|re|ve|length|offset)\s*:.*\]\s*$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
-        public string Source { get; set; } = string.Empty;
         public string Artist { get; set; } = string.Empty;
         public string Title { get; set; } = string.Empty;
         public string Album { get; set; } = string.Empty;
-        public double DurationSeconds { get; set; }
         public string PlainLyrics { get; set; } = string.Empty;
         public string SyncedLyrics { get; set; } = string.Empty;
 

@@ -76,11 +76,9 @@ namespace PrivoTra
             {
                 var candidate = new LyricsResult
                 {
-                    Source = SourceName,
                     Artist = Str(it, "artistName"),
                     Title = Str(it, "trackName"),
                     Album = Str(it, "albumName"),
-                    DurationSeconds = it.TryGetProperty("duration", out var d) && d.ValueKind == JsonValueKind.Number ? d.GetDouble() : 0,
                     PlainLyrics = Str(it, "plainLyrics"),
                     SyncedLyrics = Str(it, "syncedLyrics")
                 };
