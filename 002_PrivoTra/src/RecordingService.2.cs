@@ -929,8 +929,10 @@ public partial class RecordingService : IDisposable
         double durationSeconds, DateTime? segmentStartUtc, DateTime? segmentEndUtc)
     {
         var identity = new AcrRecognitionResult { Success = false, Title = $"Track {recordingSequence:D2}{part}", Artist = "", Album = "" };
-        string baseName = GenerateFilename("", identity.Title, "", "", "", recordingSequence, null,
-            segmentStartUtc?.ToLocalTime() ?? DateTime.Now, recordingSequence) + part;
+        string baseName = GenerateFilename("", identity.Title, "", "", "", ResolveFilenameTrackNumber(identity.Title, null, false), null,
+            segmentStartUtc?.ToLocalTime() ?? DateTime.Now, recordingSequence);
+        if (!baseName.Contains(part))
+            baseName += part; // the pattern did not take the title
         var track = await SaveTrackToLibraryAsync(convertedPath, wavPath, baseName, identity, false, "Unidentified", "",
             recordingSequence, durationSeconds, segmentStartUtc, segmentEndUtc, NewCorrelationId());
         if (track == null)

@@ -22,10 +22,6 @@ namespace PrivoTra
         /// </summary>
         private void RaiseLibraryShouldRefresh()
         {
-            // Nobody shows the library: nothing to refresh.
-            if (LibraryShouldRefresh == null)
-                return;
-
             lock (_libraryRefreshDebounceLock)
             {
                 _libraryRefreshDebounceTimer ??= new Timer(_ =>
@@ -453,7 +449,7 @@ namespace PrivoTra
                 if (convertedPath == null)
                 {
                     LogService.Error($"[Save] Conversion failed; WAV kept for recovery: '{wavFilePath}'");
-                    SaveFailed?.Invoke(this, new SaveFailedEventArgs { TempFilePath = wavFilePath, TargetPath = "", ErrorType = "ConversionFailed" });
+                    SaveFailed?.Invoke(this, new SaveFailedEventArgs { TempFilePath = wavFilePath, TargetPath = "", ErrorType = "IOException" });
                     return;
                 }
 
@@ -489,11 +485,11 @@ namespace PrivoTra
 
                 var track = await SaveTrackToLibraryAsync(convertedPath, wavFilePath, baseName, result, identified, status,
                     localCoverPath, recordingSequence, durationSeconds, segmentStartUtc, segmentEndUtc, correlationId);
+                convertedPath = null; // saved, or kept where SaveFailed reported it
                 if (track == null)
                 {
                     return;
                 }
-                convertedPath = null;
 
                 if (identified && recognitionEnabled)
                 {
@@ -538,7 +534,6 @@ namespace PrivoTra
             }
 
             TryTakeEarlySmtcEnrichmentForWav(wavFilePath, out var earlySnapshot, out var earlyCover);
-            ShouldSkipCoverDownload(smtcInfo.HasCover, _appSettings.CoverOverride);
             if (smtcInfo.HasCover || !string.IsNullOrWhiteSpace(earlyCover))
             {
                 localCoverPath = ResolveInitialSmtcCoverPath(localCoverPath, smtcInfo.HasCover, smtcInfo, earlyCover ?? "", wavFilePath);

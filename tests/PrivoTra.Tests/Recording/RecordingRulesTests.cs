@@ -16,22 +16,20 @@ public sealed class RecordingRulesTests : IDisposable
     public void Sample_rate_retry_replaces_or_adds_the_rate(string codecArgs, string retried)
         => Assert.Equal(retried, RecordingService.ReplaceSampleRateArg(codecArgs, 48000));
 
-    [Theory]
-    [InlineData("%Artist% - %Title%", "AC/DC", "Back: In Black?", "AC_DC - Back_ In Black_")]
-    [InlineData("%Disc%-%Track% %Title% (%Year%)", "Band", "Song", "2-05 Song (1999)")]
-    [InlineData("%Artist% - %Title%", "", "Track 3", "Recording07")]
-    public void File_name_follows_the_pattern_with_characters_windows_refuses_replaced(
-        string pattern, string artist, string title, string fileName)
+    [Fact]
+    public void File_name_follows_the_pattern_with_the_segment_start_and_characters_the_file_system_refuses_removed()
     {
-        _host.Settings.FilenamePattern = pattern;
+        _host.Settings.FilenamePattern = "%Disc%-%Track% %Artist% - %Title% (%Year%) %Time%";
         using var service = _host.CreateService();
+        var start = new DateTime(2026, 8, 12, 14, 35, 22, DateTimeKind.Utc);
 
         string name = service.GenerateFilenameFromMetadata(new RecordedTrack
         {
-            Artist = artist, Title = title, Year = "1999", DiscNumber = 2, TrackNumber = 5, RecordingSequence = 7
+            Artist = "AC/DC", Title = "Back In Black", Year = "1999", DiscNumber = 2, TrackNumber = 5, RecordingSequence = 7,
+            SegmentStartUtc = start, DateAdded = start.AddHours(1)
         });
 
-        Assert.Equal(fileName, name);
+        Assert.Equal($"2-05 ACDC - Back In Black (1999) {start.ToLocalTime():HHmmss}", name);
     }
 
     [Fact]

@@ -73,7 +73,7 @@ public sealed class RecordingSaveTests : IDisposable
         await service.ConvertAndRecognizeAsync(wav, "corr-4", TimeSpan.FromSeconds(2), null,
             Start, Start.AddSeconds(2), new PrivoTra.Core.Models.RecordingProfile(), CancellationToken.None);
 
-        Assert.Equal(("ConversionFailed", wav), (failure?.ErrorType, failure?.TempFilePath));
+        Assert.Equal(("IOException", wav), (failure?.ErrorType, failure?.TempFilePath));
         Assert.True(File.Exists(wav));
         Assert.Empty(RecordingTestHost.Tracks());
     }

@@ -13,6 +13,8 @@ internal sealed class RecordingTestHost : IDisposable
 {
     private static readonly FieldInfo MigrationDone =
         typeof(MusicDbContext).GetField("_migrationDone", BindingFlags.NonPublic | BindingFlags.Static)!;
+    private static readonly FieldInfo LibraryRefreshTimer =
+        typeof(RecordingService).GetField("_libraryRefreshDebounceTimer", BindingFlags.NonPublic | BindingFlags.Instance)!;
 
     private readonly string? _previousXdg = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
 
@@ -30,7 +32,13 @@ internal sealed class RecordingTestHost : IDisposable
         Settings = new AppSettings { OutputPath = Output, OutputFormat = "MP3", DisableAutomaticSongRecognition = true };
     }
 
-    public RecordingService CreateService() => new(Settings, null!);
+    /// <summary>The library refresh goes through WPF's dispatcher, which Linux lacks: a timer that does nothing stands in.</summary>
+    public RecordingService CreateService()
+    {
+        var service = new RecordingService(Settings, null!);
+        LibraryRefreshTimer.SetValue(service, new Timer(_ => { }));
+        return service;
+    }
 
     /// <summary>A capture-format WAV (float, stereo) of a tone, in the temp folder the recorder uses.</summary>
     public string Wav(double seconds, int sampleRate = 48000)

@@ -64,9 +64,9 @@ public sealed class TrackMergeService
                 target.Save();
             }
 
-            foreach (var piece in pieces)
+            File.Move(mergedPath, first.FilePath, overwrite: true);
+            foreach (var piece in pieces.Skip(1))
                 File.Delete(piece.FilePath);
-            File.Move(mergedPath, first.FilePath);
 
             double duration;
             using (var merged = TagLib.File.Create(first.FilePath))

@@ -116,6 +116,7 @@ namespace PrivoTra
         private string? MoveIntoLibrary(string sourcePath, string directory, string baseName, string extension)
         {
             string intendedPath = Path.Combine(directory, baseName + extension);
+            Exception? failure = null;
             try
             {
                 Directory.CreateDirectory(directory);
@@ -125,6 +126,7 @@ namespace PrivoTra
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
+                failure = ex;
                 LogService.Error($"[Save] Could not write '{intendedPath}'", ex);
             }
 
@@ -144,9 +146,19 @@ namespace PrivoTra
                 LogService.Error("[Save] Fallback folder not writable either", ex);
             }
 
-            SaveFailed?.Invoke(this, new SaveFailedEventArgs { TempFilePath = sourcePath, TargetPath = intendedPath, ErrorType = "SaveFailed" });
+            SaveFailed?.Invoke(this, new SaveFailedEventArgs { TempFilePath = sourcePath, TargetPath = intendedPath, ErrorType = ClassifySaveError(failure) });
             return null;
         }
+
+        /// <summary>ErrorType of a save failure, as the window's OnSaveFailed tells them apart.</summary>
+        private static string ClassifySaveError(Exception? ex) => ex switch
+        {
+            UnauthorizedAccessException => "AccessDenied",
+            PathTooLongException => "PathTooLong",
+            DirectoryNotFoundException or DriveNotFoundException => "InvalidPath",
+            IOException io when (io.HResult & 0xFFFF) is 32 or 33 => "FileLocked", // sharing / lock violation
+            _ => "IOException"
+        };
 
         /// <summary>
         /// Puts a converted file into the library under baseName with its identity: tags, the lossless
@@ -251,20 +263,18 @@ namespace PrivoTra
             return GeneratedTrackTitle.TryParseNumber(title);
         }
 
-        // Windows 文件名不允许的字符
-        private static readonly char[] InvalidFilenameChars = "\\/:*?\"<>|".ToCharArray();
-
         private static string SanitizeFilename(string? name)
         {
-            if (string.IsNullOrWhiteSpace(name))
+            if (string.IsNullOrEmpty(name))
+                return "";
+            
+            string invalidChars = new string(Path.GetInvalidFileNameChars());
+            foreach (char c in invalidChars)
             {
-                return string.Empty;
+                name = name.Replace(c.ToString(), "");
             }
-
-            var chars = name
-                .Select(c => char.IsControl(c) || InvalidFilenameChars.Contains(c) ? '_' : c)
-                .ToArray();
-            return new string(chars).Trim().TrimEnd('.', ' ');
+            
+            return name.Trim();
         }
 
         private static string TruncateWithHash(string value, int maxLength)
@@ -296,7 +306,7 @@ namespace PrivoTra
                 track.Genre,
                 ResolveFilenameTrackNumber(track.Title, track.TrackNumber, hasIdentity),
                 track.DiscNumber,
-                track.DateAdded,
+                track.SegmentStartUtc?.ToLocalTime() ?? (track.DateAdded == default ? DateTime.Now : track.DateAdded),
                 track.RecordingSequence);
         }
 
