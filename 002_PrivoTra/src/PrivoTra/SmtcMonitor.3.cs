@@ -69,8 +69,6 @@ public partial class SmtcMonitor
                     PlaybackStatusChanged?.Invoke(this, status);
                 }
 
-                OnPlaybackStatusChanged(sender, info);
-
                 // 如果从暂停/停止/关闭恢复到播放，进行快速强制刷新
                 if (status == GlobalSystemMediaTransportControlsSessionPlaybackStatus.Playing)
                 {
@@ -201,20 +199,17 @@ public partial class SmtcMonitor
         }
     }
 
-    private static string BuildIdentityKey(GlobalSystemMediaTransportControlsSessionMediaProperties? props)
-        => BuildIdentityKey(props?.Title, props?.Artist);
-
     /// <summary>
     /// 歌曲身份键 "artist|title"（与 _lastTrackIdentifier 同格式）；标题和艺术家都为空时返回空串。
     /// </summary>
-    internal static string BuildIdentityKey(string? title, string? artist)
+    private static string BuildIdentityKey(GlobalSystemMediaTransportControlsSessionMediaProperties? props)
     {
-        if (string.IsNullOrWhiteSpace(title) && string.IsNullOrWhiteSpace(artist))
+        if (string.IsNullOrWhiteSpace(props?.Title) && string.IsNullOrWhiteSpace(props?.Artist))
         {
             return "";
         }
 
-        return $"{artist ?? ""}|{title ?? ""}";
+        return $"{props?.Artist ?? ""}|{props?.Title ?? ""}";
     }
 
     /// <summary>

@@ -678,14 +678,6 @@ namespace PrivoTra
                 try
                 {
                     DetachFromSession(_effectiveSession);
-                    // 其他会话上也可能挂着处理器（OnPlaybackStatusChanged 会改挂会话），一并解除
-                    foreach (var s in _sessionManager?.GetSessions() ?? Array.Empty<GlobalSystemMediaTransportControlsSession>())
-                    {
-                        if (!ReferenceEquals(s, _effectiveSession))
-                        {
-                            DetachFromSession(s);
-                        }
-                    }
                     _effectiveSession = null;
                     _currentSession = null;
                 }

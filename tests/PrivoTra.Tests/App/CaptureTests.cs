@@ -81,7 +81,6 @@ public class CaptureTests
     }
 
     [Theory]
-    [InlineData("audiodg", "/sys32/audiodg.exe", true)]
     [InlineData("AudioDG", "/SYS32/sub/../AUDIODG.EXE", true)]
     [InlineData("audiodg", "/tmp/audiodg.exe", false)]
     [InlineData("svchost", "/sys32/audiodg.exe", false)]

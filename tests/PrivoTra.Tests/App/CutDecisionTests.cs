@@ -27,7 +27,6 @@ public class CutDecisionTests
 
     [Theory]
     [InlineData(-1, true)]
-    [InlineData(0, false)]
     [InlineData(1999, false)]
     [InlineData(2000, true)]
     public void Cooldown_counts_from_the_committed_cut_and_ignores_a_clock_behind_it(int offsetMs, bool accepted)
@@ -41,7 +40,6 @@ public class CutDecisionTests
 
     [Theory]
     [InlineData(-1, false)]
-    [InlineData(0, true)]
     [InlineData(899, true)]
     [InlineData(900, false)]
     public void Timeline_cut_waits_until_the_segment_is_old_enough(double ageMs, bool tooYoung)

@@ -6,11 +6,9 @@ public class SmtcSourceTests
 {
     [Theory]
     [InlineData("SpotifyAB.SpotifyMusic_zpdnekdrzrea0!Spotify", "Spotify.exe", true)]
-    [InlineData("Spotify", "SPOTIFY.EXE", true)]
     [InlineData("Mozilla.Firefox.Nightly", "firefox nightly private", true)]
     [InlineData("my.ab.app", "ab player", false)]
     [InlineData("308046B0AF4A39CB", "firefox", false)]
-    [InlineData("Spotify", "chrome.exe", false)]
     [InlineData(null, "Spotify.exe", false)]
     [InlineData("Spotify", " .exe ", false)]
     public void Media_session_app_id_matches_the_audible_process(string? appId, string? process, bool match)

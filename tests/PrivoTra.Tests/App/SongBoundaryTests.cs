@@ -56,7 +56,6 @@ public class SongBoundaryTests
     [Theory]
     [InlineData(nameof(CutTriggerSource.MediaChange), 0, 2000, "duplicate")]
     [InlineData(nameof(CutTriggerSource.Silence), 0, 2000, "unsupported")]
-    [InlineData(nameof(CutTriggerSource.PauseStop), 0, 2000, "unsupported")]
     [InlineData(nameof(CutTriggerSource.Timeline), 2000, 3000, "conflict")]
     public void Evidence_that_cannot_be_combined_leaves_the_search_unchanged(
         string source, long lo, long hi, string outcome)

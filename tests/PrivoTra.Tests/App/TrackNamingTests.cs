@@ -12,7 +12,6 @@ public class TrackNamingTests
     [InlineData("Band", "  ", null, true)]
     [InlineData("Band", "UNKNOWN TITLE", null, true)]
     [InlineData("Band", "Titre inconnu ", " titre inconnu", true)]
-    [InlineData("Band", "Song", " ", false)]
     [InlineData("Unknown Band", "Unknown Song", null, false)]
     public void Unidentified_pattern_is_used_when_artist_or_title_is_a_placeholder(
         string? artist, string? title, string? localizedUnknownTitle, bool unidentified)

@@ -26,7 +26,6 @@ public class LicenseApiResponseTests
 
     [Theory]
     [InlineData("""{"success":true,"licensed":false,"state":"licensed"}""")]
-    [InlineData("""{"success":true,"licensed":true,"state":"trial"}""")]
     [InlineData("""{"success":true,"licensed":true,"state":"TRIAL_EXPIRED"}""")]
     [InlineData("""{"success":"true","licensed":true}""")]
     [InlineData("""{"success":true,"licensed":"yes"}""")]

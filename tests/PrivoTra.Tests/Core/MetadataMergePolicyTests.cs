@@ -86,13 +86,15 @@ public class MetadataMergePolicyTests
     }
 
     [Theory]
-    [InlineData("Other Song", "Artist")]
-    [InlineData("Song (Remastered)", "Someone Else")]
-    public void Candidate_for_another_track_is_refused(string title, string artist)
+    [InlineData("Song (Remastered)", "Other Song", "Artist")]
+    [InlineData("Song (Remastered)", "Song (Remastered)", "Someone Else")]
+    [InlineData("", "", "Artist")]
+    public void Candidate_for_another_track_is_refused(string title, string candidateTitle, string artist)
     {
         var target = Recognized();
+        target.Title = title;
         var candidate = Candidate();
-        candidate.Title = title;
+        candidate.Title = candidateTitle;
         candidate.Artist = artist;
         candidate.Artists = new[] { artist };
 
@@ -100,6 +102,29 @@ public class MetadataMergePolicyTests
 
         Assert.Equal("", target.Genre);
         Assert.Null(target.TrackNumber);
+    }
+
+    [Fact]
+    public void Candidate_crediting_the_artist_among_others_is_the_same_track()
+    {
+        var target = Recognized();
+        var candidate = Candidate();
+        candidate.Artist = "Band";
+        candidate.Artists = new[] { "Band", "Artist" };
+
+        Assert.True(MetadataMergePolicy.ApplyMissingFields(target, candidate));
+
+        Assert.Equal("Rock", target.Genre);
+    }
+
+    [Fact]
+    public void Unknown_album_takes_the_release_fields_of_the_candidate_album()
+    {
+        var target = Recognized(album: "Unknown Album");
+
+        Assert.True(MetadataMergePolicy.ApplyMissingFields(target, Candidate(album: "Live in Berlin")));
+
+        Assert.Equal(("Live in Berlin", "1999", 4), (target.Album, target.Year, target.TrackNumber));
     }
 
     [Fact]
@@ -113,27 +138,5 @@ public class MetadataMergePolicyTests
 
         Assert.Equal("Artist", target.Artist);
         Assert.Empty(target.ArtistsSource);
-    }
-
-    [Theory]
-    [InlineData("Song", "Artist", "song!", "ARTIST", null, true)]
-    [InlineData("Café", "Artist", "Cafe", "Band", "Artist", true)]
-    [InlineData("", "Artist", "", "Artist", null, false)]
-    public void MatchesTrack_compares_normalized_titles_and_any_credited_artist(
-        string title, string artist, string candidateTitle, string candidateArtist, string? credited, bool expected)
-    {
-        Assert.Equal(expected, MetadataCandidatePolicy.MatchesTrack(
-            title, artist, candidateTitle, candidateArtist, credited is null ? null : new[] { "Band", credited }));
-    }
-
-    [Theory]
-    [InlineData("", "Anything", true)]
-    [InlineData("Unknown Album", "Anything", true)]
-    [InlineData("Greatest Hits", "Greatest Hits [Remastered]", true)]
-    [InlineData("Greatest Hits", "Unknown Album", false)]
-    [InlineData("Greatest Hits", "Other Album", false)]
-    public void CanMergeReleaseFields_only_for_the_same_or_an_unknown_release(string current, string candidate, bool expected)
-    {
-        Assert.Equal(expected, MetadataCandidatePolicy.CanMergeReleaseFields(current, candidate));
     }
 }

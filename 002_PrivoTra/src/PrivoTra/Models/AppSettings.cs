@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using PrivoTra.Core.Models;
+using PrivoTra.Services;
 
 namespace PrivoTra;
 
@@ -10,7 +11,6 @@ namespace PrivoTra;
 public class AppSettings : AppSettingsBase
 {
     public const string DefaultFilenamePattern = "%Artist% - %Title%";
-    public const string DefaultUnidentifiedFilenamePattern = "Recording%RecordingNumber%";
 
     public AppSettings()
     {
@@ -22,7 +22,7 @@ public class AppSettings : AppSettingsBase
     public CaptureFormatMode CaptureFormatMode { get; set; } = CaptureFormatMode.NativePreferred;
     public int FlacCompressionLevel { get; set; } = 5;
     public bool EnableLoudnessNormalization { get; set; }
-    public string UnidentifiedFilenamePattern { get; set; } = DefaultUnidentifiedFilenamePattern;
+    public string UnidentifiedFilenamePattern { get; set; } = FilenamePatternRules.DefaultUnidentifiedPattern;
     public bool OrganizeByDate { get; set; }
 
     public bool DisableAutomaticSongRecognition { get; set; }
@@ -62,23 +62,21 @@ public class AppSettings : AppSettingsBase
         if (string.IsNullOrWhiteSpace(FilenamePattern))
             FilenamePattern = DefaultFilenamePattern;
         if (string.IsNullOrWhiteSpace(UnidentifiedFilenamePattern))
-            UnidentifiedFilenamePattern = DefaultUnidentifiedFilenamePattern;
+            UnidentifiedFilenamePattern = FilenamePatternRules.DefaultUnidentifiedPattern;
 
         DefaultsAppliedForVersion = appVersion;
         return true;
     }
 
     /// <summary>
-    /// Settings from an older config version get the recommended Expert profiles of this version.
-    /// Returns true when the settings changed and should be saved.
+    /// Settings from an older config version are marked current; SettingsService.MigrateSettings has
+    /// applied the recommended Expert profiles before. Returns true when the settings changed and should be saved.
     /// </summary>
     public bool ApplyLatestExpertDefaultsOnUpgrade(string appVersion)
     {
         if (ConfigVersion >= LatestConfigVersion)
             return false;
 
-        TraditionalProfile = CreateDefaultTraditionalProfile();
-        SmtcProfile = CreateDefaultSmtcProfile();
         ConfigVersion = LatestConfigVersion;
         return true;
     }

@@ -253,6 +253,7 @@ namespace PrivoTra
                     SaveSettings(settings);
                 }
 
+                MigrateSettings(settings);
                 if (settings.ApplyLatestExpertDefaultsOnUpgrade(currentAppVersion))
                 {
                     LogService.Info($"[Settings] Applied Expert defaults migration for app version {currentAppVersion}");

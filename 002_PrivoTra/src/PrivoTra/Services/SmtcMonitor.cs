@@ -57,6 +57,9 @@ public partial class SmtcMonitor
 
                 try
                 {
+                    var timeline = _effectiveSession.GetTimelineProperties();
+                    ReportTimelineSnapshot(_effectiveSession, timeline.Position, timeline.LastUpdatedTime, DateTime.UtcNow);
+
                     var playbackInfo = _effectiveSession.GetPlaybackInfo();
                     var status = playbackInfo?.PlaybackStatus
                         ?? GlobalSystemMediaTransportControlsSessionPlaybackStatus.Closed;
