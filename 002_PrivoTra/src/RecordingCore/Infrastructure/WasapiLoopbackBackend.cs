@@ -3,13 +3,17 @@ using NAudio.Wave;
 using System.Diagnostics;
 namespace PrivoTra;
 /// <summary>WASAPI loopback capture of one render device, delivered as owned, gap-free blocks.</summary>
-public sealed class WasapiLoopbackBackend : IAudioCaptureBackend
+public class WasapiLoopbackBackend : IAudioCaptureBackend
 {
     private readonly WasapiRecorder _recorder;
     private readonly CaptureFrameSequence _sequence;
     public WasapiLoopbackBackend(MMDevice device)
+        : this(new WasapiRecorderBuilder().WithDevice(device).WithLoopbackCapture().Build())
     {
-        _recorder = new WasapiRecorderBuilder().WithDevice(device).WithLoopbackCapture().Build();
+    }
+    protected WasapiLoopbackBackend(WasapiRecorder recorder)
+    {
+        _recorder = recorder;
         _sequence = new CaptureFrameSequence(_recorder.WaveFormat);
         _recorder.DataAvailable += OnDataAvailable;
         _recorder.RecordingStopped += (_, e) => RecordingStopped?.Invoke(this, e);
