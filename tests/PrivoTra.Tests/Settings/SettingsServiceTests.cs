@@ -41,14 +41,27 @@ public sealed class SettingsServiceTests : IDisposable
         settings.Bitrate = 192;
         settings.UnidentifiedFilenamePattern = "Take%RecordingNumber%";
         settings.SmtcProfile.SilenceDurationMs = 9000;
+        settings.IsActivated = true;
+        settings.LicenseEmail = "user@example.com";
+        settings.LicenseKey = "KEY-1";
+        settings.ActivationFingerprint = "fp";
+        settings.TotalRecordedCount = 9;
+        settings.PendingTrialConsumptions = 9;
         Assert.True(new SettingsService().TrySaveSettings(settings, out _));
 
         var onDisk = File.ReadAllText(SettingsFile);
         Assert.DoesNotContain("Take%RecordingNumber%", onDisk);
+        var stored = Newtonsoft.Json.Linq.JObject.Parse(ConfigurationEncryption.Decrypt(onDisk));
+        foreach (var plain in new[] { "IsActivated", "LicenseEmail", "LicenseKey", "ActivationFingerprint", "TotalRecordedCount", "PendingTrialConsumptions" })
+            Assert.Null(stored[plain]);
+        Assert.DoesNotContain("KEY-1", stored.ToString());
         var reloaded = new SettingsService().LoadSettings(forceReload: true);
         Assert.Equal(192, reloaded.Bitrate);
         Assert.Equal("Take%RecordingNumber%", reloaded.UnidentifiedFilenamePattern);
         Assert.Equal(9000, reloaded.SmtcProfile.SilenceDurationMs);
+        Assert.Equal((true, "user@example.com", "KEY-1", "fp", 9, 9),
+            (reloaded.IsActivated, reloaded.LicenseEmail, reloaded.LicenseKey, reloaded.ActivationFingerprint,
+             reloaded.TotalRecordedCount, reloaded.PendingTrialConsumptions));
     }
 
     [Fact]
@@ -89,7 +102,7 @@ public sealed class SettingsServiceTests : IDisposable
     }
 
     /// <summary>Reversible stand-in for DPAPI (unavailable on Linux); like it, returns "" for what it cannot decrypt.</summary>
-    private sealed class MarkedBase64Encryption : IEncryptionService
+    internal sealed class MarkedBase64Encryption : IEncryptionService
     {
         private const string Mark = "test-encrypted:";
 
@@ -101,9 +114,9 @@ public sealed class SettingsServiceTests : IDisposable
             return text.StartsWith(Mark, StringComparison.Ordinal) ? text[Mark.Length..] : string.Empty;
         }
 
-        public string EncryptBool(bool value) => throw new NotSupportedException();
-        public bool DecryptBool(string encryptedValue) => throw new NotSupportedException();
-        public string EncryptInt(int value) => throw new NotSupportedException();
-        public int DecryptInt(string encryptedValue) => throw new NotSupportedException();
+        public string EncryptBool(bool value) => Encrypt(value.ToString());
+        public bool DecryptBool(string encryptedValue) => bool.Parse(Decrypt(encryptedValue));
+        public string EncryptInt(int value) => Encrypt(value.ToString());
+        public int DecryptInt(string encryptedValue) => int.Parse(Decrypt(encryptedValue));
     }
 }

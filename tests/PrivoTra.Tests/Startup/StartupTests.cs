@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using PrivoTra.Core;
@@ -19,7 +18,7 @@ public sealed class StartupTests : IDisposable
     public StartupTests()
     {
         _ = LogService.LogDirectory;
-        CorePlatform.EncryptionService = new Base64Encryption();
+        CorePlatform.EncryptionService = new Settings.SettingsServiceTests.MarkedBase64Encryption();
     }
 
     public void Dispose()
@@ -88,15 +87,5 @@ public sealed class StartupTests : IDisposable
         while (!File.Exists(Path.Combine(dir.FullName, "PrivoTra.sln")))
             dir = dir.Parent!;
         return Path.Combine(new[] { dir.FullName, "002_PrivoTra" }.Concat(parts).ToArray());
-    }
-
-    private sealed class Base64Encryption : IEncryptionService
-    {
-        public string Encrypt(string plainText) => Convert.ToBase64String(Encoding.UTF8.GetBytes(plainText));
-        public string Decrypt(string encryptedText) => Encoding.UTF8.GetString(Convert.FromBase64String(encryptedText));
-        public string EncryptBool(bool value) => throw new NotSupportedException();
-        public bool DecryptBool(string encryptedValue) => throw new NotSupportedException();
-        public string EncryptInt(int value) => throw new NotSupportedException();
-        public int DecryptInt(string encryptedValue) => throw new NotSupportedException();
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using PrivoTra.Core;
 using PrivoTra.Core.Models;
 using PrivoTra.Services;
 
@@ -42,6 +43,44 @@ public class AppSettings : AppSettingsBase
     public bool HasShownQuickTips { get; set; }
 
     public long TrialResetEpoch { get; set; }
+
+    // The licence and trial members of AppSettingsBase are not stored in plain text: these hold them
+    // encrypted through the platform's IEncryptionService.
+    public string EncryptedIsActivated
+    {
+        get => CorePlatform.EncryptionService.EncryptBool(IsActivated);
+        set => IsActivated = CorePlatform.EncryptionService.DecryptBool(value);
+    }
+
+    public string EncryptedLicenseEmail
+    {
+        get => CorePlatform.EncryptionService.Encrypt(LicenseEmail);
+        set => LicenseEmail = CorePlatform.EncryptionService.Decrypt(value);
+    }
+
+    public string EncryptedLicenseKey
+    {
+        get => CorePlatform.EncryptionService.Encrypt(LicenseKey);
+        set => LicenseKey = CorePlatform.EncryptionService.Decrypt(value);
+    }
+
+    public string EncryptedActivationFingerprint
+    {
+        get => CorePlatform.EncryptionService.Encrypt(ActivationFingerprint);
+        set => ActivationFingerprint = CorePlatform.EncryptionService.Decrypt(value);
+    }
+
+    public string EncryptedTotalRecordedCount
+    {
+        get => CorePlatform.EncryptionService.EncryptInt(TotalRecordedCount);
+        set => TotalRecordedCount = CorePlatform.EncryptionService.DecryptInt(value);
+    }
+
+    public string EncryptedPendingTrialConsumptions
+    {
+        get => CorePlatform.EncryptionService.EncryptInt(PendingTrialConsumptions);
+        set => PendingTrialConsumptions = CorePlatform.EncryptionService.DecryptInt(value);
+    }
 
     /// <summary>App version whose defaults were last applied.</summary>
     public string DefaultsAppliedForVersion { get; set; } = "";
