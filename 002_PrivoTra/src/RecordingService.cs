@@ -850,6 +850,10 @@ namespace PrivoTra
                 {
                     StartSharedBoundaryCarryIfNeeded();
                 }
+                else
+                {
+                    RecoverUnclaimedSharedBoundaryCarry();
+                }
                 FinalizeActiveSegment(FinalizeReason.StopRecording, false, preserveForRecovery: cleanupIncomplete);
                 ScheduleLongRecordingFinalizeAfterStop();
                 _skipCurrentCallbackAfterStart = false;

@@ -367,6 +367,7 @@ public partial class MainWindow
         StopButton.IsEnabled = false;
         StopButton.Tag = "Idle";
         StopRecordButtonPulseAnimation();
+        StopBreathingAnimation();
         SetVisualizerStandbyState();
         ApplyRecordingStatusTitleBrush(isRecordingActive: false);
         if (RecordingStatusDot != null)
@@ -521,6 +522,7 @@ public partial class MainWindow
             _uiTracks.Insert(0, _recordingPlaceholder);
         }
         StartRecordButtonPulseAnimation();
+        StartBreathingAnimation();
         RefreshAutoSourceStatusLabel();
     }
 

@@ -51,6 +51,7 @@ namespace PrivoTra
                             }
                             file.Tag.Album = track.Album;
                             if (uint.TryParse(track.Year, out var y)) file.Tag.Year = y;
+                            file.Tag.Genres = string.IsNullOrWhiteSpace(track.Genre) ? Array.Empty<string>() : new[] { track.Genre };
                             file.Tag.Track = (uint)(track.TrackNumber ?? 0);
                             file.Tag.Disc = (uint)(track.DiscNumber ?? 0);
                             if (!string.IsNullOrEmpty(track.CoverArtUrl) && !track.CoverArtUrl.StartsWith("pack://") && File.Exists(track.CoverArtUrl))

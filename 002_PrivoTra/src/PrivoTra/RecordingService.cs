@@ -169,6 +169,7 @@ public partial class RecordingService : IDisposable
 
     private readonly Dictionary<string, int> _reservedRecordingSequencesByCorrelationId = new(StringComparer.OrdinalIgnoreCase);
     private readonly HashSet<int> _committedSessionRecordingSequences = new();
+    private PrivoTra.Core.Data.RecordedTrack? _lastSavedSessionTrack;
 
     private readonly PrivoTra.Core.Services.RecordingEntitlementGate _recordingEntitlement = new();
 
@@ -481,6 +482,7 @@ public partial class RecordingService : IDisposable
         }
 
         InitializeRecordingSequence();
+        _lastSavedSessionTrack = null;
         ClearPreReadyBuffer();
         ResetWriterUnavailableWatch();
         ResetCaptureHealthSession(capture.WaveFormat.AverageBytesPerSecond, sourceTag);
@@ -706,9 +708,11 @@ public partial class RecordingService : IDisposable
         {
             // ★ Only roll back the in-memory allocator if this was the last allocated item.
             // Otherwise the next segment may already have a higher reservation, so keep it.
+            int maxCommittedSequence = _committedSessionRecordingSequences.Count == 0
+                ? 0 : _committedSessionRecordingSequences.Max();
             if (releasedSeq == _sessionRecordingSequence && maxRemainingReserved < releasedSeq && highestExistingSequence < releasedSeq)
             {
-                _sessionRecordingSequence = Math.Max(maxRemainingReserved, highestExistingSequence);
+                _sessionRecordingSequence = Math.Max(Math.Max(maxRemainingReserved, maxCommittedSequence), highestExistingSequence);
             }
 
             LogService.Info($"[Recording] Recording sequence reservation released for discarded segment: seq={releasedSeq}, corr='{correlationId}'");

@@ -457,11 +457,11 @@ namespace PrivoTra
                 bool identified = result.Success && !string.IsNullOrWhiteSpace(result.Title) && !string.IsNullOrWhiteSpace(result.Artist);
                 if (identified)
                 {
-                    result.Artist = MergeFeaturedArtistsFromTitle(result.Artist, result.Title);
                     if (string.IsNullOrWhiteSpace(localCoverPath) && recognitionEnabled)
                     {
                         (localCoverPath, _) = await EnrichAndDownloadCoverAsync(result);
                     }
+                    result.Artist = MergeFeaturedArtistsFromTitle(result.Artist, result.Title);
                 }
                 else
                 {
@@ -491,7 +491,13 @@ namespace PrivoTra
                     return;
                 }
 
-                if (identified && recognitionEnabled)
+                bool merged = await TrackMergeService.MergeIntoPreviousAsync(_lastSavedSessionTrack, track, cancellationToken) != null;
+                _lastSavedSessionTrack = merged ? _lastSavedSessionTrack : track;
+                if (merged)
+                {
+                    RaiseLibraryShouldRefresh();
+                }
+                else if (identified && recognitionEnabled)
                 {
                     _ = DownloadLyricsAsync(track.Id, result.Artist, result.Title, result.Album);
                     AsyncDownloadCoverForTrack(track.Id, result, false, false);
@@ -704,6 +710,10 @@ namespace PrivoTra
                 return false;
             }
 
+            // Another song's lyrics go with it (row and tag); the new song's are looked up afterwards.
+            bool dropOldLyrics = !string.IsNullOrWhiteSpace(track.Lyrics)
+                && !MetadataCandidatePolicy.MatchesTrack(result.Title, result.Artist, track.Title, track.Artist, track.Artists);
+            if (dropOldLyrics) track.Lyrics = null;
             track.Title = result.Title ?? track.Title;
             track.Artist = result.Artist ?? track.Artist;
             track.Artists = ArtistMetadata.GetTagPerformers(result.Artist, result.Artists);
@@ -723,6 +733,7 @@ namespace PrivoTra
             track.RecognitionStatus = "Identified";
 
             WriteTag(track.FilePath, result, hasCover ? localCoverPath! : "");
+            if (dropOldLyrics) MetadataWriter.WriteLyrics(track.FilePath, "");
             var renamedPath = RenameTrackFile(track);
             if (!string.IsNullOrEmpty(renamedPath))
             {

@@ -46,6 +46,21 @@ public sealed class TrackMergeTests : IDisposable
         Assert.True(File.Exists(first.FilePath) && File.Exists(second.FilePath));
     }
 
+    [Fact]
+    public async Task With_auto_merge_on_a_piece_of_the_same_song_saved_next_joins_the_previous_track()
+    {
+        _host.Settings.AutoMergeSplitFragments = true;
+        using var service = _host.CreateService();
+        foreach (var (wav, start, seconds) in new[] { (_host.Wav(3), Start, 3), (_host.Wav(2), Start.AddSeconds(3), 2) })
+            await service.ConvertAndRecognizeAsync(wav, "corr-" + seconds, TimeSpan.FromSeconds(seconds),
+                new MediaInfo { Title = "Hello", Artist = "Adele" }, start, start.AddSeconds(seconds),
+                new PrivoTra.Core.Models.RecordingProfile(), CancellationToken.None);
+
+        var kept = Assert.Single(RecordingTestHost.Tracks());
+        Assert.Equal(Path.Combine(_host.Output, "Adele - Hello.mp3"), kept.FilePath);
+        Assert.InRange(kept.DurationSeconds, 4.8, 5.3);
+    }
+
     private async Task<RecordedTrack> AddFragmentAsync(string title, double seconds, DateTime startUtc)
     {
         string mp3 = Path.Combine(_host.Output, title + ".mp3");

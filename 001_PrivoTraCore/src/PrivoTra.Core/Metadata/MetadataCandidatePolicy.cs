@@ -13,7 +13,9 @@ public static class MetadataCandidatePolicy
         string? candidateArtist,
         IEnumerable<string>? candidateArtists)
     {
-        if (!ArtistMetadata.AreCompatibleTrackTitles(expectedTitle, candidateTitle))
+        if (!ArtistMetadata.AreCompatibleTrackTitles(
+                CoverIdentityEvidence.NormalizeTitle(expectedTitle),
+                CoverIdentityEvidence.NormalizeTitle(candidateTitle)))
             return false;
 
         return ArtistMetadata.AreSameIdentity(expectedArtist, candidateArtist)

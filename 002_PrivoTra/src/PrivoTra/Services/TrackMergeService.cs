@@ -9,12 +9,29 @@ namespace PrivoTra.Services;
 /// </summary>
 public sealed class TrackMergeService
 {
+    private readonly AppSettings _settings;
+
     public TrackMergeService(AppSettings settings)
     {
+        _settings = settings;
     }
 
     public int MaxMergeGapSeconds { get; set; }
     public int MaxMergePieceSeconds { get; set; }
+
+    /// <summary>
+    /// With AutoMergeSplitFragments on, a track saved right after the previous saved track of the recording
+    /// session, as a piece of the same song (same artist and title), is merged into it. Returns the merged id, or null.
+    /// </summary>
+    public Task<int?> MergeIntoPreviousAsync(RecordedTrack? previous, RecordedTrack saved, CancellationToken cancellationToken)
+    {
+        if (!_settings.AutoMergeSplitFragments || previous == null
+            || !ArtistMetadata.AreSameIdentity(previous.Artist, saved.Artist)
+            || !ArtistMetadata.AreSameIdentity(previous.Title, saved.Title))
+            return Task.FromResult<int?>(null);
+
+        return MergeTracksAsync(new[] { previous.Id, saved.Id }, cancellationToken);
+    }
 
     /// <summary>Returns the id of the merged track (the first piece), or null when the tracks are not fragments of one recording.</summary>
     public async Task<int?> MergeTracksAsync(IReadOnlyList<int> trackIds, CancellationToken cancellationToken)
