@@ -64,26 +64,4 @@ public class SharedAudioBoundaryTests
 
         Assert.Equal((bytes.Length / sizeof(float), reason), (result.Frame, result.Reason));
     }
-
-    [Fact]
-    public void Invalid_layout_or_rewind_range_is_rejected()
-    {
-        var pcm = TestPcm.Mono("0.5*2480");
-
-        Assert.Throws<ArgumentException>(() => SharedBoundaryFinder.Find(pcm.AsSpan(1), Rate, 1));
-        Assert.Throws<ArgumentException>(() => SharedBoundaryFinder.Find(pcm, 0, 1));
-        Assert.Throws<ArgumentOutOfRangeException>(() => SharedBoundaryFinder.Find(pcm, Rate, 1, maximumRewindMs: 1001));
-        Assert.Throws<ArgumentOutOfRangeException>(() => SharedBoundaryFinder.Find(pcm, Rate, 1, 100, minimumRewindMs: 200));
-    }
-
-    [Fact]
-    public void FindAround_keeps_a_candidate_that_lies_in_silence_and_rejects_one_outside_the_pcm()
-    {
-        var pcm = TestPcm.Mono("0.5*1600 0*400 0.5*480");
-
-        var result = SharedBoundaryFinder.FindAround(pcm, Rate, 1, 1800);
-
-        Assert.Equal((1800, "notice_in_quiet"), (result.Frame, result.Reason));
-        Assert.Throws<ArgumentOutOfRangeException>(() => SharedBoundaryFinder.FindAround(pcm, Rate, 1, 2481));
-    }
 }

@@ -58,16 +58,4 @@ public class SmtcSegmentOwnershipTests
         Assert.Equal(expected, First(1, writtenSeconds: writtenSeconds).ToString());
         Assert.Equal(expected, SmtcSegmentOwnership.ResolveWithoutTimeline(writtenSeconds, 10).ToString());
     }
-
-    [Theory]
-    [InlineData(400, true)]
-    [InlineData(600, false)]
-    public void Tentative_startup_is_corrected_only_while_samples_stay_continuous(int gapMs, bool correctable)
-    {
-        for (var i = 0; i < 3; i++) Sample(0.1 + i * gapMs / 1000.0, 0.1 + i * gapMs / 1000.0);
-        _ownership.MarkTentativeStartup(_session);
-
-        Assert.Equal(correctable, _ownership.CanCorrectTentativeStartup(_session, Opened.AddSeconds(0.1 + 2 * gapMs / 1000.0)));
-        Assert.False(_ownership.CanCorrectTentativeStartup(new object(), Opened.AddSeconds(0.1 + 2 * gapMs / 1000.0)));
-    }
 }

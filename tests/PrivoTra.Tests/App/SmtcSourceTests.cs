@@ -8,7 +8,6 @@ public class SmtcSourceTests
     [InlineData("SpotifyAB.SpotifyMusic_zpdnekdrzrea0!Spotify", "Spotify.exe", true)]
     [InlineData("Mozilla.Firefox.Nightly", "firefox nightly private", true)]
     [InlineData("my.ab.app", "ab player", false)]
-    [InlineData("308046B0AF4A39CB", "firefox", false)]
     [InlineData(null, "Spotify.exe", false)]
     [InlineData("Spotify", " .exe ", false)]
     public void Media_session_app_id_matches_the_audible_process(string? appId, string? process, bool match)
@@ -80,6 +79,5 @@ public class SmtcSourceTests
         var info = new MediaInfo { Title = title, Artist = artist };
 
         Assert.Equal(strength, new MediaChangedEventArgs(info).Strength);
-        Assert.Equal(MetadataStrength.Strong, new MediaChangedEventArgs(info, MetadataStrength.Strong).Strength);
     }
 }

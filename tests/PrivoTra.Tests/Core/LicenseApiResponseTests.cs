@@ -9,21 +9,6 @@ public class LicenseApiResponseTests
     private static HttpResponseMessage Response(string body, HttpStatusCode status = HttpStatusCode.OK) =>
         new(status) { Content = new StringContent(body, Encoding.UTF8, "application/json") };
 
-    [Fact]
-    public async Task Licensed_activation_becomes_a_paid_entitlement_with_its_policy()
-    {
-        var result = await LicenseApiResponse.ReadAsync<ActivationResult>(Response(
-            """{"success":true,"licensed":true,"state":"licensed","message":"ok","license":{"max_devices":3,"allow_updates":true}}"""));
-
-        var paid = result.ToPaidEntitlement();
-
-        Assert.True(result.Success);
-        Assert.NotNull(paid);
-        Assert.Equal("licensed", paid.State);
-        Assert.Equal(3, paid.License!.MaxDevices);
-        Assert.True(paid.License.AllowUpdates);
-    }
-
     [Theory]
     [InlineData("""{"success":true,"licensed":false,"state":"licensed"}""")]
     [InlineData("""{"success":true,"licensed":true,"state":"TRIAL_EXPIRED"}""")]

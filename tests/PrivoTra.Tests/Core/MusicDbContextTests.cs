@@ -1,6 +1,6 @@
-using System.Reflection;
 using Microsoft.Data.Sqlite;
 using PrivoTra.Core.Data;
+using PrivoTra.Tests.Recording;
 using Xunit;
 
 namespace PrivoTra.Tests.Core;
@@ -8,28 +8,11 @@ namespace PrivoTra.Tests.Core;
 [Collection(AppDataCollection.Name)]
 public sealed class MusicDbContextTests : IDisposable
 {
-    // MusicDbContext finds its folder through ApplicationData, which on Linux is $XDG_CONFIG_HOME;
-    // EnsureInitialized runs once per process, so each test resets that flag for its own folder.
-    private static readonly FieldInfo MigrationDone =
-        typeof(MusicDbContext).GetField("_migrationDone", BindingFlags.NonPublic | BindingFlags.Static)!;
+    // MusicDbContext finds its folder through ApplicationData, which on Linux is $XDG_CONFIG_HOME: the host points it at its own folder.
+    private readonly RecordingTestHost _host = new();
+    private string AppData => Path.Combine(_host.Root, "config");
 
-    private readonly string _appData = Path.Combine(Path.GetTempPath(), "privotra-appdata-" + Guid.NewGuid().ToString("N"));
-    private readonly string? _previousXdg = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-
-    public MusicDbContextTests()
-    {
-        Directory.CreateDirectory(_appData);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _appData);
-        MigrationDone.SetValue(null, false);
-    }
-
-    public void Dispose()
-    {
-        MigrationDone.SetValue(null, false);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _previousXdg);
-        SqliteConnection.ClearAllPools();
-        Directory.Delete(_appData, recursive: true);
-    }
+    public void Dispose() => _host.Dispose();
 
     [Fact]
     public void Library_is_created_in_application_data_and_keeps_tracks_and_enrichment_tasks()
@@ -44,7 +27,7 @@ public sealed class MusicDbContextTests : IDisposable
             db.SaveChanges();
         }
 
-        Assert.Equal(Path.Combine(_appData, "PrivoTraUltimate", "MusicLibrary.db"), MusicDbContext.GetDatabasePath());
+        Assert.Equal(Path.Combine(AppData, "PrivoTraUltimate", "MusicLibrary.db"), MusicDbContext.GetDatabasePath());
         using var reread = new MusicDbContext();
         var stored = Assert.Single(reread.Tracks);
         Assert.Equal(new[] { "A", "B" }, stored.Artists);
@@ -55,7 +38,7 @@ public sealed class MusicDbContextTests : IDisposable
     [Fact]
     public void Library_of_an_older_version_gets_the_new_columns_and_enrichment_table()
     {
-        var dir = Path.Combine(_appData, "PrivoTraUltimate");
+        var dir = Path.Combine(AppData, "PrivoTraUltimate");
         Directory.CreateDirectory(dir);
         using (var legacy = new SqliteConnection($"Data Source={Path.Combine(dir, "MusicLibrary.db")};Pooling=False"))
         {

@@ -17,6 +17,9 @@ public class RecordingEntitlementGateTests
 
         Assert.False(gate.CanBeginSegment);
         Assert.False(gate.TryReserveTrack(() => true));
+
+        gate.Apply(licensed: false, remaining: 5); // a server count during the session never raises the local remaining
+        Assert.False(gate.CanBeginSegment);
     }
 
     [Fact]
@@ -37,19 +40,5 @@ public class RecordingEntitlementGateTests
 
         Assert.False(gate.TryReserveTrack(() => false));
         Assert.True(gate.CanBeginSegment);
-    }
-
-    [Fact]
-    public void Server_count_during_a_session_never_raises_the_local_remaining()
-    {
-        var gate = new RecordingEntitlementGate();
-        gate.Apply(licensed: false, remaining: 1);
-        Assert.True(gate.TryBeginSession());
-        Assert.True(gate.TryReserveTrack(() => true));
-        gate.CompleteTrack();
-
-        gate.Apply(licensed: false, remaining: 5);
-
-        Assert.False(gate.CanBeginSegment);
     }
 }

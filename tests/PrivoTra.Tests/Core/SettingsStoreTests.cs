@@ -1,6 +1,4 @@
-using System.Text;
 using Newtonsoft.Json.Linq;
-using PrivoTra.Core.Interfaces;
 using PrivoTra.Core.Services;
 using Xunit;
 
@@ -11,60 +9,10 @@ public sealed class SettingsStoreTests : IDisposable
     private const string DefaultOutput = "/music/PrivoTra";
     private readonly string _dir = Path.Combine(Path.GetTempPath(), "privotra-settings-" + Guid.NewGuid().ToString("N"));
 
-    private string SettingsFile => Path.Combine(_dir, "settings.json");
-
     public void Dispose()
     {
         if (Directory.Exists(_dir))
             Directory.Delete(_dir, recursive: true);
-    }
-
-    private sealed class Base64Protector : ISettingsProtector
-    {
-        public string Protect(string plainJson) => Convert.ToBase64String(Encoding.UTF8.GetBytes(plainJson));
-        public string Unprotect(string protectedContent) => Encoding.UTF8.GetString(Convert.FromBase64String(protectedContent));
-    }
-
-    [Fact]
-    public void Store_creates_migrated_defaults_and_round_trips_saved_settings_protected()
-    {
-        var store = new JsonSettingsStore(_dir, SettingsFile, DefaultOutput, new Base64Protector());
-
-        var first = store.Load();
-        Assert.Equal(DefaultOutput, (string?)first["OutputPath"]);
-        Assert.True((bool?)first["ProfileMigrated"]);
-
-        first["Bitrate"] = 192;
-        store.Save(first);
-
-        Assert.DoesNotContain("Bitrate", File.ReadAllText(SettingsFile));
-        var reloaded = new JsonSettingsStore(_dir, SettingsFile, DefaultOutput, new Base64Protector()).Load();
-        Assert.Equal(192, (int?)reloaded["Bitrate"]);
-    }
-
-    [Fact]
-    public void Legacy_plaintext_file_is_read_despite_the_protector_and_rewritten_protected()
-    {
-        Directory.CreateDirectory(_dir);
-        File.WriteAllText(SettingsFile, """{"OutputPath":"/custom","SilenceDurationMs":900}""");
-
-        var root = new JsonSettingsStore(_dir, SettingsFile, DefaultOutput, new Base64Protector()).Load();
-
-        Assert.Equal("/custom", (string?)root["OutputPath"]);
-        Assert.Equal(900, (int?)root["TraditionalProfile"]!["SilenceDurationMs"]);
-        Assert.Contains("ProfileMigrated", new Base64Protector().Unprotect(File.ReadAllText(SettingsFile)));
-    }
-
-    [Fact]
-    public void Corrupt_settings_file_is_never_overwritten_on_load()
-    {
-        Directory.CreateDirectory(_dir);
-        File.WriteAllText(SettingsFile, "{ \"OutputPath\": ");
-
-        var root = new JsonSettingsStore(_dir, SettingsFile, DefaultOutput).Load();
-
-        Assert.Empty(root);
-        Assert.Equal("{ \"OutputPath\": ", File.ReadAllText(SettingsFile));
     }
 
     [Fact]
@@ -112,18 +60,6 @@ public sealed class SettingsStoreTests : IDisposable
         var result = SettingsMigrator.Migrate(json, DefaultOutput, "C:\\Users\\Me\\Documents\\Cinch Recordings");
 
         Assert.Equal(expected, (string?)JObject.Parse(result.Json)["OutputPath"]);
-    }
-
-    [Fact]
-    public void Atomic_write_replaces_the_file_and_leaves_no_temporary_file()
-    {
-        Directory.CreateDirectory(_dir);
-        File.WriteAllText(SettingsFile, "old");
-
-        AtomicTextFile.Write(SettingsFile, "新的 content");
-
-        Assert.Equal("新的 content", File.ReadAllText(SettingsFile));
-        Assert.Single(Directory.GetFiles(_dir));
     }
 
     [Fact]

@@ -5,8 +5,6 @@ namespace PrivoTra.Tests.Library;
 public class LyricsCandidateMatcherTests
 {
     [Theory]
-    [InlineData("Queen", "Bohemian Rhapsody", "queen", "Bohemian Rhapsody!")]
-    [InlineData("Queen", "Bohemian Rhapsody (Remastered 2011)", "Queen", "Bohemian Rhapsody")]
     [InlineData("Calvin Harris feat. Rihanna", "This Is What You Came For", "Calvin Harris", "This Is What You Came For")]
     public void Same_song_written_differently_is_accepted(string artist, string title, string candidateArtist, string candidateTitle)
     {

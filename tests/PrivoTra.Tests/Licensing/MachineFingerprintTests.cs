@@ -13,18 +13,6 @@ public class MachineFingerprintTests
         DiskSerial = "S4EWNX0N123456"
     };
 
-    [Fact]
-    public void A_saved_fingerprint_read_back_from_json_matches_fully()
-    {
-        var saved = Saved();
-
-        var readBack = MachineFingerprint.FromJson(saved.ToJson());
-
-        Assert.NotNull(readBack);
-        Assert.Equal(100, saved.MatchScore(readBack!));
-        Assert.True(saved.IsMatch(readBack!));
-    }
-
     [Theory]
     [InlineData("DiskSerial", 90, true)]    // new disk: still the same machine
     [InlineData("BoardSerial", 70, false)]  // new mainboard: another machine

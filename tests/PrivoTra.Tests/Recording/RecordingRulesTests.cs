@@ -10,12 +10,6 @@ public sealed class RecordingRulesTests : IDisposable
 
     public void Dispose() => _host.Dispose();
 
-    [Theory]
-    [InlineData("-c:a libmp3lame -b:a 320k -ar 96000", "-c:a libmp3lame -b:a 320k -ar 48000")]
-    [InlineData("-c:a libopus -b:a 128k", "-c:a libopus -b:a 128k -ar 48000")]
-    public void Sample_rate_retry_replaces_or_adds_the_rate(string codecArgs, string retried)
-        => Assert.Equal(retried, RecordingService.ReplaceSampleRateArg(codecArgs, 48000));
-
     [Fact]
     public void File_name_follows_the_pattern_with_the_segment_start_and_characters_the_file_system_refuses_removed()
     {

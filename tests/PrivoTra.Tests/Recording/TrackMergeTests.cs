@@ -1,5 +1,4 @@
 using PrivoTra.Core.Data;
-using PrivoTra.Services;
 using Xunit;
 
 namespace PrivoTra.Tests.Recording;
@@ -9,15 +8,18 @@ public sealed class TrackMergeTests : IDisposable
 {
     private static readonly DateTime Start = new(2026, 8, 12, 14, 0, 0, DateTimeKind.Utc);
     private readonly RecordingTestHost _host = new();
-    private readonly TrackMergeService _merge;
+    private readonly RecordingService _service;
 
     public TrackMergeTests()
     {
-        using (_host.CreateService()) { } // creates the library
-        _merge = new TrackMergeService(_host.Settings) { MaxMergeGapSeconds = 30, MaxMergePieceSeconds = 420 };
+        _service = _host.CreateService(); // creates the library; merges go through its TrackMergeService, as the program's do
     }
 
-    public void Dispose() => _host.Dispose();
+    public void Dispose()
+    {
+        _service.Dispose();
+        _host.Dispose();
+    }
 
     [Fact]
     public async Task Fragments_of_one_song_become_the_first_track_with_the_whole_audio()
@@ -25,7 +27,7 @@ public sealed class TrackMergeTests : IDisposable
         var first = await AddFragmentAsync("Song part", 3, Start);
         var second = await AddFragmentAsync("Track 02", 2, Start.AddSeconds(5));
 
-        int? merged = await _merge.MergeTracksAsync(new[] { second.Id, first.Id }, CancellationToken.None);
+        int? merged = await _service.TrackMergeService.MergeTracksAsync(new[] { second.Id, first.Id }, CancellationToken.None);
 
         var kept = Assert.Single(RecordingTestHost.Tracks());
         Assert.Equal((first.Id, first.FilePath, "Song part"), (merged, kept.FilePath, kept.Title));
@@ -41,7 +43,7 @@ public sealed class TrackMergeTests : IDisposable
         var first = await AddFragmentAsync("Song", 2, Start);
         var second = await AddFragmentAsync("Other", 2, Start.AddMinutes(5));
 
-        Assert.Null(await _merge.MergeTracksAsync(new[] { first.Id, second.Id }, CancellationToken.None));
+        Assert.Null(await _service.TrackMergeService.MergeTracksAsync(new[] { first.Id, second.Id }, CancellationToken.None));
         Assert.Equal(2, RecordingTestHost.Tracks().Length);
         Assert.True(File.Exists(first.FilePath) && File.Exists(second.FilePath));
     }
@@ -50,9 +52,8 @@ public sealed class TrackMergeTests : IDisposable
     public async Task With_auto_merge_on_a_piece_of_the_same_song_saved_next_joins_the_previous_track()
     {
         _host.Settings.AutoMergeSplitFragments = true;
-        using var service = _host.CreateService();
         foreach (var (wav, start, seconds) in new[] { (_host.Wav(3), Start, 3), (_host.Wav(2), Start.AddSeconds(3), 2) })
-            await service.ConvertAndRecognizeAsync(wav, "corr-" + seconds, TimeSpan.FromSeconds(seconds),
+            await _service.ConvertAndRecognizeAsync(wav, "corr-" + seconds, TimeSpan.FromSeconds(seconds),
                 new MediaInfo { Title = "Hello", Artist = "Adele" }, start, start.AddSeconds(seconds),
                 new PrivoTra.Core.Models.RecordingProfile(), CancellationToken.None);
 
