@@ -326,6 +326,10 @@ namespace PrivoTra
             {
                 return null;
             }
+            catch (TaskCanceledException)
+            {
+                return null;
+            }
             if (string.IsNullOrWhiteSpace(s))
                 return null;
             try
