@@ -37,6 +37,7 @@ public sealed class JsonSettingsStore : ISettingsStore
     {
         string raw = string.Empty;
         try { if (File.Exists(_settingsFilePath)) raw = File.ReadAllText(_settingsFilePath); }
+        catch (IOException) { throw; }
         catch { raw = string.Empty; }
 
         string json;
