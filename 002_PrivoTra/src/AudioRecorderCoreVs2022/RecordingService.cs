@@ -645,7 +645,7 @@ namespace PrivoTra
 
                 // Short discards complete the already-unlocked normal-recognition branch.
                 // Preserved recovery candidates keep their sentinel so Recovery can examine them.
-                if (job.Discard && File.Exists(job.Path))
+                if (job.Discard && !job.RecoverAmbiguousPrefix && File.Exists(job.Path))
                     CompleteNormalRecognitionServiceSession(job.Path);
 
                 if (!job.Discard && job.NeedsLibraryRecognition)
