@@ -22,6 +22,7 @@ namespace PrivoTra
         private bool _isExporting;
         private bool _isPreviewing;
         private double? _resolvedTrackFileDurationSeconds;
+        private bool _isClosed;
 
         /// <summary>Localized string lookup with fallback.</summary>
         private static string R(string key, string fallback)
@@ -217,6 +218,12 @@ namespace PrivoTra
                 }
             });
 
+            if (_isClosed)
+            {
+                _isExporting = false;
+                return;
+            }
+
             if (success)
             {
                 _isExporting = false;
@@ -295,7 +302,11 @@ namespace PrivoTra
             });
         }
 
-        private void Window_Closed(object sender, EventArgs e) => SafeStopPreview();
+        private void Window_Closed(object sender, EventArgs e)
+        {
+            _isClosed = true;
+            SafeStopPreview();
+        }
         private void TitleBar_MouseLeftButtonDown(object sender, MouseButtonEventArgs e) => DragMove();
         private void CloseButton_Click(object sender, RoutedEventArgs e) => Close();
     }
