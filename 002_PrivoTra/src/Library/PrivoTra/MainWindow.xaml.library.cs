@@ -150,7 +150,7 @@ namespace PrivoTra
                 newTrack = tracks
                     .Where(t => t.Id > 0 && !string.IsNullOrWhiteSpace(t.FilePath))
                     .Where(t =>
-                        string.Equals(t.CorrelationId, _convertingCorrelationId, StringComparison.OrdinalIgnoreCase) ||
+                        (!string.IsNullOrWhiteSpace(_convertingCorrelationId) && string.Equals(t.CorrelationId, _convertingCorrelationId, StringComparison.OrdinalIgnoreCase)) ||
                         string.Equals(Path.GetFileName(t.FilePath), wavName, StringComparison.OrdinalIgnoreCase) ||
                         string.Equals(
                             Path.GetFileNameWithoutExtension(t.FilePath),
