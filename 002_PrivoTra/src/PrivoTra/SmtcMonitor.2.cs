@@ -42,8 +42,8 @@ public partial class SmtcMonitor
                 string artist = properties.Artist ?? "";
 
                 string str = artist + "|" + title;
-                if (!IsMetadataComplete(properties) ||
-                    (!(bool)(_lastTrackIdentifier != null && 
+                if (IsMetadataComplete(properties) &&
+                    ((bool)(_lastTrackIdentifier != null && 
                       _lastTrackIdentifier.Equals(str, StringComparison.Ordinal))))
                 {
                     MediaChanged?.Invoke(this, new MediaChangedEventArgs(new MediaInfo
