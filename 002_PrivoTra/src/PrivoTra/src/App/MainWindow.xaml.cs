@@ -474,6 +474,9 @@ namespace PrivoTra
 
                 if (!await PerformAutoSaveAsync())
                 {
+                    _settingsDirty = false;
+                    SaveSettingsButton.BeginAnimation(OpacityProperty, null);
+                    SaveSettingsButton.Opacity = 1;
                     ActivateSaveButton();
                     LogService.Info("[AutoSave] Deferred: output path is still being edited");
                     return;
