@@ -33,10 +33,10 @@ namespace PrivoTra
         private static readonly TimeSpan StrongStabilityWindow = TimeSpan.FromSeconds(2);
         private static readonly TimeSpan StrongLossObservationWindow = TimeSpan.FromSeconds(120);
 
-        // Wraps in quotes and escapes any embedded `"`.
+        // Wraps in quotes and escapes any embedded `\` and `"`.
         internal static string QuoteJson(string value)
         {
-            return "\"" + value.Replace("\"", "\\\"") + "\"";
+            return "\"" + value.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
         }
 
         private MediaInfo? MergeMissingArtwork(MediaInfo? identity, MediaInfo artwork)
