@@ -30,7 +30,7 @@ public partial class SmtcMonitor
                     {
                         // title 变化但 AppId 没变 → 新歌但同一应用（如 NetEase 切歌）
                         LogService.Info($"[SMTC] Playing: Same AppId but title changed: '{_lastSentInfo.Title}' → '{_lastTrackTitle}'. Updating session.");
-                        if (_currentSession != null && _currentSession != sessions.FirstOrDefault(s => s.SourceAppUserModelId == sessionAppId))
+                        if (_currentSession != null)
                         {
                             try
                             {
