@@ -53,6 +53,17 @@ public class SongBoundaryTests
         Assert.Equal(new Plan(1000, 500, 2000, 1000, false, 500, 1900), evidence.Search);
     }
 
+    [Fact]
+    public void Length_cut_of_combined_evidence_stays_inside_the_narrowed_window()
+    {
+        var evidence = new SongBoundaryEvidence(CutTriggerSource.MediaChange, new Plan(Start + 1000, Start, Start + 4000, Start + 3800, true));
+        evidence.Merge(CutTriggerSource.Timeline, new Plan(Start + 1200, Start + 500, Start + 3000, Start + 1200, false));
+
+        var result = SpytifyBoundaryFinder.Resolve(TestPcm.Mono("0.5*4000"), Rate, 1, Start, evidence.Search);
+
+        Assert.Equal(("length", 3000), (result.Reason, result.Frame));
+    }
+
     [Theory]
     [InlineData(nameof(CutTriggerSource.MediaChange), 0, 2000, "duplicate")]
     [InlineData(nameof(CutTriggerSource.Silence), 0, 2000, "unsupported")]

@@ -26,6 +26,7 @@ internal sealed class SongBoundaryEvidence(
             Hi = hi,
             SkipLo = Math.Max(Search.SkipLo, lo),
             SkipHi = Math.Min(Search.SkipHi, hi),
+            Expected = Math.Clamp(Search.Expected, lo, hi),
         };
         return "combined";
     }
