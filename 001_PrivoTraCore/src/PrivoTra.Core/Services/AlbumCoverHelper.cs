@@ -43,8 +43,7 @@ namespace PrivoTra
                     await Task.Delay(_nextItunesRequestUtc - now);
                 }
 
-                var scheduledAt = DateTime.UtcNow;
-                _nextItunesRequestUtc = scheduledAt.AddMilliseconds(ItunesMinRequestIntervalMs);
+                _nextItunesRequestUtc = DateTime.UtcNow.AddMilliseconds(ItunesMinRequestIntervalMs);
             }
             finally
             {
@@ -57,8 +56,7 @@ namespace PrivoTra
             }
             catch (HttpRequestException ex) when (ex.StatusCode == HttpStatusCode.Forbidden)
             {
-                var backoffUntil = DateTime.UtcNow.AddSeconds(ItunesForbiddenBackoffSeconds);
-                _itunesBackoffUntilUtc = backoffUntil;
+                _itunesBackoffUntilUtc = DateTime.UtcNow.AddSeconds(ItunesForbiddenBackoffSeconds);
                 CoreLog.Warning($"[iTunes] {operation} returned 403 Forbidden; backing off {ItunesForbiddenBackoffSeconds}s", ex);
                 return null;
             }
@@ -367,7 +365,7 @@ namespace PrivoTra
             
             CoreLog.Info($"[iTunes] Searching: artist='{artist}', title='{title}', album='{album}'");
             string iTunesQueryKey = $"{artist}|{title}|{album}";
-            if (MetadataSourcePolicy.TryEnter("iTunes", iTunesQueryKey, out var iTunesRetryAfter)
+            if (MetadataSourcePolicy.TryEnter("iTunes", iTunesQueryKey, out _)
                 && !string.IsNullOrWhiteSpace(artist) && !string.IsNullOrWhiteSpace(title))
             {
                 var term = Uri.EscapeDataString(artist + " " + title);
