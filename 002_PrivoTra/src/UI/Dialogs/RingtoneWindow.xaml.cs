@@ -66,13 +66,13 @@ namespace PrivoTra
             if (_isPreviewing)
                 PreviewButton.Content = R("RingtonePlayingClickStop", "Playing... (Click to Stop)");
             else
-                PreviewButton.Content = (string)System.Windows.Application.Current.Resources["RingtonePreview"];
+                PreviewButton.Content = System.Windows.Application.Current.Resources["RingtonePreview"];
 
             // Export button: dynamic state + static content
             if (_isExporting)
                 ExportButton.Content = R("RingtoneExporting", "Exporting...");
             else
-                ExportButton.Content = (string)System.Windows.Application.Current.Resources["RingtoneExport"];
+                ExportButton.Content = System.Windows.Application.Current.Resources["RingtoneExport"];
         }
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
@@ -236,7 +236,7 @@ namespace PrivoTra
                 _isExporting = false;
                 MessageDialog.Show(string.Format(R("MsgRingtoneExportFailedFmt", "Failed to export ringtone.\n\nDetails: {0}"), ffmpegError), R("DlgError", "Error"), MessageBoxButton.OK, MessageBoxImage.Error, this);
                 ExportButton.IsEnabled = true;
-                ExportButton.Content = (string)System.Windows.Application.Current.Resources["RingtoneExport"];
+                ExportButton.Content = System.Windows.Application.Current.Resources["RingtoneExport"];
             }
         }
 
@@ -298,7 +298,7 @@ namespace PrivoTra
             _audioFile = null;
             Dispatcher.Invoke(() => {
                 _isPreviewing = false;
-                PreviewButton.Content = (string)System.Windows.Application.Current.Resources["RingtonePreview"];
+                PreviewButton.Content = System.Windows.Application.Current.Resources["RingtonePreview"];
             });
         }
 
