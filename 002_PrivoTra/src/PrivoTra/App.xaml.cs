@@ -480,7 +480,6 @@ public partial class App : Application
     {
         try
         {
-            var exMessage = e.Exception.Message;
             LogService.Error("[FATAL] Unhandled UI thread exception", e.Exception);
             
             // 获取本地化消息
@@ -491,7 +490,7 @@ public partial class App : Application
             try 
             {
                 result = MessageDialog.Show(
-                    string.Format(messageTemplate, exMessage),
+                    string.Format(messageTemplate, e.Exception.Message),
                     title,
                     MessageBoxButton.YesNo,
                     MessageBoxImage.Error,

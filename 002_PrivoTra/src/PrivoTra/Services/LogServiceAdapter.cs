@@ -16,8 +16,7 @@ public sealed class LogServiceAdapter : ILogService
     {
         try
         {
-            var logFile = Path.Combine(LogService.LogDirectory, $"log_{DateTime.Now:yyyy-MM-dd}.txt");
-            return logFile;
+            return Path.Combine(LogService.LogDirectory, $"log_{DateTime.Now:yyyy-MM-dd}.txt");
         }
         catch
         {

@@ -261,9 +261,8 @@ namespace PrivoTra {
             
             // Use 1-second intervals while recording
             if (_current != null) {
-                int idealInterval = ActiveIntervalSeconds;
-                if ((int)_timer.Interval.TotalSeconds != idealInterval) {
-                    _timer.Interval = TimeSpan.FromSeconds(idealInterval);
+                if ((int)_timer.Interval.TotalSeconds != ActiveIntervalSeconds) {
+                    _timer.Interval = TimeSpan.FromSeconds(ActiveIntervalSeconds);
                 }
                 return;
             }

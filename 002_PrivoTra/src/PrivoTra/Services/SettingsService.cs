@@ -305,15 +305,13 @@ namespace PrivoTra
 
             settings.ValidateAndCorrectProfiles();
 
-            var corrected =
+            return
                 !ProfileSnapshotEquals(beforeTraditional, settings.TraditionalProfile) ||
                 !ProfileSnapshotEquals(beforeSmtc, settings.SmtcProfile) ||
                 beforeGlobalMinDuration != settings.MinSongDurationSeconds ||
                 beforeGlobalDiscard != settings.DiscardShortSeconds ||
                 Math.Abs(beforeGlobalThreshold - settings.SilenceThreshold) > 1e-12 ||
                 beforeGlobalSilence != settings.SilenceDurationMs;
-
-            return corrected;
         }
 
         private static Core.Models.RecordingProfile SnapshotProfile(Core.Models.RecordingProfile? profile)

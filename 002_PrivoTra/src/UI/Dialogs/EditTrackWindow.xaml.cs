@@ -467,14 +467,13 @@ namespace PrivoTra
 
         private async Task<bool?> RequestCoverRefreshIfNeededAsync(PrivoTra.ViewModels.RecordedTrackViewModel track)
         {
-            bool metadataSourceChanged = _coverChangedManually;
             bool titleChanged = !string.Equals(_loadedTitle, track.Title ?? "", StringComparison.Ordinal);
             bool artistChanged = !string.Equals(_loadedArtist, track.Artist ?? "", StringComparison.Ordinal);
             bool albumChanged = !string.Equals(_loadedAlbum, track.Album ?? "", StringComparison.Ordinal);
             bool refreshEnabled = AutoRefreshCoverCheckBox?.IsChecked == true && !_coverChangedManually;
             bool shouldRefresh = refreshEnabled && (titleChanged || artistChanged || albumChanged);
 
-            CaptureOriginalTrackState(track, resetManualCoverFlag: !metadataSourceChanged);
+            CaptureOriginalTrackState(track, resetManualCoverFlag: !_coverChangedManually);
 
             if (!shouldRefresh || RefreshCoverAfterMetadataEdit == null)
             {

@@ -294,7 +294,7 @@ namespace PrivoTra
                 }
             }
 
-            var source = new MetadataClipboard
+            return new MetadataClipboard
             {
                 Artist = TxtArtist.Text?.Trim(),
                 Artists = string.Equals(TxtArtist.Text?.Trim(), _sourceMetadata?.Artist, StringComparison.OrdinalIgnoreCase)
@@ -319,8 +319,6 @@ namespace PrivoTra
                 ClearDiscNumber = IsClearAction(ChkDiscNumber, ClearDiscNumberCheckBox),
                 ApplyCover = ChkCover.IsChecked == true && !string.IsNullOrWhiteSpace(TxtCoverPath.Text)
             };
-
-            return source;
         }
 
         private string GetLocalizedString(string key)
