@@ -44,9 +44,9 @@ namespace PrivoTra
 
         private void CleanShortButton_Click(object sender, RoutedEventArgs e)
         {
-            if (int.TryParse(SecondsTextBox.Text, out int days) && days >= 0)
+            if (int.TryParse(SecondsTextBox.Text, out int seconds) && seconds >= 0)
             {
-                ThresholdSeconds = days;
+                ThresholdSeconds = seconds;
                 SelectedAction = CleanAction.CleanShort;
                 DialogResult = true;
                 Close();
