@@ -43,8 +43,8 @@ public class RecordingProfile
             && DiscardShortSeconds >= 0 && DiscardShortSeconds <= 300
             && SilenceThreshold >= 0.0001 && SilenceThreshold <= 1.0
             && SilenceDurationMs >= 1 && SilenceDurationMs <= 60000
-            && LeadingPaddingMs >= 0 && LeadingPaddingMs <= PaddingMaxMs
-            && TrailingPaddingMs >= 0 && TrailingPaddingMs <= PaddingMaxMs
+            && LeadingPaddingMs >= PaddingMinMs && LeadingPaddingMs <= PaddingMaxMs
+            && TrailingPaddingMs >= PaddingMinMs && TrailingPaddingMs <= PaddingMaxMs
             && RecordingGainDb >= -24.0 && RecordingGainDb <= 6.0;
     }
 }
