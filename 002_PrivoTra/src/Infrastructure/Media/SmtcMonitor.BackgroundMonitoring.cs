@@ -36,7 +36,7 @@ namespace PrivoTra
                     if (_disposed || session != _effectiveSession)
                         return;
 
-                    dynamic? freshProps;
+                    GlobalSystemMediaTransportControlsSessionMediaProperties? freshProps;
                     try
                     {
                         freshProps = await session.TryGetMediaPropertiesAsync();
@@ -112,7 +112,7 @@ namespace PrivoTra
                     if (playbackInfo == null || playbackInfo.PlaybackStatus != GlobalSystemMediaTransportControlsSessionPlaybackStatus.Playing)
                         continue;
 
-                    dynamic mediaProperties;
+                    GlobalSystemMediaTransportControlsSessionMediaProperties? mediaProperties;
                     try { mediaProperties = await session.TryGetMediaPropertiesAsync(); }
                     catch { continue; }
 

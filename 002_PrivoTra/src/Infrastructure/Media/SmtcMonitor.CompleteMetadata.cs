@@ -4,14 +4,14 @@ namespace PrivoTra;
 
 public partial class SmtcMonitor
 {
-    private bool IsMetadataComplete(dynamic props)
+    private bool IsMetadataComplete(GlobalSystemMediaTransportControlsSessionMediaProperties? props)
     {
         if (props == null) return false;
 
         try
         {
-            string title = (string)(props.Title ?? "");
-            string artist = (string)(props.Artist ?? "");
+            string title = props.Title ?? "";
+            string artist = props.Artist ?? "";
 
             return !string.IsNullOrWhiteSpace(title) &&
                    !string.IsNullOrWhiteSpace(artist) &&
@@ -41,10 +41,10 @@ public partial class SmtcMonitor
                 string title = properties.Title ?? "";
                 string artist = properties.Artist ?? "";
 
-                string str = artist + "|" + title;
+                string trackId = artist + "|" + title;
                 if (IsMetadataComplete(properties) &&
-                    ((bool)(_lastTrackIdentifier != null && 
-                      _lastTrackIdentifier.Equals(str, StringComparison.Ordinal))))
+                    (_lastTrackIdentifier != null && 
+                      _lastTrackIdentifier.Equals(trackId, StringComparison.Ordinal)))
                 {
                     MediaChanged?.Invoke(this, new MediaChangedEventArgs(new MediaInfo
                     {
@@ -52,7 +52,7 @@ public partial class SmtcMonitor
                         Artist = artist,
                         Album = properties.AlbumTitle ?? "",
                         AlbumArtist = properties.AlbumArtist ?? "",
-                        TrackNumber = (int)properties.TrackNumber,
+                        TrackNumber = properties.TrackNumber,
                         SourceAppId = GetSessionSourceAppName()
                     }, null, MediaChangeKind.MetadataUpdated));
                     break;
@@ -64,10 +64,10 @@ public partial class SmtcMonitor
         }
     }
 
-    private void PublishOptionalMetadataRefresh(dynamic properties, string title, string artist)
+    private void PublishOptionalMetadataRefresh(GlobalSystemMediaTransportControlsSessionMediaProperties properties, string title, string artist)
     {
-        string str = artist + "|" + title;
-        if (!IsMetadataComplete(properties) || !string.Equals(str, _lastTrackIdentifier, StringComparison.Ordinal))
+        string trackId = artist + "|" + title;
+        if (!IsMetadataComplete(properties) || !string.Equals(trackId, _lastTrackIdentifier, StringComparison.Ordinal))
         {
             return;
         }
@@ -78,12 +78,12 @@ public partial class SmtcMonitor
             Artist = artist,
             Album = properties.AlbumTitle ?? "",
             AlbumArtist = properties.AlbumArtist ?? "",
-            TrackNumber = (int)properties.TrackNumber,
+            TrackNumber = properties.TrackNumber,
             SourceAppId = GetSessionSourceAppName()
         }, null, MediaChangeKind.MetadataUpdated));
     }
 
-    private async Task ProcessCompleteMetadataAsync(GlobalSystemMediaTransportControlsSession session, dynamic mediaProperties)
+    private async Task ProcessCompleteMetadataAsync(GlobalSystemMediaTransportControlsSession session, GlobalSystemMediaTransportControlsSessionMediaProperties mediaProperties)
     {
         try
         {
@@ -97,31 +97,30 @@ public partial class SmtcMonitor
                 SmtcConfirmed = true;
             }
 
-            string track_key = artist + "|" + title;
+            string trackId = artist + "|" + title;
             
             // Publish optional early metadata refresh without cover
             PublishOptionalMetadataRefresh(mediaProperties, title, artist);
             
-            if (track_key != _lastTrackIdentifier)
+            if (trackId != _lastTrackIdentifier)
             {
                 _lastTrackTitle = title;
-                _lastTrackIdentifier = track_key;
+                _lastTrackIdentifier = trackId;
                 
                 LogService.Info("[SMTC] Track changed: " + artist + " - " + title);
                 
                 // Send metadata event immediately (without cover)
-                var result_info = new MediaInfo
+                var mediaInfo = new MediaInfo
                 {
                     Title = title,
                     Artist = artist,
                     Album = mediaProperties.AlbumTitle ?? "",
                     AlbumArtist = mediaProperties.AlbumArtist ?? "",
-                    TrackNumber = (int)mediaProperties.TrackNumber,
+                    TrackNumber = mediaProperties.TrackNumber,
                     CoverData = null,
                     SourceAppId = GetSessionSourceAppName()
                 };
 
-                MediaInfo mediaInfo = result_info;
                 _lastSentInfo = mediaInfo;
 
                 MediaChanged?.Invoke(this, new MediaChangedEventArgs(mediaInfo, null, MediaChangeKind.TrackChanged)
