@@ -103,10 +103,10 @@ namespace PrivoTra
                     if (_disposed)
                         return;
 
-                    var text = session.SourceAppUserModelId ?? "";
-                    if (string.IsNullOrWhiteSpace(text)
-                        || (SourcePredicate != null && !SourcePredicate(text))
-                        || (!string.IsNullOrEmpty(filter) && !text.Contains(filter, StringComparison.OrdinalIgnoreCase)))
+                    var appId = session.SourceAppUserModelId ?? "";
+                    if (string.IsNullOrWhiteSpace(appId)
+                        || (SourcePredicate != null && !SourcePredicate(appId))
+                        || (!string.IsNullOrEmpty(filter) && !appId.Contains(filter, StringComparison.OrdinalIgnoreCase)))
                         continue;
                     var playbackInfo = session.GetPlaybackInfo();
                     if (playbackInfo == null || playbackInfo.PlaybackStatus != GlobalSystemMediaTransportControlsSessionPlaybackStatus.Playing)
@@ -120,8 +120,6 @@ namespace PrivoTra
                     {
                         string title = mediaProperties?.Title ?? "";
                         string artist = mediaProperties?.Artist ?? "";
-                        var ckey = $"{text}\x1F{artist}\x1F{title}";
-
                         validSessionCount++;
                         if (validSessionCount > 1)
                         {
@@ -131,11 +129,11 @@ namespace PrivoTra
                         }
 
                         candidateSession = session;
-                        metadataKey = ckey;
+                        metadataKey = $"{appId}\x1F{artist}\x1F{title}";
                     }
                 }
 
-                bool shouldPublishMetadata = false;
+                bool shouldScheduleRebindProbe = false;
                 bool shouldRebindRecordingLock = false;
                 lock (_sessionSelectionLock)
                 {
@@ -151,7 +149,7 @@ namespace PrivoTra
                             {
                                 _recordingLockRebindCandidateKey = metadataKey;
                                 _recordingLockRebindCandidateFirstSeenUtc = DateTime.UtcNow;
-                                shouldPublishMetadata = true;
+                                shouldScheduleRebindProbe = true;
                             }
                             else if (_recordingLockRebindCandidateFirstSeenUtc.HasValue)
                             {
@@ -172,7 +170,7 @@ namespace PrivoTra
                                 }
                                 else
                                 {
-                                    shouldPublishMetadata = true;
+                                    shouldScheduleRebindProbe = true;
                                 }
                             }
                         }
@@ -190,7 +188,7 @@ namespace PrivoTra
                     return;
                 }
 
-                if (shouldPublishMetadata)
+                if (shouldScheduleRebindProbe)
                 {
                     _ = Task.Run(RunRecordingLockRebindProbeAsync);
                 }

@@ -361,9 +361,8 @@ public partial class SmtcMonitor
     private Task StartCoverDownloadTask(
         GlobalSystemMediaTransportControlsSession session, string title, string artist)
     {
-        var sessionForThisTask = session;
         var trackId = $"{artist}|{title}";
-        if (!_coverRequests.TryEnter(sessionForThisTask, trackId))
+        if (!_coverRequests.TryEnter(session, trackId))
         {
             LogService.Info($"[SMTC] Duplicate cover task suppressed for '{title}'");
             return Task.CompletedTask;
@@ -375,23 +374,23 @@ public partial class SmtcMonitor
             {
                 try
                 {
-                    var coverBytes = await GetThumbnailBytesAsync(sessionForThisTask, title, artist);
+                    var coverBytes = await GetThumbnailBytesAsync(session, title, artist);
                     if (coverBytes is { Length: > 0 })
                     {
                         // ===== 第二次检测：防止封面返回时已是下一首歌 =====
-                        if (_disposed || !ReferenceEquals(sessionForThisTask, _effectiveSession))
+                        if (_disposed || !ReferenceEquals(session, _effectiveSession))
                         {
                             LogService.Info($"[SMTC] Discarding stale cover task for '{title}' (session no longer effective)");
                             return;
                         }
 
-                        var latestProps = await sessionForThisTask.TryGetMediaPropertiesAsync();
-                        if (_disposed || !ReferenceEquals(sessionForThisTask, _effectiveSession)) return;
+                        var latestProps = await session.TryGetMediaPropertiesAsync();
+                        if (_disposed || !ReferenceEquals(session, _effectiveSession)) return;
 
                         // 只有当返回时当前播放的还是同一首歌才发送
                         if (latestProps != null && IsSameTrackIdentity(latestProps.Title, latestProps.Artist, title, artist))
                         {
-                            var sourceAppId = sessionForThisTask?.SourceAppUserModelId ?? "";
+                            var sourceAppId = session?.SourceAppUserModelId ?? "";
 
                             _lastCoverBytes = coverBytes;
                             _lastCoverAlbum = latestProps.AlbumTitle ?? "";
@@ -426,7 +425,7 @@ public partial class SmtcMonitor
             finally
             {
                 await Task.Delay(500);
-                _coverRequests.Exit(sessionForThisTask, trackId);
+                _coverRequests.Exit(session, trackId);
             }
         });
     }

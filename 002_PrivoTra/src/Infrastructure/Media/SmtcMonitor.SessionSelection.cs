@@ -438,8 +438,7 @@ namespace PrivoTra
                 if (next != null)
                 {
                     AttachToSession(next);
-                    var kind = next.SourceAppUserModelId ?? "";
-                    LogService.Info($"[SMTC] EffectiveSession switched to: {kind} (Pinned: {_isPinned}, Reason: {selectionReason})");
+                    LogService.Info($"[SMTC] EffectiveSession switched to: {next.SourceAppUserModelId ?? ""} (Pinned: {_isPinned}, Reason: {selectionReason})");
                 }
                 else
                 {
@@ -473,13 +472,12 @@ namespace PrivoTra
             if (_disposed) return;
 
             _recordingLockRebindProbeRunning = true;
-            var filterSnapshot = filter;
 
             _ = Task.Run(async () =>
             {
                 try
                 {
-                    await TryRecordingLockRebindAsync(filterSnapshot);
+                    await TryRecordingLockRebindAsync(filter);
                 }
                 catch
                 {
@@ -704,8 +702,7 @@ namespace PrivoTra
                 session.PlaybackInfoChanged -= OnPlaybackInfoChanged;
                 session.TimelinePropertiesChanged -= OnTimelinePropertiesChanged;
 
-                var appName = session.SourceAppUserModelId;
-                LogService.Info($"[SMTC] Detached from session: {appName}");
+                LogService.Info($"[SMTC] Detached from session: {session.SourceAppUserModelId}");
             }
             catch (Exception ex)
             {
@@ -734,23 +731,22 @@ namespace PrivoTra
                 
                 LogService.Info($"[SMTC] Event handlers attached");
                 
-                var capturedSession = session;
                 _ = Task.Run(async () =>
                 {
                     LogService.Info($"[SMTC-Bg] Poll[0] scheduled (0s) session={GetSessionSourceAppName()}");
                     await Task.Delay(5000);
                     LogService.Info($"[SMTC-Bg] Poll[1] (5s) session={GetSessionSourceAppName()}");
-                    try { await TryPollMetadataAsync(capturedSession, 10, 500); } catch { }
+                    try { await TryPollMetadataAsync(session, 10, 500); } catch { }
 
                     LogService.Info($"[SMTC-Bg] Poll[2] scheduled (+10s) session={GetSessionSourceAppName()}");
                     await Task.Delay(10000);
                     LogService.Info($"[SMTC-Bg] Poll[2] (15s) session={GetSessionSourceAppName()}");
-                    try { await TryPollMetadataAsync(capturedSession, 10, 500); } catch { }
+                    try { await TryPollMetadataAsync(session, 10, 500); } catch { }
 
                     LogService.Info($"[SMTC-Bg] Poll[3] scheduled (+15s) session={GetSessionSourceAppName()}");
                     await Task.Delay(15000);
                     LogService.Info($"[SMTC-Bg] Poll[3] (30s) session={GetSessionSourceAppName()}");
-                    try { await TryPollMetadataAsync(capturedSession, 10, 500); } catch { }
+                    try { await TryPollMetadataAsync(session, 10, 500); } catch { }
 
                     LogService.Info($"[SMTC-Bg] Background polling COMPLETE session={GetSessionSourceAppName()}");
                 });
