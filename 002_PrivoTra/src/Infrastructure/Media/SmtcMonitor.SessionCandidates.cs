@@ -449,7 +449,7 @@ public partial class SmtcMonitor
             if (matchesFilter) score += 20;
             if (isLocked) score += 5;
             if (tlEverMoved) score += 5;
-            if (hintMatch) score += TimelineMoveDeltaMs;
+            if (hintMatch) score += 120;
 
             candidates.Add(new SessionCandidate
             {
