@@ -18,7 +18,7 @@ namespace PrivoTra
         private static readonly TimeSpan RecordingLockRebindCandidateStableWindow = TimeSpan.FromSeconds(2);
         private static readonly TimeSpan CurrentSessionUserSwitchBoostWindow = TimeSpan.FromSeconds(2);
 
-        // 🔥 P0: Timeline-based SMTC active detection (for Spotify Connect and other sources with delayed Playing state)
+        // 🔥 Timeline-based SMTC active detection (for Spotify Connect and other sources with delayed Playing state)
         private sealed class TimelineSignal
         {
             public TimeSpan LastPosition;
@@ -126,7 +126,7 @@ namespace PrivoTra
                     locked = candidates.FirstOrDefault(c => c.IsLocked);
                 }
 
-                // P0 DEFENSIVE LOCK: Recording session lock must NOT degrade to unrelated sessions.
+                // DEFENSIVE LOCK: Recording session lock must NOT degrade to unrelated sessions.
                 // If the locked session disappears (e.g., Spotify clears SMTC tile on track end),
                 // do not switch EffectiveSession to a new random app. Keep the last attached session.
                 if (locked is null)
@@ -308,7 +308,7 @@ namespace PrivoTra
 
                         if (current is not null && candidate is not null && ShouldPreferCurrentSessionForAudibleHint(candidate, now))
                         {
-                            // P0: If current/current processable is clearly different from the audible device hint
+                            // If current/current processable is clearly different from the audible device hint
                             // (and has recently usable non-current activity), keep timeline visible by switching to current session.
                             next = current;
                             selectionReason = "CurrentSessionHintOverride";
