@@ -123,13 +123,13 @@ internal static class BoundaryAnalyzer
         var appliedOffsetMs = cutWindowIndex * AnalysisWindowMs;
         if (candidateOffsetMs >= 0)
         {
-            var candidateAlreadyAligned = appliedOffsetMs - candidateOffsetMs;
-            if (candidateAlreadyAligned < MinAppliedShiftMs)
+            var shiftFromCandidateMs = appliedOffsetMs - candidateOffsetMs;
+            if (shiftFromCandidateMs < MinAppliedShiftMs)
             {
                 return NoChange(request.CandidateBoundaryUtc, "candidate_already_aligned", metrics.Count);
             }
 
-            if (candidateAlreadyAligned > MaxCandidateDelayMs)
+            if (shiftFromCandidateMs > MaxCandidateDelayMs)
             {
                 return NoChange(request.CandidateBoundaryUtc, "confirmed_onset_too_far", metrics.Count);
             }

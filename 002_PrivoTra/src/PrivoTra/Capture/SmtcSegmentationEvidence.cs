@@ -30,17 +30,17 @@ internal sealed class SmtcSegmentationEvidence
         TimeSpan maxSeek,
         DateTimeOffset updatedAt)
     {
-        bool sameSession = !ReferenceEquals(segment, _segment) || !ReferenceEquals(session, _session);
+        bool segmentOrSessionChanged = !ReferenceEquals(segment, _segment) || !ReferenceEquals(session, _session);
         bool clockJumped = nowUtc < _lastObservedUtc || nowUtc - _lastObservedUtc > TimeSpan.FromSeconds(3);
-        if (sameSession || clockJumped)
+        if (segmentOrSessionChanged || clockJumped)
         {
             _startedUtc = nowUtc;
-            if (sameSession) _hasReliableEvidence = false;
+            if (segmentOrSessionChanged) _hasReliableEvidence = false;
         }
 
         var age = nowUtc - updatedAt.UtcDateTime;
         var delta = position - _position;
-        bool movedProgressively = !sameSession &&
+        bool movedProgressively = !segmentOrSessionChanged &&
                                   !clockJumped &&
                                   updatedAt >= DateTimeOffset.UnixEpoch &&
                                   age >= TimeSpan.FromSeconds(-1) &&

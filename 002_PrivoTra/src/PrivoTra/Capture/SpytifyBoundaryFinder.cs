@@ -76,25 +76,25 @@ static class SpytifyBoundaryFinder
             }
         }
         int best = lo;
-        var sum = double.PositiveInfinity;
+        var quietDb = double.PositiveInfinity;
         for (var at = lo - window / 2; at + window / 2 <= hi; at += hop)
         {
             if (at < 0 || at + window > frames) continue;
             var db = RmsDb(samples, at, window, channels);
-            if (db < sum - 0.000000001) { sum = db; best = at + window / 2; }
+            if (db < quietDb - 0.000000001) { quietDb = db; best = at + window / 2; }
         }
-        if (!double.IsFinite(sum))
+        if (!double.IsFinite(quietDb))
             return failed;
         var values = new List<double>();
         for (var at = lo; at + window <= hi; at += window)
             values.Add(RmsDb(samples, at, window, channels));
         values.Sort();
-        var contrast = values.Count == 0 ? 0 : values[values.Count / 2] - sum;
+        var contrast = values.Count == 0 ? 0 : values[values.Count / 2] - quietDb;
         if (contrast >= 15)
             return new(
                 LowestPeak(samples, Math.Max(lo, best - window),
                     Math.Min(hi, Math.Min(frames - peakWindow, best + window)),
-                    peakWindow, channels).Frame, "dip", sum, contrast);
+                    peakWindow, channels).Frame, "dip", quietDb, contrast);
         if (!plan.Natural || plan.SkipHi > plan.SkipLo)
         {
             var skipLo = plan.SkipHi > plan.SkipLo ? Local(plan.SkipLo) : lo;
@@ -113,8 +113,8 @@ static class SpytifyBoundaryFinder
             }
         }
         return plan.Natural
-            ? new(Local(plan.Expected), "length", sum, contrast)
-            : failed with { QuietDb = sum, ContrastDb = contrast };
+            ? new(Local(plan.Expected), "length", quietDb, contrast)
+            : failed with { QuietDb = quietDb, ContrastDb = contrast };
     }
 
     static bool TryMeasureQuietCut(
