@@ -74,9 +74,9 @@ internal sealed class DeferredPcmTail
     public byte[] SplitAt(long frame, Action<byte[], int, int> write)
     {
         DrainTo(frame, write);
-        var prefix = Snapshot();
+        var remainder = Snapshot();
         _chunks.Clear();
         StartFrame = EndFrame;
-        return prefix;
+        return remainder;
     }
 }
