@@ -280,13 +280,12 @@ namespace PrivoTra
                     processIdentityCache[(int)pid] = identity;
                 }
 
-                var trimmedName = identity.Name;
-                if (string.IsNullOrWhiteSpace(trimmedName))
+                if (string.IsNullOrWhiteSpace(identity.Name))
                 {
                     continue;
                 }
 
-                if (WindowsAudioHostIdentity.IsAudioHost(trimmedName, identity.Path, Environment.SystemDirectory))
+                if (WindowsAudioHostIdentity.IsAudioHost(identity.Name, identity.Path, Environment.SystemDirectory))
                 {
                     foundAudioHostOnly = true;
 
@@ -302,13 +301,13 @@ namespace PrivoTra
                     if (nowUtc - _lastHostExclusionLogUtc >= TimeSpan.FromSeconds(2d))
                     {
                         _lastHostExclusionLogUtc = nowUtc;
-                        LogService.Info($"[Audible][Probe] Excluded Windows audio host from application-source candidates. process='{trimmedName}', pid={pid}");
+                        LogService.Info($"[Audible][Probe] Excluded Windows audio host from application-source candidates. process='{identity.Name}', pid={pid}");
                     }
 
                     continue;
                 }
 
-                if (string.Equals(trimmedName, "audiodg", StringComparison.OrdinalIgnoreCase)
+                if (string.Equals(identity.Name, "audiodg", StringComparison.OrdinalIgnoreCase)
                     && string.IsNullOrWhiteSpace(identity.Path))
                 {
                     var nowUtc = DateTime.UtcNow;
@@ -322,7 +321,7 @@ namespace PrivoTra
                 candidates.Add(new ProbeCandidate
                 {
                     ProcessId = (int)pid,
-                    ProcessName = trimmedName,
+                    ProcessName = identity.Name,
                     PeakValue = peak
                 });
             }
@@ -353,9 +352,7 @@ namespace PrivoTra
                 }
             }
 
-            var snapshot = new AudibleSourceSnapshot(selected.ProcessId, selected.ProcessName, selected.PeakValue, now, usedFallback);
-
-            return snapshot;
+            return new AudibleSourceSnapshot(selected.ProcessId, selected.ProcessName, selected.PeakValue, now, usedFallback);
         }
 
         private void LogProbeMissThrottled(string reason, string? deviceId, int sessionCount)

@@ -24,8 +24,7 @@ namespace PrivoTra
 
         public static string GetUnsupportedReason()
         {
-            var version = CurrentOsVersion;
-            return $"SMTC requires Windows 10 version 1809 / build {RequiredWindowsBuild} or later. Current OS build is {version.Build}.";
+            return $"SMTC requires Windows 10 version 1809 / build {RequiredWindowsBuild} or later. Current OS build is {CurrentOsVersion.Build}.";
         }
     }
 

@@ -71,8 +71,7 @@ internal static class AppIdMatcher
         if (string.IsNullOrWhiteSpace(value))
             return tokens;
 
-        var normalized = value;
-        foreach (var token in normalized.Split(' ', StringSplitOptions.RemoveEmptyEntries))
+        foreach (var token in value.Split(' ', StringSplitOptions.RemoveEmptyEntries))
         {
             tokens.Add(token);
         }
