@@ -18,7 +18,7 @@ namespace PrivoTra
         private static readonly TimeSpan RecordingLockRebindCandidateStableWindow = TimeSpan.FromSeconds(2);
         private static readonly TimeSpan CurrentSessionUserSwitchBoostWindow = TimeSpan.FromSeconds(2);
 
-        // 🔥 P0: Timeline-based SMTC active detection (for Spotify Connect and other sources with delayed Playing state)
+        // 🔥 Timeline-based SMTC active detection (for Spotify Connect and other sources with delayed Playing state)
         private sealed class TimelineSignal
         {
             public TimeSpan LastPosition;
@@ -126,7 +126,7 @@ namespace PrivoTra
                     locked = candidates.FirstOrDefault(c => c.IsLocked);
                 }
 
-                // P0 DEFENSIVE LOCK: Recording session lock must NOT degrade to unrelated sessions.
+                // DEFENSIVE LOCK: Recording session lock must NOT degrade to unrelated sessions.
                 // If the locked session disappears (e.g., Spotify clears SMTC tile on track end),
                 // do not switch EffectiveSession to a new random app. Keep the last attached session.
                 if (locked is null)
@@ -308,7 +308,7 @@ namespace PrivoTra
 
                         if (current is not null && candidate is not null && ShouldPreferCurrentSessionForAudibleHint(candidate, now))
                         {
-                            // P0: If current/current processable is clearly different from the audible device hint
+                            // If current/current processable is clearly different from the audible device hint
                             // (and has recently usable non-current activity), keep timeline visible by switching to current session.
                             next = current;
                             selectionReason = "CurrentSessionHintOverride";
@@ -438,8 +438,7 @@ namespace PrivoTra
                 if (next != null)
                 {
                     AttachToSession(next);
-                    var kind = next.SourceAppUserModelId ?? "";
-                    LogService.Info($"[SMTC] EffectiveSession switched to: {kind} (Pinned: {_isPinned}, Reason: {selectionReason})");
+                    LogService.Info($"[SMTC] EffectiveSession switched to: {next.SourceAppUserModelId ?? ""} (Pinned: {_isPinned}, Reason: {selectionReason})");
                 }
                 else
                 {
@@ -473,13 +472,12 @@ namespace PrivoTra
             if (_disposed) return;
 
             _recordingLockRebindProbeRunning = true;
-            var filterSnapshot = filter;
 
             _ = Task.Run(async () =>
             {
                 try
                 {
-                    await TryRecordingLockRebindAsync(filterSnapshot);
+                    await TryRecordingLockRebindAsync(filter);
                 }
                 catch
                 {
@@ -704,8 +702,7 @@ namespace PrivoTra
                 session.PlaybackInfoChanged -= OnPlaybackInfoChanged;
                 session.TimelinePropertiesChanged -= OnTimelinePropertiesChanged;
 
-                var appName = session.SourceAppUserModelId;
-                LogService.Info($"[SMTC] Detached from session: {appName}");
+                LogService.Info($"[SMTC] Detached from session: {session.SourceAppUserModelId}");
             }
             catch (Exception ex)
             {
@@ -734,23 +731,22 @@ namespace PrivoTra
                 
                 LogService.Info($"[SMTC] Event handlers attached");
                 
-                var capturedSession = session;
                 _ = Task.Run(async () =>
                 {
                     LogService.Info($"[SMTC-Bg] Poll[0] scheduled (0s) session={GetSessionSourceAppName()}");
                     await Task.Delay(5000);
                     LogService.Info($"[SMTC-Bg] Poll[1] (5s) session={GetSessionSourceAppName()}");
-                    try { await TryPollMetadataAsync(capturedSession, 10, 500); } catch { }
+                    try { await TryPollMetadataAsync(session, 10, 500); } catch { }
 
                     LogService.Info($"[SMTC-Bg] Poll[2] scheduled (+10s) session={GetSessionSourceAppName()}");
                     await Task.Delay(10000);
                     LogService.Info($"[SMTC-Bg] Poll[2] (15s) session={GetSessionSourceAppName()}");
-                    try { await TryPollMetadataAsync(capturedSession, 10, 500); } catch { }
+                    try { await TryPollMetadataAsync(session, 10, 500); } catch { }
 
                     LogService.Info($"[SMTC-Bg] Poll[3] scheduled (+15s) session={GetSessionSourceAppName()}");
                     await Task.Delay(15000);
                     LogService.Info($"[SMTC-Bg] Poll[3] (30s) session={GetSessionSourceAppName()}");
-                    try { await TryPollMetadataAsync(capturedSession, 10, 500); } catch { }
+                    try { await TryPollMetadataAsync(session, 10, 500); } catch { }
 
                     LogService.Info($"[SMTC-Bg] Background polling COMPLETE session={GetSessionSourceAppName()}");
                 });
