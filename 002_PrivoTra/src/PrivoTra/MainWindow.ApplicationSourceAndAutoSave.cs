@@ -380,7 +380,7 @@ namespace PrivoTra
             {
                 _autoSaveTimer = new DispatcherTimer();
 
-                _autoSaveTimer.Interval = TimeSpan.FromMilliseconds(1500);
+                _autoSaveTimer.Interval = TimeSpan.FromMilliseconds(AUTO_SAVE_DELAY_MS);
                 _autoSaveTimer.Tick += OnAutoSaveTimer_Tick;
 
                 AttachAutoSaveListeners();

@@ -83,7 +83,7 @@ namespace PrivoTra
             if (_convertingStartLocal.HasValue)
             {
                 var elapsedMsLinked = (DateTime.Now - _convertingStartLocal.Value).TotalMilliseconds;
-                if (elapsedMsLinked >= 180000) // 3 min
+                if (elapsedMsLinked >= ConvertingPlaceholderMaxWaitMs) // 3 min
                 {
                     ClearConvertingPlaceholderState();
                     StopConvertingPlaceholderCleanupTimer();

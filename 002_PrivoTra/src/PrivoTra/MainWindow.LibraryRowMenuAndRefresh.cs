@@ -327,8 +327,8 @@ public partial class MainWindow : Window
                                      string.Equals(t.CorrelationId, _convertingCorrelationId, StringComparison.OrdinalIgnoreCase)));
 
                 var elapsedMs = (DateTime.Now - _convertingStartLocal.Value).TotalMilliseconds;
-                const double minVisibleMs = 1200;
-                const double maxVisibleMs = 180_000;
+                const double minVisibleMs = ConvertingPlaceholderMinVisibleMs;
+                const double maxVisibleMs = ConvertingPlaceholderMaxWaitMs;
 
                 LogService.Info($"[UI] Converting placeholder check: hasNewTrack={hasNewTrack}, convertingStart={_convertingStartLocal.Value:O}");
 

@@ -282,7 +282,7 @@ namespace PrivoTra
                 using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
                 using var response = await http.GetAsync(coverPath, HttpCompletionOption.ResponseHeadersRead, timeout.Token);
                 response.EnsureSuccessStatusCode();
-                var data = await CoverContentReader.ReadAsync(response.Content, timeout.Token, 20 * 1024 * 1024);
+                var data = await CoverContentReader.ReadAsync(response.Content, timeout.Token, CoverUpgradePolicy.MaximumCoverFileByteLength);
                 if (!ImageHelper.TryGetImageDimensions(data, out _, out _))
                     throw new InvalidDataException("Invalid cover image.");
                 var tempPath = Path.Combine(MetadataClipboard.GetSafeCoverDirectory(), $"batch_{track.Id}_{Guid.NewGuid():N}.jpg");

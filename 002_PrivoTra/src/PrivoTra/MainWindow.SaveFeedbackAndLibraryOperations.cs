@@ -683,7 +683,7 @@ namespace PrivoTra
         private static int DeleteTracksByIds(MusicDbContext db, IEnumerable<int> trackIds)
         {
             int deleted = 0;
-            foreach (var batch in trackIds.Where(id => id > 0).Distinct().ToArray().Chunk(500))
+            foreach (var batch in trackIds.Where(id => id > 0).Distinct().ToArray().Chunk(LibraryDeleteBatchSize))
             {
                 deleted += db.Tracks.Where(track => batch.Contains(track.Id)).ExecuteDelete();
             }
@@ -697,7 +697,7 @@ namespace PrivoTra
             if (_lastTrackNotReadyPromptUtc != DateTime.MinValue)
             {
                 double elapsedMs = (nowUtc - _lastTrackNotReadyPromptUtc).TotalMilliseconds;
-                if (elapsedMs < 1200)
+                if (elapsedMs < TrackNotReadyPromptCooldownMs)
                 {
                     return;
                 }
@@ -780,7 +780,7 @@ namespace PrivoTra
             var searchTextSnapshot = SearchBox.Text.Trim();
             _searchDebounceTimer = new DispatcherTimer
             {
-                Interval = TimeSpan.FromMilliseconds(300)
+                Interval = TimeSpan.FromMilliseconds(SearchDebounceMs)
             };
             var timer = _searchDebounceTimer;
             timer.Tick += (s, args) =>

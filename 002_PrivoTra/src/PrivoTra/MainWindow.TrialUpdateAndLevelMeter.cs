@@ -561,8 +561,8 @@ namespace PrivoTra
 
         private void SetChannelIndicatorsStandby()
         {
-            _leftIndicatorDisplay = 8.0;
-            _rightIndicatorDisplay = 8.0;
+            _leftIndicatorDisplay = ChannelIndicatorMinWidth;
+            _rightIndicatorDisplay = ChannelIndicatorMinWidth;
 
             if (LeftChannelIndicator != null)
             {
@@ -694,7 +694,7 @@ namespace PrivoTra
 
             var now = DateTime.Now;
             // Throttle independently from VU dB so Mute updates remain responsive.
-            if ((now - _lastRecordingLevelMeterUpdate).TotalMilliseconds < 70)
+            if ((now - _lastRecordingLevelMeterUpdate).TotalMilliseconds < RecordingLevelMeterThrottleMs)
                 return;
 
             _lastRecordingLevelMeterUpdate = now;
@@ -710,7 +710,7 @@ namespace PrivoTra
             var isSessionUnmutePeakGuardActive = now < _recordingUnmutePeakGuardUntil;
             if (!isSessionUnmutePeakGuardActive && safePeakVolume >= RecordingClipThreshold)
             {
-                _recordingClipHoldUntil = now.AddMilliseconds(800);
+                _recordingClipHoldUntil = now.AddMilliseconds(RecordingClipHoldMs);
             }
 
             bool isClip = everClipped ||

@@ -83,7 +83,7 @@ namespace PrivoTra
 
             if (_lastRawPeak < 0.0001f)
             {
-                if ((now - _lastAmbientVisualizerUpdate).TotalMilliseconds < 320)
+                if ((now - _lastAmbientVisualizerUpdate).TotalMilliseconds < AmbientVisualizerThrottleMs)
                 {
                     return;
                 }
@@ -101,7 +101,7 @@ namespace PrivoTra
                 return;
             }
 
-            if ((now - _lastVolumeUpdate).TotalMilliseconds < 70)
+            if ((now - _lastVolumeUpdate).TotalMilliseconds < VisualizerThrottleMs)
             {
                 return;
             }
@@ -214,8 +214,8 @@ namespace PrivoTra
             double leftMeter = PeakToMeter(_lastLeftPeak);
             double rightMeter = PeakToMeter(_lastRightPeak);
 
-            double targetLeftWidth = 8.0 + (leftMeter * 64.0);
-            double targetRightWidth = 8.0 + (rightMeter * 64.0);
+            double targetLeftWidth = ChannelIndicatorMinWidth + (leftMeter * 64.0);
+            double targetRightWidth = ChannelIndicatorMinWidth + (rightMeter * 64.0);
 
             double targetLeftOpacity = ChannelMinimumActiveOpacity + 0.28 * leftMeter;
             double targetRightOpacity = ChannelMinimumActiveOpacity + 0.28 * rightMeter;
@@ -275,7 +275,7 @@ namespace PrivoTra
             {
                 var animL = new DoubleAnimation
                 {
-                    To = Math.Clamp(leftWidth, 8.0, ChannelIndicatorMaxWidth),
+                    To = Math.Clamp(leftWidth, ChannelIndicatorMinWidth, ChannelIndicatorMaxWidth),
                     Duration = TimeSpan.FromMilliseconds(durationMs),
                     EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseOut }
                 };
@@ -286,7 +286,7 @@ namespace PrivoTra
             {
                 var animR = new DoubleAnimation
                 {
-                    To = Math.Clamp(rightWidth, 8.0, ChannelIndicatorMaxWidth),
+                    To = Math.Clamp(rightWidth, ChannelIndicatorMinWidth, ChannelIndicatorMaxWidth),
                     Duration = TimeSpan.FromMilliseconds(durationMs),
                     EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseOut }
                 };
@@ -344,8 +344,8 @@ namespace PrivoTra
 
         private void AnimateChannelOpacity(double leftOpacity, double rightOpacity)
         {
-            leftOpacity = Math.Clamp(leftOpacity, ChannelStandbyOpacity, 1.0);
-            rightOpacity = Math.Clamp(rightOpacity, ChannelStandbyOpacity, 1.0);
+            leftOpacity = Math.Clamp(leftOpacity, ChannelStandbyOpacity, ChannelActiveOpacity);
+            rightOpacity = Math.Clamp(rightOpacity, ChannelStandbyOpacity, ChannelActiveOpacity);
 
             if (LeftChannelIndicator != null)
             {
@@ -378,7 +378,7 @@ namespace PrivoTra
             {
                 var animL = new DoubleAnimation
                 {
-                    To = Math.Clamp(leftOpacity, ChannelStandbyOpacity, 1.0),
+                    To = Math.Clamp(leftOpacity, ChannelStandbyOpacity, ChannelActiveOpacity),
                     Duration = TimeSpan.FromMilliseconds(130),
                     EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseOut }
                 };
@@ -389,7 +389,7 @@ namespace PrivoTra
             {
                 var animR = new DoubleAnimation
                 {
-                    To = Math.Clamp(rightOpacity, ChannelStandbyOpacity, 1.0),
+                    To = Math.Clamp(rightOpacity, ChannelStandbyOpacity, ChannelActiveOpacity),
                     Duration = TimeSpan.FromMilliseconds(130),
                     EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseOut }
                 };
@@ -534,7 +534,7 @@ namespace PrivoTra
 
         private void ApplyWindowCornerTreatment()
         {
-            double borderRadius = WindowState == WindowState.Maximized ? 0 : 8;
+            double borderRadius = WindowState == WindowState.Maximized ? 0 : WindowCornerRadius;
             if (WindowSurface != null)
             {
                 WindowSurface.CornerRadius = new CornerRadius(borderRadius);
@@ -552,7 +552,7 @@ namespace PrivoTra
 
         private void UpdateWindowSurfaceClip()
         {
-            UpdateWindowSurfaceMask(WindowState == WindowState.Maximized ? 0 : 8);
+            UpdateWindowSurfaceMask(WindowState == WindowState.Maximized ? 0 : WindowCornerRadius);
         }
 
         private void UpdateWindowSurfaceMask(double radius)
@@ -589,7 +589,7 @@ namespace PrivoTra
                 var hwnd = new WindowInteropHelper(this).Handle;
                 if (hwnd == IntPtr.Zero) return;
 
-                int preference = rounded ? 2 : 1; // 2 = rounded, 1 = do not round
+                int preference = rounded ? (int)DwmWindowCornerPreference.Round : (int)DwmWindowCornerPreference.DoNotRound; // 2 = rounded, 1 = do not round
                 DwmSetWindowAttribute(hwnd, DWMWA_WINDOW_CORNER_PREFERENCE, ref preference, sizeof(int));
             }
             catch
