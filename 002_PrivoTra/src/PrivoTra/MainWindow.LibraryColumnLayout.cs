@@ -538,7 +538,7 @@ public partial class MainWindow : Window
             return false;
 
         var coreCols = visible.Where(x => IsCoreLibraryColumn(x.ColumnKey)).ToList();
-        var coreStarLike = coreCols.Count(x => ResolveLibraryColumnWidthUnit(x) == DataGridColumnWidthUnit.Pixel && x.Width > 0 && x.Width < VisualizerBarLayoutHeight);
+        var coreStarLike = coreCols.Count(x => ResolveLibraryColumnWidthUnit(x) == DataGridColumnWidthUnit.Pixel && x.Width > 0 && x.Width < 90);
         if (coreCols.Count >= 2 && coreStarLike >= 2)
             return true;
 

@@ -567,8 +567,8 @@ public partial class MainWindow
         SmtcSourceComboBox.IsEnabled = false;
         EditSmtcProfileRadioButton.IsEnabled = supported;
 
-        SmtcModePanel.Opacity = supported ? 1 : ChannelStandbyOpacity;
-        EditSmtcProfileRadioButton.Opacity = supported ? 1 : ChannelStandbyOpacity;
+        SmtcModePanel.Opacity = supported ? 1 : 0.55;
+        EditSmtcProfileRadioButton.Opacity = supported ? 1 : 0.55;
         SmtcUnavailableTextBlock.Visibility = supported ? Visibility.Collapsed : Visibility.Visible;
 
         if (supported)

@@ -556,7 +556,7 @@ namespace PrivoTra
         {
             var distanceFromCenter = Math.Abs(barIndex - centerIndex);
             var centerBoost = Math.Exp(-(distanceFromCenter * distanceFromCenter) / 26.0);
-            return StereoImbalanceWarningDb + (28.0 * centerBoost);
+            return 12.0 + (28.0 * centerBoost);
         }
 
         private void SetChannelIndicatorsStandby()
@@ -682,7 +682,7 @@ namespace PrivoTra
             _isRecordingLevelMuted = localMuted;
             if (wasMuted && !localMuted)
             {
-                _recordingUnmutePeakGuardUntil = now.AddMilliseconds(MinLayoutSaveGridWidth);
+                _recordingUnmutePeakGuardUntil = now.AddMilliseconds(RecordingUnmutePeakGuardMs);
             }
             return localMuted;
         }

@@ -221,8 +221,8 @@ namespace PrivoTra
             double targetRightOpacity = ChannelMinimumActiveOpacity + 0.28 * rightMeter;
 
             // Advanced smoothing for organic, liquid-like motion
-            _leftIndicatorDisplay = _leftIndicatorDisplay * ChannelMinimumActiveOpacity + targetLeftWidth * 0.28;
-            _rightIndicatorDisplay = _rightIndicatorDisplay * ChannelMinimumActiveOpacity + targetRightWidth * 0.28;
+            _leftIndicatorDisplay = _leftIndicatorDisplay * 0.72 + targetLeftWidth * 0.28;
+            _rightIndicatorDisplay = _rightIndicatorDisplay * 0.72 + targetRightWidth * 0.28;
 
             AnimateChannelIndicatorWidths(_leftIndicatorDisplay, _rightIndicatorDisplay, 110);
             AnimateChannelOpacity(targetLeftOpacity, targetRightOpacity);
