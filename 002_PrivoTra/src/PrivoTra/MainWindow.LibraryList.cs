@@ -462,7 +462,7 @@ namespace PrivoTra
                 if (LibraryGrid?.ItemsSource is ListCollectionView filteredView)
                 {
                     // Filtered view should reuse the same predicate (IsRealLibraryTrack).
-                    filteredCount = filteredView.Cast<object>().OfType<RecordedTrackViewModel>().Count(IsRealLibraryTrack);
+                    filteredCount = filteredView.OfType<RecordedTrackViewModel>().Count(IsRealLibraryTrack);
                 }
 
                 var keyword = SearchBox?.Text?.Trim() ?? string.Empty;

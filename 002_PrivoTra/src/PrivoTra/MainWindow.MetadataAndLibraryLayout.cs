@@ -371,7 +371,7 @@ namespace PrivoTra
                         }
                         if (metadata.ApplyYear)
                         {
-                            file.Tag.Year = (uint)(!metadata.ClearYear && !string.IsNullOrWhiteSpace(track.Year) && uint.TryParse(track.Year, out var y) ? y : 0);
+                            file.Tag.Year = !metadata.ClearYear && !string.IsNullOrWhiteSpace(track.Year) && uint.TryParse(track.Year, out var y) ? y : 0;
                         }
                         if (metadata.ApplyGenre)
                         {

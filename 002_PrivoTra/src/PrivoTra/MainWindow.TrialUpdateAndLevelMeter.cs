@@ -748,7 +748,7 @@ namespace PrivoTra
             Brush visualizerBrush;
             try
             {
-                if (((FrameworkElement?)VisualizerContainer)?.TryFindResource("VisualizerBrush") is Brush resourceBrush)
+                if (VisualizerContainer?.TryFindResource("VisualizerBrush") is Brush resourceBrush)
                 {
                     visualizerBrush = resourceBrush;
                 }
