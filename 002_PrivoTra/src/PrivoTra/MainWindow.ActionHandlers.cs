@@ -32,7 +32,6 @@ namespace PrivoTra
             string rawVersion = infoVer ?? FileVersionInfo.GetVersionInfo(Path.Combine(AppContext.BaseDirectory, "PrivoTra.dll")).ProductVersion ?? R("TextUnknown") ?? "Unknown";
             string version = rawVersion.Split('+')[0];
 
-            string appName = ProductName;
             string activation = _appSettings.IsActivated
                 ? (R("TextActivated") ?? "Activated")
                 : (R("TextTrialMode") ?? "Trial Mode");
@@ -43,18 +42,16 @@ namespace PrivoTra
                 licenseLine = string.Format(R("FormatLicensedTo") ?? "Licensed to: {0}", _appSettings.LicenseEmail);
             }
 
-            string website = URL_WEBSITE;
-            string support = URL_SUPPORT;
             string aboutTemplate = NormalizeAboutTemplate(R("AboutText") ?? "{0}\n\nVersion: {1}\n\n{2}\n{3}\n\n{6}\n\nWebsite: {4}\nSupport: {5}");
             string copyrightLine = BuildCopyrightLine();
             string message = string.Format(
                 aboutTemplate.Replace("\\n", Environment.NewLine),
-                appName,
+                ProductName,
                 version,
                 activation,
                 licenseLine,
-                website,
-                support,
+                URL_WEBSITE,
+                URL_SUPPORT,
                 copyrightLine);
 
             ShowStyledMessage(message, title, MessageBoxButton.OK, MessageBoxImage.Information);

@@ -429,8 +429,7 @@ namespace PrivoTra
                 SaveSettingsButton.IsEnabled = true;
                 _saveButtonVisualState = SaveButtonVisualState.Dirty;
 
-                var accentStyle = (Style)FindResource("AccentButtonStyle");
-                SaveSettingsButton.Style = accentStyle;
+                SaveSettingsButton.Style = (Style)FindResource("AccentButtonStyle");
 
                 SaveSettingsButton.Background = _activeColor;
 

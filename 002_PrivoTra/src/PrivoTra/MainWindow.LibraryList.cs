@@ -59,8 +59,6 @@ namespace PrivoTra
             if (linkedTrack == null)
                 return null;
 
-            var suppressTrackId = linkedId;
-
             if (!_trackVmCache.TryGetValue(linkedId, out var linkedVm))
             {
                 linkedVm = new RecordedTrackViewModel(linkedTrack);
@@ -104,7 +102,7 @@ namespace PrivoTra
                 // ignore status refresh failures
             }
 
-            return suppressTrackId;
+            return linkedId;
         }
 
         private void LinkConvertingPlaceholderToTrackIfNeeded(List<RecordedTrack> tracks)

@@ -237,8 +237,7 @@ namespace PrivoTra
                     catch (Exception ex)
                     {
                         failCount++;
-                        var error = $"{track.Title}: {ex.Message}";
-                        errors.Add(error);
+                        errors.Add($"{track.Title}: {ex.Message}");
                         LogService.Error($"[BatchEdit] Failed to update track {track.Id}: {ex.Message}", ex);
                     }
 

@@ -292,9 +292,7 @@ public partial class MainWindow
             }
 
             // [Optimization] Scan ALL subdirectories recursively
-            var searchOption = SearchOption.AllDirectories;
-                    
-            var allFiles = Directory.GetFiles(scanPath, "*.*", searchOption);
+            var allFiles = Directory.GetFiles(scanPath, "*.*", SearchOption.AllDirectories);
             LogService.Info($"[Scan] Raw file count in '{scanPath}': {allFiles.Length}");
 
             var supportedFiles = allFiles.Where(f => IsSupportedAudioFormat(f)).ToList();

@@ -677,8 +677,7 @@ namespace PrivoTra
                 var localizedSuffix = string.IsNullOrWhiteSpace(_lastSavedTrackStatusSuffixKey)
                     ? _lastSavedTrackStatusSuffix ?? string.Empty
                     : ResolveLocalizedText(_lastSavedTrackStatusSuffixKey);
-                var suffix = localizedSuffix;
-                LastTrackLabel.Text = mainText + suffix;
+                LastTrackLabel.Text = mainText + localizedSuffix;
             }
         }
 
@@ -787,8 +786,7 @@ namespace PrivoTra
                     MoveDirectoryToRecycleBin(currentDirectory, "empty folder");
 
                     // Go to parent while respecting root boundary.
-                    var parentDirectory = Path.GetDirectoryName(currentDirectory) ?? "";
-                    currentDirectory = parentDirectory;
+                    currentDirectory = Path.GetDirectoryName(currentDirectory) ?? "";
                 }
             }
             catch (Exception ex)

@@ -491,10 +491,9 @@ public partial class MainWindow
             return false;
         }
 
-        int silenceDurationMinimum = silenceDurationMsLower;
-        if (silenceDurationMs < silenceDurationMinimum || silenceDurationMs > silenceDurationMsUpper)
+        if (silenceDurationMs < silenceDurationMsLower || silenceDurationMs > silenceDurationMsUpper)
         {
-            errorMessage = RF("ErrRangeSilenceDurationFmt", silenceDurationMinimum, silenceDurationMsUpper);
+            errorMessage = RF("ErrRangeSilenceDurationFmt", silenceDurationMsLower, silenceDurationMsUpper);
             return false;
         }
 
