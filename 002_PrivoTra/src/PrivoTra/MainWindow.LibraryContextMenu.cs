@@ -308,10 +308,10 @@ namespace PrivoTra
                 {
                     await using (var db = new MusicDbContext())
                     {
-                        var track5 = await db.Tracks.FindAsync(track.Id);
-                        if (track5 != null)
+                        var dbTrack = await db.Tracks.FindAsync(track.Id);
+                        if (dbTrack != null)
                         {
-                            track5.RecognitionStatus = "Lyrics ✗";
+                            dbTrack.RecognitionStatus = "Lyrics ✗";
                             await db.SaveChangesAsync();
                         }
                     }
@@ -351,10 +351,10 @@ namespace PrivoTra
                 {
                     await using (var db = new MusicDbContext())
                     {
-                        var track5 = await db.Tracks.FindAsync(track.Id);
-                        if (track5 != null)
+                        var dbTrack = await db.Tracks.FindAsync(track.Id);
+                        if (dbTrack != null)
                         {
-                            track5.RecognitionStatus = "Lyrics ✗";
+                            dbTrack.RecognitionStatus = "Lyrics ✗";
                             await db.SaveChangesAsync();
                         }
                     }

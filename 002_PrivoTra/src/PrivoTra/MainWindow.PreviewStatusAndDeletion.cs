@@ -740,10 +740,10 @@ namespace PrivoTra
                     var wavSubDir = Path.Combine(directory, "WAV");
                     if (Directory.Exists(wavSubDir))
                     {
-                        var wavPath2 = Path.Combine(wavSubDir, filenameWithoutExt + ".wav");
-                        if (File.Exists(wavPath2))
+                        var subDirWavPath = Path.Combine(wavSubDir, filenameWithoutExt + ".wav");
+                        if (File.Exists(subDirWavPath))
                         {
-                            MoveFileToRecycleBin(wavPath2, "WAV file (WAV subdir)");
+                            MoveFileToRecycleBin(subDirWavPath, "WAV file (WAV subdir)");
                         }
                     }
                 }

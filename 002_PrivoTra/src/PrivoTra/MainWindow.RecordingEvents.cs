@@ -59,11 +59,11 @@ public partial class MainWindow
 
             if (Bar1 != null)
             {
-                Rectangle[] allBarsS = { Bar1, Bar2, Bar3, Bar4, Bar5, Bar6, Bar7, Bar8, Bar9, Bar10, Bar11, Bar12, Bar13, Bar14, Bar15, Bar16, Bar17, Bar18, Bar19 };
-                for (int i = 0; i < allBarsS.Length; i++)
+                Rectangle[] visualizerBars = { Bar1, Bar2, Bar3, Bar4, Bar5, Bar6, Bar7, Bar8, Bar9, Bar10, Bar11, Bar12, Bar13, Bar14, Bar15, Bar16, Bar17, Bar18, Bar19 };
+                for (int i = 0; i < visualizerBars.Length; i++)
                 {
-                    if (allBarsS[i] != null)
-                        SetVisualHeight(allBarsS[i], VisualizerBarLayoutHeight, GetVisualizerStandbyHeight(i, 9));
+                    if (visualizerBars[i] != null)
+                        SetVisualHeight(visualizerBars[i], VisualizerBarLayoutHeight, GetVisualizerStandbyHeight(i, 9));
                 }
             }
 
