@@ -454,7 +454,7 @@ namespace PrivoTra
                 if (LibraryCountText == null)
                     return;
 
-                // Rebuild 1 time: compute totals once.
+                // Compute totals once.
                 var totalCount = _uiTracks.Count(IsRealLibraryTrack);
                 var filteredCount = totalCount;
                 if (LibraryGrid?.ItemsSource is ListCollectionView filteredView)
