@@ -73,26 +73,26 @@ namespace PrivoTra
                 var directory = Path.GetDirectoryName(currentPath) ?? "";
                 var ext = Path.GetExtension(currentPath);
                 var newBaseName = GenerateFilenameFromMetadata(track);
-                var newMp3Path = Path.Combine(directory, newBaseName + ext);
+                var newMainFilePath = Path.Combine(directory, newBaseName + ext);
 
-                if (string.Equals(currentPath, newMp3Path, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(currentPath, newMainFilePath, StringComparison.OrdinalIgnoreCase))
                 {
                     LogService.Info("[Edit] Filename unchanged, skipping rename");
                     return currentPath;
                 }
 
                 int conflictIndex = 1;
-                var finalMp3Path = newMp3Path;
-                while (File.Exists(finalMp3Path) && !string.Equals(finalMp3Path, currentPath, StringComparison.OrdinalIgnoreCase))
+                var finalMainFilePath = newMainFilePath;
+                while (File.Exists(finalMainFilePath) && !string.Equals(finalMainFilePath, currentPath, StringComparison.OrdinalIgnoreCase))
                 {
                     conflictIndex++;
-                    finalMp3Path = Path.Combine(directory, $"{newBaseName} ({conflictIndex}){ext}");
+                    finalMainFilePath = Path.Combine(directory, $"{newBaseName} ({conflictIndex}){ext}");
                 }
 
                 try
                 {
-                    File.Move(currentPath, finalMp3Path);
-                    LogService.Info($"[Edit] MP3 renamed: {Path.GetFileName(currentPath)} -> {Path.GetFileName(finalMp3Path)}");
+                    File.Move(currentPath, finalMainFilePath);
+                    LogService.Info($"[Edit] MP3 renamed: {Path.GetFileName(currentPath)} -> {Path.GetFileName(finalMainFilePath)}");
                 }
                 catch (Exception ex)
                 {
@@ -119,7 +119,7 @@ namespace PrivoTra
                 if (!string.IsNullOrEmpty(oldWavPath) && File.Exists(oldWavPath))
                 {
                     var wavDirFull = Path.GetDirectoryName(oldWavPath) ?? directory;
-                    string newWavPath = Path.Combine(wavDirFull, Path.GetFileNameWithoutExtension(finalMp3Path) + ".wav");
+                    string newWavPath = Path.Combine(wavDirFull, Path.GetFileNameWithoutExtension(finalMainFilePath) + ".wav");
                     int wavConflict = 1;
                     while (File.Exists(newWavPath) && !string.Equals(newWavPath, oldWavPath, StringComparison.OrdinalIgnoreCase))
                     {
@@ -137,7 +137,7 @@ namespace PrivoTra
                         LogService.Error($"[Edit] WAV rename failed, rolling back MP3: {ex.Message}", ex);
                         try
                         {
-                            File.Move(finalMp3Path, currentPath);
+                            File.Move(finalMainFilePath, currentPath);
                             LogService.Info("[Edit] MP3 rollback successful");
                         }
                         catch (Exception rollbackEx)
@@ -153,7 +153,7 @@ namespace PrivoTra
                     LogService.Info($"[Edit] No matching WAV file found for: {Path.GetFileName(currentPath)}");
                 }
 
-                return finalMp3Path;
+                return finalMainFilePath;
             }
             catch (Exception ex)
             {
