@@ -20,7 +20,6 @@ using Microsoft.Win32;
 using PrivoTra.ViewModels;
 using NAudio.Wave;
 using TagLib;
-using WpfAppIcon = System.Windows.Media.Imaging.BitmapImage;
 
 namespace PrivoTra;
 

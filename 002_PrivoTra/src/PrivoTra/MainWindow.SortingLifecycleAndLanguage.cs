@@ -21,7 +21,6 @@ using System.Windows.Data;
 using System.Windows.Media.Animation;
 using System.Windows.Shell;
 using System.Windows.Threading;
-using Winu = Windows.UI;
 using Parallel = System.Threading.Tasks.Parallel;
 using System.Security.Cryptography;
 using PrivoTra.ViewModels;
