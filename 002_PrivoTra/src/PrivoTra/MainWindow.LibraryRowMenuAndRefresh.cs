@@ -20,7 +20,6 @@ using Microsoft.Win32;
 using PrivoTra.ViewModels;
 using NAudio.Wave;
 using TagLib;
-using WpfAppIcon = System.Windows.Media.Imaging.BitmapImage;
 
 namespace PrivoTra;
 
@@ -327,8 +326,8 @@ public partial class MainWindow : Window
                                      string.Equals(t.CorrelationId, _convertingCorrelationId, StringComparison.OrdinalIgnoreCase)));
 
                 var elapsedMs = (DateTime.Now - _convertingStartLocal.Value).TotalMilliseconds;
-                const double minVisibleMs = 1200;
-                const double maxVisibleMs = 180_000;
+                const double minVisibleMs = ConvertingPlaceholderMinVisibleMs;
+                const double maxVisibleMs = ConvertingPlaceholderMaxWaitMs;
 
                 LogService.Info($"[UI] Converting placeholder check: hasNewTrack={hasNewTrack}, convertingStart={_convertingStartLocal.Value:O}");
 

@@ -491,10 +491,9 @@ public partial class MainWindow
             return false;
         }
 
-        int silenceDurationMinimum = silenceDurationMsLower;
-        if (silenceDurationMs < silenceDurationMinimum || silenceDurationMs > silenceDurationMsUpper)
+        if (silenceDurationMs < silenceDurationMsLower || silenceDurationMs > silenceDurationMsUpper)
         {
-            errorMessage = RF("ErrRangeSilenceDurationFmt", silenceDurationMinimum, silenceDurationMsUpper);
+            errorMessage = RF("ErrRangeSilenceDurationFmt", silenceDurationMsLower, silenceDurationMsUpper);
             return false;
         }
 
@@ -567,8 +566,8 @@ public partial class MainWindow
         SmtcSourceComboBox.IsEnabled = false;
         EditSmtcProfileRadioButton.IsEnabled = supported;
 
-        SmtcModePanel.Opacity = supported ? 1 : ChannelStandbyOpacity;
-        EditSmtcProfileRadioButton.Opacity = supported ? 1 : ChannelStandbyOpacity;
+        SmtcModePanel.Opacity = supported ? 1 : 0.55;
+        EditSmtcProfileRadioButton.Opacity = supported ? 1 : 0.55;
         SmtcUnavailableTextBlock.Visibility = supported ? Visibility.Collapsed : Visibility.Visible;
 
         if (supported)

@@ -237,8 +237,7 @@ namespace PrivoTra
                     catch (Exception ex)
                     {
                         failCount++;
-                        var error = $"{track.Title}: {ex.Message}";
-                        errors.Add(error);
+                        errors.Add($"{track.Title}: {ex.Message}");
                         LogService.Error($"[BatchEdit] Failed to update track {track.Id}: {ex.Message}", ex);
                     }
 
@@ -282,7 +281,7 @@ namespace PrivoTra
                 using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
                 using var response = await http.GetAsync(coverPath, HttpCompletionOption.ResponseHeadersRead, timeout.Token);
                 response.EnsureSuccessStatusCode();
-                var data = await CoverContentReader.ReadAsync(response.Content, timeout.Token, 20 * 1024 * 1024);
+                var data = await CoverContentReader.ReadAsync(response.Content, timeout.Token, CoverUpgradePolicy.MaximumCoverFileByteLength);
                 if (!ImageHelper.TryGetImageDimensions(data, out _, out _))
                     throw new InvalidDataException("Invalid cover image.");
                 var tempPath = Path.Combine(MetadataClipboard.GetSafeCoverDirectory(), $"batch_{track.Id}_{Guid.NewGuid():N}.jpg");
@@ -371,7 +370,7 @@ namespace PrivoTra
                         }
                         if (metadata.ApplyYear)
                         {
-                            file.Tag.Year = (uint)(!metadata.ClearYear && !string.IsNullOrWhiteSpace(track.Year) && uint.TryParse(track.Year, out var y) ? y : 0);
+                            file.Tag.Year = !metadata.ClearYear && !string.IsNullOrWhiteSpace(track.Year) && uint.TryParse(track.Year, out var y) ? y : 0;
                         }
                         if (metadata.ApplyGenre)
                         {

@@ -380,7 +380,7 @@ namespace PrivoTra
             {
                 _autoSaveTimer = new DispatcherTimer();
 
-                _autoSaveTimer.Interval = TimeSpan.FromMilliseconds(1500);
+                _autoSaveTimer.Interval = TimeSpan.FromMilliseconds(AUTO_SAVE_DELAY_MS);
                 _autoSaveTimer.Tick += OnAutoSaveTimer_Tick;
 
                 AttachAutoSaveListeners();
@@ -429,8 +429,7 @@ namespace PrivoTra
                 SaveSettingsButton.IsEnabled = true;
                 _saveButtonVisualState = SaveButtonVisualState.Dirty;
 
-                var accentStyle = (Style)FindResource("AccentButtonStyle");
-                SaveSettingsButton.Style = accentStyle;
+                SaveSettingsButton.Style = (Style)FindResource("AccentButtonStyle");
 
                 SaveSettingsButton.Background = _activeColor;
 

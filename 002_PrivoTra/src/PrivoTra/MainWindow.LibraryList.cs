@@ -59,8 +59,6 @@ namespace PrivoTra
             if (linkedTrack == null)
                 return null;
 
-            var suppressTrackId = linkedId;
-
             if (!_trackVmCache.TryGetValue(linkedId, out var linkedVm))
             {
                 linkedVm = new RecordedTrackViewModel(linkedTrack);
@@ -83,7 +81,7 @@ namespace PrivoTra
             if (_convertingStartLocal.HasValue)
             {
                 var elapsedMsLinked = (DateTime.Now - _convertingStartLocal.Value).TotalMilliseconds;
-                if (elapsedMsLinked >= 180000) // 3 min
+                if (elapsedMsLinked >= ConvertingPlaceholderMaxWaitMs) // 3 min
                 {
                     ClearConvertingPlaceholderState();
                     StopConvertingPlaceholderCleanupTimer();
@@ -104,7 +102,7 @@ namespace PrivoTra
                 // ignore status refresh failures
             }
 
-            return suppressTrackId;
+            return linkedId;
         }
 
         private void LinkConvertingPlaceholderToTrackIfNeeded(List<RecordedTrack> tracks)
@@ -456,13 +454,13 @@ namespace PrivoTra
                 if (LibraryCountText == null)
                     return;
 
-                // Rebuild 1 time: compute totals once.
+                // Compute totals once.
                 var totalCount = _uiTracks.Count(IsRealLibraryTrack);
                 var filteredCount = totalCount;
                 if (LibraryGrid?.ItemsSource is ListCollectionView filteredView)
                 {
                     // Filtered view should reuse the same predicate (IsRealLibraryTrack).
-                    filteredCount = filteredView.Cast<object>().OfType<RecordedTrackViewModel>().Count(IsRealLibraryTrack);
+                    filteredCount = filteredView.OfType<RecordedTrackViewModel>().Count(IsRealLibraryTrack);
                 }
 
                 var keyword = SearchBox?.Text?.Trim() ?? string.Empty;

@@ -677,8 +677,7 @@ namespace PrivoTra
                 var localizedSuffix = string.IsNullOrWhiteSpace(_lastSavedTrackStatusSuffixKey)
                     ? _lastSavedTrackStatusSuffix ?? string.Empty
                     : ResolveLocalizedText(_lastSavedTrackStatusSuffixKey);
-                var suffix = localizedSuffix;
-                LastTrackLabel.Text = mainText + suffix;
+                LastTrackLabel.Text = mainText + localizedSuffix;
             }
         }
 
@@ -741,10 +740,10 @@ namespace PrivoTra
                     var wavSubDir = Path.Combine(directory, "WAV");
                     if (Directory.Exists(wavSubDir))
                     {
-                        var wavPath2 = Path.Combine(wavSubDir, filenameWithoutExt + ".wav");
-                        if (File.Exists(wavPath2))
+                        var subDirWavPath = Path.Combine(wavSubDir, filenameWithoutExt + ".wav");
+                        if (File.Exists(subDirWavPath))
                         {
-                            MoveFileToRecycleBin(wavPath2, "WAV file (WAV subdir)");
+                            MoveFileToRecycleBin(subDirWavPath, "WAV file (WAV subdir)");
                         }
                     }
                 }
@@ -787,8 +786,7 @@ namespace PrivoTra
                     MoveDirectoryToRecycleBin(currentDirectory, "empty folder");
 
                     // Go to parent while respecting root boundary.
-                    var parentDirectory = Path.GetDirectoryName(currentDirectory) ?? "";
-                    currentDirectory = parentDirectory;
+                    currentDirectory = Path.GetDirectoryName(currentDirectory) ?? "";
                 }
             }
             catch (Exception ex)
