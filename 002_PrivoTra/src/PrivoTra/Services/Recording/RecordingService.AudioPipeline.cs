@@ -316,7 +316,7 @@ namespace PrivoTra
         {
             if (Math.Abs(gainDb) > 0.001 && wf.Encoding == WaveFormatEncoding.IeeeFloat && wf.BitsPerSample == 32)
             {
-                float gainMult = (float)Math.Pow(LegacyFirstBindingWindowSeconds, gainDb / 20.0);
+                float gainMult = (float)Math.Pow(10.0, gainDb / 20.0);
                 var waveBuffer = new WaveBuffer(buffer);
                 int samplesToChange = count / 4;
                 int firstSampleIdx = offset / 4;
@@ -734,7 +734,7 @@ namespace PrivoTra
                 return (maxPeak, leftPeak, rightPeak);
             }
 
-            double linear = Math.Pow(LegacyFirstBindingWindowSeconds, gainDb / 20.0);
+            double linear = Math.Pow(10.0, gainDb / 20.0);
             return (
                 ScalePeakForDisplay(maxPeak, linear),
                 ScalePeakForDisplay(leftPeak, linear),

@@ -347,7 +347,7 @@ namespace PrivoTra
                 var lookupTitle = verifyCoverIdentity
                     ? CoverIdentityEvidence.NormalizeTitle(result.Title)
                     : result.Title ?? "";
-                var iTunesResult = await AlbumCoverHelper.GetMetadataAsync(result.Artist ?? "", lookupTitle, result.Album ?? "", WRITER_BUSY_BACKOFF_MS);
+                var iTunesResult = await AlbumCoverHelper.GetMetadataAsync(result.Artist ?? "", lookupTitle, result.Album ?? "", 500);
                 if (iTunesResult.Found)
                 {
                     if (verifyCoverIdentity)
@@ -401,7 +401,7 @@ namespace PrivoTra
 
                 LogService.Info("[Enrich] Step 2: Trying MusicBrainz...");
                 var mb = preliminaryMusicBrainz
-                    ?? await MusicBrainzHelper.EnrichAsync(result.Artist ?? "", lookupTitle, result.Album ?? "", WRITER_BUSY_BACKOFF_MS);
+                    ?? await MusicBrainzHelper.EnrichAsync(result.Artist ?? "", lookupTitle, result.Album ?? "", 500);
                 if (mb.Found)
                 {
                     if (verifyCoverIdentity)
@@ -451,15 +451,15 @@ namespace PrivoTra
                 var searchTasks = new List<Task<(string? Source, string? Url)>>
                 {
                     System.Threading.Tasks.Task.Run(async () => {
-                        var url = await MusicBrainzHelper.GetCoverUrlFromCoverArtArchiveAsync(result.Artist ?? "", result.Album ?? "", WRITER_BUSY_BACKOFF_MS);
+                        var url = await MusicBrainzHelper.GetCoverUrlFromCoverArtArchiveAsync(result.Artist ?? "", result.Album ?? "", 500);
                         return ((string?)"MB-CAA", url);
                     }),
                     System.Threading.Tasks.Task.Run(async () => {
                         string? url = null;
                         if (!string.IsNullOrEmpty(mb.ReleaseGroupId))
-                            url = MusicBrainzHelper.BuildCaaReleaseGroupUrl(mb.ReleaseGroupId, WRITER_BUSY_BACKOFF_MS);
+                            url = MusicBrainzHelper.BuildCaaReleaseGroupUrl(mb.ReleaseGroupId, 500);
                         else
-                            url = await MusicBrainzHelper.GetCoverUrlFromReleaseGroupByArtistAlbumAsync(result.Artist ?? "", result.Album ?? "", WRITER_BUSY_BACKOFF_MS);
+                            url = await MusicBrainzHelper.GetCoverUrlFromReleaseGroupByArtistAlbumAsync(result.Artist ?? "", result.Album ?? "", 500);
                         return ((string?)"MB-RG", url);
                     })
                 };
@@ -532,7 +532,7 @@ namespace PrivoTra
             }
 
             await RateLimitAsync();
-            var metadata = await MusicBrainzHelper.EnrichAsync(result.Artist!, result.Title!, result.Album, WRITER_BUSY_BACKOFF_MS);
+            var metadata = await MusicBrainzHelper.EnrichAsync(result.Artist!, result.Title!, result.Album, 500);
             if (metadata.Found)
             {
                 MetadataMergePolicy.ApplyMissingFields(result, metadata);
@@ -581,7 +581,7 @@ namespace PrivoTra
             }
 
             await RateLimitAsync();
-            var metadata = await DiscogsCoverHelper.GetMetadataAsync(result.Artist!, result.Title!, result.Album, WRITER_BUSY_BACKOFF_MS);
+            var metadata = await DiscogsCoverHelper.GetMetadataAsync(result.Artist!, result.Title!, result.Album, 500);
             if (!metadata.Found)
             {
                 return null;
@@ -601,7 +601,7 @@ namespace PrivoTra
         private async Task<string> TrySmartFallbackCoverLookupAsync(AcrRecognitionResult result, string cacheKey, string phase, bool allowCoverCacheWrites = true, bool allowArtistFallback = true)
         {
             LogService.Info("[Cover] Trying smart fallback cover lookup (" + phase + ")...");
-            string? fallbackUrl = await AlbumCoverHelper.GetCoverUrlSmartAsync(result.Artist ?? "", result.Album ?? "", result.Title ?? "", WRITER_BUSY_BACKOFF_MS, allowArtistFallback: allowArtistFallback);
+            string? fallbackUrl = await AlbumCoverHelper.GetCoverUrlSmartAsync(result.Artist ?? "", result.Album ?? "", result.Title ?? "", 500, allowArtistFallback: allowArtistFallback);
             if (string.IsNullOrWhiteSpace(fallbackUrl))
             {
                 return "";

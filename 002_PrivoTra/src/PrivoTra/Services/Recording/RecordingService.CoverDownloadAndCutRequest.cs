@@ -75,7 +75,7 @@ namespace PrivoTra
                 }
 
                 var safeName = result.Artist + "_" + result.Album;
-                var path = ImageHelper.SaveCoverToDisk(imageBytes, GetCoversPath(), safeName, WRITER_BUSY_BACKOFF_MS);
+                var path = ImageHelper.SaveCoverToDisk(imageBytes, GetCoversPath(), safeName, 500);
 
                 LogService.Info($"[Cover] Downloaded {imageBytes.Length / 1024}KB ({width}x{height}) from: {url}");
                 return path;

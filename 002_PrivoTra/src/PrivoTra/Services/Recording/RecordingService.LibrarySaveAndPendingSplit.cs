@@ -468,7 +468,7 @@ namespace PrivoTra
                 }
                 catch (IOException) // File locked or in use
                 {
-                    int backoff = Math.Min(WRITER_BUSY_BACKOFF_MS * (i + 1), 3000); // capped at 3s
+                    int backoff = Math.Min(500 * (i + 1), 3000); // capped at 3s
                     LogService.Warning($"[Tag] WriteTag attempt {i + 1}/{maxRetries} failed (file locked), will retry in {backoff}ms... Path: {Path.GetFileName(path)}");
                     if (i == maxRetries - 1)
                     {
@@ -480,7 +480,7 @@ namespace PrivoTra
                 }
                 catch (UnauthorizedAccessException) // May also be transient lock on Windows
                 {
-                    int backoff = Math.Min(WRITER_BUSY_BACKOFF_MS * (i + 1), 3000);
+                    int backoff = Math.Min(500 * (i + 1), 3000);
                     LogService.Warning($"[Tag] WriteTag attempt {i + 1}/{maxRetries} failed (access denied), will retry in {backoff}ms... Path: {Path.GetFileName(path)}");
                     if (i == maxRetries - 1)
                     {
@@ -636,7 +636,7 @@ namespace PrivoTra
                         1 => TimeSpan.FromSeconds(30),
                         2 => TimeSpan.FromMinutes(2),
                         3 => TimeSpan.FromMinutes(5),
-                        _ => TimeSpan.FromMinutes(EARLY_RECOGNITION_PROBE_END_SECONDS)
+                        _ => TimeSpan.FromMinutes(15)
                     };
                     task.NextAttemptUtc = DateTime.UtcNow.Add(delay);
                     LogService.Info($"[EnrichRetry] Attempt {task.AttemptCount}/5 for Track {task.TrackId}; missing={task.MissingFields}; next retry in {delay.TotalSeconds:0}s");

@@ -87,7 +87,7 @@ namespace PrivoTra
             var delay = nextAllowed - now;
 
             // Extra jitter so consecutive calls are spread out
-            var jitter = _rng.Next(100, AUDIBLE_BURST_FAST_HINT_STABLE_MS);
+            var jitter = _rng.Next(100, 300);
             
             await Task.Delay(delay + TimeSpan.FromMilliseconds(jitter), cancellationToken);
         }
@@ -1017,7 +1017,7 @@ namespace PrivoTra
             if (result.Success || !networkFailure)
                 return (result, networkFailure, shazamError);
 
-            var backoffMs = Random.Shared.Next(WRITER_BUSY_BACKOFF_MS, 1501);
+            var backoffMs = Random.Shared.Next(500, 1501);
             LogService.Warning($"[Recognition] S {attemptLabel} network failure, retrying once after {backoffMs}ms. Error={shazamError}", null);
             await Task.Delay(backoffMs, cancellationToken);
 

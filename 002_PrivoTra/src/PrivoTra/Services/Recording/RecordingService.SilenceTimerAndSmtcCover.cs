@@ -58,14 +58,14 @@ namespace PrivoTra
 
                 // Conservative centered window for the audible Win10/fast path.
                 var format = writer.WaveFormat;
-                var maxRewindMs = AUDIBLE_BURST_FAST_HINT_STABLE_MS;
+                var maxRewindMs = 300;
                 var forwardMs = 0;
                 if (source == CutTriggerSource.Timeline && signal != null)
                 {
                     var noticeDelayMs = (noticeUtc - signal.SignalUtc).TotalMilliseconds;
                     if (noticeDelayMs < 0 || noticeDelayMs > 900)
                         return noticeUtc;
-                    maxRewindMs = System.Math.Min(AUDIBLE_BURST_DURATION_MS, (int)System.Math.Ceiling(noticeDelayMs) + 100);
+                    maxRewindMs = System.Math.Min(1000, (int)System.Math.Ceiling(noticeDelayMs) + 100);
                     forwardMs = System.Math.Max(0, (int)System.Math.Floor(noticeDelayMs) - 100);
                 }
 
