@@ -768,7 +768,7 @@ namespace PrivoTra
         {
             if (_currentSegmentationIsSmtc)
             {
-                return 10; // Ultra-low debounce for instantaneous starts
+                return START_DEBOUNCE_HOLD_MS_SMTC; // Ultra-low debounce for instantaneous starts
             }
             return START_DEBOUNCE_HOLD_MS_TRADITIONAL;
         }

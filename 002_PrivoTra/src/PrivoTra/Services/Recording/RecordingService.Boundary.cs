@@ -58,7 +58,7 @@ namespace PrivoTra {
                 return false;
             }
             double sgmMs = (DateTime.UtcNow - lastAt).TotalMilliseconds;
-            if (sgmMs < 0 || sgmMs > 3000) {
+            if (sgmMs < 0 || sgmMs > SECONDARY_TRIGGER_SUPPRESS_MS) {
                 return false;
             }
             LogService.Info($"[SplitGuard] Suppressed secondary split. incoming={incomingSource}, last={_lastPrimarySplitSource}, dtMs={sgmMs:F0}");

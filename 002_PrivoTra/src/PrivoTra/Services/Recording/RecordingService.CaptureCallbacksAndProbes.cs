@@ -54,7 +54,7 @@ namespace PrivoTra
             }
 
             // Very short content is unreliable; wait a bit.
-            if (segSeconds < 3) return;
+            if (segSeconds < EARLY_RECOGNITION_PROBE_START_SECONDS) return;
 
             //15 seconds of content → Trigger early recognition
             if (segSeconds >= EARLY_RECOGNITION_PROBE_END_SECONDS)

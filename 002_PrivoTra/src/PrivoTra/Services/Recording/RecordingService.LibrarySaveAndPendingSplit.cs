@@ -595,14 +595,14 @@ namespace PrivoTra
 
                     await using var db = new MusicDbContext();
                     var task = await db.MetadataEnrichmentTasks
-                        .Where(item => item.NextAttemptUtc <= DateTime.UtcNow && item.AttemptCount < 5)
+                        .Where(item => item.NextAttemptUtc <= DateTime.UtcNow && item.AttemptCount < MetadataRetryMaxAttempts)
                         .OrderBy(item => item.NextAttemptUtc)
                         .FirstOrDefaultAsync(_cancellationTokenSource.Token);
 
                     if (task == null)
                     {
                         var nextTrackValue = await db.MetadataEnrichmentTasks
-                            .Where(item => item.AttemptCount < 5)
+                            .Where(item => item.AttemptCount < MetadataRetryMaxAttempts)
                             .OrderBy(item => item.NextAttemptUtc)
                             .Select(item => (DateTime?)item.NextAttemptUtc)
                             .FirstOrDefaultAsync(_cancellationTokenSource.Token);

@@ -49,7 +49,7 @@ namespace PrivoTra
                 try
                 {
                     // Wait until recognition metadata events settle before refreshing the UI.
-                    _libraryRefreshDebounceTimer.Change(200, Timeout.Infinite);
+                    _libraryRefreshDebounceTimer.Change(LIBRARY_REFRESH_DEBOUNCE_MS, Timeout.Infinite);
                 }
                 catch
                 {

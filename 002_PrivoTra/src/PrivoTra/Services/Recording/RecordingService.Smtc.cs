@@ -47,7 +47,7 @@ namespace PrivoTra {
                 return false;
             if (_smtcStrongKey == null)
                 return false;
-            if ((utcNow - _lastStrongEvidenceUtc).TotalSeconds > 5.0)
+            if ((utcNow - _lastStrongEvidenceUtc).TotalSeconds > StrongHoldStaleSeconds)
                 return false;
             if (_nonStrongSinceUtc.HasValue && (utcNow - _nonStrongSinceUtc.Value) >= StrongStabilityWindow)
                 return false;

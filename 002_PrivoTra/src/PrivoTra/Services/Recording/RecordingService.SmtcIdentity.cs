@@ -901,7 +901,7 @@ namespace PrivoTra
 
             if (_currentSegmentStartUtc.HasValue)
             {
-                return (nowUtc - _currentSegmentStartUtc.Value).TotalMilliseconds < 2500;
+                return (nowUtc - _currentSegmentStartUtc.Value).TotalMilliseconds < PreviousTrackConfirmationMs;
             }
 
             return true;

@@ -331,9 +331,8 @@ namespace PrivoTra
             _pauseStopStartGateUntil = DateTime.Now.AddMilliseconds(1500);
 
             // Set Cooldown as safety net
-            int cooldownMs = 200; 
-            _pauseCooldownUntil = DateTime.Now.AddMilliseconds(cooldownMs);
-            LogService.Info($"[Recording] Cooldown set for {cooldownMs}ms (ignore residual audio)");
+            _pauseCooldownUntil = DateTime.Now.AddMilliseconds(PAUSE_COOLDOWN_MS);
+            LogService.Info($"[Recording] Cooldown set for {PAUSE_COOLDOWN_MS}ms (ignore residual audio)");
 
             // Avoid force start so cooldown/start-gate rules can apply
             Interlocked.Exchange(ref _forceStartNewFileUntilTicks, 0);
@@ -609,7 +608,7 @@ namespace PrivoTra
             var freshPauseStop = segmentAgeMs >= 0d
                 && segmentAgeMs < 500d
                 && currentSeconds >= 0d
-                && currentSeconds < 0.5d;
+                && currentSeconds < StartupIdentitySettleSeconds;
             var shortPauseStop = string.Equals(_currentSegmentBoundarySource, "PauseStop", StringComparison.OrdinalIgnoreCase)
                 && discardThreshold > 0
                 && currentSeconds >= 0d

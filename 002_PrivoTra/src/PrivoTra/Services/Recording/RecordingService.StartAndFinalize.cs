@@ -97,8 +97,8 @@ namespace PrivoTra
                 {
                     if (writer != null)
                     {
-                        _startNewFileWriterBusyUntilUtc = DateTime.UtcNow.AddMilliseconds(500);
-                        if ((DateTime.UtcNow - _lastStartNewFileWriterBusyLogUtc).TotalMilliseconds >= 2000)
+                        _startNewFileWriterBusyUntilUtc = DateTime.UtcNow.AddMilliseconds(WRITER_BUSY_BACKOFF_MS);
+                        if ((DateTime.UtcNow - _lastStartNewFileWriterBusyLogUtc).TotalMilliseconds >= WRITER_BUSY_LOG_THROTTLE_MS)
                         {
                             _lastStartNewFileWriterBusyLogUtc = DateTime.UtcNow;
                             LogService.Warning($"[Recording] StartNewFile aborted: writer still active (backoff {WRITER_BUSY_BACKOFF_MS}ms, avoiding race overwrite)");
@@ -337,7 +337,7 @@ namespace PrivoTra
                 _writerUnavailableSinceUtc = now;
 
             TimeSpan elapsed = now - _writerUnavailableSinceUtc;
-            if (elapsed.TotalMilliseconds <= 3000)
+            if (elapsed.TotalMilliseconds <= WRITER_UNAVAILABLE_BUFFER_MS)
             {
                 // Brief gap during boundary cut: keep the pre-buffer alive so the rolling
                 // window retains recent audio for the next segment's prefix.
@@ -355,7 +355,7 @@ namespace PrivoTra
                     $"[CircuitBreaker] TRIGGERED: writer unavailable for {elapsed.TotalMilliseconds:F0}ms, circuit opened, pre-buffer cleared, resetting to listening mode");
             }
 
-            if ((now - _lastWriterUnavailableLogUtc).TotalMilliseconds >= 2000)
+            if ((now - _lastWriterUnavailableLogUtc).TotalMilliseconds >= WRITER_UNAVAILABLE_LOG_THROTTLE_MS)
             {
                 _lastWriterUnavailableLogUtc = now;
                 LogService.Warning($"[Recording] Writer still unavailable ({elapsed.TotalMilliseconds:F0}ms), buffering paused until writer recovers.");

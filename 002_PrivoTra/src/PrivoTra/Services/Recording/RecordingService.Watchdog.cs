@@ -62,7 +62,7 @@ namespace PrivoTra {
                 var timeSinceLastData = elapsed;
 
                 // This watchdog catches silent audio device loss
-                if (timeSinceLastData.TotalSeconds > EARLY_RECOGNITION_PROBE_END_SECONDS)
+                if (timeSinceLastData.TotalSeconds > WATCHDOG_TIMEOUT_SECONDS)
                 {
                     // Prevent concurrent recovery attempts
                     if (_isAutoRecovering)
@@ -135,7 +135,7 @@ namespace PrivoTra {
                         }
 
                         // Step 3: Wait a moment for device release
-                        await Task.Delay(200);
+                        await Task.Delay(DEVICE_RECOVERY_DELAY_MS);
 
                         // Step 4: Recreate and restart capture
                         LogService.Info("[Watchdog] Reinitializing audio capture...");
@@ -201,7 +201,7 @@ namespace PrivoTra {
                         _isAutoRecovering = false;
                     }
                 }
-                else if (timeSinceLastData.TotalSeconds > LegacyFirstBindingWindowSeconds)
+                else if (timeSinceLastData.TotalSeconds > WATCHDOG_WARNING_SECONDS)
                 {
                     LogService.Info($"[Watchdog] Audio data delayed: {timeSinceLastData.TotalSeconds:F1}s (warning threshold)");
                 }
