@@ -815,17 +815,17 @@ namespace PrivoTra
 
         private void AbortEarlyRecognitionProbe()
         {
-            var writer = _earlyProbeWriter;
+            var probeWriter = _earlyProbeWriter;
             _earlyProbeWriter = null;
             _earlyProbeCompleted = true;
             _earlyProbeTargetWavPath = null;
             _earlyProbeSegmentId = -1;
 
-            if (writer != null)
+            if (probeWriter != null)
             {
                 try
                 {
-                    writer.Dispose();
+                    probeWriter.Dispose();
                 }
                 catch (Exception ex)
                 {
@@ -847,15 +847,15 @@ namespace PrivoTra
 
         private void AbortLateRecognitionProbe()
         {
-            var writer = _lateProbeWriter;
+            var probeWriter = _lateProbeWriter;
             _lateProbeWriter = null;
             _lateProbeCompleted = true;
             _lateProbeTargetWavPath = null;
             _lateProbeSegmentId = -1;
 
-            if (writer != null)
+            if (probeWriter != null)
             {
-                try { writer.Dispose(); } catch (Exception ex) { }
+                try { probeWriter.Dispose(); } catch (Exception ex) { }
             }
 
             if (!string.IsNullOrEmpty(_lateProbeRawWavPath) && File.Exists(_lateProbeRawWavPath))

@@ -57,11 +57,11 @@ namespace PrivoTra {
             if (_lastPrimarySplitSource.Equals(incomingSource, StringComparison.OrdinalIgnoreCase)) {
                 return false;
             }
-            double sgmMs = (DateTime.UtcNow - lastAt).TotalMilliseconds;
-            if (sgmMs < 0 || sgmMs > SECONDARY_TRIGGER_SUPPRESS_MS) {
+            double sinceLastSplitMs = (DateTime.UtcNow - lastAt).TotalMilliseconds;
+            if (sinceLastSplitMs < 0 || sinceLastSplitMs > SECONDARY_TRIGGER_SUPPRESS_MS) {
                 return false;
             }
-            LogService.Info($"[SplitGuard] Suppressed secondary split. incoming={incomingSource}, last={_lastPrimarySplitSource}, dtMs={sgmMs:F0}");
+            LogService.Info($"[SplitGuard] Suppressed secondary split. incoming={incomingSource}, last={_lastPrimarySplitSource}, dtMs={sinceLastSplitMs:F0}");
             return true;
         }
         private void StartTimelinePollTimer() {
@@ -203,13 +203,13 @@ namespace PrivoTra {
                         }
 
                         var contextBeforeObserve = _currentSegmentContext;
-                        bool filenameOpeningReset = ObserveSmtcPlayback(
+                        bool openingReset = ObserveSmtcPlayback(
                             session,
                             pos,
                             updatedAt.UtcDateTime,
                             modelNowUtc,
                             likelyJump);
-                        if (!likelyJump || filenameOpeningReset) {
+                        if (!likelyJump || openingReset) {
                             ObserveBoundaryPlaybackTiming(
                                 writerSnapshot,
                                 pos,
@@ -217,7 +217,7 @@ namespace PrivoTra {
                                 timeline.EndTime,
                                 updatedAt,
                                 modelNowUtc,
-                                discontinuity: !filenameOpeningReset && (rangeChanged || pos < lastPosSnapshot));
+                                discontinuity: !openingReset && (rangeChanged || pos < lastPosSnapshot));
                         }
 
                         if (likelyJump) {
@@ -229,11 +229,11 @@ namespace PrivoTra {
                                 modelNowUtc,
                                 timelineMeasuredTicks,
                                 "SMTC.Timeline.LastUpdatedTime",
-                                $"pollStartedUtc={pollStartedUtc:O}, pollElapsedMs={StopwatchElapsedMs(pollStartedTicks, timelineMeasuredTicks):F3}, position={pos.TotalSeconds:F3}s, previousPosition={lastPosSnapshot.TotalSeconds:F3}s, updatedAt={updatedAt:O}, rangeChanged={rangeChanged}, openingReset={filenameOpeningReset}") with {
+                                $"pollStartedUtc={pollStartedUtc:O}, pollElapsedMs={StopwatchElapsedMs(pollStartedTicks, timelineMeasuredTicks):F3}, position={pos.TotalSeconds:F3}s, previousPosition={lastPosSnapshot.TotalSeconds:F3}s, updatedAt={updatedAt:O}, rangeChanged={rangeChanged}, openingReset={openingReset}") with {
                                 MediaSession = session
                             };
-                            LogService.Info($"[Timeline] Position jump detected: last={lastPosSnapshot.TotalSeconds:F2}s -> now={pos.TotalSeconds:F2}s, rangeChanged={rangeChanged}, openingReset={filenameOpeningReset}");
-                            if (!filenameOpeningReset) {
+                            LogService.Info($"[Timeline] Position jump detected: last={lastPosSnapshot.TotalSeconds:F2}s -> now={pos.TotalSeconds:F2}s, rangeChanged={rangeChanged}, openingReset={openingReset}");
+                            if (!openingReset) {
                                 TryHandleTimelineBoundary(boundarySignal);
                             }
                         }

@@ -129,19 +129,19 @@ namespace PrivoTra
                         });
 
                         // 2️⃣ Then continue enriching metadata and querying album covers (album covers may be null)
-                        var ncResult = await EnrichAndDownloadCoverAsync(res);
+                        var coverResult = await EnrichAndDownloadCoverAsync(res);
 
                         // 3️⃣ Update cache with cover img URL
-                        if (!string.IsNullOrWhiteSpace(ncResult.LocalCoverPath))
+                        if (!string.IsNullOrWhiteSpace(coverResult.LocalCoverPath))
                         {
                             lock (_earlyRecognitionResultLock)
                             {
                                 if (_earlyRecognitionByWavPath.TryGetValue(targetWavPath!, out var existCache))
                                 {
-                                    _earlyRecognitionByWavPath[targetWavPath!] = (existCache.Result, ncResult.LocalCoverPath);
+                                    _earlyRecognitionByWavPath[targetWavPath!] = (existCache.Result, coverResult.LocalCoverPath);
                                 }
                             }
-                            TryRememberFinalIdentityFromRecognition(targetWavPath!, res, ncResult.LocalCoverPath, "OnlineProbe15sCover");
+                            TryRememberFinalIdentityFromRecognition(targetWavPath!, res, coverResult.LocalCoverPath, "OnlineProbe15sCover");
 
                             // 4️⃣ Notify UI to update cover again (reuse early target)
                             ConvertingMetadataPreview?.Invoke(this, new ConvertingMetadataEventArgs
@@ -149,7 +149,7 @@ namespace PrivoTra
                                 Title = res.Title ?? "",
                                 Artist = res.Artist ?? "",
                                 Album = res.Album ?? "",
-                                CoverArtUrl = ncResult.LocalCoverPath,
+                                CoverArtUrl = coverResult.LocalCoverPath,
                                 Target = PlaceholderTarget.Recording,
                                 CorrelationId = corrId,
                                 CorrelationWavPath = targetWavPath!,
@@ -354,25 +354,25 @@ namespace PrivoTra
                             RecognitionStatus = "Pending"
                         });
 
-                        var ncResult = await EnrichAndDownloadCoverAsync(res);
+                        var coverResult = await EnrichAndDownloadCoverAsync(res);
 
-                        if (!string.IsNullOrWhiteSpace(ncResult.LocalCoverPath))
+                        if (!string.IsNullOrWhiteSpace(coverResult.LocalCoverPath))
                         {
                             lock (_earlyRecognitionResultLock)
                             {
                                 if (_earlyRecognitionByWavPath.TryGetValue(targetWavPath!, out var existCache))
                                 {
-                                    _earlyRecognitionByWavPath[targetWavPath!] = (existCache.Result, ncResult.LocalCoverPath);
+                                    _earlyRecognitionByWavPath[targetWavPath!] = (existCache.Result, coverResult.LocalCoverPath);
                                 }
                             }
-                            TryRememberFinalIdentityFromRecognition(targetWavPath!, res, ncResult.LocalCoverPath, "OnlineProbe60sCover");
+                            TryRememberFinalIdentityFromRecognition(targetWavPath!, res, coverResult.LocalCoverPath, "OnlineProbe60sCover");
 
                             ConvertingMetadataPreview?.Invoke(this, new ConvertingMetadataEventArgs
                             {
                                 Title = res.Title ?? "",
                                 Artist = res.Artist ?? "",
                                 Album = res.Album ?? "",
-                                CoverArtUrl = ncResult.LocalCoverPath,
+                                CoverArtUrl = coverResult.LocalCoverPath,
                                 Target = PlaceholderTarget.Recording,
                                 CorrelationId = corrId,
                                 CorrelationWavPath = targetWavPath!,
@@ -545,17 +545,17 @@ namespace PrivoTra
                 EnqueuePreReadyBufferRolling(processedBuffer, processedCount, probeNow);
 
                 DateTime now = probeNow;
-                long fwTicks = Interlocked.Read(ref _forceStartNewFileUntilTicks);
-                bool forceStartWinActive = IsForceStartWindowActive(fwTicks, now);
-                double hPeak = GetForceStartEvidenceFloor();
-                bool hFinePeak = !float.IsNaN(rawPeak) && rawPeak >= hPeak;
-                bool suppriseMid = rawPeak >= _currentSegmentationProfile.SilenceThreshold;
-                bool forceFinePeak = forceStartWinActive && hFinePeak;
-                StartDecision startAfterDebounce = EvaluateStartDecision(rawPeak, suppriseMid, forceFinePeak, fwTicks, now);
-                bool wDebounce = startAfterDebounce.ShouldStartCandidate;
+                long forceUntilTicks = Interlocked.Read(ref _forceStartNewFileUntilTicks);
+                bool forceStartWinActive = IsForceStartWindowActive(forceUntilTicks, now);
+                double forceStartEvidenceFloor = GetForceStartEvidenceFloor();
+                bool peakMeetsForceFloor = !float.IsNaN(rawPeak) && rawPeak >= forceStartEvidenceFloor;
+                bool shouldStartByThreshold = rawPeak >= _currentSegmentationProfile.SilenceThreshold;
+                bool shouldStartByForceWindow = forceStartWinActive && peakMeetsForceFloor;
+                StartDecision startAfterDebounce = EvaluateStartDecision(rawPeak, shouldStartByThreshold, shouldStartByForceWindow, forceUntilTicks, now);
+                bool shouldStartCandidate = startAfterDebounce.ShouldStartCandidate;
                 int reqDebounceHoldMs = startAfterDebounce.DebounceHoldMs;
 
-                if (wDebounce)
+                if (shouldStartCandidate)
                 {
                     if (_startDebounceHoldSince == DateTime.MinValue)
                     {
@@ -649,7 +649,7 @@ namespace PrivoTra
                         _lastListeningDiagLogAt = now;
                         _listeningMaxPeakSinceLastLog = rawPeak;
 
-                        string _winMsg = BuildForceWindowDiagnostic(forceStartWinActive, fwTicks, now, hPeak);
+                        string forceWindowDiagnostic = BuildForceWindowDiagnostic(forceStartWinActive, forceUntilTicks, now, forceStartEvidenceFloor);
                         LogService.Info(
                             "[Recording][Listening] Waiting for audio... peak=" +
                             _listeningMaxPeakSinceLastLog.ToString("F4") +
@@ -657,7 +657,7 @@ namespace PrivoTra
                             _currentSegmentationProfile.SilenceThreshold.ToString() +
                             ", profile=" +
                             (_currentSegmentationIsSmtc ? "SMTC" : "Traditional") +
-                            _winMsg);
+                            forceWindowDiagnostic);
 
                         //Reset Log Cumulative Max Peak
                         _listeningMaxPeakSinceLastLog = 0;
@@ -675,7 +675,7 @@ namespace PrivoTra
                         if ((now - _lastListeningDiagLogAt).TotalSeconds >= listenWatchSec)
                         {
                             _lastListeningDiagLogAt = now;
-                            string _winMsg = BuildForceWindowDiagnostic(forceStartWinActive, fwTicks, now, hPeak);
+                            string forceWindowDiagnostic = BuildForceWindowDiagnostic(forceStartWinActive, forceUntilTicks, now, forceStartEvidenceFloor);
 
                             LogService.Info(
                                 "[Recording][Listening] Waiting for audio... peak=" +
@@ -684,7 +684,7 @@ namespace PrivoTra
                                 _currentSegmentationProfile.SilenceThreshold.ToString() +
                                 ", profile=" +
                                 (_currentSegmentationIsSmtc ? "SMTC" : "Traditional") +
-                                _winMsg);
+                                forceWindowDiagnostic);
 
                             //Reset Log Cumulative Max Peak until the next log
                             _listeningMaxPeakSinceLastLog = 0;

@@ -238,8 +238,8 @@ namespace PrivoTra
                 vci = verifyCoverIdentity
             });
 
-            var out_task = await _singleFlightTasks.RunAsync(taskKey, async () => {
-                var (lPath, enr) = await EnrichAndDownloadCoverCoreAsync(result, skipCoverDownload, bypassCoverCache, strictIdentityMatch, allowSmartArtistFallback, verifyCoverIdentity);
+            var sharedResult = await _singleFlightTasks.RunAsync(taskKey, async () => {
+                var (coverPath, enrichment) = await EnrichAndDownloadCoverCoreAsync(result, skipCoverDownload, bypassCoverCache, strictIdentityMatch, allowSmartArtistFallback, verifyCoverIdentity);
                 var cloneMeta = new AcrRecognitionResult
                 {
                     Title = result.Title,
@@ -258,13 +258,13 @@ namespace PrivoTra
                     TrackNumberSource = result.TrackNumberSource,
                     DiscNumberSource = result.DiscNumberSource
                 };
-                return (lPath, enr, cloneMeta);
+                return (coverPath, enrichment, cloneMeta);
             });
 
             // Always safe-apply per-caller
-            MetadataMergePolicy.ApplyMissingFields(result, out_task.Metadata);
+            MetadataMergePolicy.ApplyMissingFields(result, sharedResult.Metadata);
 
-            return (out_task.LocalCoverPath, out_task.Enrichment);
+            return (sharedResult.LocalCoverPath, sharedResult.Enrichment);
         }
 
         private async Task<(string LocalCoverPath, MbEnrichmentResult? Enrichment)> EnrichAndDownloadCoverCoreAsync(AcrRecognitionResult result, bool skipCoverDownload, bool bypassCoverCache, bool strictIdentityMatch, bool allowSmartArtistFallback, bool verifyCoverIdentity)
@@ -318,8 +318,8 @@ namespace PrivoTra
                     }
                 }
 
-                var result_data = await EnrichAndDownloadCoverInternalAsync(result, skipCoverDownload, cacheKey, allowCoverCacheWrites: !bypassCoverCache, strictIdentityMatch: strictIdentityMatch, allowSmartArtistFallback: allowSmartArtistFallback, verifyCoverIdentity: verifyCoverIdentity);
-                return (string.IsNullOrEmpty(result_data.Item1) ? localCoverPath : result_data.Item1, result_data.Item2);
+                var internalResult = await EnrichAndDownloadCoverInternalAsync(result, skipCoverDownload, cacheKey, allowCoverCacheWrites: !bypassCoverCache, strictIdentityMatch: strictIdentityMatch, allowSmartArtistFallback: allowSmartArtistFallback, verifyCoverIdentity: verifyCoverIdentity);
+                return (string.IsNullOrEmpty(internalResult.Item1) ? localCoverPath : internalResult.Item1, internalResult.Item2);
             }
             catch (System.Exception ex)
             {

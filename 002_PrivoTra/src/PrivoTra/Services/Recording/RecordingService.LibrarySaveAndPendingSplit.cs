@@ -774,15 +774,15 @@ namespace PrivoTra
                 _pendingSplitToken++;
                 long token = _pendingSplitToken;
                 var segId = _currentSegmentId;
-                var w = currentWavPath;
-                var cid = GetCorrelationIdForWavPath(w);
+                var wavPath = currentWavPath;
+                var correlationId = GetCorrelationIdForWavPath(wavPath);
 
                 ps = new PendingSplit
                 {
                     Token = token,
                     SegmentId = segId,
-                    WavPath = w,
-                    CorrelationId = cid,
+                    WavPath = wavPath,
+                    CorrelationId = correlationId,
                     ExpectedSourceAppId = expectedSrc,
                     Meta = meta,
                     BoundarySignal = boundarySignal,
@@ -877,19 +877,19 @@ namespace PrivoTra
             // SMTCセッション変更チェック: セッションが変わったらPendingSplitをキャンセル
             try
             {
-                string qSrc = "";
+                string currentSourceAppId = "";
                 if (_smtcMonitor?.IsRecordingSessionLocked ?? false)
                 {
-                    qSrc = _smtcMonitor?.RecordingLockedSourceAppId ?? "";
+                    currentSourceAppId = _smtcMonitor?.RecordingLockedSourceAppId ?? "";
                 }
                 else
                 {
-                    qSrc = _smtcMonitor?.EffectiveSourceAppId ?? "";
+                    currentSourceAppId = _smtcMonitor?.EffectiveSourceAppId ?? "";
                 }
-                if (!string.IsNullOrWhiteSpace(ps.ExpectedSourceAppId) && !string.IsNullOrWhiteSpace(qSrc) && 
-                    !string.Equals(ps.ExpectedSourceAppId, qSrc, StringComparison.OrdinalIgnoreCase))
+                if (!string.IsNullOrWhiteSpace(ps.ExpectedSourceAppId) && !string.IsNullOrWhiteSpace(currentSourceAppId) && 
+                    !string.Equals(ps.ExpectedSourceAppId, currentSourceAppId, StringComparison.OrdinalIgnoreCase))
                 {
-                    CancelPendingSplit("CrossSessionDrift:" + ps.ExpectedSourceAppId + "->" + qSrc);
+                    CancelPendingSplit("CrossSessionDrift:" + ps.ExpectedSourceAppId + "->" + currentSourceAppId);
                     return;
                 }
 

@@ -118,7 +118,7 @@ namespace PrivoTra
             };
         }
 
-        private (DateTime? PendingCutUtc, string PendingCutSource, string CurrentSource, DateTime? MetadataBoundaryForFile, MediaInfo? ImmediateMetadataSnapshot) ConsumePendingCutBoundaryForNewFile(DateTime nowUtc)
+        private (DateTime? PendingCutUtc, string PendingCutSource, string CurrentSource, DateTime? MetadataBoundaryForFile, MediaInfo? ImmediateSuccessorSnapshot) ConsumePendingCutBoundaryForNewFile(DateTime nowUtc)
         {
             var pendingCutUtc = _pendingCutUtcForNextFile;
             var metadataBoundaryForFile = _pendingMetadataBoundaryUtcForNextFile ?? pendingCutUtc;

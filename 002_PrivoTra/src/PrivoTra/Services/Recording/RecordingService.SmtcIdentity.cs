@@ -306,11 +306,11 @@ namespace PrivoTra
             double seconds = 0;
             lock (_writerIoLock)
             {
-                IAudioFileWriter currentEncoder = writer;
-                if (currentEncoder != null)
+                IAudioFileWriter currentWriter = writer;
+                if (currentWriter != null)
                 {
-                    seconds = (double)GetAcceptedSegmentBytes(currentEncoder)
-                        / currentEncoder.WaveFormat.AverageBytesPerSecond;
+                    seconds = (double)GetAcceptedSegmentBytes(currentWriter)
+                        / currentWriter.WaveFormat.AverageBytesPerSecond;
                 }
             }
 
@@ -433,22 +433,22 @@ namespace PrivoTra
 
         private bool TryRejectSmtcEventBySourceGuard(DateTime nowUtc, MediaInfo info)
         {
-            if (IsSmtcSourceAlignedWithAudible(nowUtc, info, out string r))
+            if (IsSmtcSourceAlignedWithAudible(nowUtc, info, out string mismatchReason))
             {
                 return false;
             }
 
-            if (IsHardMismatchReason(r))
+            if (IsHardMismatchReason(mismatchReason))
             {
                 NoteNonStrongEvidence(nowUtc);
                 TryDowngradeToTraditionalIfStrongLost(nowUtc, "SmtcSourceGuard_Hard");
                 var audibleName = _latestAudibleSource?.ProcessName ?? "(none)";
                 string smtc = ResolveSmtcSourceForBoundary(info);
-                LogService.Info($"[Recording] SMTC event rejected by hard mismatch. reason='{r}', smtc='{smtc}', audible='{audibleName}', title='{info.Title}'");
+                LogService.Info($"[Recording] SMTC event rejected by hard mismatch. reason='{mismatchReason}', smtc='{smtc}', audible='{audibleName}', title='{info.Title}'");
                 return true;
             }
 
-            LogService.Info($"[Recording] SMTC event soft unaligned, continuing with fallback. reason='{r}', title='{info.Title}'");
+            LogService.Info($"[Recording] SMTC event soft unaligned, continuing with fallback. reason='{mismatchReason}', title='{info.Title}'");
             return false;
         }
 

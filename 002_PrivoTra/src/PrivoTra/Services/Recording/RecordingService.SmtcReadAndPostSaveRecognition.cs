@@ -280,15 +280,15 @@ namespace PrivoTra
                 return;
             }
 
-            string opusPath = track.FilePath;
-            string? associatedWavPath = TryFindAssociatedPostSaveWav(opusPath);
+            string audioPath = track.FilePath;
+            string? associatedWavPath = TryFindAssociatedPostSaveWav(audioPath);
             string? fallbackPath = null;
             AcrRecognitionResult fallbackResult = new AcrRecognitionResult { Success = false };
 
             await UpdateTrackStatusAsync(trackId, "Pending");
             RaiseLibraryShouldRefresh();
 
-            string[] candidates = EnumeratePostSaveRecognitionCandidates(opusPath, associatedWavPath);
+            string[] candidates = EnumeratePostSaveRecognitionCandidates(audioPath, associatedWavPath);
             for (int i = 0; i < candidates.Length; i++)
             {
                 string candidate = candidates[i];
@@ -327,7 +327,7 @@ namespace PrivoTra
                 return;
             }
 
-            string fallbackEvidencePath = string.Equals(fallbackPath, opusPath, StringComparison.OrdinalIgnoreCase)
+            string fallbackEvidencePath = string.Equals(fallbackPath, audioPath, StringComparison.OrdinalIgnoreCase)
                 ? associatedWavPath
                 : fallbackPath;
 

@@ -38,8 +38,8 @@ namespace PrivoTra
                 // is missing; this prevents cross-track metadata carry-over.
                 ClearCurrentSegmentMetadata("TryStartNewFileReset");
 
-                var (segEpochBoundaryOverride, segPreferredPrefixSourceApp, segBoundarySource,
-                    segPendingBoundaryUtc, segFreshIdentity) = ConsumePendingCutBoundaryForNewFile(now);
+                var (segEpochBoundaryOverride, segPendingCutSource, segBoundarySource,
+                    segMetadataBoundaryUtc, segFreshIdentity) = ConsumePendingCutBoundaryForNewFile(now);
 
                 ResetEarlySmtcUpgradeStateForNewFile();
 
@@ -58,9 +58,9 @@ namespace PrivoTra
                     (resolved, insufficientEvidence) = ResolveCachedSmtcMetadataForNewFileStart(
                         now,
                         segEpochBoundaryOverride,
-                        segPreferredPrefixSourceApp,
+                        segPendingCutSource,
                         segBoundarySource ?? "",
-                        segPendingBoundaryUtc);
+                        segMetadataBoundaryUtc);
                 }
 
                 TrySetCurrentSegmentMetadata(resolved, "StartNewFile");
@@ -69,7 +69,7 @@ namespace PrivoTra
                 {
                     if (segmentFreshIdentity is null)
                     {
-                        DateTime boundaryForMetadata = segPendingBoundaryUtc ?? segEpochBoundaryOverride ?? now;
+                        DateTime boundaryForMetadata = segMetadataBoundaryUtc ?? segEpochBoundaryOverride ?? now;
                         int switchGraceMs = _smtcMonitor?.SwitchPolicy.TimelineActiveGraceMs ?? 3000;
                         DateTime lowerBound = boundaryForMetadata.AddMilliseconds(-switchGraceMs);
                         if (_lastSmtcIdentityUtc != DateTime.MinValue && _lastSmtcIdentityUtc < lowerBound)
@@ -162,7 +162,7 @@ namespace PrivoTra
                         _currentSegmentId,
                         correlationId,
                         newPath,
-                        segPendingBoundaryUtc);
+                        segMetadataBoundaryUtc);
 
                     if (_currentRecordingMetadata != null)
                         LogService.Info(FormattableString.Invariant($"[Recording] New file started with metadata: segId={_currentSegmentId}, corr='{correlationId}', wav='{newPath}', id='{_currentRecordingMetadata.Artist} - {_currentRecordingMetadata.Title}'"));
