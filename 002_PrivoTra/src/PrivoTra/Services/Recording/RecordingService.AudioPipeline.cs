@@ -532,8 +532,7 @@ namespace PrivoTra
                 paused: false);
             if (!plan.Natural)
             {
-                var capped = plan with { Hi = tail.EndFrame + (long)sampleRate * 650 / 1000 };
-                return capped;
+                return plan with { Hi = tail.EndFrame + (long)sampleRate * 650 / 1000 };
             }
 
             return plan;

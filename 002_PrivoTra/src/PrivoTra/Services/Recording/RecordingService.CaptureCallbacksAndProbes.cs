@@ -508,21 +508,21 @@ namespace PrivoTra
             {
                 // ✅ Post-pause cooldown: keep transport unchanged. Anything delivered
                 // during this window is buffered by the transport gate.
-                DateTime probeNow = DateTime.Now;
-                if (probeNow < _pauseCooldownUntil)
+                DateTime now = DateTime.Now;
+                if (now < _pauseCooldownUntil)
                 {
-                    BufferAudioDuringTransportGate(processedBuffer, processedCount, probeNow);
+                    BufferAudioDuringTransportGate(processedBuffer, processedCount, now);
                     VolumePeakChanged?.Invoke(this, new VolumeChangedEventArgs(peak, leftPeak, rightPeak, isSilent, rawPeak, rawLeftPeak, rawRightPeak));
                     return;
                 }
 
                 // ✅ Stop-pause gate: only a force-start window may admit audio here.
-                if (probeNow < _pauseStopStartGateUntil)
+                if (now < _pauseStopStartGateUntil)
                 {
                     long gateTicks = Interlocked.Read(ref _forceStartNewFileUntilTicks);
-                    if (!IsForceStartWindowActive(gateTicks, probeNow))
+                    if (!IsForceStartWindowActive(gateTicks, now))
                     {
-                        BufferAudioDuringTransportGate(processedBuffer, processedCount, probeNow);
+                        BufferAudioDuringTransportGate(processedBuffer, processedCount, now);
                         VolumePeakChanged?.Invoke(this, new VolumeChangedEventArgs(peak, leftPeak, rightPeak, isSilent, rawPeak, rawLeftPeak, rawRightPeak));
                         return;
                     }
@@ -542,9 +542,8 @@ namespace PrivoTra
                 }
 
                 // ★★★ Key: Silent + writer==null → Put clips into the rolling pre-ready buffer ★★★
-                EnqueuePreReadyBufferRolling(processedBuffer, processedCount, probeNow);
+                EnqueuePreReadyBufferRolling(processedBuffer, processedCount, now);
 
-                DateTime now = probeNow;
                 long forceUntilTicks = Interlocked.Read(ref _forceStartNewFileUntilTicks);
                 bool forceStartWinActive = IsForceStartWindowActive(forceUntilTicks, now);
                 double forceStartEvidenceFloor = GetForceStartEvidenceFloor();

@@ -152,12 +152,11 @@ namespace PrivoTra
                                         File.Exists(expectedTrack.CoverArtUrl);
                     bool isUserManualCover = File.Exists(expectedTrack.CoverArtUrl);
 
-                    var(enrichedCoverPath, enrichment) = await EnrichAndDownloadCoverAsync(result,
+                    var(coverPath, enrichment) = await EnrichAndDownloadCoverAsync(result,
                         skipCoverDownload || isUserManualCover, // Skip online download if a cover file exists
                         false, false,
                         allowSmartArtistFallback: true,
                         verifyCoverIdentity: playerCover && !skipCoverDownload);
-                    var coverPath = enrichedCoverPath;
 
                     // Player covers are only a fallback: look for a verified upgrade.
                     CoverReplacementEvidence? coverEvidence = null;
@@ -684,7 +683,6 @@ namespace PrivoTra
             var enteredUtc = DateTime.UtcNow;
             long enteredTimestamp = Stopwatch.GetTimestamp();
             var signalTiming = LogBoundaryCutEntered(triggerSource, enteredUtc, enteredTimestamp, boundarySignal);
-            var nowUtc = enteredUtc;
             var previousSegmentState = SegmentLifecycleState.Listening;
             string source = triggerSource.ToString();
             var guardMeta = boundaryGuardMeta ?? meta;
@@ -696,10 +694,10 @@ namespace PrivoTra
                 if (!sameTrack)
                 {
                     _lastSmtcUpdateTime = DateTime.Now;
-                    RememberLastSmtcIdentity(meta, nowUtc);
+                    RememberLastSmtcIdentity(meta, enteredUtc);
                 }
 
-                AddSmtcMetadataSample(meta, nowUtc);
+                AddSmtcMetadataSample(meta, enteredUtc);
             }
 
             if (_pendingTransportBoundary != null && !_completingTransportBoundary &&
@@ -732,7 +730,7 @@ namespace PrivoTra
                 bool reservedByPendingBoundary = (_pendingTransportBoundary?.ArbiterReserved ?? false) &&
                                                  (_completingTransportBoundary || triggerSource == CutTriggerSource.PauseStop);
                 if (!reservedByPendingBoundary &&
-                    !_cutDecisionArbiter.TryAccept(triggerSource, nowUtc, 2000, out var sinceLastMs, out var rejectStats))
+                    !_cutDecisionArbiter.TryAccept(triggerSource, enteredUtc, 2000, out var sinceLastMs, out var rejectStats))
                 {
                     if (meta != null && _currentSegmentContext?.Playback.ReservedSuccessor == null &&
                         TrySetCurrentSegmentMetadata(meta, "CutArbiterCooldownLoserComp", false, false, true))
@@ -757,7 +755,7 @@ namespace PrivoTra
                     return false;
                 }
 
-                var cutUtc = PlanSharedAudioBoundary(nowUtc, triggerSource, boundarySignal);
+                var cutUtc = PlanSharedAudioBoundary(enteredUtc, triggerSource, boundarySignal);
                 var completingBoundary = _completingTransportBoundary ? _pendingTransportBoundary : null;
                 bool tentativeStartup = IsTentativeStartupBoundary(triggerSource, guardMeta);
                 protectStartupPrefix = ShouldProtectStartupPrefix(triggerSource, guardMeta, boundarySignal,
@@ -765,7 +763,7 @@ namespace PrivoTra
                 _pendingCutUtcForNextFile = cutUtc;
                 var metadataBoundaryUtc = _completingTransportBoundary && _pendingTransportBoundary != null
                     ? _pendingTransportBoundary.Utc
-                    : nowUtc;
+                    : enteredUtc;
                 _pendingMetadataBoundaryUtcForNextFile = metadataBoundaryUtc < cutUtc ? metadataBoundaryUtc : cutUtc;
                 _pendingCutSourceForNextFile = source;
 
@@ -782,7 +780,7 @@ namespace PrivoTra
                 lock (_boundaryLatchLock)
                 {
                     _lastBoundarySourceLatched = source;
-                    _lastBoundaryLatchedUtc = nowUtc;
+                    _lastBoundaryLatchedUtc = enteredUtc;
                 }
 
                 if (triggerSource == CutTriggerSource.MediaChange)

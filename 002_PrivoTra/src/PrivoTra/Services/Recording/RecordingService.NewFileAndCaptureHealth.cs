@@ -355,8 +355,7 @@ namespace PrivoTra
             if (Volatile.Read(ref _captureHealthSessionActive) == 0)
                 return;
 
-            long now = arrivalTimestamp;
-            long previous = Interlocked.Exchange(ref _captureHealthLastCallbackTicks, now);
+            long previous = Interlocked.Exchange(ref _captureHealthLastCallbackTicks, arrivalTimestamp);
             Interlocked.Increment(ref _captureHealthSessionCallbackCount);
 
             if (rawBytes <= 0)
@@ -370,7 +369,7 @@ namespace PrivoTra
                 Volatile.Write(ref _captureHealthProcessedBytesPerSecond, Math.Max(1, processedBytesPerSecond));
             }
 
-            long gapTicks = previous > 0 ? now - previous : 0;
+            long gapTicks = previous > 0 ? arrivalTimestamp - previous : 0;
             bool hasLargeGap = CaptureHealthTicksToMilliseconds(gapTicks) >= CaptureHealthGapThresholdMs;
             if (hasLargeGap)
             {
@@ -383,11 +382,11 @@ namespace PrivoTra
             if (segmentId <= 0)
                 return;
 
-            long firstCallback = Interlocked.CompareExchange(ref _captureHealthSegmentFirstCallbackTicks, now, 0);
+            long firstCallback = Interlocked.CompareExchange(ref _captureHealthSegmentFirstCallbackTicks, arrivalTimestamp, 0);
             if (firstCallback == 0)
-                firstCallback = now;
+                firstCallback = arrivalTimestamp;
 
-            Interlocked.Exchange(ref _captureHealthSegmentLastCallbackTicks, now);
+            Interlocked.Exchange(ref _captureHealthSegmentLastCallbackTicks, arrivalTimestamp);
             Interlocked.Increment(ref _captureHealthSegmentCallbackCount);
 
             if (processedBytes > 0)

@@ -280,8 +280,8 @@ namespace PrivoTra
             candidate.Year = "";
             candidate.Genre = "";
             candidate.Artists = ArtistMetadata.GetTagPerformers(smtcArtistClean ?? smtcInfo.Artist, null);
-            candidate.TrackNumber = smtcInfo.TrackNumber <= 0 ? (int?)null : smtcInfo.TrackNumber;
-            candidate.DiscNumber = smtcInfo.DiscNumber <= 0 ? (int?)null : smtcInfo.DiscNumber;
+            candidate.TrackNumber = smtcInfo.TrackNumber <= 0 ? null : smtcInfo.TrackNumber;
+            candidate.DiscNumber = smtcInfo.DiscNumber <= 0 ? null : smtcInfo.DiscNumber;
             candidate.Source = "SMTC";
             candidate.AcrCoverUrl = "";
             return candidate;
@@ -804,10 +804,9 @@ namespace PrivoTra
                 return result;
             }
 
-            string pathForRecognition = clipPath;
             LogService.Info($"[Recognition] Using shared clip: {Path.GetFileName(clipPath)}");
 
-            (AcrRecognitionResult ShazamResult, bool NetworkFailure, string ShazamError) shazamAttempt = await RecognizeWithShazamWithNetworkRetryAsync(pathForRecognition, "primary", cancellationToken, manualRequest);
+            (AcrRecognitionResult ShazamResult, bool NetworkFailure, string ShazamError) shazamAttempt = await RecognizeWithShazamWithNetworkRetryAsync(clipPath, "primary", cancellationToken, manualRequest);
             var shazamResult = shazamAttempt.ShazamResult;
             bool shazamNetworkFailure = shazamAttempt.NetworkFailure;
             string shazamError = shazamAttempt.ShazamError;
@@ -897,7 +896,7 @@ namespace PrivoTra
                     return result;
                 }
 
-                result = await _acrService.RecognizeAsync(pathForRecognition);
+                result = await _acrService.RecognizeAsync(clipPath);
 
                 if (_appSettings.DisableAutomaticSongRecognition && !manualRequest)
                 {

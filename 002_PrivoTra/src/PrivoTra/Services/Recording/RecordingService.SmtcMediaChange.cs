@@ -152,8 +152,6 @@ namespace PrivoTra
                         LogService.Info($"[CutDecision] SMTC media change ignored (cut pending). {GetCurrentSegmentDebugTag()}, incoming='{info.Title}'");
                         return;
                     }
-                    var incomingMediaInfo = info;
-
                     var updateNowUtc = DateTime.UtcNow;
                     var currentStatus = _smtcMonitor?.PlaybackStatus ?? GlobalSystemMediaTransportControlsSessionPlaybackStatus.Closed;
                     var isPlayingLikePlaybackState = currentStatus == GlobalSystemMediaTransportControlsSessionPlaybackStatus.Playing
@@ -161,22 +159,22 @@ namespace PrivoTra
                                                  || HasAudiblePlayingLikeEvidence(updateNowUtc);
                     var baselineIdentity = ResolveCurrentSmtcBaselineIdentity();
 
-                    if (TryRejectNotPlayingLikeFirstBind(isPlayingLikePlaybackState, baselineIdentity, currentStatus, incomingMediaInfo))
+                    if (TryRejectNotPlayingLikeFirstBind(isPlayingLikePlaybackState, baselineIdentity, currentStatus, info))
                     {
                         return;
                     }
 
-                    if (TryRejectCrossSessionDuringBind(incomingMediaInfo))
+                    if (TryRejectCrossSessionDuringBind(info))
                     {
                         return;
                     }
 
-                    if (TryHandleTraditionalSmtcRecoveryOrEarlyUpgrade(incomingMediaInfo, baselineIdentity, e.Strength, boundarySignal))
+                    if (TryHandleTraditionalSmtcRecoveryOrEarlyUpgrade(info, baselineIdentity, e.Strength, boundarySignal))
                     {
                         return;
                     }
 
-                    if (TryHandleFirstSmtcIdentityBinding(incomingMediaInfo, baselineIdentity, e.Strength, e.SourceSession, e.SignalUtc, allowContinuity))
+                    if (TryHandleFirstSmtcIdentityBinding(info, baselineIdentity, e.Strength, e.SourceSession, e.SignalUtc, allowContinuity))
                     {
                         return;
                     }

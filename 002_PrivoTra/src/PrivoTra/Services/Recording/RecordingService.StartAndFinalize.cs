@@ -139,8 +139,6 @@ namespace PrivoTra
                     long startEpochId = _preReadyCaptureEpochId;
                     DateTime startBackfillAfterUtc = segEpochBoundaryOverride ?? DateTime.MinValue;
                     long startSegmentId = _currentSegmentId;
-                    string startWavPath = newPath;
-                    string startCorrelationId = correlationId;
                     DateTime startSegmentStartUtc = _currentSegmentStartUtc ?? _currentRecordingStartTime;
                     string startBoundarySource = _currentSegmentBoundarySource;
                     // Begin the segment context before the first frame can be scanned. If an
@@ -149,8 +147,8 @@ namespace PrivoTra
                     // segment coordinates and integrity policy rather than observing a gap.
                     BeginSegmentContext(
                         startSegmentId,
-                        startWavPath,
-                        startCorrelationId,
+                        newPath,
+                        correlationId,
                         startSegmentStartUtc,
                         startBoundarySource);
                     SegmentEpochContext startEpoch = BeginSegmentEpochContext(
@@ -169,8 +167,7 @@ namespace PrivoTra
                     else
                         LogService.Info(FormattableString.Invariant($"[Recording] New file started without SMTC metadata (will use recognition): segId={_currentSegmentId}, corr='{correlationId}', wav='{newPath}'"));
 
-                    string startArchitectureEvent = "segment_started";
-                    LogStartArchitectureEvent(startArchitectureEvent,
+                    LogStartArchitectureEvent("segment_started",
                         $"epochId={startEpoch.EpochId}, segId={startEpoch.SegmentId}, corr='{startEpoch.CorrelationId}', wav='{startEpoch.WavPath}', backfillAfterUtc={(startBackfillAfterUtc == DateTime.MinValue ? "min" : EnsureUtc(startBackfillAfterUtc).ToString("O"))}");
                 }
 

@@ -422,17 +422,16 @@ public partial class RecordingService : IDisposable
             return 4;
         }
 
-        var text = source;
-        if (text.Contains("Shazam", StringComparison.OrdinalIgnoreCase))
+        if (source.Contains("Shazam", StringComparison.OrdinalIgnoreCase))
         {
             return 3;
         }
-        if (text.Contains("ACR", StringComparison.OrdinalIgnoreCase))
+        if (source.Contains("ACR", StringComparison.OrdinalIgnoreCase))
         {
             return 3;
         }
 
-        if (text.Contains("Recognition", StringComparison.OrdinalIgnoreCase))
+        if (source.Contains("Recognition", StringComparison.OrdinalIgnoreCase))
         {
             return 2;
         }

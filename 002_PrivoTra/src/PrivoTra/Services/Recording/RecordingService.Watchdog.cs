@@ -58,8 +58,7 @@ namespace PrivoTra {
                 }
 
                 long lastTicks = Interlocked.Read(ref _lastDataArrivalTicks);
-                TimeSpan elapsed = TimeSpan.FromSeconds((double)Math.Max(0, Stopwatch.GetTimestamp() - lastTicks) / Stopwatch.Frequency);
-                var timeSinceLastData = elapsed;
+                TimeSpan timeSinceLastData = TimeSpan.FromSeconds((double)Math.Max(0, Stopwatch.GetTimestamp() - lastTicks) / Stopwatch.Frequency);
 
                 // This watchdog catches silent audio device loss
                 if (timeSinceLastData.TotalSeconds > WATCHDOG_TIMEOUT_SECONDS)
