@@ -186,10 +186,10 @@ namespace PrivoTra
             _sharedBoundaryCarryFormat = null;
         }
 
-        #region 【v3.15 Refactored】静音截断定时器管理
+        #region 静音截断定时器管理
 
         /// <summary>
-        /// 【v3.15 Refactored】启动静音截断定时器
+        /// 启动静音截断定时器
         /// </summary>
         private void StartSilenceDeadlineTimer()
         {
@@ -215,7 +215,7 @@ namespace PrivoTra
         }
 
         /// <summary>
-        /// 【v3.15 Refactored】重置静音定时器
+        /// 重置静音定时器
         /// </summary>
         private void ResetSilenceDeadlineTimer()
         {
@@ -243,7 +243,7 @@ namespace PrivoTra
         }
 
         /// <summary>
-        /// 【v3.15 Refactored】停止静音定时器
+        /// 停止静音定时器
         /// </summary>
         private void StopSilenceDeadlineTimer()
         {
@@ -259,7 +259,7 @@ namespace PrivoTra
         }
 
         /// <summary>
-        /// 【v3.15 Refactored】获取 SMTC 模式的静音阈值
+        /// 获取 SMTC 模式的静音阈值
         /// </summary>
         private double GetSmtcSilenceThresholdMs()
         {
@@ -280,7 +280,7 @@ namespace PrivoTra
         }
 
         /// <summary>
-        /// 【v3.15 Refactored】处理静音截断
+        /// 处理静音截断
         /// </summary>
         private void HandleSilenceDeadline()
         {
@@ -308,7 +308,7 @@ namespace PrivoTra
                 }
 
                 double currentSeconds;
-                // 【v3.18 Fix】防止在 Writer 已切换但 isSilent 尚未更新的竞态窗口被关闭
+                // 防止在 Writer 已切换但 isSilent 尚未更新的竞态窗口被关闭
                 lock (_writerIoLock)
                 {
                     var activeWriter = writer;
@@ -601,7 +601,7 @@ namespace PrivoTra
         }
 
         /// <summary>
-        /// 【Phase 6 Fix】获取当前片段已录制的毫秒数
+        /// 获取当前片段已录制的毫秒数
         /// 使用 _currentSegmentStartUtc 防止封面更新时重置计时
         /// </summary>
         private double GetCurrentSegmentAgeMs()

@@ -877,7 +877,7 @@ namespace PrivoTra
             string finalMetadataSource = "";
             string? finalIdentityCoverPath = null;
 
-            // V2 first-class path: consult FinalIdentity before the legacy cascade.
+            // First-class path: consult FinalIdentity before the legacy cascade.
             // When FinalIdentity exists for this WAV, it is the authoritative metadata;
             // fall through to the existing resolver otherwise.
             try

@@ -84,7 +84,7 @@ namespace PrivoTra {
                             "Audio device reset...",
                             StatusMessageType.Normal));
 
-                        // Step 1: Stop current, potentially broken capture
+                        // Stop current, potentially broken capture
                         LogService.Info("[Watchdog] Stopping current recording session...");
 
                         // Stop current capture properly
@@ -122,7 +122,7 @@ namespace PrivoTra {
                             }
                         }
 
-                        // Step 2: Save current recording file if active
+                        // Save current recording file if active
                         if (writer != null && !string.IsNullOrEmpty(currentWavPath))
                         {
                             LogService.Info("[Watchdog] Finalizing current file before restart...");
@@ -133,10 +133,10 @@ namespace PrivoTra {
                             throw new IOException(R("MsgStorageBacklog"));
                         }
 
-                        // Step 3: Wait a moment for device release
+                        // Wait a moment for device release
                         await Task.Delay(DEVICE_RECOVERY_DELAY_MS);
 
-                        // Step 4: Recreate and restart capture
+                        // Recreate and restart capture
                         LogService.Info("[Watchdog] Reinitializing audio capture...");
 
                         // Create new capture using original source type preference
@@ -154,10 +154,10 @@ namespace PrivoTra {
                         // Start capture
                         capture.StartRecording();
 
-                        // Step 5: Reset watchdog timer
+                        // Reset watchdog timer
                         Interlocked.Exchange(ref _lastDataArrivalTicks, Stopwatch.GetTimestamp());
 
-                        // Step 6: Reset silence state
+                        // Reset silence state
                         isSilent = true;
 
                         LogService.Info("[Watchdog] ✅ Audio capture restarted successfully");

@@ -511,7 +511,7 @@ public partial class RecordingService : IDisposable
 
         SetState(RecordingState.Listening);
 
-        // ★ Phase 2: Notify UI that recording started
+        // ★ Notify UI that recording started
         RecordingStarted?.Invoke(this, EventArgs.Empty);
         StatusMessageChanged?.Invoke(this, new StatusMessageEventArgs(R("StatusListening"), StatusMessageType.Persistent));
 
