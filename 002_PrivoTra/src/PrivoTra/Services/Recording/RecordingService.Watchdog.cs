@@ -58,11 +58,10 @@ namespace PrivoTra {
                 }
 
                 long lastTicks = Interlocked.Read(ref _lastDataArrivalTicks);
-                TimeSpan elapsed = TimeSpan.FromSeconds((double)Math.Max(0, Stopwatch.GetTimestamp() - lastTicks) / Stopwatch.Frequency);
-                var timeSinceLastData = elapsed;
+                TimeSpan timeSinceLastData = TimeSpan.FromSeconds((double)Math.Max(0, Stopwatch.GetTimestamp() - lastTicks) / Stopwatch.Frequency);
 
                 // This watchdog catches silent audio device loss
-                if (timeSinceLastData.TotalSeconds > EARLY_RECOGNITION_PROBE_END_SECONDS)
+                if (timeSinceLastData.TotalSeconds > WATCHDOG_TIMEOUT_SECONDS)
                 {
                     // Prevent concurrent recovery attempts
                     if (_isAutoRecovering)
@@ -85,7 +84,7 @@ namespace PrivoTra {
                             "Audio device reset...",
                             StatusMessageType.Normal));
 
-                        // Step 1: Stop current, potentially broken capture
+                        // Stop current, potentially broken capture
                         LogService.Info("[Watchdog] Stopping current recording session...");
 
                         // Stop current capture properly
@@ -123,7 +122,7 @@ namespace PrivoTra {
                             }
                         }
 
-                        // Step 2: Save current recording file if active
+                        // Save current recording file if active
                         if (writer != null && !string.IsNullOrEmpty(currentWavPath))
                         {
                             LogService.Info("[Watchdog] Finalizing current file before restart...");
@@ -134,10 +133,10 @@ namespace PrivoTra {
                             throw new IOException(R("MsgStorageBacklog"));
                         }
 
-                        // Step 3: Wait a moment for device release
-                        await Task.Delay(200);
+                        // Wait a moment for device release
+                        await Task.Delay(DEVICE_RECOVERY_DELAY_MS);
 
-                        // Step 4: Recreate and restart capture
+                        // Recreate and restart capture
                         LogService.Info("[Watchdog] Reinitializing audio capture...");
 
                         // Create new capture using original source type preference
@@ -155,10 +154,10 @@ namespace PrivoTra {
                         // Start capture
                         capture.StartRecording();
 
-                        // Step 5: Reset watchdog timer
+                        // Reset watchdog timer
                         Interlocked.Exchange(ref _lastDataArrivalTicks, Stopwatch.GetTimestamp());
 
-                        // Step 6: Reset silence state
+                        // Reset silence state
                         isSilent = true;
 
                         LogService.Info("[Watchdog] ✅ Audio capture restarted successfully");
@@ -201,7 +200,7 @@ namespace PrivoTra {
                         _isAutoRecovering = false;
                     }
                 }
-                else if (timeSinceLastData.TotalSeconds > LegacyFirstBindingWindowSeconds)
+                else if (timeSinceLastData.TotalSeconds > WATCHDOG_WARNING_SECONDS)
                 {
                     LogService.Info($"[Watchdog] Audio data delayed: {timeSinceLastData.TotalSeconds:F1}s (warning threshold)");
                 }

@@ -238,8 +238,8 @@ namespace PrivoTra
                 vci = verifyCoverIdentity
             });
 
-            var out_task = await _singleFlightTasks.RunAsync(taskKey, async () => {
-                var (lPath, enr) = await EnrichAndDownloadCoverCoreAsync(result, skipCoverDownload, bypassCoverCache, strictIdentityMatch, allowSmartArtistFallback, verifyCoverIdentity);
+            var sharedResult = await _singleFlightTasks.RunAsync(taskKey, async () => {
+                var (coverPath, enrichment) = await EnrichAndDownloadCoverCoreAsync(result, skipCoverDownload, bypassCoverCache, strictIdentityMatch, allowSmartArtistFallback, verifyCoverIdentity);
                 var cloneMeta = new AcrRecognitionResult
                 {
                     Title = result.Title,
@@ -258,13 +258,13 @@ namespace PrivoTra
                     TrackNumberSource = result.TrackNumberSource,
                     DiscNumberSource = result.DiscNumberSource
                 };
-                return (lPath, enr, cloneMeta);
+                return (coverPath, enrichment, cloneMeta);
             });
 
             // Always safe-apply per-caller
-            MetadataMergePolicy.ApplyMissingFields(result, out_task.Metadata);
+            MetadataMergePolicy.ApplyMissingFields(result, sharedResult.Metadata);
 
-            return (out_task.LocalCoverPath, out_task.Enrichment);
+            return (sharedResult.LocalCoverPath, sharedResult.Enrichment);
         }
 
         private async Task<(string LocalCoverPath, MbEnrichmentResult? Enrichment)> EnrichAndDownloadCoverCoreAsync(AcrRecognitionResult result, bool skipCoverDownload, bool bypassCoverCache, bool strictIdentityMatch, bool allowSmartArtistFallback, bool verifyCoverIdentity)
@@ -318,8 +318,8 @@ namespace PrivoTra
                     }
                 }
 
-                var result_data = await EnrichAndDownloadCoverInternalAsync(result, skipCoverDownload, cacheKey, allowCoverCacheWrites: !bypassCoverCache, strictIdentityMatch: strictIdentityMatch, allowSmartArtistFallback: allowSmartArtistFallback, verifyCoverIdentity: verifyCoverIdentity);
-                return (string.IsNullOrEmpty(result_data.Item1) ? localCoverPath : result_data.Item1, result_data.Item2);
+                var internalResult = await EnrichAndDownloadCoverInternalAsync(result, skipCoverDownload, cacheKey, allowCoverCacheWrites: !bypassCoverCache, strictIdentityMatch: strictIdentityMatch, allowSmartArtistFallback: allowSmartArtistFallback, verifyCoverIdentity: verifyCoverIdentity);
+                return (string.IsNullOrEmpty(internalResult.Item1) ? localCoverPath : internalResult.Item1, internalResult.Item2);
             }
             catch (System.Exception ex)
             {
@@ -347,7 +347,7 @@ namespace PrivoTra
                 var lookupTitle = verifyCoverIdentity
                     ? CoverIdentityEvidence.NormalizeTitle(result.Title)
                     : result.Title ?? "";
-                var iTunesResult = await AlbumCoverHelper.GetMetadataAsync(result.Artist ?? "", lookupTitle, result.Album ?? "", WRITER_BUSY_BACKOFF_MS);
+                var iTunesResult = await AlbumCoverHelper.GetMetadataAsync(result.Artist ?? "", lookupTitle, result.Album ?? "", 500);
                 if (iTunesResult.Found)
                 {
                     if (verifyCoverIdentity)
@@ -401,7 +401,7 @@ namespace PrivoTra
 
                 LogService.Info("[Enrich] Step 2: Trying MusicBrainz...");
                 var mb = preliminaryMusicBrainz
-                    ?? await MusicBrainzHelper.EnrichAsync(result.Artist ?? "", lookupTitle, result.Album ?? "", WRITER_BUSY_BACKOFF_MS);
+                    ?? await MusicBrainzHelper.EnrichAsync(result.Artist ?? "", lookupTitle, result.Album ?? "", 500);
                 if (mb.Found)
                 {
                     if (verifyCoverIdentity)
@@ -451,15 +451,15 @@ namespace PrivoTra
                 var searchTasks = new List<Task<(string? Source, string? Url)>>
                 {
                     System.Threading.Tasks.Task.Run(async () => {
-                        var url = await MusicBrainzHelper.GetCoverUrlFromCoverArtArchiveAsync(result.Artist ?? "", result.Album ?? "", WRITER_BUSY_BACKOFF_MS);
+                        var url = await MusicBrainzHelper.GetCoverUrlFromCoverArtArchiveAsync(result.Artist ?? "", result.Album ?? "", 500);
                         return ((string?)"MB-CAA", url);
                     }),
                     System.Threading.Tasks.Task.Run(async () => {
                         string? url = null;
                         if (!string.IsNullOrEmpty(mb.ReleaseGroupId))
-                            url = MusicBrainzHelper.BuildCaaReleaseGroupUrl(mb.ReleaseGroupId, WRITER_BUSY_BACKOFF_MS);
+                            url = MusicBrainzHelper.BuildCaaReleaseGroupUrl(mb.ReleaseGroupId, 500);
                         else
-                            url = await MusicBrainzHelper.GetCoverUrlFromReleaseGroupByArtistAlbumAsync(result.Artist ?? "", result.Album ?? "", WRITER_BUSY_BACKOFF_MS);
+                            url = await MusicBrainzHelper.GetCoverUrlFromReleaseGroupByArtistAlbumAsync(result.Artist ?? "", result.Album ?? "", 500);
                         return ((string?)"MB-RG", url);
                     })
                 };
@@ -532,7 +532,7 @@ namespace PrivoTra
             }
 
             await RateLimitAsync();
-            var metadata = await MusicBrainzHelper.EnrichAsync(result.Artist!, result.Title!, result.Album, WRITER_BUSY_BACKOFF_MS);
+            var metadata = await MusicBrainzHelper.EnrichAsync(result.Artist!, result.Title!, result.Album, 500);
             if (metadata.Found)
             {
                 MetadataMergePolicy.ApplyMissingFields(result, metadata);
@@ -581,7 +581,7 @@ namespace PrivoTra
             }
 
             await RateLimitAsync();
-            var metadata = await DiscogsCoverHelper.GetMetadataAsync(result.Artist!, result.Title!, result.Album, WRITER_BUSY_BACKOFF_MS);
+            var metadata = await DiscogsCoverHelper.GetMetadataAsync(result.Artist!, result.Title!, result.Album, 500);
             if (!metadata.Found)
             {
                 return null;
@@ -601,7 +601,7 @@ namespace PrivoTra
         private async Task<string> TrySmartFallbackCoverLookupAsync(AcrRecognitionResult result, string cacheKey, string phase, bool allowCoverCacheWrites = true, bool allowArtistFallback = true)
         {
             LogService.Info("[Cover] Trying smart fallback cover lookup (" + phase + ")...");
-            string? fallbackUrl = await AlbumCoverHelper.GetCoverUrlSmartAsync(result.Artist ?? "", result.Album ?? "", result.Title ?? "", WRITER_BUSY_BACKOFF_MS, allowArtistFallback: allowArtistFallback);
+            string? fallbackUrl = await AlbumCoverHelper.GetCoverUrlSmartAsync(result.Artist ?? "", result.Album ?? "", result.Title ?? "", 500, allowArtistFallback: allowArtistFallback);
             if (string.IsNullOrWhiteSpace(fallbackUrl))
             {
                 return "";

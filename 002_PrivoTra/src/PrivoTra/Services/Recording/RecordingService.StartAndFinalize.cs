@@ -38,8 +38,8 @@ namespace PrivoTra
                 // is missing; this prevents cross-track metadata carry-over.
                 ClearCurrentSegmentMetadata("TryStartNewFileReset");
 
-                var (segEpochBoundaryOverride, segPreferredPrefixSourceApp, segBoundarySource,
-                    segPendingBoundaryUtc, segFreshIdentity) = ConsumePendingCutBoundaryForNewFile(now);
+                var (segEpochBoundaryOverride, segPendingCutSource, segBoundarySource,
+                    segMetadataBoundaryUtc, segFreshIdentity) = ConsumePendingCutBoundaryForNewFile(now);
 
                 ResetEarlySmtcUpgradeStateForNewFile();
 
@@ -58,9 +58,9 @@ namespace PrivoTra
                     (resolved, insufficientEvidence) = ResolveCachedSmtcMetadataForNewFileStart(
                         now,
                         segEpochBoundaryOverride,
-                        segPreferredPrefixSourceApp,
+                        segPendingCutSource,
                         segBoundarySource ?? "",
-                        segPendingBoundaryUtc);
+                        segMetadataBoundaryUtc);
                 }
 
                 TrySetCurrentSegmentMetadata(resolved, "StartNewFile");
@@ -69,7 +69,7 @@ namespace PrivoTra
                 {
                     if (segmentFreshIdentity is null)
                     {
-                        DateTime boundaryForMetadata = segPendingBoundaryUtc ?? segEpochBoundaryOverride ?? now;
+                        DateTime boundaryForMetadata = segMetadataBoundaryUtc ?? segEpochBoundaryOverride ?? now;
                         int switchGraceMs = _smtcMonitor?.SwitchPolicy.TimelineActiveGraceMs ?? 3000;
                         DateTime lowerBound = boundaryForMetadata.AddMilliseconds(-switchGraceMs);
                         if (_lastSmtcIdentityUtc != DateTime.MinValue && _lastSmtcIdentityUtc < lowerBound)
@@ -97,8 +97,8 @@ namespace PrivoTra
                 {
                     if (writer != null)
                     {
-                        _startNewFileWriterBusyUntilUtc = DateTime.UtcNow.AddMilliseconds(500);
-                        if ((DateTime.UtcNow - _lastStartNewFileWriterBusyLogUtc).TotalMilliseconds >= 2000)
+                        _startNewFileWriterBusyUntilUtc = DateTime.UtcNow.AddMilliseconds(WRITER_BUSY_BACKOFF_MS);
+                        if ((DateTime.UtcNow - _lastStartNewFileWriterBusyLogUtc).TotalMilliseconds >= WRITER_BUSY_LOG_THROTTLE_MS)
                         {
                             _lastStartNewFileWriterBusyLogUtc = DateTime.UtcNow;
                             LogService.Warning($"[Recording] StartNewFile aborted: writer still active (backoff {WRITER_BUSY_BACKOFF_MS}ms, avoiding race overwrite)");
@@ -139,8 +139,6 @@ namespace PrivoTra
                     long startEpochId = _preReadyCaptureEpochId;
                     DateTime startBackfillAfterUtc = segEpochBoundaryOverride ?? DateTime.MinValue;
                     long startSegmentId = _currentSegmentId;
-                    string startWavPath = newPath;
-                    string startCorrelationId = correlationId;
                     DateTime startSegmentStartUtc = _currentSegmentStartUtc ?? _currentRecordingStartTime;
                     string startBoundarySource = _currentSegmentBoundarySource;
                     // Begin the segment context before the first frame can be scanned. If an
@@ -149,8 +147,8 @@ namespace PrivoTra
                     // segment coordinates and integrity policy rather than observing a gap.
                     BeginSegmentContext(
                         startSegmentId,
-                        startWavPath,
-                        startCorrelationId,
+                        newPath,
+                        correlationId,
                         startSegmentStartUtc,
                         startBoundarySource);
                     SegmentEpochContext startEpoch = BeginSegmentEpochContext(
@@ -162,15 +160,14 @@ namespace PrivoTra
                         _currentSegmentId,
                         correlationId,
                         newPath,
-                        segPendingBoundaryUtc);
+                        segMetadataBoundaryUtc);
 
                     if (_currentRecordingMetadata != null)
                         LogService.Info(FormattableString.Invariant($"[Recording] New file started with metadata: segId={_currentSegmentId}, corr='{correlationId}', wav='{newPath}', id='{_currentRecordingMetadata.Artist} - {_currentRecordingMetadata.Title}'"));
                     else
                         LogService.Info(FormattableString.Invariant($"[Recording] New file started without SMTC metadata (will use recognition): segId={_currentSegmentId}, corr='{correlationId}', wav='{newPath}'"));
 
-                    string startArchitectureEvent = "segment_started";
-                    LogStartArchitectureEvent(startArchitectureEvent,
+                    LogStartArchitectureEvent("segment_started",
                         $"epochId={startEpoch.EpochId}, segId={startEpoch.SegmentId}, corr='{startEpoch.CorrelationId}', wav='{startEpoch.WavPath}', backfillAfterUtc={(startBackfillAfterUtc == DateTime.MinValue ? "min" : EnsureUtc(startBackfillAfterUtc).ToString("O"))}");
                 }
 
@@ -337,7 +334,7 @@ namespace PrivoTra
                 _writerUnavailableSinceUtc = now;
 
             TimeSpan elapsed = now - _writerUnavailableSinceUtc;
-            if (elapsed.TotalMilliseconds <= 3000)
+            if (elapsed.TotalMilliseconds <= WRITER_UNAVAILABLE_BUFFER_MS)
             {
                 // Brief gap during boundary cut: keep the pre-buffer alive so the rolling
                 // window retains recent audio for the next segment's prefix.
@@ -355,7 +352,7 @@ namespace PrivoTra
                     $"[CircuitBreaker] TRIGGERED: writer unavailable for {elapsed.TotalMilliseconds:F0}ms, circuit opened, pre-buffer cleared, resetting to listening mode");
             }
 
-            if ((now - _lastWriterUnavailableLogUtc).TotalMilliseconds >= 2000)
+            if ((now - _lastWriterUnavailableLogUtc).TotalMilliseconds >= WRITER_UNAVAILABLE_LOG_THROTTLE_MS)
             {
                 _lastWriterUnavailableLogUtc = now;
                 LogService.Warning($"[Recording] Writer still unavailable ({elapsed.TotalMilliseconds:F0}ms), buffering paused until writer recovers.");
@@ -880,7 +877,7 @@ namespace PrivoTra
             string finalMetadataSource = "";
             string? finalIdentityCoverPath = null;
 
-            // V2 first-class path: consult FinalIdentity before the legacy cascade.
+            // First-class path: consult FinalIdentity before the legacy cascade.
             // When FinalIdentity exists for this WAV, it is the authoritative metadata;
             // fall through to the existing resolver otherwise.
             try

@@ -49,7 +49,7 @@ namespace PrivoTra
                 try
                 {
                     // Wait until recognition metadata events settle before refreshing the UI.
-                    _libraryRefreshDebounceTimer.Change(200, Timeout.Infinite);
+                    _libraryRefreshDebounceTimer.Change(LIBRARY_REFRESH_DEBOUNCE_MS, Timeout.Infinite);
                 }
                 catch
                 {
@@ -87,7 +87,7 @@ namespace PrivoTra
             var delay = nextAllowed - now;
 
             // Extra jitter so consecutive calls are spread out
-            var jitter = _rng.Next(100, AUDIBLE_BURST_FAST_HINT_STABLE_MS);
+            var jitter = _rng.Next(100, 300);
             
             await Task.Delay(delay + TimeSpan.FromMilliseconds(jitter), cancellationToken);
         }
@@ -280,8 +280,8 @@ namespace PrivoTra
             candidate.Year = "";
             candidate.Genre = "";
             candidate.Artists = ArtistMetadata.GetTagPerformers(smtcArtistClean ?? smtcInfo.Artist, null);
-            candidate.TrackNumber = smtcInfo.TrackNumber <= 0 ? (int?)null : smtcInfo.TrackNumber;
-            candidate.DiscNumber = smtcInfo.DiscNumber <= 0 ? (int?)null : smtcInfo.DiscNumber;
+            candidate.TrackNumber = smtcInfo.TrackNumber <= 0 ? null : smtcInfo.TrackNumber;
+            candidate.DiscNumber = smtcInfo.DiscNumber <= 0 ? null : smtcInfo.DiscNumber;
             candidate.Source = "SMTC";
             candidate.AcrCoverUrl = "";
             return candidate;
@@ -804,10 +804,9 @@ namespace PrivoTra
                 return result;
             }
 
-            string pathForRecognition = clipPath;
             LogService.Info($"[Recognition] Using shared clip: {Path.GetFileName(clipPath)}");
 
-            (AcrRecognitionResult ShazamResult, bool NetworkFailure, string ShazamError) shazamAttempt = await RecognizeWithShazamWithNetworkRetryAsync(pathForRecognition, "primary", cancellationToken, manualRequest);
+            (AcrRecognitionResult ShazamResult, bool NetworkFailure, string ShazamError) shazamAttempt = await RecognizeWithShazamWithNetworkRetryAsync(clipPath, "primary", cancellationToken, manualRequest);
             var shazamResult = shazamAttempt.ShazamResult;
             bool shazamNetworkFailure = shazamAttempt.NetworkFailure;
             string shazamError = shazamAttempt.ShazamError;
@@ -897,7 +896,7 @@ namespace PrivoTra
                     return result;
                 }
 
-                result = await _acrService.RecognizeAsync(pathForRecognition);
+                result = await _acrService.RecognizeAsync(clipPath);
 
                 if (_appSettings.DisableAutomaticSongRecognition && !manualRequest)
                 {
@@ -1017,7 +1016,7 @@ namespace PrivoTra
             if (result.Success || !networkFailure)
                 return (result, networkFailure, shazamError);
 
-            var backoffMs = Random.Shared.Next(WRITER_BUSY_BACKOFF_MS, 1501);
+            var backoffMs = Random.Shared.Next(500, 1501);
             LogService.Warning($"[Recognition] S {attemptLabel} network failure, retrying once after {backoffMs}ms. Error={shazamError}", null);
             await Task.Delay(backoffMs, cancellationToken);
 

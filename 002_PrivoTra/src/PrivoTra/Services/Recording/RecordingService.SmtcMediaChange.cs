@@ -152,8 +152,6 @@ namespace PrivoTra
                         LogService.Info($"[CutDecision] SMTC media change ignored (cut pending). {GetCurrentSegmentDebugTag()}, incoming='{info.Title}'");
                         return;
                     }
-                    var incomingMediaInfo = info;
-
                     var updateNowUtc = DateTime.UtcNow;
                     var currentStatus = _smtcMonitor?.PlaybackStatus ?? GlobalSystemMediaTransportControlsSessionPlaybackStatus.Closed;
                     var isPlayingLikePlaybackState = currentStatus == GlobalSystemMediaTransportControlsSessionPlaybackStatus.Playing
@@ -161,22 +159,22 @@ namespace PrivoTra
                                                  || HasAudiblePlayingLikeEvidence(updateNowUtc);
                     var baselineIdentity = ResolveCurrentSmtcBaselineIdentity();
 
-                    if (TryRejectNotPlayingLikeFirstBind(isPlayingLikePlaybackState, baselineIdentity, currentStatus, incomingMediaInfo))
+                    if (TryRejectNotPlayingLikeFirstBind(isPlayingLikePlaybackState, baselineIdentity, currentStatus, info))
                     {
                         return;
                     }
 
-                    if (TryRejectCrossSessionDuringBind(incomingMediaInfo))
+                    if (TryRejectCrossSessionDuringBind(info))
                     {
                         return;
                     }
 
-                    if (TryHandleTraditionalSmtcRecoveryOrEarlyUpgrade(incomingMediaInfo, baselineIdentity, e.Strength, boundarySignal))
+                    if (TryHandleTraditionalSmtcRecoveryOrEarlyUpgrade(info, baselineIdentity, e.Strength, boundarySignal))
                     {
                         return;
                     }
 
-                    if (TryHandleFirstSmtcIdentityBinding(incomingMediaInfo, baselineIdentity, e.Strength, e.SourceSession, e.SignalUtc, allowContinuity))
+                    if (TryHandleFirstSmtcIdentityBinding(info, baselineIdentity, e.Strength, e.SourceSession, e.SignalUtc, allowContinuity))
                     {
                         return;
                     }
@@ -331,9 +329,8 @@ namespace PrivoTra
             _pauseStopStartGateUntil = DateTime.Now.AddMilliseconds(1500);
 
             // Set Cooldown as safety net
-            int cooldownMs = 200; 
-            _pauseCooldownUntil = DateTime.Now.AddMilliseconds(cooldownMs);
-            LogService.Info($"[Recording] Cooldown set for {cooldownMs}ms (ignore residual audio)");
+            _pauseCooldownUntil = DateTime.Now.AddMilliseconds(PAUSE_COOLDOWN_MS);
+            LogService.Info($"[Recording] Cooldown set for {PAUSE_COOLDOWN_MS}ms (ignore residual audio)");
 
             // Avoid force start so cooldown/start-gate rules can apply
             Interlocked.Exchange(ref _forceStartNewFileUntilTicks, 0);
@@ -609,7 +606,7 @@ namespace PrivoTra
             var freshPauseStop = segmentAgeMs >= 0d
                 && segmentAgeMs < 500d
                 && currentSeconds >= 0d
-                && currentSeconds < 0.5d;
+                && currentSeconds < StartupIdentitySettleSeconds;
             var shortPauseStop = string.Equals(_currentSegmentBoundarySource, "PauseStop", StringComparison.OrdinalIgnoreCase)
                 && discardThreshold > 0
                 && currentSeconds >= 0d

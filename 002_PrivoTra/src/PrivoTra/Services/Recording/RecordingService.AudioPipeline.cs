@@ -316,7 +316,7 @@ namespace PrivoTra
         {
             if (Math.Abs(gainDb) > 0.001 && wf.Encoding == WaveFormatEncoding.IeeeFloat && wf.BitsPerSample == 32)
             {
-                float gainMult = (float)Math.Pow(LegacyFirstBindingWindowSeconds, gainDb / 20.0);
+                float gainMult = (float)Math.Pow(10.0, gainDb / 20.0);
                 var waveBuffer = new WaveBuffer(buffer);
                 int samplesToChange = count / 4;
                 int firstSampleIdx = offset / 4;
@@ -532,8 +532,7 @@ namespace PrivoTra
                 paused: false);
             if (!plan.Natural)
             {
-                var capped = plan with { Hi = tail.EndFrame + (long)sampleRate * 650 / 1000 };
-                return capped;
+                return plan with { Hi = tail.EndFrame + (long)sampleRate * 650 / 1000 };
             }
 
             return plan;
@@ -734,7 +733,7 @@ namespace PrivoTra
                 return (maxPeak, leftPeak, rightPeak);
             }
 
-            double linear = Math.Pow(LegacyFirstBindingWindowSeconds, gainDb / 20.0);
+            double linear = Math.Pow(10.0, gainDb / 20.0);
             return (
                 ScalePeakForDisplay(maxPeak, linear),
                 ScalePeakForDisplay(leftPeak, linear),
@@ -768,7 +767,7 @@ namespace PrivoTra
         {
             if (_currentSegmentationIsSmtc)
             {
-                return 10; // Ultra-low debounce for instantaneous starts
+                return START_DEBOUNCE_HOLD_MS_SMTC; // Ultra-low debounce for instantaneous starts
             }
             return START_DEBOUNCE_HOLD_MS_TRADITIONAL;
         }
@@ -815,17 +814,17 @@ namespace PrivoTra
 
         private void AbortEarlyRecognitionProbe()
         {
-            var writer = _earlyProbeWriter;
+            var probeWriter = _earlyProbeWriter;
             _earlyProbeWriter = null;
             _earlyProbeCompleted = true;
             _earlyProbeTargetWavPath = null;
             _earlyProbeSegmentId = -1;
 
-            if (writer != null)
+            if (probeWriter != null)
             {
                 try
                 {
-                    writer.Dispose();
+                    probeWriter.Dispose();
                 }
                 catch (Exception ex)
                 {
@@ -847,15 +846,15 @@ namespace PrivoTra
 
         private void AbortLateRecognitionProbe()
         {
-            var writer = _lateProbeWriter;
+            var probeWriter = _lateProbeWriter;
             _lateProbeWriter = null;
             _lateProbeCompleted = true;
             _lateProbeTargetWavPath = null;
             _lateProbeSegmentId = -1;
 
-            if (writer != null)
+            if (probeWriter != null)
             {
-                try { writer.Dispose(); } catch (Exception ex) { }
+                try { probeWriter.Dispose(); } catch (Exception ex) { }
             }
 
             if (!string.IsNullOrEmpty(_lateProbeRawWavPath) && File.Exists(_lateProbeRawWavPath))

@@ -54,7 +54,7 @@ namespace PrivoTra
             }
 
             // Very short content is unreliable; wait a bit.
-            if (segSeconds < 3) return;
+            if (segSeconds < EARLY_RECOGNITION_PROBE_START_SECONDS) return;
 
             //15 seconds of content → Trigger early recognition
             if (segSeconds >= EARLY_RECOGNITION_PROBE_END_SECONDS)
@@ -129,19 +129,19 @@ namespace PrivoTra
                         });
 
                         // 2️⃣ Then continue enriching metadata and querying album covers (album covers may be null)
-                        var ncResult = await EnrichAndDownloadCoverAsync(res);
+                        var coverResult = await EnrichAndDownloadCoverAsync(res);
 
                         // 3️⃣ Update cache with cover img URL
-                        if (!string.IsNullOrWhiteSpace(ncResult.LocalCoverPath))
+                        if (!string.IsNullOrWhiteSpace(coverResult.LocalCoverPath))
                         {
                             lock (_earlyRecognitionResultLock)
                             {
                                 if (_earlyRecognitionByWavPath.TryGetValue(targetWavPath!, out var existCache))
                                 {
-                                    _earlyRecognitionByWavPath[targetWavPath!] = (existCache.Result, ncResult.LocalCoverPath);
+                                    _earlyRecognitionByWavPath[targetWavPath!] = (existCache.Result, coverResult.LocalCoverPath);
                                 }
                             }
-                            TryRememberFinalIdentityFromRecognition(targetWavPath!, res, ncResult.LocalCoverPath, "OnlineProbe15sCover");
+                            TryRememberFinalIdentityFromRecognition(targetWavPath!, res, coverResult.LocalCoverPath, "OnlineProbe15sCover");
 
                             // 4️⃣ Notify UI to update cover again (reuse early target)
                             ConvertingMetadataPreview?.Invoke(this, new ConvertingMetadataEventArgs
@@ -149,7 +149,7 @@ namespace PrivoTra
                                 Title = res.Title ?? "",
                                 Artist = res.Artist ?? "",
                                 Album = res.Album ?? "",
-                                CoverArtUrl = ncResult.LocalCoverPath,
+                                CoverArtUrl = coverResult.LocalCoverPath,
                                 Target = PlaceholderTarget.Recording,
                                 CorrelationId = corrId,
                                 CorrelationWavPath = targetWavPath!,
@@ -354,25 +354,25 @@ namespace PrivoTra
                             RecognitionStatus = "Pending"
                         });
 
-                        var ncResult = await EnrichAndDownloadCoverAsync(res);
+                        var coverResult = await EnrichAndDownloadCoverAsync(res);
 
-                        if (!string.IsNullOrWhiteSpace(ncResult.LocalCoverPath))
+                        if (!string.IsNullOrWhiteSpace(coverResult.LocalCoverPath))
                         {
                             lock (_earlyRecognitionResultLock)
                             {
                                 if (_earlyRecognitionByWavPath.TryGetValue(targetWavPath!, out var existCache))
                                 {
-                                    _earlyRecognitionByWavPath[targetWavPath!] = (existCache.Result, ncResult.LocalCoverPath);
+                                    _earlyRecognitionByWavPath[targetWavPath!] = (existCache.Result, coverResult.LocalCoverPath);
                                 }
                             }
-                            TryRememberFinalIdentityFromRecognition(targetWavPath!, res, ncResult.LocalCoverPath, "OnlineProbe60sCover");
+                            TryRememberFinalIdentityFromRecognition(targetWavPath!, res, coverResult.LocalCoverPath, "OnlineProbe60sCover");
 
                             ConvertingMetadataPreview?.Invoke(this, new ConvertingMetadataEventArgs
                             {
                                 Title = res.Title ?? "",
                                 Artist = res.Artist ?? "",
                                 Album = res.Album ?? "",
-                                CoverArtUrl = ncResult.LocalCoverPath,
+                                CoverArtUrl = coverResult.LocalCoverPath,
                                 Target = PlaceholderTarget.Recording,
                                 CorrelationId = corrId,
                                 CorrelationWavPath = targetWavPath!,
@@ -508,21 +508,21 @@ namespace PrivoTra
             {
                 // ✅ Post-pause cooldown: keep transport unchanged. Anything delivered
                 // during this window is buffered by the transport gate.
-                DateTime probeNow = DateTime.Now;
-                if (probeNow < _pauseCooldownUntil)
+                DateTime now = DateTime.Now;
+                if (now < _pauseCooldownUntil)
                 {
-                    BufferAudioDuringTransportGate(processedBuffer, processedCount, probeNow);
+                    BufferAudioDuringTransportGate(processedBuffer, processedCount, now);
                     VolumePeakChanged?.Invoke(this, new VolumeChangedEventArgs(peak, leftPeak, rightPeak, isSilent, rawPeak, rawLeftPeak, rawRightPeak));
                     return;
                 }
 
                 // ✅ Stop-pause gate: only a force-start window may admit audio here.
-                if (probeNow < _pauseStopStartGateUntil)
+                if (now < _pauseStopStartGateUntil)
                 {
                     long gateTicks = Interlocked.Read(ref _forceStartNewFileUntilTicks);
-                    if (!IsForceStartWindowActive(gateTicks, probeNow))
+                    if (!IsForceStartWindowActive(gateTicks, now))
                     {
-                        BufferAudioDuringTransportGate(processedBuffer, processedCount, probeNow);
+                        BufferAudioDuringTransportGate(processedBuffer, processedCount, now);
                         VolumePeakChanged?.Invoke(this, new VolumeChangedEventArgs(peak, leftPeak, rightPeak, isSilent, rawPeak, rawLeftPeak, rawRightPeak));
                         return;
                     }
@@ -542,20 +542,19 @@ namespace PrivoTra
                 }
 
                 // ★★★ Key: Silent + writer==null → Put clips into the rolling pre-ready buffer ★★★
-                EnqueuePreReadyBufferRolling(processedBuffer, processedCount, probeNow);
+                EnqueuePreReadyBufferRolling(processedBuffer, processedCount, now);
 
-                DateTime now = probeNow;
-                long fwTicks = Interlocked.Read(ref _forceStartNewFileUntilTicks);
-                bool forceStartWinActive = IsForceStartWindowActive(fwTicks, now);
-                double hPeak = GetForceStartEvidenceFloor();
-                bool hFinePeak = !float.IsNaN(rawPeak) && rawPeak >= hPeak;
-                bool suppriseMid = rawPeak >= _currentSegmentationProfile.SilenceThreshold;
-                bool forceFinePeak = forceStartWinActive && hFinePeak;
-                StartDecision startAfterDebounce = EvaluateStartDecision(rawPeak, suppriseMid, forceFinePeak, fwTicks, now);
-                bool wDebounce = startAfterDebounce.ShouldStartCandidate;
+                long forceUntilTicks = Interlocked.Read(ref _forceStartNewFileUntilTicks);
+                bool forceStartWinActive = IsForceStartWindowActive(forceUntilTicks, now);
+                double forceStartEvidenceFloor = GetForceStartEvidenceFloor();
+                bool peakMeetsForceFloor = !float.IsNaN(rawPeak) && rawPeak >= forceStartEvidenceFloor;
+                bool shouldStartByThreshold = rawPeak >= _currentSegmentationProfile.SilenceThreshold;
+                bool shouldStartByForceWindow = forceStartWinActive && peakMeetsForceFloor;
+                StartDecision startAfterDebounce = EvaluateStartDecision(rawPeak, shouldStartByThreshold, shouldStartByForceWindow, forceUntilTicks, now);
+                bool shouldStartCandidate = startAfterDebounce.ShouldStartCandidate;
                 int reqDebounceHoldMs = startAfterDebounce.DebounceHoldMs;
 
-                if (wDebounce)
+                if (shouldStartCandidate)
                 {
                     if (_startDebounceHoldSince == DateTime.MinValue)
                     {
@@ -649,7 +648,7 @@ namespace PrivoTra
                         _lastListeningDiagLogAt = now;
                         _listeningMaxPeakSinceLastLog = rawPeak;
 
-                        string _winMsg = BuildForceWindowDiagnostic(forceStartWinActive, fwTicks, now, hPeak);
+                        string forceWindowDiagnostic = BuildForceWindowDiagnostic(forceStartWinActive, forceUntilTicks, now, forceStartEvidenceFloor);
                         LogService.Info(
                             "[Recording][Listening] Waiting for audio... peak=" +
                             _listeningMaxPeakSinceLastLog.ToString("F4") +
@@ -657,7 +656,7 @@ namespace PrivoTra
                             _currentSegmentationProfile.SilenceThreshold.ToString() +
                             ", profile=" +
                             (_currentSegmentationIsSmtc ? "SMTC" : "Traditional") +
-                            _winMsg);
+                            forceWindowDiagnostic);
 
                         //Reset Log Cumulative Max Peak
                         _listeningMaxPeakSinceLastLog = 0;
@@ -675,7 +674,7 @@ namespace PrivoTra
                         if ((now - _lastListeningDiagLogAt).TotalSeconds >= listenWatchSec)
                         {
                             _lastListeningDiagLogAt = now;
-                            string _winMsg = BuildForceWindowDiagnostic(forceStartWinActive, fwTicks, now, hPeak);
+                            string forceWindowDiagnostic = BuildForceWindowDiagnostic(forceStartWinActive, forceUntilTicks, now, forceStartEvidenceFloor);
 
                             LogService.Info(
                                 "[Recording][Listening] Waiting for audio... peak=" +
@@ -684,7 +683,7 @@ namespace PrivoTra
                                 _currentSegmentationProfile.SilenceThreshold.ToString() +
                                 ", profile=" +
                                 (_currentSegmentationIsSmtc ? "SMTC" : "Traditional") +
-                                _winMsg);
+                                forceWindowDiagnostic);
 
                             //Reset Log Cumulative Max Peak until the next log
                             _listeningMaxPeakSinceLastLog = 0;
