@@ -866,7 +866,7 @@ namespace PrivoTra
                             track.RecordingSequence,
                             IsValidRecordingSequence = track.RecordingSequence.HasValue
                                 && track.RecordingSequence.Value >= 1
-                                && track.RecordingSequence.Value <= AudioLibraryStore.MaxRecordingSequenceExcluded
+                                && track.RecordingSequence.Value <= AudioLibraryStore.MaxRecordingSequence
                         }).ToList();
                         cleanedCount = tracksToDelete.Count;
 

@@ -9,7 +9,7 @@ namespace PrivoTra.Services;
 internal static class AudioLibraryStore
 {
     /// <summary>Highest recording sequence that still counts as a valid sequence.</summary>
-    public const int MaxRecordingSequenceExcluded = int.MaxValue;
+    public const int MaxRecordingSequence = int.MaxValue;
 
     /// <summary>
     /// Removes rows whose audio file is confirmed missing. Rows still recording or being processed
