@@ -10,11 +10,11 @@ namespace PrivoTra
         public int DiscNumber { get; set; }
         public byte[]? CoverData { get; set; }
         
-        // [新增] 兼容旧版元数据结构，如果包含来源标识则填入
+        // 兼容旧版元数据结构，如果包含来源标识则填入
         public string? SourceAppId { get; set; }
 
         /// <summary>
-        /// [优化] 增加对短标题的判断。
+        /// 增加对短标题的判断。
         /// 如果标题只有1个字符（如单个字母 "B"），很可能是误读，视为不完整。
         /// </summary>
         public bool IsComplete => !string.IsNullOrEmpty(Title) && 
