@@ -86,6 +86,6 @@ public sealed class StartupTests : IDisposable
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(dir.FullName, "PrivoTra.sln")))
             dir = dir.Parent!;
-        return Path.Combine(new[] { dir.FullName, "002_PrivoTra" }.Concat(parts).ToArray());
+        return Path.Combine(new[] { dir.FullName, "PrivoTra" }.Concat(parts).ToArray());
     }
 }
